@@ -1,0 +1,120 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using ValviVan.Core.WindowsShell;
+
+namespace ShellN
+{
+    /// <summary>
+    /// The handles passed in remain owned by the caller, and handles that come back out must be
+    /// released by the receiver.
+    /// </summary>
+    [ComImport, Guid("46eb5926-582e-4017-9fdf-e8998daa0950"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    interface IImageList
+    {
+        [PreserveSig]
+        HRESULT Add(IntPtr hbmImage, [In] IntPtr hbmMask, out int pi);
+
+        [PreserveSig]
+        HRESULT ReplaceIcon(int i, [In] IntPtr hicon, out int pi);
+
+        [PreserveSig]
+        HRESULT SetOverlayImage(int iImage, int iOverlay);
+
+        [PreserveSig]
+        HRESULT Replace(int i, IntPtr hbmImage, IntPtr hbmMask);
+
+        [PreserveSig]
+        HRESULT AddMasked(IntPtr hbmImage, uint crMask, out int pi);
+
+        /// <summary>
+        /// The parameter is declared as a ref int, not as a full draw-parameters structure, so the
+        /// native side only receives a pointer to a single int.
+        /// </summary>
+        [PreserveSig]
+        HRESULT Draw(ref int pimldp);
+
+        [PreserveSig]
+        HRESULT Remove(int i);
+
+        /// <summary>
+        /// The returned icon handle belongs to the caller and must be destroyed when it is no
+        /// longer needed.
+        /// </summary>
+        [PreserveSig]
+        HRESULT GetIcon(int i, ILD flags, out IntPtr picon);
+
+        /// <summary>
+        /// The out int stands where the native side expects an image info structure, so it gives
+        /// room for only one int.
+        /// </summary>
+        [PreserveSig]
+        HRESULT GetImageInfo(int i, out int pImageInfo);
+
+        [PreserveSig]
+        HRESULT Copy(int iDst, [In, MarshalAs(UnmanagedType.IUnknown)] object punkSrc, int iSrc, uint uFlags);
+
+        /// <summary>
+        /// The riid chooses the interface of the merged list that comes back through ppv.
+        /// </summary>
+        [PreserveSig]
+        HRESULT Merge(int i1, [In, MarshalAs(UnmanagedType.IUnknown)] object punk2, int i2, int dx, int dy, [MarshalAs(UnmanagedType.LPStruct)] Guid riid, [MarshalAs(UnmanagedType.IUnknown)] out object ppv);
+
+        [PreserveSig]
+        HRESULT Clone([MarshalAs(UnmanagedType.LPStruct)] Guid riid, [MarshalAs(UnmanagedType.IUnknown)] out object ppv);
+
+        [PreserveSig]
+        HRESULT GetImageRect(int i, out RECT prc);
+
+        [PreserveSig]
+        HRESULT GetIconSize(out int cx, out int cy);
+
+        [PreserveSig]
+        HRESULT SetIconSize(int cx, int cy);
+
+        [PreserveSig]
+        HRESULT GetImageCount(out int pi);
+
+        [PreserveSig]
+        HRESULT SetImageCount(uint uNewCount);
+
+        /// <summary>
+        /// The previous background color comes back in pclr, so it can be restored later.
+        /// </summary>
+        [PreserveSig]
+        HRESULT SetBkColor(uint clrBk, out uint pclr);
+
+        [PreserveSig]
+        HRESULT GetBkColor(out uint pclr);
+
+        [PreserveSig]
+        HRESULT BeginDrag(int iTrack, int dxHotspot, int dyHotspot);
+
+        [PreserveSig]
+        HRESULT EndDrag();
+
+        [PreserveSig]
+        HRESULT DragEnter(IntPtr hwndLock, int x, int y);
+
+        [PreserveSig]
+        HRESULT DragLeave(IntPtr hwndLock);
+
+        [PreserveSig]
+        HRESULT DragMove(int x, int y);
+
+        [PreserveSig]
+        HRESULT SetDragCursorImage([In, MarshalAs(UnmanagedType.IUnknown)] object punk, int iDrag, int dxHotspot, int dyHotspot);
+
+        [PreserveSig]
+        HRESULT DragShowNolock(bool fShow);
+
+        [PreserveSig]
+        HRESULT GetDragImage(out POINT ppt, out POINT pptHotspot, [MarshalAs(UnmanagedType.LPStruct)] Guid riid, [MarshalAs(UnmanagedType.IUnknown)] out object ppv);
+
+        [PreserveSig]
+        HRESULT GetItemFlags(int i, out uint dwFlags);
+
+        [PreserveSig]
+        HRESULT GetOverlayImage(int iOverlay, out int piIndex);
+    }
+}
