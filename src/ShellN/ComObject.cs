@@ -1,6 +1,22 @@
 namespace ShellN
 {
     /// <summary>
+    /// Holds a COM object.
+    /// </summary>
+    internal class ComObject
+    {
+        public ComObject(object comObject)
+        {
+            Object = comObject;
+        }
+
+        /// <summary>
+        /// Gets the wrapped object.
+        /// </summary>
+        public object Object { get; }
+    }
+
+    /// <summary>
     /// The generic alternative to the [ComObject] class.
     /// </summary>
     /// <typeparam name="T">The type of the wrapped COM object</typeparam>

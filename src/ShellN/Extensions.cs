@@ -178,23 +178,6 @@ namespace ShellN
         public static readonly Guid SID_STopLevelBrowser = new Guid("4c96be40-915c-11cf-99d3-00aa004ae837");
 
         /// <summary>
-        /// The field order and the fixed buffer lengths of 260 and 80 characters must match the
-        /// native SHFILEINFO layout. CharSet must agree with the Unicode entry point declared
-        /// above.
-        /// </summary>
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
-        private struct SHFILEINFO
-        {
-            public IntPtr hIcon;
-            public int iIcon;
-            public uint dwAttributes;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
-            public string szDisplayName;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 80)]
-            public string szTypeName;
-        }
-
-        /// <summary>
         /// Converts the specified IWithIdList IdList to a pointer memory structure.
         /// This methods loads the full path PIDL for the specified IWith IdList.
         /// </summary>
@@ -307,6 +290,23 @@ namespace ShellN
             imageList.GetIcon(result, ILD.ILD_NORMAL, out IntPtr hIcon);
             return hIcon;
         }
+    }
+
+    /// <summary>
+    /// The field order and the fixed buffer lengths of 260 and 80 characters must match the
+    /// native SHFILEINFO layout. CharSet must agree with the Unicode entry point declared
+    /// above.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
+    internal struct SHFILEINFO
+    {
+        public IntPtr hIcon;
+        public int iIcon;
+        public uint dwAttributes;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
+        public string szDisplayName;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 80)]
+        public string szTypeName;
     }
 
     internal static partial class Extensions

@@ -5,6 +5,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Runtime.Versioning;
+using SIATTRIBFLAGS = ValviVan.Core.Utilities.ShellUtilities.SIATTRIBFLAGS;
 
 namespace ShellN
 {

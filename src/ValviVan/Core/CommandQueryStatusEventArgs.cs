@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using ValviVan.Core.WindowsShell;
+using HRESULT = ShellN.HRESULT;
 
 namespace ValviVan.Core
 {

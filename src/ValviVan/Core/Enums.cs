@@ -105,6 +105,19 @@ namespace ValviVan.Core
         DisableCache = 4,
         DisableFullSFGAOF = 1,
         NoCommonDialogsHook = 16,
+        /// <summary>
+        /// Asks the proxy to empty its cache; 8 is free in ShellFolderInitializationOptions too.
+        /// </summary>
+        Clear = 8,
+    }
+
+    /// <summary>
+    /// Options of a shell views refresh, passed as is to the native proxy.
+    /// </summary>
+    [Flags]
+    public enum RefreshViewsOptions
+    {
+        None = 0,
     }
 
     public enum RegistrationMode

@@ -2,6 +2,7 @@ using ValviVan.Core.WindowsPropertySystem;
 using ValviVan.Core.WindowsShell;
 using System;
 using System.ComponentModel;
+using HRESULT = ShellN.HRESULT;
 
 namespace ValviVan.Core
 {
@@ -23,7 +24,7 @@ namespace ValviVan.Core
             this.ViewMode = FOLDERVIEWMODE.FVM_AUTO;
             this.GroupSubsetCount = -1;
             this.IconSize = -1;
-            this.HResult = HR.S_OK;
+            this.HResult = HRESULT.S_OK;
             this.Hwnd = hwnd;
         }
 

@@ -91,6 +91,14 @@ namespace ValviVan.Core
             : base(Build(KeyShellItemIdType.UInt64, BitConverter.GetBytes(value))) { }
 
         /// <summary>
+        /// Initializes a new instance of the <see cref="KeyShellItemId"/> class. The pointer is
+        /// stored in 8 bytes whatever the process bitness.
+        /// </summary>
+        /// <param name="value">The value.</param>
+        public KeyShellItemId(IntPtr value)
+            : base(Build(KeyShellItemIdType.IntPtr, BitConverter.GetBytes(value.ToInt64()))) { }
+
+        /// <summary>
         /// Initializes a new instance of the <see cref="KeyShellItemId"/> class.
         /// </summary>
         /// <param name="value">The value.</param>

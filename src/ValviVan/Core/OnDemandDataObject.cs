@@ -6,6 +6,7 @@ using System.Runtime.InteropServices.ComTypes;
 using ValviVan.Core.Ipc;
 using ValviVan.Core.Utilities;
 using ValviVan.Core.WindowsShell;
+using HRESULT = ShellN.HRESULT;
 
 namespace ValviVan.Core
 {

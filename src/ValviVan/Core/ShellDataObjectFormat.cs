@@ -1032,7 +1032,7 @@ public sealed class ShellDataObjectFormat
 
         var hresult = native.GetData(ref fmtc, out var medium);
         // Bad data is treated as "no data" in every case, even when throwOnError is true.
-        if (hresult == (HRESULT)HRESULTS.CLIPBRD_E_BAD_DATA)
+        if (hresult == (HRESULT)HRESULT.CLIPBRD_E_BAD_DATA)
         {
             // no data for the format.
             return null;
@@ -1109,7 +1109,7 @@ public sealed class ShellDataObjectFormat
         }
 
         var hresult = native.GetData(ref fmtc, out var medium);
-        if (hresult == (HRESULT)HRESULTS.CLIPBRD_E_BAD_DATA)
+        if (hresult == (HRESULT)HRESULT.CLIPBRD_E_BAD_DATA)
         {
             // no data for the format.
             return null;
@@ -1502,7 +1502,7 @@ public sealed class ShellDataObjectFormat
                     }
                 }
 
-                size = (int)HRESULTS.S_OK;
+                size = (int)HRESULT.S_OK;
             }
         }
         catch (Exception e)
@@ -1579,7 +1579,7 @@ public sealed class ShellDataObjectFormat
         }
 
         var hresult = native.GetData(ref fileDescriptorFormatEtc, out var medium);
-        if (hresult == (HRESULT)HRESULTS.CLIPBRD_E_BAD_DATA)
+        if (hresult == (HRESULT)HRESULT.CLIPBRD_E_BAD_DATA)
         {
             // no data for the format.
             return [];
@@ -1623,7 +1623,7 @@ public sealed class ShellDataObjectFormat
             fmtetc.tymed &= TYMED.TYMED_HGLOBAL | TYMED.TYMED_ISTREAM;
 
             hresult = native.GetData(ref fmtetc, out medium);
-            if (hresult == (HRESULT)HRESULTS.CLIPBRD_E_BAD_DATA)
+            if (hresult == (HRESULT)HRESULT.CLIPBRD_E_BAD_DATA)
             {
                 // no data for the format.
                 return [];

@@ -16,6 +16,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using HRESULT = ShellN.HRESULT;
 
 namespace ValviVan.Core {
 	/// <summary>
@@ -760,9 +761,9 @@ namespace ValviVan.Core {
 					stg.grfStateBits = content.StateBits;
 					stg.pwcsName = content.Name;
 					stg.type = content.Type;
-					stg.atime = content.LastAccessTime.ToPositiveFileTime();
-					stg.ctime = content.CreationTime.ToPositiveFileTime();
-					stg.mtime = content.LastWriteTime.ToPositiveFileTime();
+					stg.atime = Conversions.ToPositiveFileTime(content.LastAccessTime);
+					stg.ctime = Conversions.ToPositiveFileTime(content.CreationTime);
+					stg.mtime = Conversions.ToPositiveFileTime(content.LastWriteTime);
 					e.Stat = stg;
 					e.HResult = 0;
 				}
@@ -1634,7 +1635,7 @@ namespace ValviVan.Core {
 				folder.OnGetDataObjectEvent(this, dof);
 				// E_NOINTERFACE when the folder opts out of the default data objects.
 				if (dof.DontUseDefaultDataObjects) {
-					e.HResult = HResults.E_NOINTERFACE;
+					e.HResult = HRESULT.E_NOINTERFACE;
 				} else {
 					// The parent of the first data object is sent as the folder, and the others as
 					// ids relative to their own parents. Objects without a relative id list are
@@ -1693,26 +1694,26 @@ namespace ValviVan.Core {
 
 		void OnDragDropGetParams(IpcServerDictionaryCommandEventArgs e, ShellFolder folder) {
 			// Commands other than the five drag-drop ones leave HResult as it came.
-			var Message = e.Input.GetValue<IpcServer.PROXY_DICTIONARY_COMMAND_ID>("Command", IpcServer.PROXY_DICTIONARY_COMMAND_ID.IDCI_Min);
+			var Message = e.Input.GetValue<IcpServerDictionaryCommand>("Command", IcpServerDictionaryCommand.Unused);
 			DragDropTargetEventType type;
 			switch (Message) {
-				case IpcServer.PROXY_DICTIONARY_COMMAND_ID.IDCI_DragEnter:
+				case IcpServerDictionaryCommand.DragEnter:
 					type = DragDropTargetEventType.DragEnter;
 					break;
 				
-				case IpcServer.PROXY_DICTIONARY_COMMAND_ID.IDCI_DragLeave:
+				case IcpServerDictionaryCommand.DragLeave:
 					type = DragDropTargetEventType.DragLeave;
 					break;
 
-				case IpcServer.PROXY_DICTIONARY_COMMAND_ID.IDCI_DragOver:
+				case IcpServerDictionaryCommand.DragOver:
 					type = DragDropTargetEventType.DragOver;
 					break;
 
-				case IpcServer.PROXY_DICTIONARY_COMMAND_ID.IDCI_Drop:
+				case IcpServerDictionaryCommand.Drop:
 					type = DragDropTargetEventType.DragDrop;
 					break;
 				
-				case IpcServer.PROXY_DICTIONARY_COMMAND_ID.IDCI_DFM_DIDDRAGDROP:
+				case IcpServerDictionaryCommand.DidDragDrop:
 					type = DragDropTargetEventType.Prepare;
 					break;
 				
@@ -1749,7 +1750,7 @@ namespace ValviVan.Core {
 				Thread.Sleep(100);
 				attempt++;
 			}
-			if (index < 0) return HResults.E_FAIL;
+			if (index < 0) return HRESULT.E_FAIL;
 			folderView.DeselectAllItems(false);
 			var hr = folderView.SelectItem(index, svsif);
 			return hr;
@@ -2477,7 +2478,7 @@ namespace ValviVan.Core {
 					item.OnMenuInvoke(invoke);
 					// Only S_OK from the item counts as handled; anything else lets each selected
 					// item try.
-					found = invoke.HResult == HResults.S_OK;
+					found = invoke.HResult == HRESULT.S_OK;
 				}
 				if (!found) {
 					foreach (var xItem in invoke.Items) {
@@ -2664,7 +2665,7 @@ namespace ValviVan.Core {
 				// E_FAIL for an index past the last column. A negative index leaves HResult as
 				// received.
 				if (e.ColumnIndex >= folder.Columns.Count) {
-					e.HResult = HResults.E_FAIL;
+					e.HResult = HRESULT.E_FAIL;
 				} else {
 					e.Property = folder.Columns[e.ColumnIndex].PropertyKey;
 					e.HResult = 0;

@@ -9,6 +9,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using HRESULT = ShellN.HRESULT;
 
 namespace ValviVan.Core
 {
@@ -190,12 +191,12 @@ namespace ValviVan.Core
             ShellMenuItemList items;
             if (Thread.CurrentThread.GetApartmentState() == ApartmentState.STA)
             {
-                items = ShellUtilities.ExtractNewMenu(topItemsOnly: true, createSubMenus: false);
+                items = ShellUtilities.ExtractNewMenu(includeNewMenuItem: true, includeBitmaps: false);
             }
             else
             {
                 items = Task.Run(async () =>
-                    await WindowsUtilities.DoModelessAsync(() => ShellUtilities.ExtractNewMenu(topItemsOnly: true, createSubMenus: false))
+                    await WindowsUtilities.DoModelessAsync(() => ShellUtilities.ExtractNewMenu(includeNewMenuItem: true, includeBitmaps: false))
                 ).Result;
             }
 
@@ -218,14 +219,14 @@ namespace ValviVan.Core
         internal Boolean Invoke(ShellMenuInvokeEventArgs e)
         {
             this.InvokeItem?.Invoke(this, e);
-            if (e.HResult == HR.S_OK)
+            if (e.HResult == HRESULT.S_OK)
             {
                 return true;
             }
             if (e.MenuItem != null)
             {
                 e.MenuItem.OnInvoke(e);
-                if (e.HResult == HR.S_OK)
+                if (e.HResult == HRESULT.S_OK)
                 {
                     return true;
                 }

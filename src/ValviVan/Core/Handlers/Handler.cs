@@ -77,7 +77,7 @@ namespace ValviVan.Core.Handlers
             // Stream wraps that same stream for .NET readers.
             Stream = new StreamOnIStream(NativeStream);
 
-            return HRESULTS.S_OK;
+            return HRESULT.S_OK;
         }
 
         HRESULT IInitializeWithFile.Initialize(string pszFilePath, STGM grfMode)
@@ -88,7 +88,7 @@ namespace ValviVan.Core.Handlers
             Mode = grfMode;
             FilePath = pszFilePath;
 
-            return HRESULTS.S_OK;
+            return HRESULT.S_OK;
         }
 
         HRESULT IInitializeWithItem.Initialize(IShellItem psi, STGM grfMode)
@@ -99,7 +99,7 @@ namespace ValviVan.Core.Handlers
             Mode = grfMode;
             Item = new Item(psi);
 
-            return HRESULTS.S_OK;
+            return HRESULT.S_OK;
         }
 
         #endregion IInitializeWith
@@ -148,7 +148,7 @@ namespace ValviVan.Core.Handlers
             // A null site is stored as given, so GetSite reports E_NOINTERFACE afterwards.
             Site = pUnkSite;
 
-            return HRESULTS.S_OK;
+            return HRESULT.S_OK;
         }
 
         HRESULT IObjectWithSite.GetSite(Guid riid, out IntPtr ppvSite)
@@ -156,7 +156,7 @@ namespace ValviVan.Core.Handlers
             if (Site == null)
             {
                 ppvSite = IntPtr.Zero;
-                return HRESULTS.E_NOINTERFACE;
+                return HRESULT.E_NOINTERFACE;
             }
 
             var pUnkSite = IntPtr.Zero;
@@ -170,7 +170,7 @@ namespace ValviVan.Core.Handlers
             if (pUnkSite == IntPtr.Zero)
             {
                 ppvSite = IntPtr.Zero;
-                return HRESULTS.E_NOINTERFACE;
+                return HRESULT.E_NOINTERFACE;
             }
             // The requested interface is looked up on the stored site; the temporary IUnknown
             // reference is released whether or not the query succeeds.

@@ -143,7 +143,7 @@ namespace ValviVan.Core.Handlers
 
             SetParentWindow(hwnd, prc);
 
-            return HRESULTS.S_OK;
+            return HRESULT.S_OK;
         }
 
         HRESULT IPreviewHandler.SetRect(ref RECT prc)
@@ -152,7 +152,7 @@ namespace ValviVan.Core.Handlers
 
             SetParentBounds(prc);
 
-            return HRESULTS.S_OK;
+            return HRESULT.S_OK;
         }
 
         HRESULT IPreviewHandler.DoPreview()
@@ -160,7 +160,7 @@ namespace ValviVan.Core.Handlers
             Trace(TraceLevel.Verbose, string.Empty);
 
             DoPreview();
-            return HRESULTS.S_OK;
+            return HRESULT.S_OK;
         }
 
         HRESULT IPreviewHandler.Unload()
@@ -168,7 +168,7 @@ namespace ValviVan.Core.Handlers
             Trace(TraceLevel.Verbose, string.Empty);
 
             Unload();
-            return HRESULTS.S_OK;
+            return HRESULT.S_OK;
         }
 
         HRESULT IPreviewHandler.SetFocus()
@@ -176,7 +176,7 @@ namespace ValviVan.Core.Handlers
             Trace(TraceLevel.Verbose, string.Empty);
 
             SetFocus();
-            return HRESULTS.S_OK;
+            return HRESULT.S_OK;
         }
 
         HRESULT IPreviewHandler.QueryFocus(IntPtr phwnd)
@@ -186,7 +186,7 @@ namespace ValviVan.Core.Handlers
             // The caller supplies the address that receives the handle, so a null pointer cannot
             // be written to.
             if (phwnd == IntPtr.Zero)
-                return HRESULTS.E_INVALIDARG;
+                return HRESULT.E_INVALIDARG;
 
             {
                 // This reports the thread's focused window, which need not be this handler's
@@ -195,7 +195,7 @@ namespace ValviVan.Core.Handlers
                 Marshal.WriteIntPtr(phwnd, focusHandle);
             }
 
-            return HRESULTS.S_OK;
+            return HRESULT.S_OK;
         }
 
         HRESULT IPreviewHandler.TranslateAcceleratorW(ref MSG pmsg)
@@ -203,7 +203,7 @@ namespace ValviVan.Core.Handlers
             Trace(TraceLevel.Verbose, "msg:" + pmsg.message.ToString() + " wParam:" + pmsg.wParam.ToHex() + " lParam:" + pmsg.lParam.ToHex());
 
             TranslateAcceleratorW(pmsg);
-            return HRESULTS.S_OK;
+            return HRESULT.S_OK;
         }
 
         #endregion IPreviewHandler
@@ -215,13 +215,13 @@ namespace ValviVan.Core.Handlers
             Trace(TraceLevel.Verbose, string.Empty);
 
             if (phwnd == IntPtr.Zero)
-                return HRESULTS.E_INVALIDARG;
+                return HRESULT.E_INVALIDARG;
 
             // The window reported to the host is the parent given by SetWindow, not this handler's
             // own Handle.
             Marshal.WriteIntPtr(phwnd, ParentHandle);
 
-            return HRESULTS.S_OK;
+            return HRESULT.S_OK;
         }
 
         HRESULT IOleWindow.ContextSensitiveHelp(bool enterMode)
@@ -230,7 +230,7 @@ namespace ValviVan.Core.Handlers
 
             EnterHelpMode = enterMode;
 
-            return HRESULTS.S_OK;
+            return HRESULT.S_OK;
         }
 
         #endregion IOleWindow
@@ -242,7 +242,7 @@ namespace ValviVan.Core.Handlers
             Trace(TraceLevel.Verbose, "color:" + color.ToHex());
 
             SetBackgroundColor(color);
-            return HRESULTS.S_OK;
+            return HRESULT.S_OK;
         }
 
         HRESULT IPreviewHandlerVisuals.SetFont(ref LOGFONT plf)
@@ -250,7 +250,7 @@ namespace ValviVan.Core.Handlers
             Trace(TraceLevel.Verbose, "faceName:" + plf.lfFaceName);
 
             SetFont(plf);
-            return HRESULTS.S_OK;
+            return HRESULT.S_OK;
         }
 
         HRESULT IPreviewHandlerVisuals.SetTextColor(int color)
@@ -258,7 +258,7 @@ namespace ValviVan.Core.Handlers
             Trace(TraceLevel.Verbose, "color:" + color.ToHex());
 
             SetTextColor(color);
-            return HRESULTS.S_OK;
+            return HRESULT.S_OK;
         }
 
         #endregion IPreviewHandlerVisuals

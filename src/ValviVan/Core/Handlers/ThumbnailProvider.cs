@@ -57,9 +57,9 @@ namespace ValviVan.Core.Handlers
             phbmp = GetThumbnailBitmapHandle(cx);
             Trace(TraceLevel.Verbose, "cx:" + cx.ToString() + " handle:" + phbmp);
             if (phbmp == IntPtr.Zero)
-                return HRESULTS.E_FAIL;
+                return HRESULT.E_FAIL;
 
-            return HRESULTS.S_OK;
+            return HRESULT.S_OK;
         }
 
         #endregion Methods

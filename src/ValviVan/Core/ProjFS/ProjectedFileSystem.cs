@@ -123,7 +123,7 @@ namespace ValviVan.Core.ProjFS
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         private delegate int PRJ_QUERY_FILE_NAME_CB(IntPtr callbackData);
         [UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Unicode)]
-        private delegate int PRJ_NOTIFICATION_CB(IntPtr callbackData, bool isDirectory, PRJ_NOTIFICATION notification, string destinationFileName, IntPtr operationParameters);
+        private delegate int PRJ_NOTIFICATION_CB(IntPtr callbackData, [MarshalAs(UnmanagedType.U1)] bool isDirectory, PRJ_NOTIFICATION notification, string destinationFileName, IntPtr operationParameters);
         [UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Unicode)]
         private delegate int PRJ_CANCEL_COMMAND_CB(IntPtr callbackData);
 
@@ -160,8 +160,10 @@ namespace ValviVan.Core.ProjFS
         [DllImport(DllName, CharSet = CharSet.Unicode)]
         private static extern int PrjMarkDirectoryAsPlaceholder(string rootPathName, string targetPathName, ref PRJ_PLACEHOLDER_VERSION_INFO versionInfo, [MarshalAs(UnmanagedType.LPStruct)] Guid virtualizationInstanceID);
         [DllImport(DllName, CharSet = CharSet.Unicode)]
+        [return: MarshalAs(UnmanagedType.U1)]
         private static extern bool PrjDoesNameContainWildCards(string fileName);
         [DllImport(DllName, CharSet = CharSet.Unicode)]
+        [return: MarshalAs(UnmanagedType.U1)]
         private static extern bool PrjFileNameMatch(string fileNameToCheck, string pattern);
         [DllImport(DllName, CharSet = CharSet.Unicode)]
         private static extern int PrjFileNameCompare(string fileName1, string fileName2);

@@ -295,7 +295,7 @@ public class EndPointSynchronizer : ISyncEntryComparer, IDisposable
 			Log(TraceLevel.Error, "EnumerateChildEntries has raised an error (retrying when idle): " + e, nameof(UpdateState));
 			// The same update is scheduled for idle time and the error is still rethrown to the
 			// caller.
-			MultiPointSynchronizer!.RunWhenIdle(() => UpdateState(parentId, sortedEvents, options));
+			MultiPointSynchronizer!.RunWhenIdle(() => UpdateState(parentId, sortedEvents, options), "UpdateState►" + Identifier + "►" + parentId);
 			throw;
 		}
 		// Jobs are read once. Temporary files are queued for deletion only when no job exists at
@@ -1944,9 +1944,8 @@ public class EndPointSynchronizer : ISyncEntryComparer, IDisposable
 
         // Job normal processing
 
-        if (jobState == SyncJobMovingState.None)
+        if (jobState == SyncJobMovingState.Done)
         {
-            // Any job state other than None, ContentMoving and WaitingForParents does nothing.
             unapplied = 0;
             HashSet<PathSegmentList> deletedPaths = [];
 

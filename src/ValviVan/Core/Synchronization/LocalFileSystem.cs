@@ -258,7 +258,7 @@ namespace ValviVan.Core.Synchronization
                 EndPointSynchronizer ep = EndPointSynchronizer;
                 if (ep != null && e.Job.State.ErrorCount > ep.JobMaximumErrorCount)
                 {
-                    foreach (SyncJobChange jobChange in e.Job.Changes.Where((c) => c.State.Status == SyncJobChangeStatus.Undefined && (c.Change.EventType == SyncFileSystemEventType.Created || c.Change.EventType == SyncFileSystemEventType.Changed || c.Change.EventType == SyncFileSystemEventType.ContentChanged)))
+                    foreach (SyncJobChange jobChange in e.Job.Changes.Where((c) => c.State.Status == SyncJobChangeStatus.New && (c.Change.EventType == SyncFileSystemEventType.Created || c.Change.EventType == SyncFileSystemEventType.Changed || c.Change.EventType == SyncFileSystemEventType.ContentChanged)))
                     {
                         string parentFilePath = Path.GetDirectoryName(jobChange.Change.FilePath);
                         // An empty parent path means the item sits directly under the sync root,
@@ -1223,7 +1223,7 @@ namespace ValviVan.Core.Synchronization
 
         protected virtual void FileOverwrite(string sourceFullPath, string destinationFullPath, bool unprotect = true, bool throwOnError = true)
         {
-            IOUtilities.FileOverwrite(sourceFullPath, destinationFullPath, unprotect, throwOnError);
+            IOUtilities.FileOverwrite(sourceFullPath, destinationFullPath, unprotect, throwOnError: throwOnError);
         }
 
         public virtual void UpdateEntry(SyncContext context, StateSyncEntry entry, SyncUpdateEntryOptions options = null)

@@ -86,7 +86,7 @@ namespace ValviVan.Core.Synchronization
                     // it appears. Without the placeholder, the SID is appended after a "!".
                     if (providerName.IndexOf("{userSid}", StringComparison.OrdinalIgnoreCase) >= 0)
                     {
-                        providerName = providerName.Replace("{userSid}", UserSid, StringComparison.OrdinalIgnoreCase);
+                        providerName = System.Text.RegularExpressions.Regex.Replace(providerName, @"\{userSid}", m => UserSid, System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
                     }
                     else
                     {

@@ -49,7 +49,7 @@ namespace ValviVan.Core.Synchronization
 
                 // Only Started changes are expected here. A New one means the state provider broke
                 // its contract.
-                if (jobChange.Change.Status == StateSyncChangeStatus.New)
+                if (jobChange.Change.Status == ChangeStatus.New)
                     throw new SynchronizationException("SYN0003: Implementation of ISyncStateProvider returns New changes when requesting Started ones.");
 
                 switch (jobChange.Change.EventType)

@@ -220,7 +220,7 @@ namespace ValviVan.Core.Utilities
 
         public static bool IsExplorer(this System.Diagnostics.Process process)
         {
-            return RestartManager.IsExplorer(process);
+            return WindowsUtilities.IsWindowsExplorer(process) == true;
         }
 
         #region shell data object

@@ -180,7 +180,7 @@ namespace ValviVan.Core.Utilities
             {
                 // An unparsable InputPath aborts with null (or throws when throwOnError is true)
                 // before the dialog is shown.
-                if (Extensions.SHCreateItemFromParsingName(InputPath, null, typeof(IShellItem).GUID, out var item).ThrowOnError(throwOnError) != 0)
+                if (ShellN.Extensions.SHCreateItemFromParsingName(InputPath, null, typeof(IShellItem).GUID, out var item).ThrowOnError(throwOnError) != 0)
                 {
                     return null;
                 }
@@ -225,7 +225,7 @@ namespace ValviVan.Core.Utilities
             var res = folderBrowser.Show(owner);
             // Cancel is checked before ThrowOnError so a user cancel returns null and never
             // throws, even when throwOnError is true.
-            if (res == (HRESULT)HRESULTS.ERROR_CANCELLED)
+            if (res == (HRESULT)HRESULT.ERROR_CANCELLED)
             {
                 return null;
             }

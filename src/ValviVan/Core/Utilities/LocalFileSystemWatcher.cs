@@ -67,7 +67,7 @@ namespace ValviVan.Core.Utilities
 
             DirectoryPath = directoryPath;
             
-            var fileSystemEntry = FileSystemEntry.FromPath(DirectoryPath, dontFollowAlternateDataStreams: true);
+            var fileSystemEntry = FileSystemEntry.FromPath(DirectoryPath);
             if (fileSystemEntry.Volume == null)
             {
                 throw new ArgumentException("Directory path's volume cannot be determined.", nameof(directoryPath));
@@ -677,7 +677,7 @@ namespace ValviVan.Core.Utilities
                             var fileSystemEntry = FileSystemEntry.FromId(VolumeGuid, e.Id);
                             if (fileSystemEntry != null && fileSystemEntry.IsDirectory)
                             {
-                                foreach (var childFileSystemEntry in fileSystemEntry.EnumerateAllChildren(FileSystemEntryEnumerationOptions.None, bufferSize: 4096, dontFollowAlternateDataStreams: true))
+                                foreach (var childFileSystemEntry in fileSystemEntry.EnumerateAllChildren(FileSystemEntryEnumerationOptions.None, bufferSize: 4096))
                                 {
                                     // Raise one event per child.
                                     var syntheticEventArgs = new SyntheticLocalFileSystemWatcherEventArgs(childFileSystemEntry.FullName, null, WatcherChangeTypes.Created, childFileSystemEntry.CreationTimeUtc.ToLocalTime(), childFileSystemEntry.LastWriteTimeUtc.ToLocalTime(), childFileSystemEntry.LastWriteTimeUtc.ToLocalTime(), childFileSystemEntry.LastWriteTimeUtc.ToLocalTime(), (ulong)childFileSystemEntry.AllocationSize, childFileSystemEntry.Size, childFileSystemEntry.Attributes, childFileSystemEntry.ReparsePointTag, ToUInt64Id(childFileSystemEntry.Id), ToUInt64Id(childFileSystemEntry.Parent.Id), null, childFileSystemEntry.Volume.Guid);

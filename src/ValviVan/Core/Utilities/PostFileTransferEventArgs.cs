@@ -43,7 +43,7 @@ namespace ValviVan.Core.Utilities
                     return null;
                 }
 
-                return _new.GetIdList();
+                return ShellUtilities.GetIdList(_new);
             }
         }
         
@@ -58,7 +58,7 @@ namespace ValviVan.Core.Utilities
 
                 // Desktop-absolute parsing name, which is a full file system path for file system
                 // items.
-                return _new.GetDisplayName(WindowsShell.SIGDN.SIGDN_DESKTOPABSOLUTEPARSING);
+                return ShellUtilities.GetDisplayName(_new, WindowsShell.SIGDN.SIGDN_DESKTOPABSOLUTEPARSING);
             }
         }
     }

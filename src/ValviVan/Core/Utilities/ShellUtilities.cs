@@ -11,7 +11,7 @@ using System.Text;
 using System.Threading;
 using ValviVan.Core.Ipc;
 using ValviVan.Core.WindowsPropertySystem;
-using ValviVan.Core.WindowsPropertySystem.PropertySystem;
+using static ValviVan.Core.WindowsPropertySystem.PropertySystem;
 using ValviVan.Core.WindowsShell;
 
 namespace ValviVan.Core.Utilities
@@ -2542,7 +2542,7 @@ namespace ValviVan.Core.Utilities
 
             // The memory property store is registered as the bind context's property bag, so it is
             // cast to IPropertyBag in AddToBindCtx.
-            Int32 hr = MemoryPropertyStore.PSCreateMemoryPropertyStore(typeof(ValviVan.Core.WindowsPropertySystem.PropertySystem.IPropertyStore).GUID, out ValviVan.Core.WindowsPropertySystem.PropertySystem.IPropertyStore propertyStore).ThrowOnError(throwOnError);
+            Int32 hr = MemoryPropertyStore.PSCreateMemoryPropertyStore(typeof(ShellN.IPropertyStore).GUID, out ShellN.IPropertyStore propertyStore).ThrowOnError(throwOnError);
 
             if (hr != 0)
             {
@@ -2890,7 +2890,7 @@ namespace ValviVan.Core.Utilities
             [PreserveSig()]
             ShellN.HRESULT GetAttributes(SFGAO sfgaoMask, out SFGAO psfgaoAttribs);
             [PreserveSig()]
-            ShellN.HRESULT Compare(IShellItem psi, SICHINT hint, out Int32 piOrder);
+            ShellN.HRESULT Compare(IShellItem psi, SICHINTF hint, out Int32 piOrder);
         }
     }
 }

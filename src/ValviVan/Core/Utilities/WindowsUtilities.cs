@@ -524,7 +524,7 @@ public static class WindowsUtilities
     /// <summary>
     /// Enumerates the specified window's parent windows starting from its immediate parent and ending at the top parent.
     /// </summary>
-    public static IEnumerable<nint> EnumerateParentWindows(nint handle)
+    public static IEnumerable<nint> EnumerateParentWindows(this nint handle)
     {
         if (handle == IntPtr.Zero)
         {
@@ -926,7 +926,7 @@ public static class WindowsUtilities
         return GetWindowThreadProcessId(handle, out _);
     }
 
-    public static int GetWindowProcessId(nint handle)
+    public static int GetWindowProcessId(this nint handle)
     {
         // A zero handle returns 0 without calling into the system.
         if (handle == IntPtr.Zero)
@@ -1834,7 +1834,7 @@ public static class WindowsUtilities
     #endregion
     #region Configuration
 
-    public static RegistryKey EnsureSubKey(RegistryKey root, string name)
+    public static RegistryKey EnsureSubKey(this RegistryKey root, string name)
     {
         if (root == null)
         {

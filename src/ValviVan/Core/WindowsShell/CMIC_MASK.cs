@@ -8,8 +8,10 @@ namespace ValviVan.Core.WindowsShell
         /// <summary>
         /// Values are not declared in ascending order; each is a distinct bit, and the high bits
         /// for Shift, Control and point invoke sit near the top of the 32-bit range.
-        /// CMIC_MASK_ASYNCOK and CMIC_MASK_NOASYNC are separate bits.
+        /// CMIC_MASK_ASYNCOK and CMIC_MASK_NOASYNC are separate bits. CMIC_MASK_NONE (zero) is the
+        /// project's name for no flag.
         /// </summary>
+        CMIC_MASK_NONE = 0x00000000,
         CMIC_MASK_ASYNCOK = 0x00100000,
         CMIC_MASK_HOTKEY = 0x00000020,
         CMIC_MASK_ICON = 0x00000010,

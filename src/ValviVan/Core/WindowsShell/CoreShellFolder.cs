@@ -47,7 +47,7 @@ namespace ValviVan.Core.WindowsShell
             // never use.
             _idList = new(GetIdList);
             _parent = new(() => GetParent(throwOnError: false));
-            _item = new(() => Item.FromShellFolder(_folder, throwOnError: false));
+            _item = new(() => Item.FromShellFolder(_folder));
         }
 
         /// <summary>
@@ -600,7 +600,7 @@ namespace ValviVan.Core.WindowsShell
 
                 return new Tuple<int, ShellItemIdList, SFGAO>(
                     numberOfCharsEaten,
-                    ShellItemIdList.FromPointer(pidl, isCoTaskMem: true),
+                    ShellItemIdList.FromPointer(pidl, freePidl: true),
                     outAttributes);
             }
             else
@@ -624,7 +624,7 @@ namespace ValviVan.Core.WindowsShell
 
                     return new Tuple<int, ShellItemIdList, SFGAO>(
                         numberOfCharsEaten,
-                        ShellItemIdList.FromPointer(pidl, isCoTaskMem: true),
+                        ShellItemIdList.FromPointer(pidl, freePidl: true),
                         outAttributes);
                 }
             }
@@ -940,7 +940,7 @@ namespace ValviVan.Core.WindowsShell
             // The old pidl is no longer valid after a successful rename; the new one is
             // task-allocated and owned by the returned list.
             _folder.SetNameOf(hwnd, pidl, name, flags, out IntPtr pidlOut).ThrowOnError(throwOnError);
-            return ShellItemIdList.FromPointer(pidlOut, isCoTaskMem: true);
+            return ShellItemIdList.FromPointer(pidlOut, freePidl: true);
         }
 
         /// <summary>
@@ -977,7 +977,7 @@ namespace ValviVan.Core.WindowsShell
                 // The pidl is pinned only for this call; pOut is a new allocation handed to the
                 // returned ShellItemIdList.
                 _folder.SetNameOf(hwnd, p, name, flags, out IntPtr pOut).ThrowOnError(throwOnError);
-                return ShellItemIdList.FromPointer(pOut, isCoTaskMem: true);
+                return ShellItemIdList.FromPointer(pOut, freePidl: true);
             });
 
         /// <summary>
@@ -1069,7 +1069,7 @@ namespace ValviVan.Core.WindowsShell
                 return null;
             }
 
-            return ShellItemIdList.FromPointer(pidl, isCoTaskMem: true);
+            return ShellItemIdList.FromPointer(pidl, freePidl: true);
         }
     }
 }

@@ -62,7 +62,7 @@ namespace ValviVan.Core.WindowsShell
             }
         }
 
-        [ShellBrowsable(nameof(ShellBrowsableNames.ObjectEditor))]
+        [ShellBrowsable(nameof(ShellBrowsableType.ObjectEditor))]
         public FolderSettings Settings => _settings.Value;
 
         private FolderSettings GetSettings()
@@ -94,7 +94,7 @@ namespace ValviVan.Core.WindowsShell
         [Browsable(false)]
         public IEnumerable<Item> Children => EnumerateChildren();
 
-        [ShellBrowsable(nameof(ShellBrowsableNames.ObjectEditor))]
+        [ShellBrowsable(nameof(ShellBrowsableType.ObjectEditor))]
         public CoreShellFolder CoreShellFolder => _coreFolder.Value;
 
         public int ParseDisplayName(string displayName, out ShellItemIdList relativeIdList,
@@ -368,7 +368,7 @@ namespace ValviVan.Core.WindowsShell
                     continue;
                 }
 
-                var item = Item.FromItem(itemObj);
+                var item = Item.FromItem(itemObj, false);
                 // Items that FromItem cannot wrap are dropped without consuming an index, so Index
                 // values stay contiguous from 0 among the items that are yielded.
                 if (item != null)

@@ -42,7 +42,7 @@ namespace ValviVan.Core.WindowsShell
                 }
 
                 // A null subkey opens the CLSID key itself, not its ShellFolder child.
-                using var key = OpenClassIdKey(null, throwOnError: false);
+                using var key = OpenClassIdKey(null, writable: false);
                 return GetValue(key, "System.IsPinnedToNameSpaceTree", 0) != 0;
             }
         }
@@ -122,7 +122,7 @@ namespace ValviVan.Core.WindowsShell
         /// Opened anew for each property read, so every getter sees the registry as it is right
         /// now.
         /// </summary>
-        private RegistryKey OpenShellFolderKey() => OpenClassIdKey("ShellFolder", throwOnError: false);
+        private RegistryKey OpenShellFolderKey() => OpenClassIdKey("ShellFolder", writable: false);
 
         private bool ShellFolderValueExists(string name)
         {

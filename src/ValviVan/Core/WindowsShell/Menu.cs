@@ -639,7 +639,7 @@ namespace ValviVan.Core.WindowsShell
                     continue;
                 }
 
-                if (mii.fType == MenuItemType.MFT_STRING)
+                if (mii.fType == MFT.MFT_STRING)
                 {
                     // The first GetMenuItemInfo call only reported the text length in cch; the
                     // buffer is allocated with room for the terminator and the call is repeated to
@@ -1171,7 +1171,7 @@ namespace ValviVan.Core.WindowsShell
             public HRESULT GetWindow(nint phwnd)
             {
                 if (phwnd == IntPtr.Zero)
-                    return (HRESULT)HRESULTS.E_INVALIDARG;
+                    return HRESULT.E_INVALIDARG;
 
                 Marshal.WriteIntPtr(phwnd, _hwnd);
                 return HRESULT.S_OK;

@@ -169,7 +169,7 @@ namespace ValviVan.Core.WindowsShell
                 {
                     return _processId;
                 }
-                return Hwnd.GetWindowProcessId();
+                return WindowsUtilities.GetWindowProcessId(Hwnd);
             }
             internal set
             {
@@ -211,7 +211,7 @@ namespace ValviVan.Core.WindowsShell
                 }
                 try
                 {
-                    return Item.FromIDList(idl, disposeIdList: false) as Folder;
+                    return Item.FromIDList(idl) as Folder;
                 }
                 finally
                 {
@@ -324,7 +324,7 @@ namespace ValviVan.Core.WindowsShell
             // The first ancestor of the given window, in the order EnumerateParentWindows yields
             // them, whose class is CabinetWClass, the Explorer frame window class; IntPtr.Zero
             // when there is none.
-            return windowHandle.EnumerateParentWindows().FirstOrDefault(w => w.GetWindowClass() == "CabinetWClass");
+            return WindowsUtilities.EnumerateParentWindows(windowHandle).FirstOrDefault(w => WindowsUtilities.GetWindowClass(w) == "CabinetWClass");
         }
 
         public static View DesktopView
@@ -378,7 +378,7 @@ namespace ValviVan.Core.WindowsShell
             {
                 // Views published by other processes, such as file dialogs, are found through the
                 // running object table, and each one is tagged with the process id recorded there.
-                foreach (var info in RunningObjectTable.EnumerateValviVanPublicObjects(onlyShellOwn: false))
+                foreach (var info in RunningObjectTable.EnumerateValviVanPublicObjects())
                 {
                     var iv = info.GetObject<IShellView>();
                     if (iv != null)
@@ -487,7 +487,7 @@ namespace ValviVan.Core.WindowsShell
 
         public int SetAccessibleName(string name, bool throwOnError = true)
         {
-            return _view.SetAccessibleName(name, throwOnError);
+            return ShellUtilities.SetAccessibleName(_view, name, throwOnError);
         }
         public int Refresh(bool throwOnError = true)
         {
@@ -518,9 +518,8 @@ namespace ValviVan.Core.WindowsShell
             {
                 return SelectItem(IntPtr.Zero, flags, newPosition, throwOnError);
             }
-            // The copied id list is handed to ComMemory with disposePointer false, so this method
-            // does not release that copy when ComMemory is disposed.
-            using (var memory = new ShellN.ComMemory(idList.CopyToPointer(), disposePointer: false))
+            // The copied id list is handed to ComMemory, which frees that copy when disposed.
+            using (var memory = new ShellN.ComMemory(idList.CopyToPointer()))
             {
                 return SelectItem(memory.Pointer, flags, newPosition, throwOnError);
             }
@@ -546,7 +545,7 @@ namespace ValviVan.Core.WindowsShell
             {
                 // A null list is treated as nothing to change and succeeds without touching the
                 // view.
-                return HResults.S_OK;
+                return HRESULT.S_OK;
             }
             if (!(_view is IColumnManager cm))
             {

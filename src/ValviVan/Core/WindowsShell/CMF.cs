@@ -1,0 +1,11 @@
+using System;
+
+namespace ValviVan.Core.WindowsShell
+{
+    [Flags]
+    public enum CMF : uint
+    {
+        CMF_NORMAL = 0x00000000,
+        CMF_RESERVED = 0xFFFF0000,
+    }
+}

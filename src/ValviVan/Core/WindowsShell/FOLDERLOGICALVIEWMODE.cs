@@ -1,0 +1,7 @@
+namespace ValviVan.Core.WindowsShell
+{
+    public enum FOLDERLOGICALVIEWMODE
+    {
+        FLVM_FIRST = 1,
+    }
+}

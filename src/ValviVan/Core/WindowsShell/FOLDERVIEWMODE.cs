@@ -1,0 +1,7 @@
+namespace ValviVan.Core.WindowsShell
+{
+    public enum FOLDERVIEWMODE
+    {
+        FVM_AUTO = -1,
+    }
+}

@@ -1,0 +1,7 @@
+namespace ValviVan.Core.WindowsShell
+{
+    public enum OLECMDEXECOPT
+    {
+        OLECMDEXECOPT_DODEFAULT = 0,
+    }
+}

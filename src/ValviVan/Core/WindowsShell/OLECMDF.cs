@@ -1,0 +1,14 @@
+using System;
+
+namespace ValviVan.Core.WindowsShell
+{
+    /// <summary>
+    /// OLECMDF_NOTSUPPORTED (zero, no bit set) is the project's name for a command the target does
+    /// not support.
+    /// </summary>
+    [Flags]
+    public enum OLECMDF
+    {
+        OLECMDF_NOTSUPPORTED = 0x00000000,
+    }
+}

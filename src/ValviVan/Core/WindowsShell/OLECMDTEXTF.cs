@@ -1,0 +1,8 @@
+namespace ValviVan.Core.WindowsShell
+{
+    public enum OLECMDTEXTF
+    {
+        OLECMDTEXTF_NONE = 0,
+        OLECMDTEXTF_NAME = 1,
+    }
+}

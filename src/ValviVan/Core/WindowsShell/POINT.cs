@@ -1,0 +1,8 @@
+namespace ValviVan.Core.WindowsShell
+{
+    public struct POINT
+    {
+        public int x;
+        public int y;
+    }
+}

@@ -1,0 +1,6 @@
+namespace ValviVan.Core.WindowsShell
+{
+    public enum READYSTATE
+    {
+    }
+}

@@ -1,0 +1,35 @@
+using System;
+
+namespace ValviVan.Core.WindowsShell
+{
+    /// <summary>
+    /// SFGAO_NONE (zero) is the project's name for no attribute.
+    /// </summary>
+    [Flags]
+    public enum SFGAO : uint
+    {
+        SFGAO_NONE = 0,
+        SFGAO_CANCOPY = 0x00000001,
+        SFGAO_CANMOVE = 0x00000002,
+        SFGAO_CANLINK = 0x00000004,
+        SFGAO_STORAGE = 0x00000008,
+        SFGAO_CANRENAME = 0x00000010,
+        SFGAO_CANDELETE = 0x00000020,
+        SFGAO_HASPROPSHEET = 0x00000040,
+        SFGAO_DROPTARGET = 0x00000100,
+        SFGAO_PLACEHOLDER = 0x00000800,
+        SFGAO_SYSTEM = 0x00001000,
+        SFGAO_ENCRYPTED = 0x00002000,
+        SFGAO_ISSLOW = 0x00004000,
+        SFGAO_READONLY = 0x00040000,
+        SFGAO_HIDDEN = 0x00080000,
+        SFGAO_STREAM = 0x00400000,
+        SFGAO_STORAGEANCESTOR = 0x00800000,
+        SFGAO_COMPRESSED = 0x04000000,
+        SFGAO_BROWSABLE = 0x08000000,
+        SFGAO_FILESYSANCESTOR = 0x10000000,
+        SFGAO_FOLDER = 0x20000000,
+        SFGAO_FILESYSTEM = 0x40000000,
+        SFGAO_HASSUBFOLDER = 0x80000000,
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+
+namespace ValviVan.Core.WindowsShell
+{
+    [Flags]
+    public enum SHCNE
+    {
+        SHCNE_RENAMEITEM = 0x00000001,
+        SHCNE_CREATE = 0x00000002,
+        SHCNE_DELETE = 0x00000004,
+        SHCNE_MKDIR = 0x00000008,
+        SHCNE_RMDIR = 0x00000010,
+        SHCNE_ATTRIBUTES = 0x00000800,
+        SHCNE_UPDATEDIR = 0x00001000,
+        SHCNE_UPDATEITEM = 0x00002000,
+        SHCNE_RENAMEFOLDER = 0x00020000,
+        SHCNE_EXTENDED_EVENT = 0x04000000,
+        SHCNE_ASSOCCHANGED = 0x08000000,
+        SHCNE_ALLEVENTS = 0x7FFFFFFF,
+    }
+}

@@ -1,0 +1,11 @@
+namespace ValviVan.Core.WindowsShell
+{
+    public enum SIGDN : uint
+    {
+        SIGDN_NORMALDISPLAY = 0x00000000,
+        SIGDN_DESKTOPABSOLUTEPARSING = 0x80028000,
+        SIGDN_DESKTOPABSOLUTEEDITING = 0x8004C000,
+        SIGDN_FILESYSPATH = 0x80058000,
+        SIGDN_URL = 0x80068000,
+    }
+}

@@ -1,0 +1,7 @@
+namespace ValviVan.Core.WindowsShell
+{
+    public enum STGTY
+    {
+        STGTY_STREAM = 2,
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace ValviVan.Core.WindowsShell
+{
+    [Flags]
+    public enum SYNC_TRANSFER_STATUS
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace ValviVan.Core.WindowsShell
+{
+    public enum WTS_ALPHATYPE
+    {
+        WTSAT_UNKNOWN = 0,
+    }
+}
