@@ -14,28 +14,7 @@ namespace ValviVan.Core.Utilities
         /// <summary>
         /// Runs the function on a new STA thread.
         /// </summary>
-        public static Task<T> StartSTAThreadTask<T>(Func<T> func)
-        {
-            if (func == null)
-                throw new ArgumentNullException(nameof(func));
-
-            var tcs = new TaskCompletionSource<T>();
-            var thread = new Thread(() =>
-            {
-                try
-                {
-                    tcs.SetResult(func());
-                }
-                catch (Exception e)
-                {
-                    tcs.SetException(e);
-                }
-            });
-            thread.IsBackground = true;
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            return tcs.Task;
-        }
+        public static Task<T> StartSTAThreadTask<T>(Func<T> func) => WindowsUtilities.DoModelessAsync(func);
 
         /// <summary>
         /// Runs the action on a new STA thread.
