@@ -8,10 +8,10 @@ namespace ShellN
     interface INamedPropertyStore
     {
         [PreserveSig]
-        HRESULT GetNamedValue([MarshalAs(UnmanagedType.LPWStr)] string pszName, [In, Out] PropVariant ppropvar);
+        HRESULT GetNamedValue([MarshalAs(UnmanagedType.LPWStr)] string pszName, [In, Out, MarshalAs(UnmanagedType.LPStruct)] PropVariant ppropvar);
 
         [PreserveSig]
-        HRESULT SetNamedValue([MarshalAs(UnmanagedType.LPWStr)] string pszName, [In, Out] PropVariant propvar);
+        HRESULT SetNamedValue([MarshalAs(UnmanagedType.LPWStr)] string pszName, [In, Out, MarshalAs(UnmanagedType.LPStruct)] PropVariant propvar);
 
         [PreserveSig]
         HRESULT GetNameCount(out int pdwCount);

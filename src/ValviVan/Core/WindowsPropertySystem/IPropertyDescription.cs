@@ -41,7 +41,7 @@ namespace ValviVan.Core.WindowsPropertySystem
 		// PROPDESC_RELATIVEDESCRIPTION_TYPE
 		int GetRelativeDescriptionType();
 
-		void GetRelativeDescription(PropVariant propvar1, PropVariant propvar2, [MarshalAs(UnmanagedType.LPWStr)] out string desc1, [MarshalAs(UnmanagedType.LPWStr)] out string desc2);
+		void GetRelativeDescription([MarshalAs(UnmanagedType.LPStruct)] PropVariant propvar1, [MarshalAs(UnmanagedType.LPStruct)] PropVariant propvar2, [MarshalAs(UnmanagedType.LPWStr)] out string desc1, [MarshalAs(UnmanagedType.LPWStr)] out string desc2);
 
 		PROPDESC_SORTDESCRIPTION GetSortDescription();
 
@@ -61,9 +61,9 @@ namespace ValviVan.Core.WindowsPropertySystem
 		/// Returns S_OK, INPLACE_S_TRUNCATED, or an error code after which the variant is empty.
 		/// </summary>
 		[PreserveSig]
-		int CoerceToCanonicalValue([In, Out] PropVariant propvar);
+		int CoerceToCanonicalValue([In, Out, MarshalAs(UnmanagedType.LPStruct)] PropVariant propvar);
 
 		[return: MarshalAs(UnmanagedType.LPWStr)]
-		string FormatForDisplay(PropVariant propvar, PROPDESC_FORMAT_FLAGS flags);
+		string FormatForDisplay([MarshalAs(UnmanagedType.LPStruct)] PropVariant propvar, PROPDESC_FORMAT_FLAGS flags);
 	}
 }
