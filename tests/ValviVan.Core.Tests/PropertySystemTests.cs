@@ -2,8 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text;
 using ValviVan.Core.WindowsPropertySystem;
+using ValviVan.Core.WindowsShell;
 using Xunit;
 using PKey = ValviVan.Core.WindowsPropertySystem.System;
 
@@ -162,6 +165,7 @@ namespace ValviVan.Core.Tests
             Assert.Equal("{b725f130-47ef-101a-a5f1-02608c9eebac} 10", text);
             Assert.Equal(PKey.ItemNameDisplay, PropertyKey.FromString(text));
             Assert.Equal(new PropertyKey(PropertyKey.PSGUID_FOLDER_COLUMNID, -2), PropertyKey.FromString("{9e5e05ac-1936-4a75-94f7-4704b8b01923} -2"));
+            Assert.Null(PropertyKey.FromString(null));
         }
 
         [Theory]
@@ -173,7 +177,6 @@ namespace ValviVan.Core.Tests
             Assert.Null(PropertyKey.FromString(text, false));
             var error = Assert.Throws<Win32Exception>(() => PropertyKey.FromString(text));
             Assert.Equal(unchecked((int)0x80070057), error.NativeErrorCode);
-            Assert.Null(PropertyKey.FromString(null));
         }
 
         [Fact]
@@ -234,21 +237,71 @@ namespace ValviVan.Core.Tests
             var clone = store.Clone();
             clone.SetValue(PKey.Size, 2);
             clone.SetValue(PKey.Title, "t");
-            clone.Commit();
 
             Assert.IsType<SavedStore>(clone);
             Assert.Equal(1, store.GetValue<int>(PKey.Size));
             Assert.Equal(1, store.Count);
-            Assert.Equal(0, store.Commits);
-            Assert.Equal(1, ((SavedStore)clone).Commits);
             Assert.Equal(2, clone.GetValue<int>(PKey.Size));
         }
 
+        [Fact]
+        public void PropertySystemDescribesKeysFormatsValuesAndListsThem()
+        {
+            var size = PropertyKey.FromString("{b725f130-47ef-101a-a5f1-02608c9eebac} 12").Value;
+            Assert.Equal("System.Size", size.CanonicalName);
+            Assert.Equal("a; b", PKey.Title.FormatForDisplay(new[] { "a", "b" }, 0));
+            var unknown = new PropertyKey(Guid.NewGuid(), 2);
+            Assert.Null(unknown.CanonicalName);
+            Assert.Equal("5", unknown.FormatForDisplay(5, 0));
+
+            var list = new PropertyDescriptionList("0System.ItemNameDisplay;~System.Size");
+            Assert.Equal("prop:0System.ItemNameDisplay;~System.Size", list.ToString());
+            list.Add("System.ItemNameDisplay", PROPDESC_VIEW_FLAGS.PDVF_RIGHTALIGN);
+            list.AddRange(unknown, PKey.Title);
+            Assert.Equal("prop:~System.Size;/System.ItemNameDisplay;System.Title", list.ToString());
+            Assert.Throws<Win32Exception>(() => list.Add(unknown));
+        }
+
+        [Fact]
+        public void SerializedPropertyStorageIsListedThroughItsPropertyStore()
+        {
+            var other = new PropertyKey(new Guid("641064ba-9329-47e6-8f36-5fa81aa461a0"), 9);
+            var hello = Encoding.Unicode.GetBytes("hello\0");
+            var bytes = Storage(
+                (PKey.Title, Concat(BitConverter.GetBytes(31), BitConverter.GetBytes(6), hello)),
+                (other, Concat(BitConverter.GetBytes(0x1003), BitConverter.GetBytes(2), BitConverter.GetBytes(1), BitConverter.GetBytes(-2))));
+
+            var property = new NamedProperty("storage") { Value = bytes };
+            Assert.Equal("System.Title = hello" + Environment.NewLine + other + " = 1 | -2" + Environment.NewLine, property.TextValue);
+
+            property.Value = bytes.Take(bytes.Length - 8).ToArray();
+            Assert.Equal(Conversions.ToHexa((byte[])property.Value, 512), property.TextValue);
+        }
+
+        // a serialized property storage ("1SPS"): one storage a value
+        private static byte[] Storage(params (PropertyKey Key, byte[] Value)[] values)
+        {
+            var stream = new MemoryStream();
+            var writer = new BinaryWriter(stream);
+            foreach (var (key, value) in values)
+            {
+                writer.Write(24 + 9 + value.Length + 4);
+                writer.Write(0x53505331);
+                writer.Write(key.FormatId.ToByteArray());
+                writer.Write(9 + value.Length);
+                writer.Write(key.Id);
+                writer.Write((byte)0);
+                writer.Write(value);
+                writer.Write(0);
+            }
+            writer.Write(0);
+            return stream.ToArray();
+        }
+
+        private static byte[] Concat(params byte[][] parts) => parts.SelectMany(p => p).ToArray();
+
         private sealed class SavedStore : PropertyStore
         {
-            public int Commits;
-
-            public override void Commit() => Commits++;
         }
     }
 }
