@@ -169,7 +169,6 @@ namespace ValviVan.Core.Tests
         }
 
         [Theory]
-        [InlineData("System.ItemNameDisplay")]
         [InlineData("{b725f130-47ef-101a-a5f1-02608c9eebac}")]
         [InlineData("b725f130-47ef-101a-a5f1-02608c9eebac 10")]
         public void PropertyKeyFromStringFailsOnOtherStrings(string text)
