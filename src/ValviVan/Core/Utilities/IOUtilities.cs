@@ -18,6 +18,8 @@ namespace ValviVan.Core.Utilities
         private const int ERROR_SHARING_VIOLATION = unchecked((int)0x80070020);
         private const int ERROR_LOCK_VIOLATION = unchecked((int)0x80070021);
         private static readonly char[] _separators = { '\\', '/' };
+        // Windows' invalid file-name characters (what Path.GetInvalidFileNameChars gives on Windows): control characters and "<>|:*?\/
+        private static readonly char[] _invalidFileNameChars = Enumerable.Range(0, 32).Select(i => (char)i).Concat("\"<>|:*?\\/").ToArray();
         private static readonly string[] _reservedFileNames = { "con", "prn", "aux", "nul", "com1", "com2", "com3", "com4", "com5", "com6", "com7", "com8", "com9", "lpt1", "lpt2", "lpt3", "lpt4", "lpt5", "lpt6", "lpt7", "lpt8", "lpt9" };
 
         public static bool FileExists(string path) => path != null && FileSystemEntry.FileExistsByPath(path);
@@ -346,7 +348,7 @@ namespace ValviVan.Core.Utilities
             if (string.IsNullOrWhiteSpace(fileName) || fileName.Length > 255)
                 return false;
 
-            if (fileName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || fileName.IndexOfAny(_separators) >= 0)
+            if (fileName.IndexOfAny(_invalidFileNameChars) >= 0)
                 return false;
 
             if (fileName.EndsWith(".") || fileName.EndsWith(" "))
@@ -364,11 +366,10 @@ namespace ValviVan.Core.Utilities
             if (fileName == null)
                 throw new ArgumentNullException(nameof(fileName));
 
-            var invalidChars = Path.GetInvalidFileNameChars().Concat(_separators).ToArray();
             var sb = new StringBuilder(fileName.Length);
             foreach (var c in fileName)
             {
-                if (Array.IndexOf(invalidChars, c) >= 0)
+                if (Array.IndexOf(_invalidFileNameChars, c) >= 0)
                 {
                     sb.AppendFormat(reservedCharFormat ?? "_", c);
                 }

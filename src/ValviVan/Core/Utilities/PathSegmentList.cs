@@ -307,7 +307,7 @@ namespace ValviVan.Core.Utilities
                 // Parsing "\" gives two empty segments, whose full path is "\".
                 if (IsAbsolute && !IsDrive)
                 {
-                    return new PathSegmentList(@"\", StringComparer);
+                    return new PathSegmentList(Path.DirectorySeparatorChar.ToString(), StringComparer);
                 }
             }
 
