@@ -256,6 +256,7 @@ namespace ValviVan.Core.ProjFS
             private readonly byte[] _alignmentBuffer;
             private int _alignmentBufferLength;
             private IntPtr _buffer;
+            private int _bufferSize;
             private long _fileOffset;
 
             /// <summary>
@@ -292,15 +293,13 @@ namespace ValviVan.Core.ProjFS
                 return mod == 0 ? number : number + _alignment - mod;
             }
             /// <summary>
-            /// Values below one alignment unit are returned unchanged, with mod equal to the value,
-            /// e.g. 100 with alignment 4096 gives 100 and mod 100. Otherwise 10000 gives 8192 and
-            /// mod 1808.
+            /// The whole alignment units of number, and the rest in mod: 10000 with alignment 4096
+            /// gives 8192 and mod 1808, 100 gives 0 and mod 100.
             /// </summary>
             private int AlignDown(int number, out int mod)
             {
                 mod = number % _alignment;
-                // if number does not have a modulo or is lower than an alignment, it is kept as is
-                return (mod == 0 || number < _alignment) ? number : (int)((number / _alignment) * _alignment);
+                return number - mod;
             }
 
             public override void Write(byte[] buffer, int offset, int count)
@@ -311,18 +310,24 @@ namespace ValviVan.Core.ProjFS
                 if (offset + count > buffer.Length) throw new ArgumentException(null, nameof(count));
                 if (count == 0) return;
 
-                // The native buffer is allocated once, on the first non-empty write, and reused by
-                // every later write and by Dispose. Its size is the first array's length rounded
-                // up to the alignment, e.g. a 10000-byte array with 4096 alignment gets 12288
-                // bytes.
-                if (_buffer == IntPtr.Zero)
+                // The native buffer is allocated on the first non-empty write, and reused by later
+                // writes and by Dispose. Its size is the array's length rounded up to the
+                // alignment, e.g. a 10000-byte array with 4096 alignment gets 12288 bytes; a later,
+                // larger array gets a larger buffer.
+                var newSize = AlignUp(buffer.Length);
+                if (newSize > _bufferSize)
                 {
-                    var newSize = AlignUp(buffer.Length);
+                    // a larger array than the buffer holds gets a larger buffer
+                    if (_buffer != IntPtr.Zero)
+                    {
+                        PrjFreeAlignedBuffer(_buffer);
+                    }
                     _buffer = PrjAllocateAlignedBuffer(_context, new IntPtr(newSize));
                     if (_buffer == IntPtr.Zero)
                     {
                         throw new OutOfMemoryException();
                     }
+                    _bufferSize = newSize;
                 }
 
                 // Bytes left over from the previous write are completed to a full alignment unit
@@ -353,13 +358,13 @@ namespace ValviVan.Core.ProjFS
                 // next write or for Dispose. With alignment 4096 and count 10000, 8192 bytes are
                 // written and 1808 are kept back.
                 int toWrite = AlignDown(count, out var rest);
-                if (toWrite <= 0)
-                    return;
-
-                Marshal.Copy(buffer, offset, _buffer, toWrite);
-                offset += toWrite;
-                CheckHr(PrjWriteFileData(_context, _id, _buffer, _fileOffset, toWrite));
-                _fileOffset += toWrite;
+                if (toWrite > 0)
+                {
+                    Marshal.Copy(buffer, offset, _buffer, toWrite);
+                    offset += toWrite;
+                    CheckHr(PrjWriteFileData(_context, _id, _buffer, _fileOffset, toWrite));
+                    _fileOffset += toWrite;
+                }
                 // The remainder is appended after whatever is already pending, so the pending
                 // count stays below one alignment unit after a full block has been flushed.
                 if (rest > 0)

@@ -1,0 +1,161 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using StandIns;
+using ValviVan.Core.ProjFS;
+using Xunit;
+
+namespace ValviVan.Core.Tests
+{
+    public class ProjFSTests
+    {
+        // projects the files of a folder, and items given by name
+        private sealed class MirrorProvider : ProjectedFileSystemProvider
+        {
+            private readonly string _source;
+            public readonly Dictionary<string, ProjectedFileSystemItem> Items = new Dictionary<string, ProjectedFileSystemItem>();
+            public readonly List<Exception> Errors = new List<Exception>();
+            public readonly List<PRJ_PLACEHOLDER_VERSION_INFO> Versions = new List<PRJ_PLACEHOLDER_VERSION_INFO>();
+
+            public MirrorProvider(string source)
+            {
+                _source = source;
+            }
+
+            public override IEnumerable<ProjectedFileSystemItem> EnumerateItems(string relativePath, string searchExpression) =>
+                new DirectoryInfo(Path.Combine(_source, relativePath)).EnumerateFileSystemInfos().Select(i => new FileSystemItem(i));
+
+            public override ProjectedFileSystemItem GetItem(string relativePath) =>
+                Items.TryGetValue(relativePath, out var item) ? item : FileSystemItem.Get(Path.Combine(_source, relativePath));
+
+            protected override void OnGetPlaceholderInfo(object sender, ProjectedGetPlaceholderInfoEventArgs e)
+            {
+                Versions.Add(e.VersionInfo);
+                base.OnGetPlaceholderInfo(sender, e);
+            }
+
+            protected override void OnProviderError(object sender, ProjectedFileSystemProviderErrorEventArgs e) => Errors.Add(e.Exception);
+        }
+
+        // writes its content in pieces of the given sizes, each from an array of its own
+        private sealed class ChunkedItem : ProjectedFileSystemItem
+        {
+            private readonly byte[] _content;
+            private readonly int[] _chunks;
+
+            public ChunkedItem(string name, byte[] content, int[] chunks)
+                : base(name)
+            {
+                _content = content;
+                _chunks = chunks;
+                Length = content.Length;
+                Attributes = FileAttributes.Normal;
+                CreationTime = LastAccessTime = LastWriteTime = ChangeTime = DateTime.Now;
+            }
+
+            public override void WriteData(Stream output, long fileOffset, int count, int prefferedBufferAlignment)
+            {
+                var offset = 0;
+                foreach (var chunk in _chunks)
+                {
+                    output.Write(_content.Skip(offset).Take(chunk).ToArray(), 0, chunk);
+                    offset += chunk;
+                }
+            }
+        }
+
+        private static byte[] Bytes(int count, int seed) => Enumerable.Range(0, count).Select(i => (byte)(i * 7 + seed)).ToArray();
+
+        private static void WithProvider(Action<MirrorProvider, string, string> test)
+        {
+            TestHost.Ensure();
+            var dir = Path.Combine(Path.GetTempPath(), "vvp" + Guid.NewGuid().ToString("N"));
+            var source = Path.Combine(dir, "source");
+            var root = Path.Combine(dir, "root");
+            Directory.CreateDirectory(source);
+            try
+            {
+                using (var provider = new MirrorProvider(source))
+                {
+                    provider.Start(root);
+                    test(provider, source, root);
+                }
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void ProviderProjectsAFolderThatProgramsListAndRead()
+        {
+            WithProvider((provider, source, root) =>
+            {
+                var big = Bytes(10000, 1);
+                File.WriteAllBytes(Path.Combine(source, "big.bin"), big);
+                File.WriteAllBytes(Path.Combine(source, "small.txt"), Bytes(100, 2));
+                Directory.CreateDirectory(Path.Combine(source, "sub"));
+
+                var entries = ProjectedFSLib.Enumerate(root, "").OrderBy(e => e.Name).ToList();
+                Assert.Equal(new[] { "big.bin", "small.txt", "sub" }, entries.Select(e => e.Name));
+                Assert.Equal(new[] { 10000L, 100L, 0L }, entries.Select(e => e.Size));
+                Assert.Equal(new[] { false, false, true }, entries.Select(e => e.IsDirectory));
+
+                Assert.Equal(big, ProjectedFSLib.Read(root, "big.bin"));
+                Assert.Equal(Bytes(100, 2), ProjectedFSLib.Read(root, "small.txt"));
+                var tail = ProjectedFSLib.Read(root, "big.bin", 8192, 10000 - 8192);
+                Assert.Equal(new byte[8192], tail.Take(8192));
+                Assert.Equal(big.Skip(8192), tail.Skip(8192));
+                Assert.Null(ProjectedFSLib.Read(root, "missing"));
+                Assert.Empty(provider.Errors);
+            });
+        }
+
+        [Fact]
+        public void PlaceholderVersionCarriesTheFileIdentityBackToTheProvider()
+        {
+            WithProvider((provider, source, root) =>
+            {
+                var path = Path.Combine(source, "f.bin");
+                File.WriteAllBytes(path, Bytes(300, 3));
+                var lastWrite = new DateTime(2021, 2, 3, 4, 5, 6);
+                File.SetLastWriteTime(path, lastWrite);
+
+                ProjectedFSLib.Read(root, "f.bin");
+                var version = ProjectedFSLib.GetPlaceholder(root, "f.bin").VersionInfo; // ProviderID then ContentID
+                Assert.Equal(300, BitConverter.ToInt64(version, 128 + 4));
+                Assert.Equal(lastWrite.Ticks, BitConverter.ToInt64(version, 128 + 12));
+
+                // the file data request comes with the placeholder's version
+                Assert.Equal(2, provider.Versions.Count);
+                Assert.Equal(new byte[128], provider.Versions[0].ContentID);
+                Assert.Equal(version.Skip(128), provider.Versions[1].ContentID);
+                Assert.Equal(Conversions.ToHexa(version.Skip(128).ToArray()) + "." + new string('0', 256), provider.Versions[1].ToString());
+            });
+
+            Assert.Equal("0102.AB", new PRJ_PLACEHOLDER_VERSION_INFO { ContentID = new byte[] { 1, 2 }, ProviderID = new byte[] { 0xAB } }.ToString());
+            Assert.Equal(".", default(PRJ_PLACEHOLDER_VERSION_INFO).ToString());
+        }
+
+        [Theory]
+        [InlineData(new[] { 100 })]
+        [InlineData(new[] { 4096 })]
+        [InlineData(new[] { 10000 })]
+        [InlineData(new[] { 5000, 4000, 3000 })]
+        [InlineData(new[] { 8192, 100 })]
+        [InlineData(new[] { 1, 2, 3, 4095 })]
+        [InlineData(new[] { 100, 20000 })]
+        public void FileDataGoesOutInWholeAlignedUnitsWhateverThePieces(int[] chunks)
+        {
+            WithProvider((provider, source, root) =>
+            {
+                var content = Bytes(chunks.Sum(), 5);
+                provider.Items.Add("chunked", new ChunkedItem("chunked", content, chunks));
+                Assert.Equal(content, ProjectedFSLib.Read(root, "chunked"));
+                Assert.Empty(provider.Errors);
+            });
+        }
+    }
+}
