@@ -125,14 +125,14 @@ namespace ValviVan.Core
         }
 
         /// <summary>
-        /// The hash covers every byte of Data, including the header and padding. Equal ids
-        /// therefore hash equally, because Equals compares those same bytes.
+        /// The hash covers the bytes up to the declared size, including the header and padding.
+        /// Equal ids therefore hash equally, because Equals compares those same bytes.
         /// </summary>
         protected virtual int ComputeHashCode()
         {
             var result = 17;
             var data = Data;
-            for (int i = 0, length = data.Length; i < length; i++)
+            for (int i = 0, length = Size; i < length; i++)
             {
                 result = (result * 31) + data[i];
             }

@@ -442,14 +442,14 @@ namespace ValviVan.Core
             {
                 throw new ArgumentNullException(nameof(parent));
             }
-            // Terminators are compared too, so only an equal list satisfies this. A strict child
-            // with more ids fails at the parent's terminator index.
+            // The parent's ids are compared without its terminator, so an equal list or a child
+            // with more ids satisfies this.
             if (parent.Count > Count)
             {
                 return false;
             }
 
-            for (int i = 0; i < parent.Count; i++)
+            for (int i = 0; i < parent.IdCount; i++)
             {
                 if (!parent[i].Equals(this[i]))
                 {

@@ -7,7 +7,7 @@ namespace ValviVan.Core
         /// <summary>
         /// The key is stored from an Int64 argument.
         /// </summary>
-        public UInt64KeyShellItemId(Int64 value) : base(value)
+        public UInt64KeyShellItemId(UInt64 value) : base(value)
         {
         }
 
