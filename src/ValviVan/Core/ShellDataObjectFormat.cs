@@ -452,7 +452,7 @@ public sealed class ShellDataObjectFormat
             // list having an even byte length from pFiles.
             for (int i = header.pFiles; i < data.Length; i += 2)
             {
-                if (data[i] == 0 && data[i + 1] == 0 && i > previous + 2)
+                if (data[i] == 0 && data[i + 1] == 0 && i > previous)
                 {
                     string file = Encoding.Unicode.GetString(data, previous, i - previous);
                     results.Add(file);
@@ -464,7 +464,7 @@ public sealed class ShellDataObjectFormat
         {
             for (int i = header.pFiles; i < data.Length; i++)
             {
-                if (data[i] == 0 && i > previous + 1)
+                if (data[i] == 0 && i > previous)
                 {
                     string file = Encoding.Default.GetString(data, previous, i - previous);
                     results.Add(file);
