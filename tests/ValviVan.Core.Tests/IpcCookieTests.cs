@@ -58,6 +58,13 @@ namespace ValviVan.Core.Tests
             Assert.Same(ipcStream, Call("GetIpcStream", ValueOf(secondCookie), false));
             Call("Remove", secondCookie);
             Assert.Null(Call("GetIpcStream", ValueOf(secondCookie), true));
+
+            // a merged menu keeps one cookie for the unmerge request that follows
+            var menu = ShellMenuTests.NewMenu();
+            var menuCookie = Call("AssociateShellMenu", menu);
+            Assert.Same(menuCookie, Call("AssociateShellMenu", menu));
+            Assert.Same(menu, Call("GetShellMenu", ValueOf(menuCookie), false));
+            Call("Remove", menuCookie);
         }
 
         [Fact]
