@@ -1,0 +1,261 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using ValviVan.Core.Synchronization;
+using Xunit;
+
+namespace ValviVan.Core.Tests
+{
+    public class SynchronizationTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "vvsync-" + Guid.NewGuid().ToString("N"));
+
+        public SynchronizationTests() => Directory.CreateDirectory(_dir);
+
+        public void Dispose()
+        {
+            MultiPointSynchronizer.FileNameEscapeHandler = null;
+            try { Directory.Delete(_dir, true); } catch (IOException) { }
+        }
+
+        private sealed class RootOnly : ISyncFileSystem
+        {
+            public string RootId => "root";
+            public EndPointSynchronizer EndPointSynchronizer { get; set; }
+            public bool HasCapability(SyncFileSystemCapability capability) => false;
+        }
+
+        private static StateSyncEntry Entry(string id, string parentId, string name, long size = 0) => new StateSyncEntry
+        {
+            Id = id, ParentId = parentId, Name = name, Size = size,
+            LastWriteTime = new DateTimeOffset(2020, 1, 2, 3, 4, 5, 600, TimeSpan.FromHours(2)),
+            CreationTime = new DateTimeOffset(2019, 1, 1, 0, 0, 0, TimeSpan.Zero),
+        };
+
+        [Fact]
+        public void StateProviderStoresEntriesPerEndPointAndResolvesPaths()
+        {
+            using (var state = new SQLiteStateProvider("m", new Dictionary<string, object> { ["FilePath"] = Path.Combine(_dir, "s.db") }))
+            using (var mps = new MultiPointSynchronizer("m", state))
+            {
+                Assert.Equal(Path.Combine(_dir, "s.db"), mps.StateProvider.ExecuteCommand(new Dictionary<string, object> { ["Command"] = "FilePath" }));
+                var a = mps.AddEndPoint("a", new RootOnly());
+                var b = mps.AddEndPoint("b", new RootOnly());
+                var dir = Entry("1", "root", "Dir");
+                dir.Attributes = SyncEntryAttributes.Directory;
+                dir.SetExtendedDataValue("k", 42);
+                state.SaveEntry(a, dir);
+                state.SaveEntry(a, Entry("2", "1", "a/b", 7));   // name with a char that is invalid in file names
+                state.SaveEntry(a, Entry("3", "2", "con"));
+                state.SaveEntry(b, Entry("1", "root", "Other"));
+
+                var read = state.GetEntry(a, "1");
+                Assert.Equal(new object[] { "root", "Dir", dir.LastWriteTime, dir.CreationTime, SyncEntryAttributes.Directory, "42" },
+                    new object[] { read.ParentId, read.Name, read.LastWriteTime, read.CreationTime, read.Attributes, read.GetNullifiedExtendedDataValue("k") });
+                Assert.Equal("Other", state.GetEntry(b, "1").Name);
+                Assert.Equal(new[] { "2" }, state.EnumerateEntries(a, "1").Select(e => e.Id));
+                Assert.Equal(new[] { "2", "3" }, state.EnumerateEntries(a, "1", new SyncEnumerateEntriesOptions { Level = EnumerationLevel.AllChildren }).Select(e => e.Id).OrderBy(i => i));
+                Assert.Equal(3, state.EnumerateEntries(a, null).Count());
+
+                var path = state.GetEntryFilePath(a, "3");
+                Assert.Equal(Path.Combine("Dir", MultiPointSynchronizer.EscapeNameToFileName("a/b"), "｟con｠"), path);
+                Assert.Equal("3", state.GetEntryByFilePath(a, path.ToUpperInvariant()).Id);
+                Assert.Equal(string.Empty, state.GetEntryFilePath(a, "root"));
+                Assert.Null(state.GetEntryByFilePath(b, path));
+                state.SaveEntry(a, Entry("4", "missing", "orphan"));
+                Assert.Null(state.GetEntryFilePath(a, "4"));
+
+                state.SaveEntry(a, Entry("2", "1", "renamed"));
+                Assert.Equal("renamed", state.GetEntry(a, "2").Name);
+                state.DeleteEntries(a, "2");
+                Assert.Null(state.GetEntry(a, "2"));
+                Assert.Throws<ConstraintException>(() => state.SaveEntry(a, new StateSyncEntry { Id = "5", ParentId = "root" }));
+
+                mps.RemoveEndPoint("b", new EndPointSynchronizerOptions { ClearState = true });
+                Assert.Empty(state.EnumerateEntries(b, null));
+                Assert.NotEmpty(state.EnumerateEntries(a, null));
+            }
+        }
+
+        [Fact]
+        public void StateProviderStoresChangesJobsAndDownloads()
+        {
+            using (var state = new SQLiteStateProvider("m", new Dictionary<string, object> { ["filepath"] = Path.Combine(_dir, "s.db") }))
+            {
+                StateSyncChange Change(string path) => new StateSyncChange
+                {
+                    EventEndPointIdentifier = "a", EntryId = path, ParentEntryId = "root", FilePath = path,
+                    EventType = SyncFileSystemEventType.Created, EventTime = new DateTime(2020, 5, 6, 7, 8, 9, DateTimeKind.Local),
+                };
+                var c1 = Change("x");
+                var c2 = Change("y");
+                state.SaveChange(c1);
+                state.SaveChange(c2);
+                Assert.True(c1.Id > 0 && c2.Id > c1.Id);
+                c2.Status = ChangeStatus.Started;
+                state.SaveChange(c2);
+                Assert.Equal(new[] { c1.Id }, state.EnumerateChanges().Select(c => c.Id));
+                var read = state.GetChange(c2.Id);
+                Assert.Equal(new object[] { "y", ChangeStatus.Started, SyncFileSystemEventType.Created, c2.EventTime, DateTimeKind.Local },
+                    new object[] { read.FilePath, read.Status, read.EventType, read.EventTime, read.EventTime.Kind });
+
+                var job = new StateSyncJob { EventEndPointIdentifier = "b", ErrorCount = 2 };
+                state.SaveJob(job);
+                state.SaveJobChange(new StateSyncJobChange { JobId = job.Id, ChangeId = c1.Id });
+                state.SaveJobChange(new StateSyncJobChange { JobId = job.Id, ChangeId = c2.Id, Status = SyncJobChangeStatus.Downloaded });
+                Assert.Equal(new object[] { job.Id, 2 }, state.EnumerateJobs().Select(j => new object[] { j.Id, j.ErrorCount }).Single());
+                Assert.Equal(SyncJobChangeStatus.Downloaded, state.EnumerateJobChanges(job.Id).Single(jc => jc.ChangeId == c2.Id).Status);
+                state.DeleteJobChanges(job.Id, c1.Id);
+                Assert.Equal(new[] { c2.Id }, state.EnumerateJobChanges(job.Id).Select(jc => jc.ChangeId));
+                state.DeleteJobs(job.Id);
+                Assert.Empty(state.EnumerateJobs());
+                Assert.Empty(state.EnumerateJobChanges(job.Id));
+
+                state.SaveDownload(new StateSyncDownload { ChangeId = c1.Id, FilePath = "p1" });
+                state.SaveDownload(new StateSyncDownload { ChangeId = c2.Id, FilePath = "p2", Status = DownloadStatus.Downloaded });
+                Assert.Equal(2, state.EnumerateDownloads().Count());
+                Assert.Equal("p2", state.EnumerateDownloads(status: DownloadStatus.Downloaded).Single().FilePath);
+                Assert.Equal("p1", state.EnumerateDownloads(c1.Id).Single().FilePath);
+                state.DeleteDownloads(c1.Id);
+                Assert.Empty(state.EnumerateDownloads(c1.Id));
+
+                state.DeleteChanges(0, ChangeStatus.Started);
+                Assert.Null(state.GetChange(c2.Id));
+                Assert.NotNull(state.GetChange(c1.Id));
+                state.DeleteChanges(c1.Id);
+                Assert.Null(state.GetChange(c1.Id));
+            }
+        }
+
+        [Fact]
+        public void StateProviderNamedTransactionsNestAndRollBack()
+        {
+            using (var state = new SQLiteStateProvider("m", new Dictionary<string, object> { ["filepath"] = Path.Combine(_dir, "s.db") }))
+            {
+                StateSyncJob Job() { var j = new StateSyncJob { EventEndPointIdentifier = "a" }; state.SaveJob(j); return j; }
+                state.BeginTransaction("outer");
+                var kept = Job();
+                state.BeginTransaction("inner");
+                Job();
+                state.RollbackTransaction("inner");
+                state.RollbackTransaction("inner"); // already ended: nothing
+                state.BeginTransaction("inner2");
+                var committed = Job();
+                state.CommitTransaction("inner2");
+                state.CommitTransaction("outer");
+                state.RollbackTransaction("outer"); // already ended: nothing
+                Assert.Equal(new[] { kept.Id, committed.Id }.OrderBy(i => i), state.EnumerateJobs().Select(j => j.Id).OrderBy(i => i));
+
+                state.BeginTransaction("t");
+                state.BeginTransaction("u");
+                Job();
+                state.CommitTransaction("u");
+                state.RollbackTransaction("t");
+                Assert.Equal(2, state.EnumerateJobs().Count());
+            }
+        }
+
+        [Fact]
+        public void StateProviderOpensReadOnly()
+        {
+            var file = Path.Combine(_dir, "s.db");
+            var readOnly = new Dictionary<string, object> { ["filepath"] = file, ["options"] = SqlNado.SQLiteOpenOptions.SQLITE_OPEN_READONLY };
+            Assert.ThrowsAny<Exception>(() => new SQLiteStateProvider("m", readOnly));
+            Assert.False(File.Exists(file));
+            using (var state = new SQLiteStateProvider("m", new Dictionary<string, object> { ["filepath"] = file }))
+            {
+                state.SaveJob(new StateSyncJob { EventEndPointIdentifier = "a" });
+            }
+            using (var state = new SQLiteStateProvider("m", readOnly))
+            {
+                Assert.True(state.IsReadOnly);
+                Assert.Single(state.EnumerateJobs());
+                Assert.ThrowsAny<Exception>(() => state.SaveJob(new StateSyncJob { EventEndPointIdentifier = "a" }));
+            }
+        }
+
+        [Theory]
+        [InlineData("plain.txt", "plain.txt")]
+        [InlineData("con", "｟con｠")]
+        [InlineData("LPT1", "｟LPT1｠")]
+        [InlineData("con.txt", "con.txt")]
+        [InlineData("...", "｟...｠")]
+        [InlineData("a/b", "a｟u002F｠b")]
+        [InlineData("a\0", "a｟u0000｠")]
+        public void EscapesNamesIntoFileNamesAndBack(string name, string fileName)
+        {
+            Assert.Equal(fileName, MultiPointSynchronizer.EscapeNameToFileName(name));
+            Assert.Equal(name, MultiPointSynchronizer.UnescapeFileNameToName(fileName));
+        }
+
+        [Fact]
+        public void EscapingCutsLongNamesAndKeepsUnknownEscapes()
+        {
+            Assert.Equal(new string('x', 9), MultiPointSynchronizer.EscapeNameToFileName(new string('x', 20), 10));
+            Assert.Equal("｟uZZZZ｠", MultiPointSynchronizer.UnescapeFileNameToName("｟uZZZZ｠"));
+            Assert.Equal("｟x", MultiPointSynchronizer.UnescapeFileNameToName("｟x"));
+            var high = "\uFFFE";
+            Assert.Equal(high, MultiPointSynchronizer.UnescapeFileNameToName(MultiPointSynchronizer.EscapeInvalidChar(high[0])));
+        }
+
+        private sealed class Handler : IFileNameEscapeHandler
+        {
+            public string Reserved;
+            public string Invalid;
+            public string EscapeReservedName(string reservedName) => Reserved;
+            public string EscapeInvalidChar(char invalidChar) => Invalid;
+            public string UnescapeFileName(string fileName) => "u:" + fileName;
+        }
+
+        [Fact]
+        public void EscapeHandlerReplacesEscapingAndIsChecked()
+        {
+            var handler = new Handler { Reserved = "_con", Invalid = "_" };
+            MultiPointSynchronizer.FileNameEscapeHandler = handler;
+            Assert.Equal("_con", MultiPointSynchronizer.EscapeNameToFileName("con"));
+            Assert.Equal("a_b", MultiPointSynchronizer.EscapeNameToFileName("a/b"));
+            Assert.Equal("u:x", MultiPointSynchronizer.UnescapeFileNameToName("x"));
+            Assert.Equal("｟con｠", MultiPointSynchronizer.EscapeNameToFileName("con", useHandler: false));
+            handler.Reserved = "NUL";
+            Assert.StartsWith("SYN0027", Assert.Throws<SynchronizationException>(() => MultiPointSynchronizer.EscapeNameToFileName("con")).Message);
+            handler.Invalid = "/";
+            Assert.StartsWith("SYN0028", Assert.Throws<SynchronizationException>(() => MultiPointSynchronizer.EscapeNameToFileName("a/b")).Message);
+        }
+
+        [Fact]
+        public void DetectsMovedChangedAndContentChangedEntries()
+        {
+            using (var state = new SQLiteStateProvider("m", new Dictionary<string, object> { ["filepath"] = Path.Combine(_dir, "s.db") }))
+            using (var mps = new MultiPointSynchronizer("m", state))
+            {
+                var ep = mps.AddEndPoint("a", new RootOnly());
+                var stored = Entry("1", "root", "File.txt", 10);
+                StateSyncEntry Current(Action<StateSyncEntry> change) { var e = Entry("1", "root", "File.txt", 10); change(e); return e; }
+
+                Assert.False(ep.HasEntryMoved(stored, Current(e => e.Name = "FILE.TXT")));
+                Assert.True(ep.HasEntryMoved(stored, Current(e => e.Name = "Other.txt")));
+                Assert.True(ep.HasEntryMoved(stored, Current(e => e.ParentId = "2")));
+
+                var sameSecond = Current(e => e.LastWriteTime = e.LastWriteTime.AddMilliseconds(300));
+                Assert.False(ep.HasEntryContentChanged(stored, sameSecond));
+                Assert.False(ep.HasEntryChanged(stored, sameSecond));
+                Assert.True(ep.HasEntryContentChanged(stored, Current(e => e.Size = 11)));
+                Assert.True(ep.HasEntryContentChanged(stored, Current(e => e.LastWriteTime = e.LastWriteTime.AddSeconds(1))));
+                Assert.True(ep.HasEntryContentChanged(stored, Current(e => e.ContentVersion = "v2")));
+                var hidden = Current(e => e.Attributes = SyncEntryAttributes.Hidden);
+                Assert.False(ep.HasEntryContentChanged(stored, hidden));
+                Assert.True(ep.HasEntryChanged(stored, hidden));
+
+                var dir = Entry("1", "root", "d");
+                dir.Attributes = SyncEntryAttributes.Directory;
+                var newerDir = Entry("1", "root", "d", 5);
+                newerDir.Attributes = SyncEntryAttributes.Directory;
+                newerDir.LastWriteTime = dir.LastWriteTime.AddHours(1);
+                Assert.False(ep.HasEntryContentChanged(dir, newerDir));
+                Assert.True(ep.HasEntryChanged(dir, newerDir));
+            }
+        }
+    }
+}
