@@ -257,5 +257,80 @@ namespace ValviVan.Core.Tests
                 Assert.True(ep.HasEntryChanged(dir, newerDir));
             }
         }
+        // J16: the local folder end point sees a file created on disk through its watcher.
+        [Fact]
+        public void LocalFileSystemReportsAFileCreatedOnDisk()
+        {
+            TestHost.Ensure();
+            var root = Directory.CreateDirectory(Path.Combine(_dir, "w")).FullName;
+            using (var fs = new LocalFileSystem(root))
+            using (var seen = new System.Threading.ManualResetEventSlim())
+            {
+                SyncFileSystemEvent created = null;
+                fs.Event += (s, e) => { foreach (var ev in e.Events.Where(ev => ev.Type == SyncFileSystemEventType.Created)) { created = ev; seen.Set(); } };
+                fs.StartEventMonitoring();
+                File.WriteAllText(Path.Combine(root, "new.txt"), "hello");
+                Assert.True(seen.Wait(10000));
+                fs.StopEventMonitoring();
+                Assert.Equal("new.txt", created.Entry.Name);
+                Assert.Equal(((ISyncFileSystem)fs).RootId, created.Entry.ParentId);
+            }
+        }
+
+        private MultiPointSynchronizer NewSynchronizer(out string left, out string right)
+        {
+            left = Directory.CreateDirectory(Path.Combine(_dir, "left")).FullName;
+            right = Directory.CreateDirectory(Path.Combine(_dir, "right")).FullName;
+            var options = new MultiPointSynchronizerOptions { ContentDownloaderPath = Path.Combine(_dir, "sources"), EventsGroupingTimeout = 200 };
+            options.StateProviderProperties["filepath"] = Path.Combine(_dir, "state.db");
+            var mps = new MultiPointSynchronizer("j15", null, options);
+            mps.AddEndPoint("left", new LocalFileSystem(left, new LocalFileSystemOptions { TempDirectoryPath = Path.Combine(_dir, "tl") }));
+            mps.AddEndPoint("right", new LocalFileSystem(right, new LocalFileSystemOptions { TempDirectoryPath = Path.Combine(_dir, "tr") }));
+            return mps;
+        }
+
+        private static bool WaitFor(Func<bool> condition)
+        {
+            for (var i = 0; i < 150 && !condition(); i++)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+            return condition();
+        }
+
+        // J15: two local folders synchronized with the default SQLite state store.
+        [Fact]
+        public void SynchronizesTwoLocalFolders()
+        {
+            TestHost.Ensure();
+            using (var mps = NewSynchronizer(out var left, out var right))
+            {
+                File.WriteAllText(Path.Combine(left, "before.txt"), "1");
+                mps.Start();
+                Assert.True(WaitFor(() => File.Exists(Path.Combine(right, "before.txt"))));
+                File.WriteAllText(Path.Combine(right, "after.txt"), "22");
+                Assert.True(WaitFor(() => File.Exists(Path.Combine(left, "after.txt"))));
+                Assert.True(mps.Stop(10000));
+            }
+        }
+
+        // J17: content moves with the file, a reserved name is escaped on the other side, and the path is in sync.
+        [Fact]
+        public void MovesContentEscapesNamesAndTellsWhetherInSync()
+        {
+            TestHost.Ensure();
+            using (var mps = NewSynchronizer(out var left, out var right))
+            {
+                mps.Start();
+                File.WriteAllText(Path.Combine(left, "con"), "content");
+                var escaped = Path.Combine(right, "｟con｠");
+                Assert.True(WaitFor(() => File.Exists(escaped) && new FileInfo(escaped).Length == 7));
+                Assert.Equal("content", File.ReadAllText(escaped));
+                var endPoint = mps.GetEndPoint("right");
+                Assert.True(WaitFor(() => endPoint.IsSynchronized("｟con｠")));
+                Assert.False(endPoint.IsSynchronized("missing"));
+                Assert.True(mps.Stop(10000));
+            }
+        }
     }
 }
