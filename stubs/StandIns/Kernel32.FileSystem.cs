@@ -6,6 +6,9 @@
 // them ("\\?\" prefix, backslashes) are turned into Linux paths here, a volume is a mounted device
 // (its GUID made from the device number, its serial number the device number), a file id is the
 // inode number, and directory changes are found by comparing snapshots of the watched tree.
+// Also stands in for the file kernel32.dll of the Windows system directory, whose version resource
+// WindowsUtilities.KernelVersion reads: made when the stand-ins are installed, with the Linux
+// kernel's release as file version (Mono's system directory is "", so it goes in the current one).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -43,6 +46,8 @@ namespace StandIns
         private sealed class Handle
         {
             public long Value;
+            public bool IsFile;             // a Mono file handle (so the library's FileStream can use it), checked against Inode
+            public ulong Inode;
             public string Path;          // null for a volume or volume enumeration handle
             public ulong Device;
             public Queue<string> Listing;  // directory names still to return, made on the first listing call
@@ -69,9 +74,32 @@ namespace StandIns
             public Timer Timer;
         }
 
+        private static readonly string _systemFile = WriteSystemFile();
+
+        private static string WriteSystemFile()
+        {
+            var path = Path.GetFullPath(Path.Combine(Environment.SystemDirectory, "kernel32.dll"));
+            if (File.Exists(path) || Syscall.uname(out var uname) != 0)
+                return path;
+            var numbers = uname.release.Split('.', '-').Select(p => int.TryParse(p, out var n) ? n : -1).TakeWhile(n => n >= 0).Concat(new[] { 0, 0, 0, 0 }).Take(4).ToArray();
+            var version = string.Join(".", numbers);
+            var directory = Path.GetDirectoryName(path);
+            var assembly = AppDomain.CurrentDomain.DefineDynamicAssembly(new System.Reflection.AssemblyName("kernel32") { Version = new Version(version) }, AssemblyBuilderAccess.Save, directory);
+            assembly.SetCustomAttribute(new CustomAttributeBuilder(typeof(System.Reflection.AssemblyFileVersionAttribute).GetConstructor(new[] { typeof(string) }), new object[] { version }));
+            assembly.DefineVersionInfoResource();
+            assembly.DefineDynamicModule("kernel32.dll", "kernel32.dll");
+            assembly.Save("kernel32.dll");
+            return path;
+        }
+
         private static readonly ConcurrentDictionary<long, Handle> _handles = new ConcurrentDictionary<long, Handle>();
         private static readonly ConcurrentDictionary<ulong, string> _pathsByInode = new ConcurrentDictionary<ulong, string>();
         private static long _lastHandle = 0x1000;
+
+        /// <summary>Opens a handle to an object that only CloseHandle uses (a process token...).</summary>
+        internal static IntPtr AddObject() => Add(new Handle());
+
+        internal static bool CloseObject(IntPtr handle) => CloseHandle(handle);
 
         private static IntPtr Add(Handle handle)
         {
@@ -81,7 +109,42 @@ namespace StandIns
             return new IntPtr(value);
         }
 
-        private static Handle Get(IntPtr handle) => _handles.TryGetValue(handle.ToInt64(), out var h) ? h : null;
+        private static Handle Get(IntPtr handle)
+        {
+            if (!_handles.TryGetValue(handle.ToInt64(), out var h))
+                return null;
+            // a file handle closed by a FileStream of the library may have been given again by Mono to another file
+            if (h.IsFile && (Syscall.fstat((int)handle.ToInt64(), out var stat) != 0 || stat.st_ino != h.Inode))
+            {
+                _handles.TryRemove(handle.ToInt64(), out _);
+                return null;
+            }
+            return h;
+        }
+
+        // Files opened for reading or writing get a Mono file handle, which the library wraps in a FileStream.
+        private static IntPtr OpenFile(string path, int access, int share, int disposition)
+        {
+            const int GENERIC_READ = unchecked((int)0x80000000), GENERIC_WRITE = 0x40000000;
+            var fileAccess = ((access & GENERIC_READ) != 0 ? FileAccess.Read : 0) | ((access & GENERIC_WRITE) != 0 ? FileAccess.Write : 0);
+            var mode = disposition == CREATE_NEW ? FileMode.CreateNew : disposition == CREATE_ALWAYS ? FileMode.Create : disposition == OPEN_ALWAYS ? FileMode.OpenOrCreate
+                : disposition == TRUNCATE_EXISTING ? FileMode.Truncate : FileMode.Open;
+            FileStream stream;
+            try
+            {
+                stream = new FileStream(path, mode, fileAccess, (FileShare)(share & 7));
+            }
+            catch (FileNotFoundException) { return Fail(ERROR_FILE_NOT_FOUND, new IntPtr(-1)); }
+            catch (DirectoryNotFoundException) { return Fail(ERROR_PATH_NOT_FOUND, new IntPtr(-1)); }
+            catch (UnauthorizedAccessException) { return Fail(ERROR_ACCESS_DENIED, new IntPtr(-1)); }
+            catch (IOException) { return Fail(32 /* ERROR_SHARING_VIOLATION */, new IntPtr(-1)); }
+            var handle = stream.SafeFileHandle.DangerousGetHandle();
+            stream.SafeFileHandle.SetHandleAsInvalid(); // the handle now belongs to the caller
+            GC.SuppressFinalize(stream);
+            TryStat(path, true, out var stat);
+            _handles[handle.ToInt64()] = new Handle { Value = handle.ToInt64(), IsFile = true, Inode = stat.st_ino, Path = path, Device = stat.st_dev };
+            return handle;
+        }
 
         private static T Fail<T>(int error, T result)
         {
@@ -246,6 +309,8 @@ namespace StandIns
             var path = ToLinuxPath(fileName);
             var followLinks = (flagsAndAttributes & FILE_FLAG_OPEN_REPARSE_POINT) == 0;
             var exists = TryStat(path, followLinks, out var stat);
+            if ((desiredAccess & unchecked((int)0xC0000000)) != 0 && !(exists && IsDirectory(stat)))
+                return OpenFile(path, desiredAccess, shareMode, creationDisposition);
             if (exists && creationDisposition == CREATE_NEW)
                 return Fail(ERROR_FILE_EXISTS, new IntPtr(-1));
             if (!exists)
@@ -279,8 +344,13 @@ namespace StandIns
         private delegate bool CloseHandleFn(IntPtr handle);
         private static readonly CloseHandleFn CloseHandle = handle =>
         {
-            if (!_handles.TryRemove(handle.ToInt64(), out var h))
+            var h = Get(handle);
+            if (h == null || !_handles.TryRemove(handle.ToInt64(), out _))
                 return Fail(ERROR_INVALID_HANDLE, false);
+            if (h.IsFile)
+            {
+                new Microsoft.Win32.SafeHandles.SafeFileHandle(handle, true).Dispose();
+            }
             if (h.Watch != null)
             {
                 lock (h.Watch.Lock)
@@ -304,6 +374,8 @@ namespace StandIns
             var path = FindByInode(volume.Device, inode);
             if (path == null)
                 return Fail(ERROR_INVALID_PARAMETER, new IntPtr(-1));
+            if ((desiredAccess & unchecked((int)0xC0000000)) != 0 && !Directory.Exists(path))
+                return OpenFile(path, desiredAccess, shareMode, OPEN_EXISTING);
             return Add(new Handle { Path = path, Device = volume.Device });
         };
 
@@ -358,6 +430,18 @@ namespace StandIns
             Stdlib.free(resolved);
             return Encoding.UTF8.GetString(bytes);
         }
+
+        [UnmanagedFunctionPointer(CallingConvention.Winapi, CharSet = CharSet.Unicode)]
+        private delegate bool CreateDirectoryFn(string pathName, IntPtr securityAttributes);
+        private static readonly CreateDirectoryFn CreateDirectory = (pathName, securityAttributes) =>
+        {
+            var path = ToLinuxPath(pathName);
+            var result = Syscall.mkdir(path, FilePermissions.ACCESSPERMS);
+            if (result == 0)
+                return true;
+            var errno = Stdlib.GetLastError();
+            return Fail(errno == Errno.EEXIST ? ERROR_ALREADY_EXISTS : errno == Errno.EACCES ? ERROR_ACCESS_DENIED : ERROR_PATH_NOT_FOUND, false);
+        };
 
         [UnmanagedFunctionPointer(CallingConvention.Winapi, CharSet = CharSet.Unicode)]
         private delegate int GetFileAttributesFn(string fileName);
@@ -416,6 +500,39 @@ namespace StandIns
                 default:
                     return Fail(ERROR_INVALID_PARAMETER, false);
             }
+        };
+
+        // FILE_BASIC_INFO: the last access and write times (0 keeps one) and the read-only attribute; Linux keeps no creation time.
+        [UnmanagedFunctionPointer(CallingConvention.Winapi)]
+        private delegate bool SetFileInformationByHandleFn(IntPtr file, int informationClass, IntPtr information, int bufferSize);
+        private static readonly SetFileInformationByHandleFn SetFileInformationByHandle = (file, informationClass, info, bufferSize) =>
+        {
+            var handle = Get(file);
+            if (handle?.Path == null)
+                return Fail(ERROR_INVALID_HANDLE, false);
+            if (informationClass != FileBasicInfo || bufferSize < 36)
+                return Fail(ERROR_INVALID_PARAMETER, false);
+            if (!TryStat(handle.Path, true, out var stat))
+                return Fail(ERROR_FILE_NOT_FOUND, false);
+            Timespec Time(long fileTime, long seconds, long nanoseconds) => fileTime <= 0
+                ? new Timespec { tv_sec = seconds, tv_nsec = nanoseconds }
+                : new Timespec { tv_sec = (fileTime - EpochFileTime) / 10000000, tv_nsec = (fileTime - EpochFileTime) % 10000000 * 100 };
+            var times = new[]
+            {
+                Time(Marshal.ReadInt64(info + 8), stat.st_atime, stat.st_atime_nsec),
+                Time(Marshal.ReadInt64(info + 16), stat.st_mtime, stat.st_mtime_nsec),
+            };
+            if (Syscall.utimensat(Syscall.AT_FDCWD, handle.Path, times, 0) != 0)
+                return Fail(ERROR_ACCESS_DENIED, false);
+            var attributes = Marshal.ReadInt32(info + 32);
+            if (attributes != 0)
+            {
+                var write = FilePermissions.S_IWUSR | FilePermissions.S_IWGRP | FilePermissions.S_IWOTH;
+                var mode = (attributes & FILE_ATTRIBUTE_READONLY) != 0 ? stat.st_mode & ~write : stat.st_mode | FilePermissions.S_IWUSR;
+                if (mode != stat.st_mode && Syscall.chmod(handle.Path, mode & FilePermissions.ALLPERMS) != 0)
+                    return Fail(ERROR_ACCESS_DENIED, false);
+            }
+            return true;
         };
 
         // FILE_ID_EXTD_DIR_INFO records, 8-byte aligned, as many as fit; ERROR_NO_MORE_FILES once all were given.
