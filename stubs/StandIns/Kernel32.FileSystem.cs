@@ -71,6 +71,7 @@ namespace StandIns
             public IntPtr Buffer, Overlapped;
             public int BufferLength, Filter;
             public bool Subtree, Pending;
+            public int Generation;           // changed by a cancel or a close: a completion queued before is not delivered
             public Timer Timer;
         }
 
@@ -357,6 +358,7 @@ namespace StandIns
                 {
                     h.Watch.Timer?.Dispose();
                     h.Watch.Pending = false;
+                    h.Watch.Generation++;
                 }
             }
             return true;
@@ -637,15 +639,15 @@ namespace StandIns
             var watch = Get(file)?.Watch;
             if (watch == null)
                 return Fail(ERROR_INVALID_HANDLE, false);
-            IntPtr pending;
             lock (watch.Lock)
             {
+                watch.Generation++;
                 if (!watch.Pending || (overlapped != IntPtr.Zero && overlapped != watch.Overlapped))
                     return Fail(1168 /* ERROR_NOT_FOUND */, false);
                 watch.Pending = false;
-                pending = watch.Overlapped;
+                // delivered before CancelIoEx returns, while the caller's OVERLAPPED is still there
+                Caller.Call(Get(file).Completion, STATUS_CANCELLED, 0, watch.Overlapped);
             }
-            Complete(Get(file).Completion, STATUS_CANCELLED, 0, pending);
             return true;
         };
 
@@ -685,6 +687,7 @@ namespace StandIns
             var watch = handle.Watch;
             IntPtr completion = IntPtr.Zero, overlapped = IntPtr.Zero;
             var bytes = -1;
+            var generation = 0;
             lock (watch.Lock)
             {
                 if (watch.Snapshot == null || !_handles.ContainsKey(handle.Value))
@@ -698,11 +701,23 @@ namespace StandIns
                     watch.Pending = false;
                     completion = handle.Completion;
                     overlapped = watch.Overlapped;
+                    generation = watch.Generation;
                 }
             }
             if (bytes >= 0)
             {
-                Complete(completion, 0, (uint)bytes, overlapped);
+                // As from an I/O completion port, on another thread; not after the read was cancelled or the handle closed,
+                // when the caller may have freed the OVERLAPPED (the lock makes CancelIoEx and CloseHandle wait for a running one).
+                ThreadPool.QueueUserWorkItem(_ =>
+                {
+                    lock (watch.Lock)
+                    {
+                        if (watch.Generation == generation)
+                        {
+                            Caller.Call(completion, 0, (uint)bytes, overlapped);
+                        }
+                    }
+                });
             }
         }
 
@@ -801,26 +816,16 @@ namespace StandIns
 
             private static Action<IntPtr, int, uint, IntPtr> Make()
             {
-            var method = new DynamicMethod("CallCompletion", typeof(void), new[] { typeof(IntPtr), typeof(int), typeof(uint), typeof(IntPtr) }, typeof(Kernel32FileSystem).Module);
-            var il = method.GetILGenerator();
-            il.Emit(OpCodes.Ldarg_1);
-            il.Emit(OpCodes.Ldarg_2);
-            il.Emit(OpCodes.Ldarg_3);
-            il.Emit(OpCodes.Ldarg_0);
-            il.EmitCalli(OpCodes.Calli, CallingConvention.Winapi, typeof(void), new[] { typeof(int), typeof(uint), typeof(IntPtr) });
-            il.Emit(OpCodes.Ret);
-            return (Action<IntPtr, int, uint, IntPtr>)method.CreateDelegate(typeof(Action<IntPtr, int, uint, IntPtr>));
+                var method = new DynamicMethod("CallCompletion", typeof(void), new[] { typeof(IntPtr), typeof(int), typeof(uint), typeof(IntPtr) }, typeof(Kernel32FileSystem).Module);
+                var il = method.GetILGenerator();
+                il.Emit(OpCodes.Ldarg_1);
+                il.Emit(OpCodes.Ldarg_2);
+                il.Emit(OpCodes.Ldarg_3);
+                il.Emit(OpCodes.Ldarg_0);
+                il.EmitCalli(OpCodes.Calli, CallingConvention.Winapi, typeof(void), new[] { typeof(int), typeof(uint), typeof(IntPtr) });
+                il.Emit(OpCodes.Ret);
+                return (Action<IntPtr, int, uint, IntPtr>)method.CreateDelegate(typeof(Action<IntPtr, int, uint, IntPtr>));
             }
-        }
-
-        private static void Complete(IntPtr completion, int error, uint bytes, IntPtr overlapped)
-        {
-            if (error == STATUS_CANCELLED)
-            {
-                Caller.Call(completion, error, bytes, overlapped); // before CancelIoEx returns and the OVERLAPPED is freed
-                return;
-            }
-            ThreadPool.QueueUserWorkItem(_ => Caller.Call(completion, error, bytes, overlapped));
         }
     }
 }
