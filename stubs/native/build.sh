@@ -32,3 +32,6 @@ for exports in "$gen"/*.list; do
         sort -u "$gen/$lower.aliases" | while read -r alias; do ln -sfn "lib$lower.so" "$out/lib$alias.so"; done
     fi
 done
+
+# helper of the managed stand-ins: calls through native function pointers (interop.c)
+gcc -shared -fPIC -O2 -Wall -Werror -fvisibility=hidden -o "$out/libstandininterop.so" "$here/interop.c"

@@ -38,6 +38,15 @@ static const struct { const char *name; standin_fn *fn; } exports[] = {
 #undef X
 };
 
+/* Returns the address of the export `name` (what GetProcAddress would give), or NULL. */
+EXPORT void *StandInGet(const char *name)
+{
+#define X(name_) if (!strcmp(#name_, name)) return (void *)&name_;
+#include EXPORTS
+#undef X
+    return NULL;
+}
+
 /* Sets the implementation of the export `name`; returns 0 if this library has no such export. */
 EXPORT int StandInSet(const char *name, void *fn)
 {

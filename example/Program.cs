@@ -1,0 +1,54 @@
+// The example folder server: its root folder shows a local directory (files, subfolders, their
+// properties and contents come from the disk), registered for the current user and started until Enter.
+//   Example.exe DIRECTORY
+using System;
+using System.IO;
+using ValviVan.Core;
+
+namespace Example
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            if (args.Length != 1 || !Directory.Exists(args[0]))
+            {
+                Console.Error.WriteLine("usage: Example.exe DIRECTORY");
+                return 2;
+            }
+
+            using (var server = new DirectoryServer(Path.GetFullPath(args[0])))
+            {
+                server.Start(new ShellFolderConfiguration { NativeDllRegistration = RegistrationMode.User });
+                Console.WriteLine("Serving '" + args[0] + "' as '" + ShellFolderServer.DisplayName + "' (" + ShellFolderServer.FolderId.ToString("B") + ") through " + server.NativeProxy.DllPath + ".");
+                Console.WriteLine("Press Enter to stop.");
+                Console.ReadLine();
+                server.Stop();
+            }
+            return 0;
+        }
+    }
+
+    /// <summary>A folder server whose root folder is a directory on disk.</summary>
+    public class DirectoryServer : ShellFolderServer
+    {
+        private readonly string _path;
+
+        public DirectoryServer(string path)
+        {
+            _path = path;
+        }
+
+        protected override RootShellFolder GetRootFolder(ShellItemIdList idList) => new DirectoryRootFolder(idList, _path);
+    }
+
+    /// <summary>The root folder: the library lists and opens the items of its FileSystemPath.</summary>
+    public class DirectoryRootFolder : RootShellFolder
+    {
+        public DirectoryRootFolder(ShellItemIdList idList, string path)
+            : base(idList)
+        {
+            FileSystemPath = path;
+        }
+    }
+}
