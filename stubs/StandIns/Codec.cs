@@ -11,7 +11,7 @@ using System.Text;
 
 namespace StandIns
 {
-    public static class Codec
+    internal static class Codec
     {
         public const string Null = "-";
 
