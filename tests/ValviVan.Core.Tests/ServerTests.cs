@@ -1,0 +1,130 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text;
+using Explorer;
+using Microsoft.Win32;
+using Xunit;
+
+namespace ValviVan.Core.Tests
+{
+    /// <summary>
+    /// A folder server started in-process on the stand-ins, browsed as the Explorer stand-in browses it.
+    /// </summary>
+    public sealed class ServerTests : IDisposable
+    {
+        private const int SFGAO_FOLDER = 0x20000000, SFGAO_STREAM = 0x400000;
+        private const int SHGDN_FORPARSING = 0x8000;
+        private readonly string _directory = Path.Combine(Path.GetTempPath(), "ServerTests-" + Guid.NewGuid().ToString("N"));
+        private readonly DirectoryServer _server;
+
+        public ServerTests()
+        {
+            TestHost.Ensure();
+            Directory.CreateDirectory(Path.Combine(_directory, "sub"));
+            File.WriteAllText(Path.Combine(_directory, "a.txt"), "hello world");
+            File.WriteAllText(Path.Combine(_directory, "sub", "b.txt"), "inner");
+            _server = new DirectoryServer(_directory);
+            _server.Start(new ShellFolderConfiguration { IpcFormat = "ncacn_ip_tcp:127.0.0.1[0]", NativeDllRegistration = RegistrationMode.User });
+        }
+
+        public void Dispose()
+        {
+            _server.Dispose();
+            Directory.Delete(_directory, true);
+        }
+
+        private ExplorerClient Connect()
+        {
+            var binding = _server.NativeProxy.IpcStringBinding;
+            return new ExplorerClient(int.Parse(binding.Substring(binding.IndexOf('[') + 1).TrimEnd(']')));
+        }
+
+        [Fact]
+        public void StartFindsAndRegistersTheProxyAndStopEndsIt()
+        {
+            Assert.StartsWith("ValviVan.Proxy.", Path.GetFileName(_server.NativeProxy.DllPath));
+            using (var key = Registry.CurrentUser.OpenSubKey(@"Software\Classes\CLSID\" + ShellFolderServer.FolderId.ToString("B").ToUpperInvariant() + @"\InprocServer32"))
+            {
+                Assert.Equal(_server.NativeProxy.DllPath, key?.GetValue(null));
+            }
+            var port = Connect().Info["IpcStringBinding"];
+
+            _server.Stop();
+            Assert.Throws<SocketException>(() => new ExplorerClient(int.Parse(((string)port).Split('[', ']')[1])));
+            _server.Dispose();
+            Assert.True(_server.IsDisposed);
+        }
+
+        [Fact]
+        public void BrowseListsFoldersWithNamesAndAttributes()
+        {
+            using (var explorer = Connect())
+            {
+                var root = explorer.List(explorer.Root).ToDictionary(child => explorer.DisplayName(child));
+                Assert.Equal(new[] { "a.txt", "sub" }, root.Keys.OrderBy(k => k));
+                Assert.NotEqual(0, explorer.Attributes(root["sub"]) & SFGAO_FOLDER);
+                Assert.Equal(SFGAO_STREAM, explorer.Attributes(root["a.txt"]) & (SFGAO_FOLDER | SFGAO_STREAM));
+                Assert.Equal(Path.Combine(_directory, "a.txt"), explorer.DisplayName(root["a.txt"], SHGDN_FORPARSING));
+
+                var sub = explorer.List(explorer.Parse("sub"));
+                Assert.Equal(new[] { "b.txt" }, sub.Select(child => explorer.DisplayName(child)));
+            }
+        }
+
+        [Fact]
+        public void ContentIsReadThroughTheItemStream()
+        {
+            using (var explorer = Connect())
+            {
+                Assert.Equal("inner", Encoding.UTF8.GetString(explorer.Read(explorer.Parse("sub/b.txt"), 2)));
+            }
+        }
+
+        [Fact]
+        public void EnumerationAnswersFalseOnAShortBatch()
+        {
+            using (var explorer = Connect())
+            {
+                var cookie = explorer.NewCookie();
+                Assert.Equal(0, ExplorerClient.HResult(explorer.Request("FolderEnumInit", cookie, explorer.Root, 0, ExplorerClient.EnumerationFlags)));
+                Assert.Equal(new[] { "0x00000000", "1" }, explorer.Request("FolderEnumNext", cookie, 1).Take(2));
+                Assert.Equal(new[] { "0x00000001", "1" }, explorer.Request("FolderEnumNext", cookie, 5).Take(2));
+                Assert.Equal(new[] { "0x00000001", "0" }, explorer.Request("FolderEnumNext", cookie, 5));
+            }
+        }
+
+        [Fact]
+        public void UnknownIdListsAndMissingItemsAreNotFound()
+        {
+            using (var explorer = Connect())
+            {
+                var file = explorer.Parse("a.txt");
+                // the id of a.txt renamed z.txt in its bytes: an item the folder does not have
+                var missing = file.Replace(Hex("a.txt"), Hex("z.txt"));
+                Assert.True(ExplorerClient.HResult(explorer.Request("ItemStreamInit", explorer.NewCookie(), missing)) < 0);
+                Assert.Equal(unchecked((int)0x80070002), ExplorerClient.HResult(explorer.Request("FolderParseDisplayName", explorer.Root, 0, "missing", 0)));
+                // an item under that missing folder
+                var under = ExplorerClient.Combine(missing, file.Substring(explorer.Root.Length - 4));
+                Assert.Equal(unchecked((int)0x80070003), ExplorerClient.HResult(explorer.Request("ItemGetAttributes", under, -1)));
+            }
+        }
+
+        private static string Hex(string name) => string.Concat(Encoding.UTF8.GetBytes(name).Select(b => b.ToString("x2")));
+
+        private sealed class DirectoryServer : ShellFolderServer
+        {
+            private readonly string _path;
+
+            public DirectoryServer(string path) => _path = path;
+
+            protected override RootShellFolder GetRootFolder(ShellItemIdList idList) => new DirectoryRootFolder(idList, _path);
+        }
+
+        private sealed class DirectoryRootFolder : RootShellFolder
+        {
+            public DirectoryRootFolder(ShellItemIdList idList, string path) : base(idList) => FileSystemPath = path;
+        }
+    }
+}
