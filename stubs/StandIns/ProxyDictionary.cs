@@ -22,7 +22,7 @@ namespace StandIns
         private const int VT_DISPATCH = 9, VT_UNKNOWN = 13;
 
         private static readonly Dictionary<IntPtr, ProxyDictionary> _objects = new Dictionary<IntPtr, ProxyDictionary>();
-        private static readonly IntPtr _vtable = CreateVtable();
+        private static readonly Lazy<IntPtr> _vtable = new Lazy<IntPtr>(CreateVtable); // after _methods
         private readonly List<KeyValuePair<string, object>> _values = new List<KeyValuePair<string, object>>();
         private IntPtr _pointer;
         private int _references;
@@ -105,7 +105,7 @@ namespace StandIns
                 if (_pointer == IntPtr.Zero)
                 {
                     _pointer = Marshal.AllocHGlobal(IntPtr.Size);
-                    Marshal.WriteIntPtr(_pointer, _vtable);
+                    Marshal.WriteIntPtr(_pointer, _vtable.Value);
                     _objects.Add(_pointer, this);
                 }
                 _references++;

@@ -264,9 +264,17 @@ namespace StandIns
                         Send(Handle(line.Split(' ')));
                     }
                 }
-                catch (Exception)
+                catch (IOException)
                 {
                     // disconnected
+                }
+                catch (ObjectDisposedException)
+                {
+                    // disconnected
+                }
+                catch (Exception ex)
+                {
+                    Console.Error.WriteLine("proxy stand-in: " + ex);
                 }
                 finally
                 {
