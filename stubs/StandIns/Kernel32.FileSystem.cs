@@ -153,17 +153,6 @@ namespace StandIns
             return result;
         }
 
-        // "\\?\C:\x" style prefixes and backslashes are the library's Windows form of a Linux path.
-        private static string ToLinuxPath(string path)
-        {
-            if (path.StartsWith(@"\\?\", StringComparison.Ordinal))
-            {
-                path = path.Substring(4);
-            }
-            path = path.Replace('\\', '/');
-            return path.Length > 1 ? path.TrimEnd('/') : path;
-        }
-
         private static bool TryStat(string path, bool followLinks, out Stat stat)
         {
             var ok = (followLinks ? Syscall.stat(path, out stat) : Syscall.lstat(path, out stat)) == 0;
@@ -281,7 +270,7 @@ namespace StandIns
             serialNumber = maximumComponentLength = fileSystemFlags = 0;
             if (!TryParseVolume(root, out var device))
             {
-                if (!TryStat(ToLinuxPath(root), true, out var stat))
+                if (!TryStat(Paths.ToLinux(root), true, out var stat))
                     return Fail(ERROR_PATH_NOT_FOUND, false);
                 device = stat.st_dev;
             }
@@ -307,7 +296,7 @@ namespace StandIns
             if (TryParseVolume(fileName, out var device))
                 return Add(new Handle { Device = device });
 
-            var path = ToLinuxPath(fileName);
+            var path = Paths.ToLinux(fileName);
             var followLinks = (flagsAndAttributes & FILE_FLAG_OPEN_REPARSE_POINT) == 0;
             var exists = TryStat(path, followLinks, out var stat);
             if ((desiredAccess & unchecked((int)0xC0000000)) != 0 && !(exists && IsDirectory(stat)))
@@ -437,7 +426,7 @@ namespace StandIns
         private delegate bool CreateDirectoryFn(string pathName, IntPtr securityAttributes);
         private static readonly CreateDirectoryFn CreateDirectory = (pathName, securityAttributes) =>
         {
-            var path = ToLinuxPath(pathName);
+            var path = Paths.ToLinux(pathName);
             var result = Syscall.mkdir(path, FilePermissions.ACCESSPERMS);
             if (result == 0)
                 return true;
@@ -449,8 +438,11 @@ namespace StandIns
         private delegate int GetFileAttributesFn(string fileName);
         private static readonly GetFileAttributesFn GetFileAttributes = fileName =>
         {
-            var path = ToLinuxPath(fileName);
-            return TryStat(path, true, out var stat) ? Attributes(path, stat) : Fail(ERROR_FILE_NOT_FOUND, -1);
+            var path = Paths.ToLinux(fileName);
+            if (TryStat(path, true, out var stat))
+                return Attributes(path, stat);
+            var parent = System.IO.Path.GetDirectoryName(path);
+            return Fail(parent == null || System.IO.Directory.Exists(parent) ? ERROR_FILE_NOT_FOUND : ERROR_PATH_NOT_FOUND, -1);
         };
 
         [UnmanagedFunctionPointer(CallingConvention.Winapi)]
