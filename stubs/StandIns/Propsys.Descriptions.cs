@@ -8,6 +8,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using ValviVan.Core.WindowsPropertySystem;
+using ValviVan.Core.WindowsShell;
 
 namespace StandIns
 {
@@ -111,6 +112,14 @@ namespace StandIns
             methods[6] = new NativeComObject.Method1((self, pflags) =>
             {
                 Marshal.WriteInt32(pflags, (int)viewFlags);
+                return NativeComObject.S_OK;
+            });
+            methods[9] = new NativeComObject.Method1((self, pstate) =>
+            {
+                // SHCOLSTATE: a text column (SHCOLSTATE_TYPE_STR), on or hidden as the view flags say
+                var state = 0x1 | (viewFlags.HasFlag(PROPDESC_VIEW_FLAGS.PDVF_SHOWBYDEFAULT) ? (int)SHCOLSTATE.SHCOLSTATE_ONBYDEFAULT : 0)
+                    | (viewFlags.HasFlag(PROPDESC_VIEW_FLAGS.PDVF_HIDDEN) ? (int)SHCOLSTATE.SHCOLSTATE_HIDDEN : 0);
+                Marshal.WriteInt32(pstate, state);
                 return NativeComObject.S_OK;
             });
             methods[19] = new NativeComObject.Method3((self, propvar, flags, ppsz) => NativeComObject.GiveString(Format(propvar), ppsz));
