@@ -8,7 +8,7 @@ using System.Runtime.InteropServices;
 
 namespace StandIns
 {
-    internal static class NativeCall
+    public static class NativeCall
     {
         private static readonly Dictionary<int, DynamicMethod> _callers = new Dictionary<int, DynamicMethod>();
 
