@@ -110,6 +110,13 @@ namespace StandIns
             return new IntPtr(value);
         }
 
+        // for the stand-ins of Kernel32.FileSystemEntry.cs: a handle's path as opened, a volume's device and GUID path
+        internal static string PathOf(IntPtr handle) => Get(handle)?.Path;
+        internal static bool TryParseVolumeName(string path, out ulong device) => TryParseVolume(path, out device);
+        internal static string VolumeNameOf(ulong device) => VolumeName(device);
+        internal static string LinuxPathOf(string path) => ToLinuxPath(path);
+        internal static void Remember(string path) => TryStat(path, false, out _);
+
         private static Handle Get(IntPtr handle)
         {
             if (!_handles.TryGetValue(handle.ToInt64(), out var h))
@@ -512,6 +519,8 @@ namespace StandIns
             var handle = Get(file);
             if (handle?.Path == null)
                 return Fail(ERROR_INVALID_HANDLE, false);
+            if (informationClass == 3 || informationClass == 4) // FileRenameInfo, FileDispositionInfo: Kernel32.FileSystemEntry.cs
+                return Kernel32FileSystemEntry.RenameOrDelete(handle.Path, path => handle.Path = path, informationClass, info, bufferSize);
             if (informationClass != FileBasicInfo || bufferSize < 36)
                 return Fail(ERROR_INVALID_PARAMETER, false);
             if (!TryStat(handle.Path, true, out var stat))

@@ -52,7 +52,7 @@ namespace ValviVan.Core.Utilities
 
         private const Int32 OPEN_EXISTING = 3;
 
-        private const Int32 FSCTL_READ_FILE_USN_DATA = 0x0009002B;
+        private const Int32 FSCTL_READ_FILE_USN_DATA = 0x000900EB;
         private const Int32 FSCTL_GET_REPARSE_POINT = 0x000900A8;
 
         [DllImport("kernel32", SetLastError = true)]
