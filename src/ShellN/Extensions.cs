@@ -36,7 +36,7 @@ namespace ShellN
         /// <param name="ppv">When this method returns, contains on output a pointer to the new shell item object when implemented.</param>
         [return: MarshalAs(UnmanagedType.Error)]
         [DllImport("shell32.dll")]
-        public static extern HRESULT SHCreateItemInKnownFolder(Guid kfid, KNOWN_FOLDER_FLAG dwKFFlags, [MarshalAs(UnmanagedType.LPWStr)] string pszItem, [MarshalAs(UnmanagedType.LPStruct)] Guid riid, [MarshalAs(UnmanagedType.IUnknown)] out object ppv);
+        public static extern HRESULT SHCreateItemInKnownFolder([MarshalAs(UnmanagedType.LPStruct)] Guid kfid, KNOWN_FOLDER_FLAG dwKFFlags, [MarshalAs(UnmanagedType.LPWStr)] string pszItem, [MarshalAs(UnmanagedType.LPStruct)] Guid riid, [MarshalAs(UnmanagedType.IUnknown)] out object ppv);
 
         /// <summary>
         /// Takes the display name of a file object and returns the corresponding item identifier list (PIDL), which identifies the object within its parent folder.
