@@ -50,7 +50,8 @@ namespace StandIns
             return path;
         }
 
-        private static readonly bool _registered = Register();
+        // the classes of the shell's stand-ins, served once the stand-ins are installed
+        private static readonly bool _registered = Register() && Shell32Menus.Register();
 
         private static bool Register()
         {

@@ -27,7 +27,7 @@ for exports in "$gen"/*.list; do
     [[ -e "$exports" ]] || break
     lower=$(basename "$exports" .list)
     gcc -shared -fPIC -O2 -Wall -Werror -fvisibility=hidden -DDLL="\"$lower\"" -DEXPORTS="\"$exports\"" \
-        -o "$out/lib$lower.so" "$here/standin.c"
+        -Wl,-soname,"lib$lower.so" -o "$out/lib$lower.so" "$here/standin.c"
     if [[ -f "$gen/$lower.aliases" ]]; then
         sort -u "$gen/$lower.aliases" | while read -r alias; do ln -sfn "lib$lower.so" "$out/lib$alias.so"; done
     fi
