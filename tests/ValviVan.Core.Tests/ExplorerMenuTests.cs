@@ -42,5 +42,26 @@ namespace ValviVan.Core.Tests
             Assert.Equal(Path.Combine(_root, "New folder (2)"), created);
             Assert.True(Directory.Exists(created));
         }
+    
+
+        [Fact]
+        public void RegistersASendToTarget()
+        {
+            var target = new SendMenuFile("VV Target " + Guid.NewGuid().ToString("N")) { Clsid = Guid.NewGuid(), FileExtension = ".vvsendto" };
+
+            target.Register();
+            try
+            {
+                Assert.Equal(Path.Combine(KnownFolder.Get(FOLDERID.FOLDERID_SendTo).ParsingName, target.FileName), target.FilePath);
+                var listed = Assert.IsType<SendMenuFile>(SendMenuTarget.GetAll().Single(t => t.FilePath == target.FilePath));
+                Assert.Equal(target.FileNameWithoutExtension, listed.DisplayName);
+            }
+            finally
+            {
+                target.Unregister();
+            }
+
+            Assert.False(File.Exists(target.FilePath));
+        }
     }
 }

@@ -1,3 +1,4 @@
+using System.IO;
 using StandIns;
 
 namespace ValviVan.Core.Tests
@@ -8,6 +9,9 @@ namespace ValviVan.Core.Tests
         static TestHost()
         {
             StandIn.InstallAll();
+
+            // known folders (Send To, Templates...) of a profile of the test run's own
+            KnownFolders.ProfileRoot = Path.Combine(Path.GetTempPath(), "vvprofile-" + System.Diagnostics.Process.GetCurrentProcess().Id);
         }
 
         public static void Ensure()
