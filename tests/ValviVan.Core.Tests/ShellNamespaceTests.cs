@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using ValviVan.Core.WindowsShell;
@@ -40,6 +41,47 @@ namespace ValviVan.Core.Tests
             Assert.Equal(file.SIGDN_FILESYSPATH, Item.FromIDList(file.IdList).SIGDN_FILESYSPATH);
             var core = folder.CoreShellFolder;
             Assert.Equal(new[] { "sub", "a.txt" }, core.EnumObjects().Select(id => core.GetDisplayNameOf(id)));
+        }
+    
+
+        [Fact]
+        public void KnownFoldersResolveToTheirItems()
+        {
+            Assert.Equal("Desktop", KnownFolder.Desktop.Name);
+            Assert.Equal(0, Folder.Desktop.IdList.IdCount); // the namespace root
+
+            var sendTo = KnownFolder.Get(FOLDERID.FOLDERID_SendTo);
+            Assert.Equal("SendTo", sendTo.Name);
+            Assert.Equal(sendTo.ParsingName, sendTo.ToFolder().SIGDN_FILESYSPATH);
+        }
+
+        [Fact]
+        public void FolderParsesComparesAndRenamesItsChildren()
+        {
+            var folder = (Folder)Item.FromParsingName(_root);
+
+            var attributes = SFGAO.SFGAO_FOLDER | SFGAO.SFGAO_STREAM;
+            Assert.Equal(0, folder.ParseDisplayName(IntPtr.Zero, null, "a.txt", out int _, out ShellItemIdList file, ref attributes));
+            Assert.Equal(SFGAO.SFGAO_STREAM, attributes);
+            folder.ParseDisplayName("sub", out ShellItemIdList sub);
+            Assert.True(folder.CompareRelativeIdLists(sub, file) < 0); // folders first
+            Assert.True(folder.CompareRelativeIdLists(file, sub) > 0);
+            Assert.Equal(0, folder.CompareRelativeIdLists(file, file));
+
+            var renamed = folder.CoreShellFolder.SetNameOf(file, "b.txt");
+            Assert.Equal("b.txt", folder.CoreShellFolder.GetDisplayNameOf(renamed));
+            Assert.True(File.Exists(Path.Combine(_root, "b.txt")));
+        }
+
+        [Fact]
+        public void AMissingItemThrowsOrGivesNull()
+        {
+            var missing = Path.Combine(_root, "missing");
+
+            Assert.Equal(unchecked((int)0x80070002), Assert.Throws<Win32Exception>(() => Item.FromParsingName(missing)).NativeErrorCode);
+            Assert.Null(Item.FromParsingName(missing, throwOnError: false));
+            Assert.Equal(unchecked((int)0x80070002), ((Folder)Item.FromParsingName(_root)).ParseDisplayName("missing", out ShellItemIdList none, throwOnError: false));
+            Assert.Null(none);
         }
     }
 }
