@@ -37,22 +37,20 @@ namespace StandIns
             var obj = Of(self);
             var p = iid == IID_IUnknown ? obj._pointers[0] : obj._iids.IndexOf(iid) is int i && i >= 0 ? obj._pointers[i] : IntPtr.Zero;
             Marshal.WriteIntPtr(ppv, p);
-            if (p == IntPtr.Zero)
-                return E_NOINTERFACE;
-
-            obj._references++;
-            return S_OK;
+            return p == IntPtr.Zero ? E_NOINTERFACE : S_OK;
         };
 
-        private static readonly Method AddRef = self => ++Of(self)._references;
+        // AddRef and Release are native and count nothing: the memory of an object stays allocated (a
+        // stand-in makes few), and Mono's finalizer releases the objects it wrapped even while the
+        // runtime shuts down, when calling back into managed code may crash
+        [DllImport("ole32")]
+        private static extern IntPtr StandInNoRef();
 
-        // the memory of an object stays allocated when its count falls to 0: a stand-in makes few
-        private static readonly Method Release = self => --Of(self)._references;
+        private static readonly IntPtr NoRef = StandInNoRef();
 
         private readonly List<Guid> _iids = new List<Guid>();
         private readonly List<IntPtr> _pointers = new List<IntPtr>();
         private readonly List<Delegate> _methods = new List<Delegate>(); // the vtables point to them
-        private int _references = 1;
 
         public NativeComObject(object state)
         {
@@ -68,12 +66,13 @@ namespace StandIns
         /// <summary>Adds an interface: its methods after IUnknown's, in vtable order.</summary>
         public NativeComObject Add(Guid iid, params Delegate[] methods)
         {
-            var all = new List<Delegate> { QueryInterface, AddRef, Release };
-            all.AddRange(methods);
-            var vtable = Marshal.AllocHGlobal(all.Count * IntPtr.Size);
-            for (int i = 0; i < all.Count; i++)
+            var vtable = Marshal.AllocHGlobal((3 + methods.Length) * IntPtr.Size);
+            Marshal.WriteIntPtr(vtable, 0, Marshal.GetFunctionPointerForDelegate(QueryInterface));
+            Marshal.WriteIntPtr(vtable, IntPtr.Size, NoRef);
+            Marshal.WriteIntPtr(vtable, 2 * IntPtr.Size, NoRef);
+            for (int i = 0; i < methods.Length; i++)
             {
-                Marshal.WriteIntPtr(vtable, i * IntPtr.Size, Marshal.GetFunctionPointerForDelegate(all[i]));
+                Marshal.WriteIntPtr(vtable, (3 + i) * IntPtr.Size, Marshal.GetFunctionPointerForDelegate(methods[i]));
             }
             _methods.AddRange(methods);
 
@@ -94,9 +93,7 @@ namespace StandIns
         /// </summary>
         public int Give(IntPtr riid, IntPtr ppv)
         {
-            var hr = QueryInterface(_pointers[0], riid, ppv);
-            Release(_pointers[0]);
-            return hr;
+            return QueryInterface(_pointers[0], riid, ppv);
         }
 
         /// <summary>Reads an int argument that came in an integer register.</summary>

@@ -51,3 +51,16 @@ EXPORT int StandInSet(const char *name, void *fn)
     }
     return 0;
 }
+
+/* IUnknown's AddRef and Release for the stand-ins' native COM objects, which count nothing (see
+ * StandIns/NativeComObject.cs): native, so that releasing them never calls back into managed code. */
+static intptr_t standin_noref(intptr_t self)
+{
+    (void)self;
+    return 1;
+}
+
+EXPORT void *StandInNoRef(void)
+{
+    return (void *)standin_noref;
+}
