@@ -1,6 +1,6 @@
 // Stands in for ole32's CoCreateInstance (also what Mono calls for `new` of a [ComImport] class):
 // the classes that Windows itself provides and that have a stand-in here (the shell's file
-// operation, the common file open dialog) are made from their CLSID; any other class is looked up
+// operation, the common file open dialog, and those other stand-ins Register) are made from their CLSID; any other class is looked up
 // as COM looks it up in HKEY_CLASSES_ROOT, that is HKCU\Software\Classes over
 // HKLM\Software\Classes, and a .NET in-process server (InprocServer32 = mscoree.dll with its
 // Assembly, Class and CodeBase values, what the runtime's shim reads) is loaded and instantiated.
@@ -26,6 +26,15 @@ namespace StandIns
             { new Guid("DC1C5A9C-E88A-4DDE-A5A1-60F82A20AEF7"), ComdlgFileOpenDialog.Create }, // CLSID_FileOpenDialog
         };
 
+        /// <summary>Serves a class: <paramref name="create"/> takes the REFIID and the out pointer and returns an HRESULT.</summary>
+        public static void Register(Guid clsid, Func<IntPtr, IntPtr, int> create)
+        {
+            lock (_classes)
+            {
+                _classes[clsid] = create;
+            }
+        }
+
         [UnmanagedFunctionPointer(CallingConvention.Winapi)]
         private delegate int CoCreateInstanceFn(IntPtr rclsid, IntPtr pUnkOuter, int dwClsContext, IntPtr riid, IntPtr ppv);
 
@@ -36,7 +45,12 @@ namespace StandIns
                 return CLASS_E_NOAGGREGATION;
 
             var clsid = Marshal.PtrToStructure<Guid>(rclsid);
-            if (_classes.TryGetValue(clsid, out var create))
+            Func<IntPtr, IntPtr, int> create;
+            lock (_classes)
+            {
+                _classes.TryGetValue(clsid, out create);
+            }
+            if (create != null)
                 return create(riid, ppv);
 
             var type = RegisteredNetClass(clsid);

@@ -1,6 +1,6 @@
-// Stands in for shell32's SHCreateItemFromParsingName and the shell items it gives for paths of the
-// file system (IShellItem: parent, display names, attributes, compare), each a native COM object
-// over a Linux path. The file operation and file dialog stand-ins read any shell item's path
+// Stands in for the shell items that the shell's file operation and file dialog give back for paths
+// of the file system (IShellItem: parent, display names, attributes, compare), each a native COM
+// object over a Linux path. The file operation and file dialog stand-ins read any shell item's path
 // through its own IShellItem::GetDisplayName, so they also take items made elsewhere.
 using System;
 using System.IO;
@@ -8,7 +8,6 @@ using System.Runtime.InteropServices;
 
 namespace StandIns
 {
-    [StandInFor("shell32")]
     public static class Shell32FileSystemItem
     {
         public static readonly Guid IID_IShellItem = new Guid("43826d1e-e718-42ee-bc55-a1e261c37bfe");
@@ -20,18 +19,6 @@ namespace StandIns
         private const int SIGDN_URL = unchecked((int)0x80068000);
         private const int SFGAO_CANCOPY = 0x1, SFGAO_CANMOVE = 0x2, SFGAO_CANRENAME = 0x10, SFGAO_CANDELETE = 0x20, SFGAO_STREAM = 0x00400000;
         private const int SFGAO_FILESYSANCESTOR = 0x10000000, SFGAO_FOLDER = 0x20000000, SFGAO_FILESYSTEM = 0x40000000;
-
-        [UnmanagedFunctionPointer(CallingConvention.Winapi, CharSet = CharSet.Unicode)]
-        private delegate int SHCreateItemFromParsingNameFn([MarshalAs(UnmanagedType.LPWStr)] string path, IntPtr pbc, IntPtr riid, IntPtr ppv);
-
-        private static readonly SHCreateItemFromParsingNameFn SHCreateItemFromParsingName = (path, pbc, riid, ppv) =>
-        {
-            Marshal.WriteIntPtr(ppv, IntPtr.Zero);
-            if (string.IsNullOrEmpty(path) || !Path.IsPathRooted(path) || !(File.Exists(path) || Directory.Exists(path)))
-                return HRESULT_FILE_NOT_FOUND;
-
-            return Create(path).Give(riid, ppv);
-        };
 
         /// <summary>Makes the shell item of a file system path.</summary>
         internal static NativeComObject Create(string path) => new NativeComObject(Path.GetFullPath(path)).Add(IID_IShellItem,
