@@ -50,5 +50,10 @@ namespace Example
         {
             FileSystemPath = path;
         }
+
+        // Explorer's details view opens sorted by name (column 0), the name shown when it is narrow.
+        protected override int GetDefaultSortedColumn() => 0;
+
+        protected override int GetDefaultDisplayColumn() => 0;
     }
 }

@@ -14,7 +14,7 @@ using StandIns;
 
 namespace Explorer
 {
-    public sealed class ExplorerClient : IDisposable
+    public sealed partial class ExplorerClient : IDisposable
     {
         public const int S_OK = 0;
         public const int S_FALSE = 1;

@@ -21,6 +21,11 @@ namespace Explorer
             ["attrs"] = (Attrs, "attrs PATH     the item's attributes (SFGAO)"),
             ["cat"] = (Cat, "cat PATH       the item's content"),
             ["props"] = (Props, "props PATH     the item's properties and their values"),
+            ["get"] = (Get, "get PATH KEY   a property's value; KEY is {fmtid} pid"),
+            ["set"] = (Set, "set PATH KEY VALUE  sets a property; VALUE is type:value (str:Hello, i4:5, ...)"),
+            ["cols"] = (Cols, "cols [PATH]    a folder's columns (default states, sort and display) and its items' values"),
+            ["icon"] = (Icon, "icon PATH      the item's icon location"),
+            ["thumb"] = (Thumb, "thumb PATH [SIZE]  the item's thumbnail location (SIZE pixels, default 96)"),
             ["help"] = ((c, a) => Help(), "help           this list"),
             ["quit"] = ((c, a) => { }, "quit           leave"),
         };
@@ -74,7 +79,7 @@ namespace Explorer
                     {
                         command.Run(client, argument);
                     }
-                    catch (IOException ex)
+                    catch (Exception ex) when (ex is IOException || ex is FormatException)
                     {
                         Console.WriteLine(ex.Message);
                     }
@@ -148,24 +153,81 @@ namespace Explorer
         private static void Props(ExplorerClient client, string path)
         {
             var pidl = client.Parse(path);
-            var cookie = client.NewCookie();
-            client.Request("Command", cookie, ExplorerClient.CommandPropertyStoreInit, pidl, 0);
+            var cookie = client.OpenPropertyStore(pidl);
             try
             {
-                for (var index = 0; ; index++)
+                foreach (var key in client.PropertyKeys(cookie, pidl))
                 {
-                    var key = client.Request("ItemGetProperty", cookie, pidl, index);
-                    if (ExplorerClient.HResult(key) != ExplorerClient.S_OK)
-                        break;
-
-                    var value = client.Request("ItemGetPropertyValue", cookie, pidl, key[1], key[2]);
-                    Console.WriteLine(key[1] + " " + key[2].PadRight(4) + " " + (ExplorerClient.HResult(value) < 0 ? value[0] : Codec.Unstr(value[1])));
+                    Console.WriteLine(key.PadRight(44) + " " + Show(client.PropertyValue(pidl, key, cookie)));
                 }
             }
             finally
             {
                 client.Request("Command", cookie, ExplorerClient.CommandDispose, Codec.Null, 0);
             }
+        }
+
+        // "PATH {fmtid} pid [REST]": the path, the key and what follows
+        private static (string Path, string Key, string Value) PathAndKey(string argument)
+        {
+            var parts = argument.Split(new[] { ' ' }, 4, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length < 3)
+                throw new IOException("Expected PATH {fmtid} pid.");
+
+            return (parts[0], parts[1] + " " + parts[2], parts.Length > 3 ? parts[3] : null);
+        }
+
+        private static void Get(ExplorerClient client, string argument)
+        {
+            var (path, key, _) = PathAndKey(argument);
+            Console.WriteLine(Show(client.PropertyValue(client.Parse(path), key)));
+        }
+
+        private static void Set(ExplorerClient client, string argument)
+        {
+            var (path, key, value) = PathAndKey(argument);
+            var pidl = client.Parse(path);
+            client.SetProperty(pidl, key, Codec.Value(Codec.Unvalue(value ?? throw new IOException("Expected a value."))));
+            Console.WriteLine(Show(client.PropertyValue(pidl, key)));
+        }
+
+        // a value token type:value with its value decoded
+        private static string Show(string token)
+        {
+            var colon = token.IndexOf(':');
+            return token.Substring(0, colon + 1) + Codec.Unstr(token.Substring(colon + 1));
+        }
+
+        private const int SHCOLSTATE_ONBYDEFAULT = 0x10;
+
+        // the details view: the folder's columns, then each item's value in each column
+        private static void Cols(ExplorerClient client, string path)
+        {
+            var folder = client.Parse(path);
+            var columns = client.Columns(folder);
+            var defaults = client.DefaultColumn(folder);
+            for (var index = 0; index < columns.Count; index++)
+            {
+                var marks = ((columns[index].State & SHCOLSTATE_ONBYDEFAULT) != 0 ? " on" : "") + (defaults?.Sort == index ? " sort" : "") + (defaults?.Display == index ? " display" : "");
+                Console.WriteLine(index + " " + columns[index].Key.PadRight(44) + " 0x" + columns[index].State.ToString("X") + marks);
+            }
+            foreach (var child in client.List(folder))
+            {
+                Console.WriteLine(string.Join(" | ", columns.Select(column => Show(client.PropertyValue(child, column.Key)))));
+            }
+        }
+
+        private static void Icon(ExplorerClient client, string path)
+        {
+            var icon = client.IconLocation(client.Parse(path));
+            Console.WriteLine(icon == null ? "(none: the default icon of its type)" : icon.Value.Path + "," + icon.Value.Index + " GILOUT 0x" + icon.Value.Flags.ToString("X"));
+        }
+
+        private static void Thumb(ExplorerClient client, string argument)
+        {
+            var parts = argument.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            var image = client.ImageLocation(client.Parse(parts.Length > 0 ? parts[0] : null), parts.Length > 1 ? int.Parse(parts[1]) : 96);
+            Console.WriteLine(image.Path + " IEIFLAG 0x" + image.Flags.ToString("X") + " priority " + image.Priority);
         }
     }
 }
