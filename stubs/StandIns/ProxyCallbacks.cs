@@ -233,7 +233,7 @@ namespace StandIns
             if (value is ProxyDictionary.Reference reference)
                 return Plain(reference.Read());
 
-            if (value is object[] array)
+            if (value is object[] array && array.GetType() == typeof(object[]))
                 return array.Select(Plain).ToArray();
 
             return value;
@@ -353,7 +353,7 @@ namespace StandIns
                     return new ProxyDictionary.Reference(dictionary.CreateInterface());
                 }
 
-                if (value is object[] array)
+                if (value is object[] array && array.GetType() == typeof(object[])) // not a string[]
                     return array.Select(ToStore).ToArray();
 
                 return value;

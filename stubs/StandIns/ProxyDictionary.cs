@@ -143,8 +143,9 @@ namespace StandIns
             if (value == null || value is string || value is byte[] || value.GetType().IsPrimitive || value is DateTime || value is Guid || value is decimal)
                 return value;
 
+            // a typed array (keys as string[]) stays as it is, as a SAFEARRAY of its element type comes back
             if (value is Array array)
-                return array.Cast<object>().Select(FromObject).ToArray();
+                return array.GetType() == typeof(object[]) ? array.Cast<object>().Select(FromObject).ToArray() : value;
 
             var unknown = Marshal.GetIUnknownForObject(value);
             try
@@ -171,13 +172,14 @@ namespace StandIns
             Marshal.GetNativeVariantForObject(ToObject(value), variant);
         }
 
-        // inside arrays, stores go as the runtime's wrapper of their interface pointer
+        // inside arrays, stores go as the runtime's wrapper of their interface pointer; a typed array (the
+        // keys, a string[]) keeps its type: `is object[]` would also match it, by array covariance
         private static object ToObject(object value)
         {
             if (value is Reference reference)
                 return Marshal.GetObjectForIUnknown(reference.Pointer);
 
-            if (value is object[] array)
+            if (value is object[] array && array.GetType() == typeof(object[]))
                 return array.Select(ToObject).ToArray();
 
             return value;
