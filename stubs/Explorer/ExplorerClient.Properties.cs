@@ -1,10 +1,13 @@
 // What Explorer sends for an item's properties (its property store: frozen at init, read by index, values
 // read, checked for writing, set and committed), a folder's columns (keys, default states, default sort and
-// display columns) and an item's icon and thumbnail locations (IExtractIcon, IExtractImage).
+// display columns, a custom column's details, the view's columns handed to the folder to manage) and an
+// item's icon and thumbnail locations (IExtractIcon, IExtractImage); properties applied to an item (read,
+// then written, as a file operation's ApplyPropertiesToItem does).
 // A property key is written "{fmtid} pid", a value type:value (Codec.cs).
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using StandIns;
 
 namespace Explorer
@@ -13,6 +16,10 @@ namespace Explorer
     {
         // IcpServerCommand
         public const int CommandPropertyStoreCommit = 4, CommandPropertyStoreGetCount = 5, CommandGetDefaultColumn = 11;
+        // IcpServerDictionaryCommand
+        public const int CommandManageColumns = 24, CommandGetCustomColumnDetailsOf = 26, CommandApplyPropertiesToItemGet = 41, CommandApplyPropertiesToItemSet = 42;
+        // ManageColumnsEventType.ViewCreated; CM_STATE_VISIBLE
+        public const int ManageColumnsViewCreated = 1, CM_STATE_VISIBLE = 1;
         // GILIN
         public const int GIL_FORSHELL = 0x2;
         // IEIFLAG
@@ -101,6 +108,37 @@ namespace Explorer
             var reply = Check(Request("ImageGetLocation", pidl, size, size, 32, flags), "ImageGetLocation");
             return (Codec.Unstr(reply[2]), (int)Codec.Int(reply[1]), (int)Codec.Int(reply[3]));
         }
+
+        /// <summary>The details of a column the property system doesn't describe: Name, Flags (PROPDESC_VIEW_FLAGS), DefaultWidth.</summary>
+        public List<KeyValuePair<string, object>> CustomColumnDetails(string folder, string key) =>
+            StoreRequest(CommandGetCustomColumnDetailsOf, folder, new Dictionary<string, object> { ["Key"] = key });
+
+        /// <summary>
+        /// A new view of the folder hands its columns (Key, State) to the folder: the columns the folder changed
+        /// (and Reset when the view is to take exactly those), empty when it changed none.
+        /// </summary>
+        public List<KeyValuePair<string, object>> ManageColumns(string folder, IEnumerable<(string Key, int State)> columns)
+        {
+            var list = new List<object>();
+            foreach (var (key, state) in columns)
+            {
+                list.Add(new Dictionary<string, object> { ["Key"] = key, ["State"] = state });
+            }
+            var reply = Request("DictionaryCommand", CommandManageColumns, folder, Codec.Dictionary(new Dictionary<string, object> { ["Type"] = ManageColumnsViewCreated, ["Columns"] = list.ToArray() }));
+            // a failure (E_NOTIMPL when no handler changed anything) leaves the view's columns as they are
+            return HResult(reply) == S_OK ? Codec.Undictionary(reply[1]) : new List<KeyValuePair<string, object>>();
+        }
+
+        /// <summary>Properties applied to an item (a file operation's ApplyPropertiesToItem), first read: the current values of the keys ("{fmtid} pid").</summary>
+        public List<KeyValuePair<string, object>> ApplyPropertiesGet(string pidl, IEnumerable<string> keys) =>
+            StoreRequest(CommandApplyPropertiesToItemGet, pidl, keys.ToDictionary(key => key, key => (object)null));
+
+        /// <summary>Then set: the folder's reply (the item's new id list as Pidl when it changed, FileSystemPath).</summary>
+        public List<KeyValuePair<string, object>> ApplyPropertiesSet(string pidl, IDictionary<string, object> values) =>
+            StoreRequest(CommandApplyPropertiesToItemSet, pidl, values);
+
+        private List<KeyValuePair<string, object>> StoreRequest(int command, string pidl, IEnumerable<KeyValuePair<string, object>> input) =>
+            Codec.Undictionary(Check(Request("DictionaryCommand", command, pidl, Codec.Dictionary(input)), "DictionaryCommand " + command)[1]);
 
         private static string[] Check(string[] reply, string request) => HResult(reply) < 0 ? throw new IOException(request + " failed: " + reply[0]) : reply;
     }

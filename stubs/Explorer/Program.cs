@@ -24,6 +24,9 @@ namespace Explorer
             ["get"] = (Get, "get PATH KEY   a property's value; KEY is {fmtid} pid"),
             ["set"] = (Set, "set PATH KEY VALUE  sets a property; VALUE is type:value (str:Hello, i4:5, ...)"),
             ["cols"] = (Cols, "cols [PATH]    a folder's columns (default states, sort and display) and its items' values"),
+            ["coldetails"] = (ColDetails, "coldetails PATH KEY  a custom column's details in the folder PATH (/ for the root)"),
+            ["managecols"] = (ManageCols, "managecols [PATH]  a new view hands its visible columns to the folder: what the folder changed"),
+            ["apply"] = (Apply, "apply PATH KEY VALUE  applies a property value to the item (read, then set)"),
             ["icon"] = (Icon, "icon PATH      the item's icon location"),
             ["thumb"] = (Thumb, "thumb PATH [SIZE]  the item's thumbnail location (SIZE pixels, default 96)"),
             ["help"] = ((c, a) => Help(), "help           this list"),
@@ -215,6 +218,42 @@ namespace Explorer
             {
                 Console.WriteLine(string.Join(" | ", columns.Select(column => Show(client.PropertyValue(child, column.Key)))));
             }
+        }
+
+        private static void Print(IEnumerable<KeyValuePair<string, object>> store)
+        {
+            foreach (var entry in store)
+            {
+                Console.WriteLine("  " + entry.Key + " = " + Show(Codec.Value(entry.Value)));
+            }
+        }
+
+        private static void ColDetails(ExplorerClient client, string argument)
+        {
+            var (path, key, _) = PathAndKey(argument);
+            Print(client.CustomColumnDetails(client.Parse(path), key));
+        }
+
+        private static void ManageCols(ExplorerClient client, string path)
+        {
+            var folder = client.Parse(path);
+            var visible = client.Columns(folder).Where(c => (c.State & SHCOLSTATE_ONBYDEFAULT) != 0).Select(c => (c.Key, ExplorerClient.CM_STATE_VISIBLE));
+            var changed = client.ManageColumns(folder, visible);
+            if (changed.Count == 0)
+            {
+                Console.WriteLine("(the folder changed no column)");
+            }
+            Print(changed);
+        }
+
+        private static void Apply(ExplorerClient client, string argument)
+        {
+            var (path, key, value) = PathAndKey(argument);
+            var pidl = client.Parse(path);
+            Console.WriteLine("before:");
+            Print(client.ApplyPropertiesGet(pidl, new[] { key }));
+            Console.WriteLine("after:");
+            Print(client.ApplyPropertiesSet(pidl, new Dictionary<string, object> { [key] = Codec.Unvalue(value ?? throw new IOException("Expected a value.")) }));
         }
 
         private static void Icon(ExplorerClient client, string path)

@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Explorer;
+using ValviVan.Core.WindowsShell;
 using Xunit;
+using PKey = ValviVan.Core.WindowsPropertySystem.System;
 
 namespace ValviVan.Core.Tests
 {
@@ -96,6 +99,43 @@ namespace ValviVan.Core.Tests
         }
 
         [Fact]
+        public void CustomColumnDetailsComeFromTheFolderElseTheKey()
+        {
+            Assert.Equal(new object[] { "Title!", 0, 30 }, _explorer.CustomColumnDetails(_explorer.Root, Title).Select(kv => kv.Value));
+            Assert.Equal(Size, _explorer.CustomColumnDetails(_explorer.Root, Size).Single(kv => kv.Key == "Name").Value);
+            Assert.True(ExplorerClient.HResult(_explorer.Request("DictionaryCommand", ExplorerClient.CommandGetCustomColumnDetailsOf, _explorer.Root, "Key=str:nokey")) < 0);
+        }
+
+        [Fact]
+        public void ManagedColumnsComeBackChangedOrResetOnlyWhenTheFolderChangedThem()
+        {
+            var visible = new[] { (ItemNameDisplay, ExplorerClient.CM_STATE_VISIBLE), (ItemType, ExplorerClient.CM_STATE_VISIBLE) };
+            var reply = _explorer.ManageColumns(_explorer.Root, visible).ToDictionary(kv => kv.Key, kv => kv.Value);
+            // the folder added Size and narrowed the name: a reset, with every column of the view
+            Assert.Equal(true, reply["Reset"]);
+            var columns = ((object[])reply["Columns"]).Cast<List<KeyValuePair<string, object>>>().Select(c => c.ToDictionary(kv => kv.Key, kv => kv.Value)).ToList();
+            Assert.Equal(new[] { ItemNameDisplay, ItemType, Size }, columns.Select(c => c["Key"]));
+            Assert.Equal(10, columns[0]["Width"]);
+            Assert.Equal(ExplorerClient.CM_STATE_VISIBLE, columns[2]["State"]);
+
+            Assert.Empty(_explorer.ManageColumns(_explorer.Parse("sub"), visible));
+        }
+
+        [Fact]
+        public void PropertiesAppliedToAnItemAreReadThenSetByItsFolder()
+        {
+            var file = _explorer.Parse("a.txt");
+            var before = _explorer.ApplyPropertiesGet(file, new[] { Size, Title });
+            Assert.Equal(new object[] { 11L, null, Path.Combine(_directory, "a.txt") }, before.Select(kv => kv.Value));
+
+            _explorer.ApplyPropertiesSet(file, new Dictionary<string, object> { [Title] = "Greeting" });
+            Assert.Equal("str:Greeting", _explorer.PropertyValue(file, Title));
+            // a folder that doesn't handle the operation refuses it
+            File.WriteAllText(Path.Combine(_directory, "sub", "b.txt"), "b");
+            Assert.Equal(E_NOTIMPL, ExplorerClient.HResult(_explorer.Request("DictionaryCommand", ExplorerClient.CommandApplyPropertiesToItemSet, _explorer.Parse("sub/b.txt"), Title.Replace(" ", "%20") + "=str:x")));
+        }
+
+        [Fact]
         public void IconAndThumbnailLocations()
         {
             Assert.Equal(("shell32.dll", 4, 0), _explorer.IconLocation(_explorer.Parse("sub")));
@@ -130,7 +170,36 @@ namespace ValviVan.Core.Tests
 
         private sealed class DirectoryRootFolder : RootShellFolder
         {
-            public DirectoryRootFolder(ShellItemIdList idList, string path) : base(idList) => FileSystemPath = path;
+            public DirectoryRootFolder(ShellItemIdList idList, string path) : base(idList)
+            {
+                FileSystemPath = path;
+                GetDynamicColumnDetails += (sender, e) =>
+                {
+                    if (e.PropertyKey == PKey.Title)
+                    {
+                        e.Name = "Title!";
+                        e.DefaultWidth = 30;
+                    }
+                };
+            }
+
+            protected override void OnManageColumnsEvent(object sender, ManageColumnsEventArgs e)
+            {
+                e.GetColumn(PKey.ItemNameDisplay).Width = 10;
+                e.SetVisibleColumn(new ShellColumn(PKey.Size) { State = CM_STATE.CM_STATE_VISIBLE });
+            }
+
+            protected override void OnOperate(ShellOperationEventArgs e)
+            {
+                if (e.Operation == ShellOperation.SetProperties)
+                {
+                    foreach (var value in e.PropertyValues)
+                    {
+                        e.Item.SetPropertyValue(value.Key, value.Value);
+                    }
+                    e.HResult = 0;
+                }
+            }
 
             protected override int GetDefaultSortedColumn() => 2;
 

@@ -736,9 +736,13 @@ namespace ValviVan.Core.Ipc
             DFM_MERGECONTEXTMENU_BOTTOM = 26,
         }
 
+        /// <summary>
+        /// Same values as ManageColumnsEventType, which this is cast to.
+        /// </summary>
         public enum MANAGE_COLUMNS_EVENT_TYPE
         {
             MCET_Min = 0,
+            MCET_ViewCreated = 1,
         }
 
         public enum GET_FOLDER_SETTINGS_EVENT_TYPE
