@@ -36,7 +36,7 @@ namespace StandIns
         private const uint IO_REPARSE_TAG_SYMLINK = 0xA000000C;
         private const long EpochFileTime = 116444736000000000; // 1970-01-01 as a FILETIME
         // FILE_INFO_BY_HANDLE_CLASS
-        private const int FileBasicInfo = 0, FileStandardInfo = 1, FileAttributeTagInfo = 9, FileStorageInfo = 16, FileIdInfo = 18, FileIdExtdDirectoryInfo = 19;
+        private const int FileBasicInfo = 0, FileStandardInfo = 1, FileRenameInfo = 3, FileAttributeTagInfo = 9, FileStorageInfo = 16, FileIdInfo = 18, FileIdExtdDirectoryInfo = 19;
         // FILE_ACTION
         private const int ADDED = 1, REMOVED = 2, MODIFIED = 3, RENAMED_OLD = 4, RENAMED_NEW = 5;
         // NotifyFilters
@@ -497,6 +497,7 @@ namespace StandIns
         };
 
         // FILE_BASIC_INFO: the last access and write times (0 keeps one) and the read-only attribute; Linux keeps no creation time.
+        // FILE_RENAME_INFO: a full path, or a name in the same directory; an existing other file is replaced only if asked.
         [UnmanagedFunctionPointer(CallingConvention.Winapi)]
         private delegate bool SetFileInformationByHandleFn(IntPtr file, int informationClass, IntPtr information, int bufferSize);
         private static readonly SetFileInformationByHandleFn SetFileInformationByHandle = (file, informationClass, info, bufferSize) =>
@@ -504,6 +505,8 @@ namespace StandIns
             var handle = Get(file);
             if (handle?.Path == null)
                 return Fail(ERROR_INVALID_HANDLE, false);
+            if (informationClass == FileRenameInfo)
+                return Rename(handle, info, bufferSize);
             if (informationClass != FileBasicInfo || bufferSize < 36)
                 return Fail(ERROR_INVALID_PARAMETER, false);
             if (!TryStat(handle.Path, true, out var stat))
@@ -528,6 +531,24 @@ namespace StandIns
             }
             return true;
         };
+
+        private static bool Rename(Handle handle, IntPtr info, int bufferSize)
+        {
+            var length = bufferSize < 20 ? -1 : Marshal.ReadInt32(info + 16);
+            if (length <= 0 || length % 2 != 0 || 20 + length > bufferSize || Marshal.ReadIntPtr(info + 8) != IntPtr.Zero)
+                return Fail(ERROR_INVALID_PARAMETER, false);
+            var name = Marshal.PtrToStringUni(info + 20, length / 2);
+            var target = name.IndexOf('\\') < 0 && name.IndexOf('/') < 0 ? Path.Combine(Path.GetDirectoryName(handle.Path) ?? "/", name) : Paths.ToLinux(name);
+            if (!TryStat(handle.Path, false, out var source))
+                return Fail(ERROR_FILE_NOT_FOUND, false);
+            if (TryStat(target, false, out var existing) && existing.st_ino != source.st_ino && Marshal.ReadByte(info) == 0)
+                return Fail(ERROR_ALREADY_EXISTS, false);
+            if (Syscall.rename(handle.Path, target) != 0)
+                return Fail(Stdlib.GetLastError() == Errno.ENOENT ? ERROR_PATH_NOT_FOUND : ERROR_ACCESS_DENIED, false);
+            _pathsByInode[source.st_ino] = target;
+            handle.Path = target;
+            return true;
+        }
 
         // FILE_ID_EXTD_DIR_INFO records, 8-byte aligned, as many as fit; ERROR_NO_MORE_FILES once all were given.
         private static bool ListDirectory(Handle handle, IntPtr buffer, int size)

@@ -311,8 +311,9 @@ namespace ValviVan.Core.Tests
                 Directory.CreateDirectory(Path.Combine(left, "before"));
                 mps.Start();
                 Assert.True(WaitFor(() => Directory.Exists(Path.Combine(right, "before"))));
-                Directory.CreateDirectory(Path.Combine(right, "after"));
-                Assert.True(WaitFor(() => Directory.Exists(Path.Combine(left, "after"))));
+                File.WriteAllText(Path.Combine(right, "after.txt"), "after");
+                Assert.True(WaitFor(() => File.Exists(Path.Combine(left, "after.txt")) && new FileInfo(Path.Combine(left, "after.txt")).Length == 5));
+                Assert.Equal("after", File.ReadAllText(Path.Combine(left, "after.txt")));
                 Assert.True(mps.Stop(10000));
             }
         }
@@ -334,17 +335,19 @@ namespace ValviVan.Core.Tests
             }
         }
 
-        // J17: a file's content is moved (downloaded from one folder, uploaded into the other).
-        [Fact(Skip = "ContentMover.UploadDestination asks IpcServer.Default (the product's native proxy) for the file's on-demand state: needs the native proxy stand-in")]
+        // J17: a file's content is moved (downloaded from one folder, uploaded into the other), in several copy blocks.
+        [Fact]
         public void MovesFileContentBetweenFolders()
         {
             TestHost.Ensure();
             using (var mps = NewSynchronizer(out var left, out var right))
             {
                 mps.Start();
-                File.WriteAllText(Path.Combine(left, "a.txt"), "content");
-                Assert.True(WaitFor(() => File.Exists(Path.Combine(right, "a.txt")) && new FileInfo(Path.Combine(right, "a.txt")).Length == 7));
-                Assert.Equal("content", File.ReadAllText(Path.Combine(right, "a.txt")));
+                var content = Enumerable.Range(0, 200000).Select(i => (byte)(i * 7 / 3)).ToArray();
+                File.WriteAllBytes(Path.Combine(left, "a.bin"), content);
+                var copy = Path.Combine(right, "a.bin");
+                Assert.True(WaitFor(() => File.Exists(copy) && new FileInfo(copy).Length == content.Length));
+                Assert.Equal(content, File.ReadAllBytes(copy));
                 Assert.True(mps.Stop(10000));
             }
         }
