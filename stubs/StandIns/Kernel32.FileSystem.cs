@@ -1,7 +1,7 @@
 // Stands in for kernel32's file system exports that the synchronization's local folder end point
 // (FileSystemEntry, FileSystemVolume, LocalFileSystemWatcher) calls: handles opened by path or by
 // file id, file information by handle (basic, standard, attribute tag, storage, id, directory
-// listing), final path, attributes, volumes, and directory change reads completed through
+// listing; set: basic, rename), final path, attributes, volumes, and directory change reads completed through
 // BindIoCompletionCallback. The work is done on the Linux file system: paths as the library passes
 // them ("\\?\" prefix, backslashes) are turned into Linux paths here, a volume is a mounted device
 // (its GUID made from the device number, its serial number the device number), a file id is the
