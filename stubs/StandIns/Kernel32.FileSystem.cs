@@ -1,7 +1,7 @@
 // Stands in for kernel32's file system exports that the synchronization's local folder end point
 // (FileSystemEntry, FileSystemVolume, LocalFileSystemWatcher) calls: handles opened by path or by
 // file id, file information by handle (basic, standard, attribute tag, storage, id, directory
-// listing), final path, attributes, volumes, and directory change reads completed through
+// listing; set: basic, rename), final path, attributes, volumes, and directory change reads completed through
 // BindIoCompletionCallback. The work is done on the Linux file system: paths as the library passes
 // them ("\\?\" prefix, backslashes) are turned into Linux paths here, a volume is a mounted device
 // (its GUID made from the device number, its serial number the device number), a file id is the
@@ -503,6 +503,7 @@ namespace StandIns
         };
 
         // FILE_BASIC_INFO: the last access and write times (0 keeps one) and the read-only attribute; Linux keeps no creation time.
+        // FILE_RENAME_INFO: a full path, or a name in the same directory; an existing other file is replaced only if asked.
         [UnmanagedFunctionPointer(CallingConvention.Winapi)]
         private delegate bool SetFileInformationByHandleFn(IntPtr file, int informationClass, IntPtr information, int bufferSize);
         private static readonly SetFileInformationByHandleFn SetFileInformationByHandle = (file, informationClass, info, bufferSize) =>

@@ -257,6 +257,19 @@ namespace ValviVan.Core.Tests
                 Assert.True(ep.HasEntryChanged(dir, newerDir));
             }
         }
+        // J18: a sync root registration names its provider from the proxy's display name (the default) or its own, with the user's SID.
+        [Theory(Skip = "The registration's constructor reads WindowsIdentity.GetCurrent().User, which Mono does not implement (NotImplementedException): no Windows export to stand in")]
+        [InlineData(null, true, "ValviVan Example!{0}")]
+        [InlineData(@"Acme\Drive", true, "Acme.Drive!{0}")]
+        [InlineData("Acme {USERSID} Drive", true, "Acme {0} Drive")]
+        [InlineData("Acme", false, "Acme")]
+        public void RegistrationNamesItsProvider(string providerName, bool addSid, string expected)
+        {
+            TestHost.Ensure();
+            var registration = new OnDemandLocalFileSystemRegistration { ProviderName = providerName, AddUserSidToProviderName = addSid };
+            Assert.Equal(string.Format(expected, registration.UserSid), registration.FinalProviderName);
+        }
+
         // J16: the local folder end point sees a file created on disk through its watcher.
         [Fact]
         public void LocalFileSystemReportsAFileCreatedOnDisk()
@@ -311,8 +324,9 @@ namespace ValviVan.Core.Tests
                 Directory.CreateDirectory(Path.Combine(left, "before"));
                 mps.Start();
                 Assert.True(WaitFor(() => Directory.Exists(Path.Combine(right, "before"))));
-                Directory.CreateDirectory(Path.Combine(right, "after"));
-                Assert.True(WaitFor(() => Directory.Exists(Path.Combine(left, "after"))));
+                File.WriteAllText(Path.Combine(right, "after.txt"), "after");
+                Assert.True(WaitFor(() => File.Exists(Path.Combine(left, "after.txt")) && new FileInfo(Path.Combine(left, "after.txt")).Length == 5));
+                Assert.Equal("after", File.ReadAllText(Path.Combine(left, "after.txt")));
                 Assert.True(mps.Stop(10000));
             }
         }
@@ -334,17 +348,19 @@ namespace ValviVan.Core.Tests
             }
         }
 
-        // J17: a file's content is moved (downloaded from one folder, uploaded into the other).
-        [Fact(Skip = "ContentMover.UploadDestination asks IpcServer.Default (the product's native proxy) for the file's on-demand state: needs the native proxy stand-in")]
+        // J17: a file's content is moved (downloaded from one folder, uploaded into the other), in several copy blocks.
+        [Fact]
         public void MovesFileContentBetweenFolders()
         {
             TestHost.Ensure();
             using (var mps = NewSynchronizer(out var left, out var right))
             {
                 mps.Start();
-                File.WriteAllText(Path.Combine(left, "a.txt"), "content");
-                Assert.True(WaitFor(() => File.Exists(Path.Combine(right, "a.txt")) && new FileInfo(Path.Combine(right, "a.txt")).Length == 7));
-                Assert.Equal("content", File.ReadAllText(Path.Combine(right, "a.txt")));
+                var content = Enumerable.Range(0, 200000).Select(i => (byte)(i * 7 / 3)).ToArray();
+                File.WriteAllBytes(Path.Combine(left, "a.bin"), content);
+                var copy = Path.Combine(right, "a.bin");
+                Assert.True(WaitFor(() => File.Exists(copy) && new FileInfo(copy).Length == content.Length));
+                Assert.Equal(content, File.ReadAllBytes(copy));
                 Assert.True(mps.Stop(10000));
             }
         }
