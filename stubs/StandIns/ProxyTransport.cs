@@ -21,6 +21,10 @@
 // Requests of the proxy itself:
 //   hello PID [CONTEXT]            the client's process id and shell context cookie, for IPC_CALL_INFO
 //                                   -> HR SERVERPID
+//                                   then the proxy checks its licence for the client: no licence data is
+//                                   ever valid, so it calls Licensing(FALSE, {LicenseDataIsValid=false,
+//                                   ClientProcessId=PID}) and, unless a handler cancelled (S_FALSE), tells
+//                                   the client: "! licensing LicenseDataIsValid=bool:0"
 //   info                            the proxy's runtime values -> HR STORE
 // Requests of the callback table (IpcServer.cs), with their reply values:
 //   Licensing HASEXPIRED STORE                               -> HR
@@ -295,42 +299,55 @@ namespace StandIns
                         case "hello":
                             ProcessId = (int)Codec.Int(request[1]);
                             ContextCookie = request.Length > 2 ? Codec.Int(request[2]) : 0;
-                            return Codec.Hr(Proxy.S_OK) + " " + Process.GetCurrentProcess().Id;
+                            return Codec.Hr(Proxy.S_OK) + " " + Process.GetCurrentProcess().Id + CheckLicence();
 
                         case "info":
                             return Codec.Hr(Proxy.S_OK) + " " + Codec.Dictionary(Proxy.All());
                     }
 
-                    var index = Array.IndexOf(Callbacks.Names, request[0]);
-                    if (index < 0)
-                        return Codec.Hr(Proxy.E_INVALIDARG) + " " + Codec.Str("unknown request " + request[0]);
-
-                    IntPtr callback;
-                    lock (_lock)
-                    {
-                        if (_callbacks == null || index >= _callbacks.Length)
-                            return Codec.Hr(RPC_E_SERVER_UNAVAILABLE);
-
-                        callback = _callbacks[index];
-                        Interlocked.Increment(ref _callsInProgress);
-                    }
-
-                    Interlocked.Increment(ref _calls);
-                    var call = CallInfo();
-                    try
-                    {
-                        return Callbacks.Invoke(index, callback, call, request);
-                    }
-                    finally
-                    {
-                        Marshal.FreeCoTaskMem(Marshal.ReadIntPtr(call, Marshal.OffsetOf<IPC_CALL_INFO>(nameof(IPC_CALL_INFO.ClientPrincipalName)).ToInt32()));
-                        Marshal.FreeHGlobal(call);
-                        Interlocked.Decrement(ref _callsInProgress);
-                    }
+                    return Call(request);
                 }
                 catch (Exception ex) when (ex is FormatException || ex is IndexOutOfRangeException || ex is OverflowException || ex is ArgumentException)
                 {
                     return Codec.Hr(Proxy.E_INVALIDARG) + " " + Codec.Str("malformed request: " + ex.Message);
+                }
+            }
+
+            // the licence data is never valid: the server's Licensing handlers hear of it, then the client
+            private string CheckLicence()
+            {
+                var data = new Dictionary<string, object> { ["LicenseDataIsValid"] = false, ["ClientProcessId"] = ProcessId };
+                var reply = Call(new[] { "Licensing", "0", Codec.Dictionary(data) });
+                return reply == Codec.Hr(Proxy.S_OK) ? "\n! licensing LicenseDataIsValid=bool:0" : string.Empty;
+            }
+
+            private string Call(string[] request)
+            {
+                var index = Array.IndexOf(Callbacks.Names, request[0]);
+                if (index < 0)
+                    return Codec.Hr(Proxy.E_INVALIDARG) + " " + Codec.Str("unknown request " + request[0]);
+
+                IntPtr callback;
+                lock (_lock)
+                {
+                    if (_callbacks == null || index >= _callbacks.Length)
+                        return Codec.Hr(RPC_E_SERVER_UNAVAILABLE);
+
+                    callback = _callbacks[index];
+                    Interlocked.Increment(ref _callsInProgress);
+                }
+
+                Interlocked.Increment(ref _calls);
+                var call = CallInfo();
+                try
+                {
+                    return Callbacks.Invoke(index, callback, call, request);
+                }
+                finally
+                {
+                    Marshal.FreeCoTaskMem(Marshal.ReadIntPtr(call, Marshal.OffsetOf<IPC_CALL_INFO>(nameof(IPC_CALL_INFO.ClientPrincipalName)).ToInt32()));
+                    Marshal.FreeHGlobal(call);
+                    Interlocked.Decrement(ref _callsInProgress);
                 }
             }
 
