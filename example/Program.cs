@@ -45,10 +45,19 @@ namespace Example
     /// <summary>The root folder: the library lists and opens the items of its FileSystemPath.</summary>
     public class DirectoryRootFolder : RootShellFolder
     {
+        private static readonly Guid _informationBarId = new Guid("6C2B3E0A-52D4-4A51-9C55-2F0C1D8E7B31");
+
         public DirectoryRootFolder(ShellItemIdList idList, string path)
             : base(idList)
         {
             FileSystemPath = path;
         }
+
+        // an information bar over the folder's view, whose menu tells where the files are
+        protected override InformationBar GetInformationBar() => new InformationBar { Guid = _informationBarId, Message = "These files are served from " + FileSystemPath + "." };
+
+        protected override void CreateInformationBarMenu(InformationBar bar, ShellMenu menu) => menu.Items.Add(new ShellMenuItem(menu, "&Show the directory"));
+
+        protected override void HandleInformationBarMenu(InformationBar bar, IntPtr hwndOwner, int id) => Console.WriteLine("Information bar: '" + FileSystemPath + "' holds " + Directory.GetFileSystemEntries(FileSystemPath).Length + " entries.");
     }
 }

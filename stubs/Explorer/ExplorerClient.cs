@@ -22,6 +22,9 @@ namespace Explorer
         public const int EnumerationFlags = 0x20 | 0x40 | 0x80;
         // IcpServerCommand
         public const int CommandDispose = 3, CommandFolderInit = 6, CommandPropertyStoreInit = 10;
+        // IcpServerDictionaryCommand
+        public const int GetInfoBar = 16, GetInfoBarMenu = 17, HandleInfoBarMenu = 18, FileDialogEvent = 20, GetFolderSettings = 21,
+            GetUri = 25, GetFileDialogProperties = 32, Refresh = 34, QueryStatus = 39, Exec = 40;
 
         private readonly TcpClient _client;
         private readonly StreamReader _reader;
@@ -122,6 +125,14 @@ namespace Explorer
             {
                 Request("Command", cookie, CommandDispose, Codec.Null, 0);
             }
+        }
+
+        /// <summary>Sends a dictionary command for an item with its input store: the HRESULT, and the output store when it succeeded.</summary>
+        public int DictionaryCommand(int command, string pidl, IEnumerable<KeyValuePair<string, object>> input, out Dictionary<string, object> output)
+        {
+            var reply = Request("DictionaryCommand", command, pidl ?? Codec.Null, Codec.Dictionary(input ?? new Dictionary<string, object>()));
+            output = reply.Length > 1 ? Codec.Undictionary(reply[1])?.ToDictionary(kv => kv.Key, kv => kv.Value) : null;
+            return HResult(reply);
         }
 
         public string DisplayName(string pidl, int shgdnf = 0)

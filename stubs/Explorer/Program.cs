@@ -21,6 +21,14 @@ namespace Explorer
             ["attrs"] = (Attrs, "attrs PATH     the item's attributes (SFGAO)"),
             ["cat"] = (Cat, "cat PATH       the item's content"),
             ["props"] = (Props, "props PATH     the item's properties and their values"),
+            ["infobar"] = (InfoBar, "infobar [PATH]           the folder's information bar and its menu"),
+            ["infobar-choose"] = (InfoBarChoose, "infobar-choose ID [PATH] choose the information bar's menu item ID"),
+            ["settings"] = (Settings, "settings [PATH]          the folder's view settings, as its view is created"),
+            ["dialog"] = (Dialog, "dialog EVENT [PATH]      a file dialog showing the folder: the properties it wants, then the event (FileOk, FolderChanging, FolderChange, SelectionChange, ShareViolation, TypeChange, Overwrite, OnButtonOk, OnButtonCancel, OnClosed, OnOpened)"),
+            ["status"] = (Status, "status ID[,ID...] [PATH] the folder view's command status (OLECMDID, standard group)"),
+            ["exec"] = (Exec, "exec ID [PATH]           run the folder view's command (OLECMDID, standard group)"),
+            ["uri"] = (Uri, "uri [PATH]               the URI of a folder, or of a selected item"),
+            ["refresh"] = (Refresh, "refresh [PATH]           refresh the folder's view (F5)"),
             ["help"] = ((c, a) => Help(), "help           this list"),
             ["quit"] = ((c, a) => { }, "quit           leave"),
         };
@@ -103,6 +111,145 @@ namespace Explorer
                 Console.WriteLine((((attributes & SFGAO_FOLDER) != 0) ? "[dir] " : "      ") + client.DisplayName(child) + "  (" + Attributes(attributes) + ")");
             }
         }
+
+        // the first word of the argument, and the path after it
+        private static (string Word, string Path) Split(string argument)
+        {
+            var space = argument.IndexOf(' ');
+            return space < 0 ? (argument, string.Empty) : (argument.Substring(0, space), argument.Substring(space + 1).Trim());
+        }
+
+        private static void Print(int hr, Dictionary<string, object> output)
+        {
+            Console.WriteLine(Codec.Hr(hr));
+            foreach (var kv in output ?? new Dictionary<string, object>())
+            {
+                Console.WriteLine("  " + kv.Key + " = " + Codec.Value(kv.Value));
+            }
+        }
+
+        // Explorer asks the folder for its bar as it shows the view, and for the bar's menu when it is clicked
+        private static void InfoBar(ExplorerClient client, string path)
+        {
+            var pidl = client.Parse(path);
+            var hr = client.DictionaryCommand(ExplorerClient.GetInfoBar, pidl, null, out var bar);
+            if (hr != ExplorerClient.S_OK)
+            {
+                Console.WriteLine("(no information bar: " + Codec.Hr(hr) + ")");
+                return;
+            }
+
+            Console.WriteLine("[" + bar["Guid"] + "] " + bar["Message"]);
+            hr = client.DictionaryCommand(ExplorerClient.GetInfoBarMenu, pidl, bar, out var menu);
+            if (hr == ExplorerClient.S_OK)
+            {
+                foreach (var item in ((object[])menu["Items"]).Cast<List<KeyValuePair<string, object>>>().Select(i => i.ToDictionary(kv => kv.Key, kv => kv.Value)))
+                {
+                    Console.WriteLine("  " + (item.TryGetValue("Id", out var id) ? id : "-") + "  " + (item.TryGetValue("Text", out var text) ? text : "----"));
+                }
+            }
+        }
+
+        private static void InfoBarChoose(ExplorerClient client, string argument)
+        {
+            var (id, path) = Split(argument);
+            var pidl = client.Parse(path);
+            var hr = client.DictionaryCommand(ExplorerClient.GetInfoBar, pidl, null, out var bar);
+            if (hr != ExplorerClient.S_OK)
+            {
+                Console.WriteLine("(no information bar: " + Codec.Hr(hr) + ")");
+                return;
+            }
+
+            bar["Hwnd"] = 0L;
+            bar["Id"] = int.Parse(id);
+            Print(client.DictionaryCommand(ExplorerClient.HandleInfoBarMenu, pidl, bar, out var output), output);
+        }
+
+        // GFSET_VIEWCREATED, then GFSET_GETEMPTYTEXT
+        private static void Settings(ExplorerClient client, string path)
+        {
+            var pidl = client.Parse(path);
+            foreach (var type in new[] { 1, 2 })
+            {
+                Print(client.DictionaryCommand(ExplorerClient.GetFolderSettings, pidl, new Dictionary<string, object> { ["Type"] = type, ["Hwnd"] = 0L }, out var output), output);
+            }
+        }
+
+        private static readonly string[] _dialogEvents =
+        {
+            null, "FileOk", "FolderChanging", "FolderChange", "SelectionChange", "ShareViolation", "TypeChange", "Overwrite", "OnButtonOk",
+            "OnButtonCancel", "OnClosed", "OnOpened",
+        };
+
+        // an open dialog (FOS_FILEMUSTEXIST | FOS_PATHMUSTEXIST | FOS_FORCEFILESYSTEM) in the folder, its first item selected
+        private static void Dialog(ExplorerClient client, string argument)
+        {
+            var (name, path) = Split(argument);
+            var type = Array.FindIndex(_dialogEvents, e => string.Equals(e, name, StringComparison.OrdinalIgnoreCase));
+            if (type <= 0)
+            {
+                Console.WriteLine("Unknown file dialog event '" + name + "'.");
+                return;
+            }
+
+            var folder = client.Parse(path);
+            Print(client.DictionaryCommand(ExplorerClient.GetFileDialogProperties, folder, new Dictionary<string, object> { ["Type"] = type }, out var properties), properties);
+            var input = new Dictionary<string, object>
+            {
+                ["Type"] = type, ["Hwnd"] = 0L, ["lParam"] = 0L, ["ViewFlags"] = 0, ["Options"] = 0x1000 | 0x800 | 0x40, ["FileTypeIndex"] = 1,
+                ["Folder"] = Codec.Unhex(folder),
+            };
+            var first = client.List(folder).FirstOrDefault();
+            if (first != null)
+            {
+                input["FileName"] = client.DisplayName(first);
+                input["Items"] = new object[] { Codec.Unhex(first) };
+                input["CurrentSelection"] = Codec.Unhex(first);
+            }
+            Print(client.DictionaryCommand(ExplorerClient.FileDialogEvent, folder, input, out var output), output);
+        }
+
+        private static void Status(ExplorerClient client, string argument)
+        {
+            var (ids, path) = Split(argument);
+            var input = new Dictionary<string, object> { ["CommandGroup"] = Guid.Empty, ["CommandTextType"] = 1 }; // OLECMDTEXTF_NAME
+            var i = 0;
+            foreach (var id in ids.Split(','))
+            {
+                input["CommandId" + i++] = int.Parse(id);
+            }
+            Print(client.DictionaryCommand(ExplorerClient.QueryStatus, client.Parse(path), input, out var output), output);
+        }
+
+        private static void Exec(ExplorerClient client, string argument)
+        {
+            var (id, path) = Split(argument);
+            var input = new Dictionary<string, object>
+            {
+                ["CommandGroup"] = Guid.Empty, ["CommandId"] = int.Parse(id), ["CommandOptions"] = 0, // OLECMDEXECOPT_DODEFAULT
+                ["CallerProcessId"] = System.Diagnostics.Process.GetCurrentProcess().Id, ["PrincipalName"] = Environment.UserDomainName + "\\" + Environment.UserName,
+            };
+            Print(client.DictionaryCommand(ExplorerClient.Exec, client.Parse(path), input, out var output), output);
+        }
+
+        // a folder's own URI, or an item's: asked of its folder with the item selected
+        private static void Uri(ExplorerClient client, string path)
+        {
+            var pidl = client.Parse(path);
+            var input = new Dictionary<string, object>();
+            var folder = pidl;
+            if ((client.Attributes(pidl) & SFGAO_FOLDER) == 0)
+            {
+                var slash = path.TrimEnd('/', '\\').LastIndexOfAny(new[] { '/', '\\' });
+                folder = client.Parse(slash < 0 ? string.Empty : path.Substring(0, slash));
+                input["DataObjects"] = new object[] { Codec.Unhex(pidl) };
+            }
+            Print(client.DictionaryCommand(ExplorerClient.GetUri, folder, input, out var output), output);
+        }
+
+        private static void Refresh(ExplorerClient client, string path) =>
+            Print(client.DictionaryCommand(ExplorerClient.Refresh, client.Parse(path), null, out var output), output);
 
         private static readonly (int Flags, string Name)[] _names =
         {

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
@@ -16,6 +18,7 @@ namespace ValviVan.Core.Tests
     {
         private const int SFGAO_FOLDER = 0x20000000, SFGAO_STREAM = 0x400000;
         private const int SHGDN_FORPARSING = 0x8000;
+        private const int E_NOTIMPL = unchecked((int)0x80004001);
         private readonly string _directory = Path.Combine(Path.GetTempPath(), "ServerTests-" + Guid.NewGuid().ToString("N"));
         private readonly DirectoryServer _server;
 
@@ -111,6 +114,57 @@ namespace ValviVan.Core.Tests
             }
         }
 
+        [Fact]
+        public void LicensingTellsTheServerItsLicenceDataIsNotValid()
+        {
+            LicensingEventArgs heard = null;
+            _server.Licensing += (sender, e) => heard = e;
+            using (var explorer = Connect())
+            {
+                Assert.False(heard.HasExpired);
+                Assert.Equal(false, heard.Data["LicenseDataIsValid"]);
+                Assert.Equal(Process.GetCurrentProcess().Id, heard.Data["ClientProcessId"]);
+                Assert.Equal(new[] { "licensing LicenseDataIsValid=bool:0" }, explorer.Notifications);
+            }
+            Assert.False(ShellFolderServer.LicenseDataIsValid);
+            Assert.Throws<InvalidOperationException>(() => ShellFolderServer.LicenseHasExpired);
+            Assert.Throws<InvalidOperationException>(() => ShellFolderServer.LicenseRegisteredCompany);
+
+            // a handler that cancels keeps the proxy from telling the client
+            _server.Licensing += (sender, e) => e.Cancel = true;
+            using (var explorer = Connect())
+            {
+                Assert.Empty(explorer.Notifications);
+            }
+        }
+
+        [Fact]
+        public void InformationBarShowsItsMenuAndTheFolderRunsTheChosenItem()
+        {
+            var id = Guid.NewGuid();
+            _server.Setup = folder => folder.Bar = new InformationBar { Guid = id, Message = " Read only " };
+            using (var explorer = Connect())
+            {
+                Assert.Equal(0, explorer.DictionaryCommand(ExplorerClient.GetInfoBar, explorer.Root, null, out var bar));
+                Assert.Equal(id, bar["Guid"]);
+                Assert.Equal("Read only", bar["Message"]);
+
+                Assert.Equal(0, explorer.DictionaryCommand(ExplorerClient.GetInfoBarMenu, explorer.Root, bar, out var menu));
+                var item = ((List<KeyValuePair<string, object>>)((object[])menu["Items"]).Single()).ToDictionary(kv => kv.Key, kv => kv.Value);
+                Assert.Equal("&Open Read only", item["Text"]);
+
+                bar["Hwnd"] = 0L;
+                bar["Id"] = item["Id"];
+                explorer.DictionaryCommand(ExplorerClient.HandleInfoBarMenu, explorer.Root, bar, out _);
+                Assert.Equal((id, "Read only", (int)item["Id"]), _server.Root.Chosen.Single());
+
+                // a bar needs a message; files have none
+                _server.Root.Bar = new InformationBar { Guid = id, Message = " " };
+                Assert.Equal(E_NOTIMPL, explorer.DictionaryCommand(ExplorerClient.GetInfoBar, explorer.Root, null, out _));
+                Assert.Equal(E_NOTIMPL, explorer.DictionaryCommand(ExplorerClient.GetInfoBar, explorer.Parse("a.txt"), null, out _));
+            }
+        }
+
         private static string Hex(string name) => string.Concat(Encoding.UTF8.GetBytes(name).Select(b => b.ToString("x2")));
 
         private sealed class DirectoryServer : ShellFolderServer
@@ -119,12 +173,32 @@ namespace ValviVan.Core.Tests
 
             public DirectoryServer(string path) => _path = path;
 
-            protected override RootShellFolder GetRootFolder(ShellItemIdList idList) => new DirectoryRootFolder(idList, _path);
+            /// <summary>Called on the root folder as the server makes it.</summary>
+            public Action<DirectoryRootFolder> Setup { get; set; }
+
+            public DirectoryRootFolder Root { get; private set; }
+
+            protected override RootShellFolder GetRootFolder(ShellItemIdList idList)
+            {
+                Root = new DirectoryRootFolder(idList, _path);
+                Setup?.Invoke(Root);
+                return Root;
+            }
         }
 
         private sealed class DirectoryRootFolder : RootShellFolder
         {
             public DirectoryRootFolder(ShellItemIdList idList, string path) : base(idList) => FileSystemPath = path;
+
+            public InformationBar Bar { get; set; }
+
+            public List<(Guid, string, int)> Chosen { get; } = new List<(Guid, string, int)>();
+
+            protected override InformationBar GetInformationBar() => Bar;
+
+            protected override void CreateInformationBarMenu(InformationBar bar, ShellMenu menu) => menu.Items.Add(new ShellMenuItem(menu, "&Open " + bar.Message));
+
+            protected override void HandleInformationBarMenu(InformationBar bar, IntPtr hwndOwner, int id) => Chosen.Add((bar.Guid, bar.Message, id));
         }
     }
 }
