@@ -366,7 +366,7 @@ namespace ValviVan.Core.Utilities
             {
                 return "#" + name.ToString();
             }
-            return Marshal.PtrToStringAuto(name);
+            return Marshal.PtrToStringUni(name);
         }
     }
 }
