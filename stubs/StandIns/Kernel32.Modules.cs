@@ -79,6 +79,25 @@ namespace StandIns
                 return strings;
             }
 
+            /// <summary>The data of resource <paramref name="type"/>/<paramref name="name"/> (integer ids, first language), or null.</summary>
+            public byte[] ReadData(int type, int name)
+            {
+                foreach (var typeEntry in ResourceRva == 0 ? new List<Entry>() : Entries(0))
+                {
+                    foreach (var nameEntry in typeEntry.IsDirectory && typeEntry.Name == (IntPtr)type ? Entries(typeEntry.Offset) : new List<Entry>())
+                    {
+                        foreach (var language in nameEntry.IsDirectory && nameEntry.Name == (IntPtr)name ? Entries(nameEntry.Offset) : new List<Entry>())
+                        {
+                            var data = At(ResourceRva + language.Offset);
+                            var bytes = new byte[Marshal.ReadInt32(data, 4)];
+                            Marshal.Copy(At(Marshal.ReadInt32(data)), bytes, 0, bytes.Length);
+                            return bytes;
+                        }
+                    }
+                }
+                return null;
+            }
+
             /// <summary>The entries of the resource directory at <paramref name="offset"/> (from the resource section's start).</summary>
             public List<Entry> Entries(int offset)
             {

@@ -10,7 +10,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Win32;
 
@@ -46,16 +45,18 @@ namespace StandIns
             var strings = module.ReadStrings();
             string text(int id, string defaultValue = null) => strings.TryGetValue(id, out var s) ? s : defaultValue;
             var proxyId = Guid.Parse(text(108));
+            // the ids of the file (RCDATA 1, see stubs/Proxy/make-res.sh): proxy, interface, type library, folder, context menu, trace...
+            var ids = module.ReadData(10, 1);
+            Guid idAt(int index) => new Guid(ids.Skip(16 * index).Take(16).ToArray());
             var location = text(104, "Desktop");
             var values = new Dictionary<int, object>
             {
-                // the folder's class id is the proxy id; the other ids are derived from it
-                [FolderId] = proxyId.ToString("B"),
+                [FolderId] = idAt(3).ToString("B"),
                 [ProxyId] = proxyId.ToString("B"),
-                [LibId] = Derive(proxyId, "LibId").ToString("B"),
-                [TraceId] = Derive(proxyId, "TraceId").ToString("B"),
-                [InterfaceId] = Derive(proxyId, "InterfaceId").ToString("B"),
-                [GenericHandlerId] = Derive(proxyId, "GenericHandlerId").ToString("B"),
+                [LibId] = idAt(2).ToString("B"),
+                [TraceId] = idAt(5).ToString("B"),
+                [InterfaceId] = idAt(1).ToString("B"),
+                [GenericHandlerId] = idAt(4).ToString("B"),
                 [LocationFolderId] = (location.Equals("MyComputer", StringComparison.OrdinalIgnoreCase)
                     ? new Guid("0AC0837C-BBF8-452A-850D-79D08E667CA7") // FOLDERID_ComputerFolder
                     : new Guid("B4BFCC3A-DB2C-424C-B029-7FE99A87C641")).ToString("B"), // FOLDERID_Desktop
@@ -79,14 +80,6 @@ namespace StandIns
             {
                 _values = values;
                 _dllPath = module.Path;
-            }
-        }
-
-        private static Guid Derive(Guid id, string name)
-        {
-            using (var md5 = MD5.Create())
-            {
-                return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(id.ToString("N") + name)));
             }
         }
 
@@ -185,16 +178,18 @@ namespace StandIns
             try
             {
                 var clsid = Folder.ToString("B").ToUpperInvariant();
-                var classKey = @"Software\Classes\CLSID\" + clsid;
+                // the machine's classes as HKEY_CLASSES_ROOT shows them (on Windows a view of HKLM\Software\Classes)
+                var classes = root == Registry.LocalMachine ? Registry.ClassesRoot : root;
+                var classKey = (root == Registry.LocalMachine ? null : @"Software\Classes\") + @"CLSID\" + clsid;
                 var nameSpaceKey = @"Software\Microsoft\Windows\CurrentVersion\Explorer\" + Get(Location) + @"\NameSpace\" + clsid;
                 if (!register)
                 {
-                    root.DeleteSubKeyTree(classKey, false);
+                    classes.DeleteSubKeyTree(classKey, false);
                     root.DeleteSubKeyTree(nameSpaceKey, false);
                     return S_OK;
                 }
 
-                using (var key = root.CreateSubKey(classKey))
+                using (var key = classes.CreateSubKey(classKey))
                 {
                     key.SetValue(null, Get(DisplayName) ?? string.Empty);
                     key.SetValue("System.IsPinnedToNameSpaceTree", 1, RegistryValueKind.DWord);
