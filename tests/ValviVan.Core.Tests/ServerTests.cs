@@ -14,6 +14,7 @@ namespace ValviVan.Core.Tests
     /// <summary>
     /// A folder server started in-process on the stand-ins, browsed as the Explorer stand-in browses it.
     /// </summary>
+    [Collection(nameof(ProxyTests))]
     public sealed class ServerTests : IDisposable
     {
         private const int SFGAO_FOLDER = 0x20000000, SFGAO_STREAM = 0x400000;
