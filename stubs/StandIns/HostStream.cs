@@ -1,5 +1,5 @@
-// Stands in for the stream that Explorer opens on an item and hands to a handler through
-// IInitializeWithStream: a COM IStream over a .NET stream (read, write, seek, stat, size; no
+// Stands in for the stream that Explorer opens on an item (IShellItem's BHID_Stream, or the one it hands
+// to a handler through IInitializeWithStream): a COM IStream over a .NET stream (read, write, seek, stat, size; no
 // transactions or locking, as on a plain file stream).
 using System;
 using System.IO;
@@ -37,6 +37,7 @@ namespace StandIns
         public void Write(byte[] pv, int cb, IntPtr pcbWritten)
         {
             _stream.Write(pv, 0, cb);
+            _stream.Flush();
             if (pcbWritten != IntPtr.Zero)
             {
                 Marshal.WriteInt32(pcbWritten, cb);
@@ -56,7 +57,13 @@ namespace StandIns
 
         public void Stat(out STATSTG pstatstg, int grfStatFlag)
         {
-            pstatstg = new STATSTG { type = STGTY_STREAM, cbSize = _stream.Length, pwcsName = (grfStatFlag & 1) != 0 ? null : (_stream as FileStream)?.Name };
+            pstatstg = new STATSTG
+            {
+                type = STGTY_STREAM,
+                cbSize = _stream.Length,
+                grfMode = _stream.CanWrite ? (_stream.CanRead ? 2 : 1) : 0, // STGM_READWRITE, STGM_WRITE, STGM_READ
+                pwcsName = (grfStatFlag & 1) == 0 && _stream is FileStream file ? Path.GetFileName(file.Name) : null, // not STATFLAG_NONAME
+            };
         }
 
         public void CopyTo(IStream pstm, long cb, IntPtr pcbRead, IntPtr pcbWritten)

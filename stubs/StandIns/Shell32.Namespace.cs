@@ -444,7 +444,7 @@ namespace StandIns
                 return ERROR_ACCESS_DENIED;
             }
 
-            Marshal.WriteIntPtr(ppv, Marshal.GetComInterfaceForObject(new ManagedStream(file), typeof(IStream)));
+            Marshal.WriteIntPtr(ppv, Marshal.GetComInterfaceForObject(new HostStream(file), typeof(IStream)));
             return NativeComObject.S_OK;
         }
 
@@ -819,88 +819,5 @@ namespace StandIns
             Marshal.WriteIntPtr(pbstr, Marshal.StringToBSTR(value));
             return NativeComObject.S_OK;
         };
-    }
-
-    /// <summary>An IStream over a file, handed out as a COM stream.</summary>
-    internal sealed class ManagedStream : IStream
-    {
-        private readonly Stream _stream;
-
-        public ManagedStream(Stream stream)
-        {
-            _stream = stream;
-        }
-
-        public void Read(byte[] pv, int cb, IntPtr pcbRead)
-        {
-            var read = 0;
-            for (int n; read < cb && (n = _stream.Read(pv, read, cb - read)) > 0;)
-            {
-                read += n;
-            }
-
-            if (pcbRead != IntPtr.Zero)
-            {
-                Marshal.WriteInt32(pcbRead, read);
-            }
-        }
-
-        public void Write(byte[] pv, int cb, IntPtr pcbWritten)
-        {
-            _stream.Write(pv, 0, cb);
-            _stream.Flush();
-            if (pcbWritten != IntPtr.Zero)
-            {
-                Marshal.WriteInt32(pcbWritten, cb);
-            }
-        }
-
-        public void Seek(long dlibMove, int dwOrigin, IntPtr plibNewPosition)
-        {
-            var position = _stream.Seek(dlibMove, (SeekOrigin)dwOrigin);
-            if (plibNewPosition != IntPtr.Zero)
-            {
-                Marshal.WriteInt64(plibNewPosition, position);
-            }
-        }
-
-        public void SetSize(long libNewSize) => _stream.SetLength(libNewSize);
-
-        public void CopyTo(IStream pstm, long cb, IntPtr pcbRead, IntPtr pcbWritten)
-        {
-            var buffer = new byte[(int)Math.Min(cb, _stream.Length)];
-            var read = _stream.Read(buffer, 0, buffer.Length);
-            pstm.Write(buffer, read, IntPtr.Zero);
-            if (pcbRead != IntPtr.Zero)
-            {
-                Marshal.WriteInt64(pcbRead, read);
-            }
-
-            if (pcbWritten != IntPtr.Zero)
-            {
-                Marshal.WriteInt64(pcbWritten, read);
-            }
-        }
-
-        public void Commit(int grfCommitFlags) => _stream.Flush();
-
-        public void Revert() => throw new NotSupportedException();
-
-        public void LockRegion(long libOffset, long cb, int dwLockType) => throw new NotSupportedException();
-
-        public void UnlockRegion(long libOffset, long cb, int dwLockType) => throw new NotSupportedException();
-
-        public void Stat(out STATSTG pstatstg, int grfStatFlag)
-        {
-            pstatstg = new STATSTG
-            {
-                type = 2, // STGTY_STREAM
-                cbSize = _stream.Length,
-                grfMode = _stream.CanWrite ? (_stream.CanRead ? 2 : 1) : 0,
-                pwcsName = (grfStatFlag & 1) == 0 && _stream is FileStream file ? Path.GetFileName(file.Name) : null, // STATFLAG_NONAME
-            };
-        }
-
-        public void Clone(out IStream ppstm) => throw new NotSupportedException();
     }
 }
