@@ -4,6 +4,7 @@
 using System;
 using System.IO;
 using ValviVan.Core;
+using ValviVan.Core.WindowsShell;
 
 namespace Example
 {
@@ -51,6 +52,20 @@ namespace Example
             : base(idList)
         {
             FileSystemPath = path;
+            // the view opens in details; file dialogs showing the folder and refreshes are told on the console
+            GetFolderSettings += (sender, e) =>
+            {
+                if (e.Type == GetFolderSettingsEventType.ViewCreated)
+                {
+                    e.ViewMode = FOLDERVIEWMODE.FVM_DETAILS;
+                }
+                else
+                {
+                    e.EmptyText = "This directory is empty.";
+                }
+            };
+            FileDialogEvent += (sender, e) => Console.WriteLine("File dialog: " + e.Type + (e.FileName != null ? " '" + e.FileName + "'" : string.Empty) + ".");
+            Refresh += (sender, e) => Console.WriteLine("Refresh of '" + FileSystemPath + "'.");
         }
 
         // an information bar over the folder's view, whose menu tells where the files are

@@ -80,6 +80,9 @@ namespace Explorer
 
         public static int HResult(string[] reply) => (int)Codec.Int(reply[0]);
 
+        /// <summary>A pidl's bytes, as Explorer puts id lists in a store.</summary>
+        public static byte[] IdList(string pidl) => Codec.Unhex(pidl);
+
         /// <summary>Appends a relative pidl (hex with terminator) to an absolute one.</summary>
         public static string Combine(string parent, string relative) => parent.Substring(0, parent.Length - 4) + relative;
 

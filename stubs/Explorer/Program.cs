@@ -16,21 +16,21 @@ namespace Explorer
     {
         private static readonly Dictionary<string, (Action<ExplorerClient, string> Run, string Help)> _commands = new Dictionary<string, (Action<ExplorerClient, string>, string)>
         {
-            ["ls"] = (Ls, "ls [PATH]      list a folder: each child's name and attributes"),
-            ["name"] = (Name, "name PATH      the item's name in each SHGDN form"),
-            ["attrs"] = (Attrs, "attrs PATH     the item's attributes (SFGAO)"),
-            ["cat"] = (Cat, "cat PATH       the item's content"),
-            ["props"] = (Props, "props PATH     the item's properties and their values"),
+            ["ls"] = (Ls, "ls [PATH]                list a folder: each child's name and attributes"),
+            ["name"] = (Name, "name PATH                the item's name in each SHGDN form"),
+            ["attrs"] = (Attrs, "attrs PATH               the item's attributes (SFGAO)"),
+            ["cat"] = (Cat, "cat PATH                 the item's content"),
+            ["props"] = (Props, "props PATH               the item's properties and their values"),
             ["infobar"] = (InfoBar, "infobar [PATH]           the folder's information bar and its menu"),
             ["infobar-choose"] = (InfoBarChoose, "infobar-choose ID [PATH] choose the information bar's menu item ID"),
             ["settings"] = (Settings, "settings [PATH]          the folder's view settings, as its view is created"),
-            ["dialog"] = (Dialog, "dialog EVENT [PATH]      a file dialog showing the folder: the properties it wants, then the event (FileOk, FolderChanging, FolderChange, SelectionChange, ShareViolation, TypeChange, Overwrite, OnButtonOk, OnButtonCancel, OnClosed, OnOpened)"),
+            ["dialog"] = (Dialog, "dialog EVENT [PATH]      a file dialog's event in the folder (FileOk, FolderChange, Overwrite, OnClosed...)"),
             ["status"] = (Status, "status ID[,ID...] [PATH] the folder view's command status (OLECMDID, standard group)"),
             ["exec"] = (Exec, "exec ID [PATH]           run the folder view's command (OLECMDID, standard group)"),
             ["uri"] = (Uri, "uri [PATH]               the URI of a folder, or of a selected item"),
             ["refresh"] = (Refresh, "refresh [PATH]           refresh the folder's view (F5)"),
-            ["help"] = ((c, a) => Help(), "help           this list"),
-            ["quit"] = ((c, a) => { }, "quit           leave"),
+            ["help"] = ((c, a) => Help(), "help                     this list"),
+            ["quit"] = ((c, a) => { }, "quit                     leave"),
         };
 
         public static int Main(string[] args)
@@ -119,9 +119,9 @@ namespace Explorer
             return space < 0 ? (argument, string.Empty) : (argument.Substring(0, space), argument.Substring(space + 1).Trim());
         }
 
-        private static void Print(int hr, Dictionary<string, object> output)
+        private static void Print(string command, int hr, Dictionary<string, object> output)
         {
-            Console.WriteLine(Codec.Hr(hr));
+            Console.WriteLine(command + " " + Codec.Hr(hr));
             foreach (var kv in output ?? new Dictionary<string, object>())
             {
                 Console.WriteLine("  " + kv.Key + " = " + Codec.Value(kv.Value));
@@ -163,7 +163,7 @@ namespace Explorer
 
             bar["Hwnd"] = 0L;
             bar["Id"] = int.Parse(id);
-            Print(client.DictionaryCommand(ExplorerClient.HandleInfoBarMenu, pidl, bar, out var output), output);
+            Print("HandleInfoBarMenu", client.DictionaryCommand(ExplorerClient.HandleInfoBarMenu, pidl, bar, out var output), output);
         }
 
         // GFSET_VIEWCREATED, then GFSET_GETEMPTYTEXT
@@ -172,7 +172,7 @@ namespace Explorer
             var pidl = client.Parse(path);
             foreach (var type in new[] { 1, 2 })
             {
-                Print(client.DictionaryCommand(ExplorerClient.GetFolderSettings, pidl, new Dictionary<string, object> { ["Type"] = type, ["Hwnd"] = 0L }, out var output), output);
+                Print("GetFolderSettings " + (type == 1 ? "ViewCreated" : "GetEmptyText"), client.DictionaryCommand(ExplorerClient.GetFolderSettings, pidl, new Dictionary<string, object> { ["Type"] = type, ["Hwnd"] = 0L }, out var output), output);
             }
         }
 
@@ -194,20 +194,20 @@ namespace Explorer
             }
 
             var folder = client.Parse(path);
-            Print(client.DictionaryCommand(ExplorerClient.GetFileDialogProperties, folder, new Dictionary<string, object> { ["Type"] = type }, out var properties), properties);
+            Print("GetFileDialogProperties", client.DictionaryCommand(ExplorerClient.GetFileDialogProperties, folder, new Dictionary<string, object> { ["Type"] = type }, out var properties), properties);
             var input = new Dictionary<string, object>
             {
                 ["Type"] = type, ["Hwnd"] = 0L, ["lParam"] = 0L, ["ViewFlags"] = 0, ["Options"] = 0x1000 | 0x800 | 0x40, ["FileTypeIndex"] = 1,
-                ["Folder"] = Codec.Unhex(folder),
+                ["Folder"] = ExplorerClient.IdList(folder),
             };
             var first = client.List(folder).FirstOrDefault();
             if (first != null)
             {
                 input["FileName"] = client.DisplayName(first);
-                input["Items"] = new object[] { Codec.Unhex(first) };
-                input["CurrentSelection"] = Codec.Unhex(first);
+                input["Items"] = new object[] { ExplorerClient.IdList(first) };
+                input["CurrentSelection"] = ExplorerClient.IdList(first);
             }
-            Print(client.DictionaryCommand(ExplorerClient.FileDialogEvent, folder, input, out var output), output);
+            Print("FileDialogEvent " + _dialogEvents[type], client.DictionaryCommand(ExplorerClient.FileDialogEvent, folder, input, out var output), output);
         }
 
         private static void Status(ExplorerClient client, string argument)
@@ -219,7 +219,7 @@ namespace Explorer
             {
                 input["CommandId" + i++] = int.Parse(id);
             }
-            Print(client.DictionaryCommand(ExplorerClient.QueryStatus, client.Parse(path), input, out var output), output);
+            Print("QueryStatus", client.DictionaryCommand(ExplorerClient.QueryStatus, client.Parse(path), input, out var output), output);
         }
 
         private static void Exec(ExplorerClient client, string argument)
@@ -230,7 +230,7 @@ namespace Explorer
                 ["CommandGroup"] = Guid.Empty, ["CommandId"] = int.Parse(id), ["CommandOptions"] = 0, // OLECMDEXECOPT_DODEFAULT
                 ["CallerProcessId"] = System.Diagnostics.Process.GetCurrentProcess().Id, ["PrincipalName"] = Environment.UserDomainName + "\\" + Environment.UserName,
             };
-            Print(client.DictionaryCommand(ExplorerClient.Exec, client.Parse(path), input, out var output), output);
+            Print("Exec", client.DictionaryCommand(ExplorerClient.Exec, client.Parse(path), input, out var output), output);
         }
 
         // a folder's own URI, or an item's: asked of its folder with the item selected
@@ -243,13 +243,13 @@ namespace Explorer
             {
                 var slash = path.TrimEnd('/', '\\').LastIndexOfAny(new[] { '/', '\\' });
                 folder = client.Parse(slash < 0 ? string.Empty : path.Substring(0, slash));
-                input["DataObjects"] = new object[] { Codec.Unhex(pidl) };
+                input["DataObjects"] = new object[] { ExplorerClient.IdList(pidl) };
             }
-            Print(client.DictionaryCommand(ExplorerClient.GetUri, folder, input, out var output), output);
+            Print("GetUri", client.DictionaryCommand(ExplorerClient.GetUri, folder, input, out var output), output);
         }
 
         private static void Refresh(ExplorerClient client, string path) =>
-            Print(client.DictionaryCommand(ExplorerClient.Refresh, client.Parse(path), null, out var output), output);
+            Print("Refresh", client.DictionaryCommand(ExplorerClient.Refresh, client.Parse(path), null, out var output), output);
 
         private static readonly (int Flags, string Name)[] _names =
         {

@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Text;
 using Explorer;
 using Microsoft.Win32;
+using ValviVan.Core.WindowsShell;
 using Xunit;
 
 namespace ValviVan.Core.Tests
@@ -162,6 +163,132 @@ namespace ValviVan.Core.Tests
                 _server.Root.Bar = new InformationBar { Guid = id, Message = " " };
                 Assert.Equal(E_NOTIMPL, explorer.DictionaryCommand(ExplorerClient.GetInfoBar, explorer.Root, null, out _));
                 Assert.Equal(E_NOTIMPL, explorer.DictionaryCommand(ExplorerClient.GetInfoBar, explorer.Parse("a.txt"), null, out _));
+            }
+        }
+
+        [Fact]
+        public void FolderSettingsAreSentOnlyWhenTheFolderSetsThem()
+        {
+            _server.Setup = folder => folder.GetFolderSettings += (sender, e) =>
+            {
+                if (e.Type == GetFolderSettingsEventType.ViewCreated)
+                {
+                    e.ViewMode = FOLDERVIEWMODE.FVM_DETAILS;
+                    e.EmptyText = new string('x', 600);
+                }
+            };
+            using (var explorer = Connect())
+            {
+                var input = new Dictionary<string, object> { ["Type"] = 1, ["Hwnd"] = 0L };
+                Assert.Equal(0, explorer.DictionaryCommand(ExplorerClient.GetFolderSettings, explorer.Root, input, out var settings));
+                Assert.Equal((int)FOLDERVIEWMODE.FVM_DETAILS, settings["ViewMode"]);
+                Assert.Equal(512, ((string)settings["EmptyText"]).Length);
+                Assert.Equal(-1, settings["IconSize"]);
+
+                input["Type"] = 2; // nothing set for the empty text request
+                Assert.Equal(E_NOTIMPL, explorer.DictionaryCommand(ExplorerClient.GetFolderSettings, explorer.Root, input, out _));
+                input.Remove("Type");
+                Assert.Equal(E_NOTIMPL, explorer.DictionaryCommand(ExplorerClient.GetFolderSettings, explorer.Root, input, out _));
+            }
+        }
+
+        [Fact]
+        public void FileDialogEventsReachTheFolderAndItsAnswerGoesBack()
+        {
+            FileDialogEventArgs heard = null;
+            var wanted = FileDialogEventProperties.FileName | FileDialogEventProperties.Folder;
+            _server.Setup = folder =>
+            {
+                folder.GetFileDialogProperties += (sender, e) => e.Properties = wanted;
+                folder.FileDialogEvent += (sender, e) =>
+                {
+                    heard = e;
+                    if (e is OverwriteFileDialogEventArgs overwrite)
+                        overwrite.Response = FDE_OVERWRITE_RESPONSE.FDEOR_REFUSE;
+                };
+            };
+            using (var explorer = Connect())
+            {
+                Assert.Equal(0, explorer.DictionaryCommand(ExplorerClient.GetFileDialogProperties, explorer.Root, new Dictionary<string, object> { ["Type"] = 7 }, out var properties));
+                Assert.Equal(10, properties["Properties"]);
+
+                var file = ExplorerClient.IdList(explorer.Parse("a.txt"));
+                var input = new Dictionary<string, object>
+                {
+                    ["Type"] = 1, ["Hwnd"] = 0L, ["Options"] = -1, ["FileName"] = "a.txt", ["Folder"] = ExplorerClient.IdList(explorer.Root), ["Items"] = new object[] { file },
+                };
+                Assert.Equal(0, explorer.DictionaryCommand(ExplorerClient.FileDialogEvent, explorer.Root, input, out _));
+                Assert.Equal(FileDialogEventType.FileOk, heard.Type);
+                Assert.False(heard.IsCommonDialog); // Options -1
+                Assert.Equal("a.txt", heard.FileName);
+                Assert.Equal(new ShellItemIdList(file), heard.ItemIdList);
+                Assert.Equal(new ShellItemIdList(ExplorerClient.IdList(explorer.Root)), heard.FolderIdList);
+                Assert.Null(heard.ResultsIdLists);
+
+                input["Type"] = 7;
+                Assert.Equal(0, explorer.DictionaryCommand(ExplorerClient.FileDialogEvent, explorer.Root, input, out var answer));
+                Assert.Equal((int)FDE_OVERWRITE_RESPONSE.FDEOR_REFUSE, answer["Response"]);
+
+                // the properties a folder leaves as they are are not sent
+                wanted = FileDialogEventProperties.All;
+                Assert.Equal(E_NOTIMPL, explorer.DictionaryCommand(ExplorerClient.GetFileDialogProperties, explorer.Root, new Dictionary<string, object> { ["Type"] = 7 }, out _));
+            }
+        }
+
+        [Fact]
+        public void CommandsAreQueriedByIndexAndRunWithTheirInput()
+        {
+            object input = null;
+            _server.Setup = folder =>
+            {
+                folder.CommandQueryStatus += (sender, e) =>
+                {
+                    e.SetFlags(22, OLECMDF.OLECMDF_SUPPORTED | OLECMDF.OLECMDF_ENABLED);
+                    e.CommandText = "Refresh";
+                    e.HResult = 0;
+                };
+                folder.CommandExec += (sender, e) =>
+                {
+                    input = e.Input;
+                    e.Output = "refreshed " + e.Id;
+                    e.HResult = 0;
+                };
+            };
+            using (var explorer = Connect())
+            {
+                var query = new Dictionary<string, object> { ["CommandGroup"] = Guid.Empty, ["CommandId0"] = 99, ["CommandId1"] = 22, ["CommandId3"] = 5 };
+                Assert.Equal(0, explorer.DictionaryCommand(ExplorerClient.QueryStatus, explorer.Root, query, out var status));
+                Assert.Equal(new[] { "CommandType0", "CommandType1", "CommandText", "CommandTextType" }, status.Keys);
+                Assert.Equal(new object[] { 0, 3, "Refresh", 1 }, status.Values);
+
+                var exec = new Dictionary<string, object> { ["CommandId"] = 22, ["CommandInput"] = new List<KeyValuePair<string, object>> { new KeyValuePair<string, object>("Mode", 2) } };
+                Assert.Equal(0, explorer.DictionaryCommand(ExplorerClient.Exec, explorer.Root, exec, out var output));
+                Assert.Equal("refreshed 22", output["CommandOutput"]);
+                Assert.Equal(2, ((IDictionary<string, object>)input)["Mode"]);
+
+                // a file is no command target
+                Assert.Equal(E_NOTIMPL, explorer.DictionaryCommand(ExplorerClient.Exec, explorer.Parse("a.txt"), exec, out _));
+            }
+        }
+
+        [Fact]
+        public void UriIsTheFolderOrTheSelectedItemsAndRefreshReachesTheFolder()
+        {
+            var refreshed = 0;
+            _server.Setup = folder => folder.Refresh += (sender, e) => refreshed++;
+            using (var explorer = Connect())
+            {
+                Assert.Equal(0, explorer.DictionaryCommand(ExplorerClient.GetUri, explorer.Root, null, out var uri));
+                Assert.Equal(new Uri(_directory).ToString(), uri["Uri"]);
+                var selection = new Dictionary<string, object> { ["DataObjects"] = new object[] { ExplorerClient.IdList(explorer.Parse("a.txt")) } };
+                Assert.Equal(0, explorer.DictionaryCommand(ExplorerClient.GetUri, explorer.Root, selection, out uri));
+                Assert.Equal(new Uri(Path.Combine(_directory, "a.txt")).ToString(), uri["Uri"]);
+
+                Assert.Equal(0, explorer.DictionaryCommand(ExplorerClient.Refresh, explorer.Root, null, out _));
+                Assert.Equal(1, refreshed);
+                // answered S_OK even for a file, which has no view to refresh
+                Assert.Equal(0, explorer.DictionaryCommand(ExplorerClient.Refresh, explorer.Parse("a.txt"), null, out _));
+                Assert.Equal(1, refreshed);
             }
         }
 

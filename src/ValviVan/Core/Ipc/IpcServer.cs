@@ -736,14 +736,21 @@ namespace ValviVan.Core.Ipc
             DFM_MERGECONTEXTMENU_BOTTOM = 26,
         }
 
+        /// <summary>
+        /// These event types are read from a store, where only defined values convert: each lists
+        /// every value of the public enum it is cast to.
+        /// </summary>
         public enum MANAGE_COLUMNS_EVENT_TYPE
         {
             MCET_Min = 0,
+            MCET_ViewCreated = 1,
         }
 
         public enum GET_FOLDER_SETTINGS_EVENT_TYPE
         {
             GFSET_Min = 0,
+            GFSET_ViewCreated = 1,
+            GFSET_GetEmptyText = 2,
         }
 
         /// <summary>
@@ -752,8 +759,17 @@ namespace ValviVan.Core.Ipc
         public enum FILE_DIALOG_EVENT_TYPE
         {
             FDET_Min = 0,
+            FDET_OnFileOk = 1,
+            FDET_OnFolderChanging = 2,
+            FDET_OnFolderChange = 3,
+            FDET_OnSelectionChange = 4,
             FDET_OnShareViolation = 5,
+            FDET_OnTypeChange = 6,
             FDET_OnOverwrite = 7,
+            FDET_OnButtonOk = 8,
+            FDET_OnButtonCancel = 9,
+            FDET_OnClosed = 10,
+            FDET_OnOpened = 11,
         }
 
         /// <summary>

@@ -10,5 +10,7 @@ namespace ValviVan.Core.WindowsShell
     public enum OLECMDF
     {
         OLECMDF_NOTSUPPORTED = 0x00000000,
+        OLECMDF_SUPPORTED = 0x00000001,
+        OLECMDF_ENABLED = 0x00000002,
     }
 }
