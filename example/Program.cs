@@ -4,6 +4,7 @@
 using System;
 using System.IO;
 using ValviVan.Core;
+using ValviVan.Core.WindowsShell;
 
 namespace Example
 {
@@ -51,6 +52,20 @@ namespace Example
             : base(idList)
         {
             FileSystemPath = path;
+            // the view opens in details; file dialogs showing the folder and refreshes are told on the console
+            GetFolderSettings += (sender, e) =>
+            {
+                if (e.Type == GetFolderSettingsEventType.ViewCreated)
+                {
+                    e.ViewMode = FOLDERVIEWMODE.FVM_DETAILS;
+                }
+                else
+                {
+                    e.EmptyText = "This directory is empty.";
+                }
+            };
+            FileDialogEvent += (sender, e) => Console.WriteLine("File dialog: " + e.Type + (e.FileName != null ? " '" + e.FileName + "'" : string.Empty) + ".");
+            Refresh += (sender, e) => Console.WriteLine("Refresh of '" + FileSystemPath + "'.");
         }
 
         // Explorer's details view opens sorted by name (column 0), the name shown when it is narrow.
