@@ -257,19 +257,6 @@ namespace ValviVan.Core.Tests
                 Assert.True(ep.HasEntryChanged(dir, newerDir));
             }
         }
-        // J18: a sync root registration names its provider from the proxy's display name (the default) or its own, with the user's SID.
-        [Theory(Skip = "The registration's constructor reads WindowsIdentity.GetCurrent().User, which Mono does not implement (NotImplementedException): no Windows export to stand in")]
-        [InlineData(null, true, "ValviVan Example!{0}")]
-        [InlineData(@"Acme\Drive", true, "Acme.Drive!{0}")]
-        [InlineData("Acme {USERSID} Drive", true, "Acme {0} Drive")]
-        [InlineData("Acme", false, "Acme")]
-        public void RegistrationNamesItsProvider(string providerName, bool addSid, string expected)
-        {
-            TestHost.Ensure();
-            var registration = new OnDemandLocalFileSystemRegistration { ProviderName = providerName, AddUserSidToProviderName = addSid };
-            Assert.Equal(string.Format(expected, registration.UserSid), registration.FinalProviderName);
-        }
-
         // J16: the local folder end point sees a file created on disk through its watcher.
         [Fact]
         public void LocalFileSystemReportsAFileCreatedOnDisk()
