@@ -49,6 +49,25 @@ namespace Example
             : base(idList)
         {
             FileSystemPath = path;
+
+            // A command on the context menu of the root's items: "Write a note" writes NAME.note.txt beside each one.
+            MergingContextMenu += (sender, e) =>
+            {
+                if (e.MergeType != ShellMenuMergeType.ContextMenu || e.Items.Count == 0)
+                    return;
+
+                var note = new ShellMenuItem(e.AppendMenu, "Write a &note") { Verb = "note", Help = "Writes NAME.note.txt beside each selected item." };
+                note.Invoke += (s, invoke) =>
+                {
+                    foreach (var item in invoke.Items)
+                    {
+                        File.WriteAllText(item.FileSystemPath + ".note.txt", "A note on " + Path.GetFileName(item.FileSystemPath) + "." + Environment.NewLine);
+                        Console.WriteLine("Wrote " + item.FileSystemPath + ".note.txt");
+                    }
+                    invoke.HResult = 0;
+                };
+                e.AppendMenu.Items.Add(note);
+            };
         }
 
         // Explorer's details view opens sorted by name (column 0), the name shown when it is narrow.

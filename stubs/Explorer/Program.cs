@@ -29,6 +29,9 @@ namespace Explorer
             ["apply"] = (Apply, "apply PATH KEY VALUE  applies a property value to the item (read, then set)"),
             ["icon"] = (Icon, "icon PATH      the item's icon location"),
             ["thumb"] = (Thumb, "thumb PATH [SIZE]  the item's thumbnail location (SIZE pixels, default 96)"),
+            ["menu"] = (Menu, "menu PATH...   the context menu of items of one folder (PATH/ : the folder's background): ids, texts, verbs, states, submenus"),
+            ["invoke"] = (Invoke, "invoke PATH... ID|VERB  invokes a command of that context menu"),
+            ["viewmenu"] = (ViewMenu, "viewmenu [PATH]  the folder's view menus merged into the window's menu bar, then unmerged"),
             ["help"] = ((c, a) => Help(), "help           this list"),
             ["quit"] = ((c, a) => { }, "quit           leave"),
         };
@@ -267,6 +270,93 @@ namespace Explorer
             var parts = argument.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             var image = client.ImageLocation(client.Parse(parts.Length > 0 ? parts[0] : null), parts.Length > 1 ? int.Parse(parts[1]) : 96);
             Console.WriteLine(image.Path + " IEIFLAG 0x" + image.Flags.ToString("X") + " priority " + image.Priority);
+        }
+
+        // "a b sub/" : the folder of the paths and the selected items' pidls (none for a folder's background, PATH/)
+        private static ExplorerClient.ContextMenu OpenMenu(ExplorerClient client, IEnumerable<string> paths)
+        {
+            var list = paths.ToList();
+            if (list.Count == 0)
+                throw new IOException("Expected PATH.");
+
+            string Parent(string path) => path.Contains('/') ? path.Substring(0, path.LastIndexOf('/')) : string.Empty;
+            var folders = list.Select(Parent).Distinct().ToList();
+            if (folders.Count > 1)
+                throw new IOException("The items are not in one folder.");
+
+            var background = list.Count == 1 && list[0].EndsWith("/", StringComparison.Ordinal);
+            var folder = client.Parse(folders[0]);
+            return client.OpenContextMenu(folder, background ? new string[0] : list.Select(client.Parse).ToArray());
+        }
+
+        private static readonly (int Flag, string Name)[] _states =
+        {
+            (ExplorerClient.MFS_GRAYED, "grayed"), (ExplorerClient.MFS_CHECKED, "checked"), (ExplorerClient.MFS_HILITE, "hilite"), (ExplorerClient.MFS_DEFAULT, "default"),
+        };
+
+        private static void PrintMenu(IEnumerable<ExplorerClient.MenuEntry> entries, int indent)
+        {
+            foreach (var entry in entries)
+            {
+                var line = new string(' ', 2 * indent) + (entry.FromFolder ? "* " : "  ");
+                if ((entry.Type & ExplorerClient.MFT_SEPARATOR) != 0)
+                {
+                    line += "     ----";
+                }
+                else if (entry.SendTo)
+                {
+                    line += "     Send to >";
+                }
+                else
+                {
+                    line += entry.Id.ToString().PadLeft(5) + "  " + (entry.Text ?? "").Replace("&", "") + (entry.Verb != null ? "  [" + entry.Verb + "]" : "")
+                        + string.Concat(_states.Where(s => (entry.State & s.Flag) == s.Flag).Select(s => "  " + s.Name))
+                        + (entry.NewMenuPath != null ? "  New > templates of " + entry.NewMenuPath : "") + (entry.Help != null ? "  \"" + entry.Help + "\"" : "");
+                }
+                Console.WriteLine(line);
+                PrintMenu(entry.Items, indent + 1);
+            }
+        }
+
+        private static void Menu(ExplorerClient client, string argument)
+        {
+            var menu = OpenMenu(client, argument.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
+            try
+            {
+                Console.WriteLine("(flags CMF 0x" + menu.Flags.ToString("X") + (menu.DefaultItems ? "" : ", the folder turned the default items off") + "; * the folder's items)");
+                PrintMenu(menu.Items, 0);
+            }
+            finally
+            {
+                client.Close(menu);
+            }
+        }
+
+        private static void Invoke(ExplorerClient client, string argument)
+        {
+            var parts = argument.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length < 2)
+                throw new IOException("Expected PATH... ID|VERB.");
+
+            var menu = OpenMenu(client, parts.Take(parts.Length - 1));
+            try
+            {
+                var hr = client.Invoke(menu, parts[parts.Length - 1]);
+                Console.WriteLine(hr == ExplorerClient.S_OK ? "invoked" : "0x" + hr.ToString("X8") + " (not handled by the folder: Explorer's own handler would run)");
+            }
+            finally
+            {
+                client.Close(menu);
+            }
+        }
+
+        private static void ViewMenu(ExplorerClient client, string path)
+        {
+            var (merged, unmerged) = client.MergeViewMenu(client.Parse(path));
+            Console.WriteLine("merged (* the folder's items):");
+            PrintMenu(merged, 0);
+            Console.WriteLine("unmerged:");
+            Print(unmerged);
         }
     }
 }

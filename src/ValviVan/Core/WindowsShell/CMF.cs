@@ -6,6 +6,7 @@ namespace ValviVan.Core.WindowsShell
     public enum CMF : uint
     {
         CMF_NORMAL = 0x00000000,
+        CMF_EXTENDEDVERBS = 0x00000100,
         CMF_RESERVED = 0xFFFF0000,
     }
 }
