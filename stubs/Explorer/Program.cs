@@ -355,7 +355,7 @@ namespace Explorer
             var (merged, unmerged) = client.MergeViewMenu(client.Parse(path));
             Console.WriteLine("merged (* the folder's items):");
             PrintMenu(merged, 0);
-            Console.WriteLine("unmerged:");
+            Console.WriteLine("unmerged:" + (unmerged.Count == 0 ? " (the folder removed or changed nothing)" : ""));
             Print(unmerged);
         }
     }
