@@ -105,12 +105,11 @@ namespace Explorer
 
             if (menu.DefaultItems)
             {
-                var attributes = selection.Aggregate(-1, (all, pidl) => all & Attributes(pidl));
+                var attributes = selection.Count > 0 ? selection.Aggregate(-1, (all, pidl) => all & Attributes(pidl)) : Attributes(folder);
                 var id = 1;
                 foreach (var (text, verb, attribute, command) in selection.Count > 0 ? _itemCommands : _backgroundCommands)
                 {
-                    var folderAttributes = selection.Count > 0 ? attributes : Attributes(folder);
-                    if (command != 0 && ((folderAttributes & attribute) != attribute || (verb == "rename" && (menu.Flags & CMF_CANRENAME) == 0)))
+                    if (command != 0 && ((attributes & attribute) != attribute || (verb == "rename" && (menu.Flags & CMF_CANRENAME) == 0)))
                         continue;
 
                     // no separator first, last or after another

@@ -46,6 +46,7 @@ namespace ValviVan.Core.Tests
             // top merge first, the plain merge's command before Properties (its id mapped to the menu id), bottom last;
             // the top merge removed Create shortcut, the plain one grayed Properties
             Assert.Equal(new[] { "top", null, "note", "properties", "bottom" }, menu.Items.Select(e => e.Verb));
+            Assert.Equal(ExplorerClient.CMF_CANRENAME | ExplorerClient.CMF_ITEMMENU, menu.Flags); // flags the item left as they were
             var note = menu.Items[2];
             Assert.Equal((3, "Writes a note."), (note.Id, note.Help));
             Assert.Equal(ExplorerClient.MFS_GRAYED, menu.Items[3].State);
@@ -90,7 +91,7 @@ namespace ValviVan.Core.Tests
             Assert.Throws<IOException>(() => _explorer.Invoke(menu, "nosuchverb"));
             _explorer.Close(menu);
 
-            // a top merge without the plain merge's cookie is not kept: its command is not found later
+            // a top merge without the plain merge's cookie joins no menu: no cookie comes back
             var top = _explorer.Request("DictionaryCommand", ExplorerClient.CommandMergeContextMenu, menu.Pidl, "Message=i4:25,LastId=i4:10,Folder=blob:" + _explorer.Root);
             Assert.Equal(S_OK, ExplorerClient.HResult(top));
             Assert.DoesNotContain("IpcCookie", top[1]);
