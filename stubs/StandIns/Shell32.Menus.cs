@@ -1,10 +1,11 @@
 // Stands in for the shell's menus over the Linux file system (see Shell32.Namespace.cs): the
 // context menu of items of a folder (IContextMenu, IContextMenu2, IContextMenu3; verbs "open", which
-// starts the item with the desktop's opener, and "delete") and the New menu class (CLSID_NewMenu:
-// IShellExtInit and the context menu interfaces), whose "New" submenu lists "Folder" (verb
+// starts the item with the desktop's opener, and "delete"; their data object is Shell32.SendTo.cs's)
+// and the New menu class (CLSID_NewMenu: IShellExtInit and the context menu interfaces), whose "New" submenu lists "Folder" (verb
 // NewFolder) and each file type of the registry's classes root with a ShellNew key (verb: the
 // extension; NullFile, Data or FileName, a template in the Templates known folder), and makes the
-// item in the folder under a fresh "New ..." name, as Explorer does.
+// item in the folder under a fresh "New ..." name, as Explorer does. Other menu stand-ins (Send To,
+// the default context menu: Shell32.SendTo.cs, Shell32.DefaultMenu.cs) give their own commands.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -21,6 +22,7 @@ namespace StandIns
         private static readonly Guid IID_IContextMenu = new Guid("000214e4-0000-0000-c000-000000000046");
         private static readonly Guid IID_IContextMenu2 = new Guid("000214f4-0000-0000-c000-000000000046");
         private static readonly Guid IID_IContextMenu3 = new Guid("bcfce0a0-ec17-11d0-8d10-00a0c90f2719");
+        private static readonly Guid IID_IDataObject = new Guid("0000010e-0000-0000-c000-000000000046");
         private static readonly Guid IID_IShellExtInit = new Guid("000214e8-0000-0000-c000-000000000046");
         private static readonly Guid CLSID_NewMenu = new Guid("d969a300-e7ff-11d0-a93b-00a0c90f2719");
         private static readonly Guid FOLDERID_Templates = new Guid("a63293e8-664e-48db-a079-df759e0509f7");
@@ -28,7 +30,7 @@ namespace StandIns
         private const int CMIC_MASK_UNICODE = 0x4000;
         private const int GCS_VERBA = 0, GCS_HELPTEXTA = 1, GCS_VALIDATEA = 2, GCS_VERBW = 4, GCS_HELPTEXTW = 5, GCS_VALIDATEW = 6;
 
-        private sealed class Command
+        internal sealed class Command
         {
             public string Text;
             public string Verb; // null: a separator
@@ -37,11 +39,13 @@ namespace StandIns
             public Action Run;
         }
 
-        private sealed class MenuState
+        internal sealed class MenuState
         {
             public string Folder;
             public string[] Items;
             public bool IsNewMenu;
+            public Func<MenuState, List<Command>> Source; // another menu's commands (Send To, the default context menu)
+            public Func<MenuState, IntPtr, IntPtr, int> Initialize; // its IShellExtInit::Initialize(pidlFolder, pdtobj)
             public List<Command> Commands = new List<Command>(); // by offset from idCmdFirst, as last queried
         }
 
@@ -72,18 +76,21 @@ namespace StandIns
             return true;
         }
 
-        /// <summary>A UI object of items of a folder: their context menu.</summary>
+        /// <summary>A UI object of items of a folder: their context menu or data object.</summary>
         public static int UIObject(string folder, string[] children, IntPtr riid, IntPtr ppv)
         {
             Marshal.WriteIntPtr(ppv, IntPtr.Zero);
             var iid = Marshal.PtrToStructure<Guid>(riid);
+            if (iid == IID_IDataObject)
+                return Shell32SendTo.DataObject(children).Give(riid, ppv);
+
             if (iid != IID_IContextMenu && iid != IID_IContextMenu2 && iid != IID_IContextMenu3)
                 return NativeComObject.E_NOINTERFACE;
 
             return Menu(new MenuState { Folder = folder, Items = children }).Give(riid, ppv);
         }
 
-        private static NativeComObject Menu(MenuState state)
+        internal static NativeComObject Menu(MenuState state)
         {
             var query = new Shell32Namespace.Method5((self, hmenu, indexMenu, idCmdFirst, idCmdLast, uFlags) =>
                 Query(NativeComObject.StateOf<MenuState>(self), hmenu, NativeComObject.Int(indexMenu), NativeComObject.Int(idCmdFirst), NativeComObject.Int(idCmdLast), NativeComObject.Int(uFlags)));
@@ -116,11 +123,18 @@ namespace StandIns
                     return NativeComObject.S_OK;
                 }));
             }
+            else if (state.Initialize != null)
+            {
+                menu.Add(IID_IShellExtInit, new NativeComObject.Method3((self, pidlFolder, pdtobj, hkeyProgID) => state.Initialize(NativeComObject.StateOf<MenuState>(self), pidlFolder, pdtobj)));
+            }
             return menu;
         }
 
         private static List<Command> Commands(MenuState state)
         {
+            if (state.Source != null)
+                return state.Source(state);
+
             if (state.IsNewMenu)
             {
                 var folder = state.Folder;
@@ -133,7 +147,12 @@ namespace StandIns
                 return new List<Command> { new Command { Text = "Ne&w", Verb = "New", Items = items } };
             }
 
-            var paths = state.Items;
+            return ItemCommands(state.Items);
+        }
+
+        /// <summary>The verbs of items: open (the default), delete.</summary>
+        internal static List<Command> ItemCommands(string[] paths)
+        {
             return new List<Command>
             {
                 new Command { Text = "&Open", Verb = "open", Default = true, Run = () => { foreach (var path in paths) Process.Start(new ProcessStartInfo("xdg-open", "\"" + path + "\"") { UseShellExecute = false }); } },

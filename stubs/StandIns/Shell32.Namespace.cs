@@ -410,7 +410,7 @@ namespace StandIns
             if (bhid == BHID.BHID_PropertyStore && iid == IID_IPropertyStore)
                 return PropertyStore(path, riid, ppv);
 
-            if (bhid == BHID.BHID_SFUIObject && Parent(path) is string parent)
+            if ((bhid == BHID.BHID_SFUIObject || bhid == BHID.BHID_DataObject) && Parent(path) is string parent)
                 return Shell32Menus.UIObject(parent, new[] { path }, riid, ppv);
 
             return NativeComObject.E_NOINTERFACE;

@@ -27,7 +27,8 @@ namespace ValviVan.Core.WindowsShell
             if (throwOnError)
                 throw new Win32Exception(error);
 
-            return Marshal.GetHRForLastWin32Error();
+            // HRESULT_FROM_WIN32, what Marshal.GetHRForLastWin32Error gives (Mono lacks it)
+            return error < 0 ? error : unchecked((int)0x80070000) | (error & 0xFFFF);
         }
 
         [DllImport("kernel32", CharSet = CharSet.Unicode, SetLastError = true)]
