@@ -1,10 +1,10 @@
 // Stands in for the shell's menus over the Linux file system (see Shell32.Namespace.cs): the
 // context menu of items of a folder (IContextMenu, IContextMenu2, IContextMenu3; verbs "open", which
 // starts the item with the desktop's opener, and "delete"; their data object is Shell32.SendTo.cs's)
-// and the New menu class (CLSID_NewMenu: IShellExtInit and the context menu interfaces), whose "New" submenu lists "Folder" (verb
-// NewFolder) and each file type of the registry's classes root with a ShellNew key (verb: the
-// extension; NullFile, Data or FileName, a template in the Templates known folder), and makes the
-// item in the folder under a fresh "New ..." name, as Explorer does. Other menu stand-ins (Send To,
+// and the New menu class (CLSID_NewMenu: IShellExtInit and the context menu interfaces), whose "New"
+// submenu lists "Folder" (verb NewFolder) and each file type of the registry's classes root with a
+// ShellNew key (verb: the extension; NullFile, Data or FileName, a template in the Templates known
+// folder), and makes the item in the folder under a fresh "New ..." name, as Explorer does. Other menu stand-ins (Send To,
 // the default context menu: Shell32.SendTo.cs, Shell32.DefaultMenu.cs) give their own commands.
 using System;
 using System.Collections.Generic;
