@@ -7,7 +7,7 @@ namespace ShellN
     /// Its IID is the service ID of the top-level browser; IWebBrowser2 declares the methods of
     /// this slot range itself.
     /// </summary>
-    [Guid("0002df05-0000-0000-c000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsDual)]
+    [ComImport, Guid("0002df05-0000-0000-c000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsDual)]
     interface IWebBrowserApp
     {
     }

@@ -202,7 +202,7 @@ interface IVisualProperties
 #region Obsolete Internet Browser Interfaces
 
 /// <summary> Exposes methods of the web browser control. </summary>
-[Guid("eab22ac1-30c1-11cf-a7eb-0000c05bae0b"), InterfaceType(ComInterfaceType.InterfaceIsDual)]
+[ComImport, Guid("eab22ac1-30c1-11cf-a7eb-0000c05bae0b"), InterfaceType(ComInterfaceType.InterfaceIsDual)]
 interface IWebBrowser
 {
     /// <summary> Navigates back one item in the window's history list. </summary>
@@ -308,7 +308,7 @@ interface IWebBrowser
 
 
 /// <summary> Provides programmatic control of Shell browser windows. </summary>
-[Guid("d30c1661-cdaf-11d0-8a3e-00c04fc9e26e"), InterfaceType(ComInterfaceType.InterfaceIsDual)]
+[ComImport, Guid("d30c1661-cdaf-11d0-8a3e-00c04fc9e26e"), InterfaceType(ComInterfaceType.InterfaceIsDual)]
 interface IWebBrowser2 : IWebBrowserApp, IWebBrowser
 {
     #region IWebBrowser
