@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.ComTypes;
 using ValviVan.Core.WindowsShell;
 using Xunit;
 
@@ -66,6 +68,39 @@ namespace ValviVan.Core.Tests
             Assert.Equal(0, View.DesktopView.Folder.IdList.IdCount); // the namespace root
             view.DestroyViewWindow();
             Assert.Null(WindowOf(_root));
+        }
+    
+        [DllImport("ole32")]
+        private static extern int GetRunningObjectTable(int reserved, out IRunningObjectTable pprot);
+
+        [DllImport("ole32", CharSet = CharSet.Unicode)]
+        private static extern int CreateItemMoniker(string lpszDelim, string lpszItem, out IMoniker ppmk);
+
+        [Fact]
+        public void FindsTheViewsPublishedInTheRunningObjectTable()
+        {
+            View.Open(Item.FromParsingName(_root), OFASI.OFASI_OPENFOLDER);
+            var view = WindowOf(_root);
+
+            // what the proxy does in a process that shows the folder: publish the view's browser
+            GetRunningObjectTable(0, out var table);
+            CreateItemMoniker("!", "ValviVan:" + Guid.NewGuid().ToString("B") + ":4242", out var moniker);
+            CreateItemMoniker("!", "Other:4242", out var other);
+            int cookie = table.Register(0, view.Browser.NativeObject, moniker);
+            int otherCookie = table.Register(0, view.Browser.NativeObject, other);
+            try
+            {
+                var published = View.DialogWindows.Single();
+                Assert.Equal(4242, published.ProcessId);
+                Assert.Equal(_root, published.Folder.SIGDN_FILESYSPATH);
+            }
+            finally
+            {
+                table.Revoke(cookie);
+                table.Revoke(otherCookie);
+                view.DestroyViewWindow();
+            }
+            Assert.Empty(View.DialogWindows);
         }
     }
 }
