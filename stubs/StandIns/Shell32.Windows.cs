@@ -128,8 +128,6 @@ namespace StandIns
             return window;
         }
 
-        internal static ExplorerWindow Create(string folder) => new ExplorerWindow(folder);
-
         internal sealed class ExplorerWindow
         {
             private readonly Dictionary<int, IntPtr> _sinks = new Dictionary<int, IntPtr>();
@@ -561,9 +559,9 @@ namespace StandIns
 
             lock (ExplorerWindows.Windows)
             {
-                ExplorerWindows.Desktop = ExplorerWindows.Desktop ?? ExplorerWindows.Create("/");
+                ExplorerWindows.Desktop = ExplorerWindows.Desktop ?? new ExplorerWindows.ExplorerWindow("/");
             }
-            phwnd = (int)ExplorerWindows.Desktop.Form.Handle;
+            phwnd = unchecked((int)ExplorerWindows.Desktop.Form.Handle.ToInt64());
             return Marshal.GetObjectForIUnknown(ExplorerWindows.Desktop.BrowserPointer);
         }
     }
