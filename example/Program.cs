@@ -2,8 +2,11 @@
 // properties and contents come from the disk), registered for the current user and started until Enter.
 //   Example.exe DIRECTORY
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Windows.Forms;
 using ValviVan.Core;
+using ValviVan.Core.Utilities;
 
 namespace Example
 {
@@ -40,6 +43,26 @@ namespace Example
         }
 
         protected override RootShellFolder GetRootFolder(ShellItemIdList idList) => new DirectoryRootFolder(idList, _path);
+
+        // Files dropped on a folder (a drop's CF_HDROP names) are copied into it by a shell file operation.
+        protected override void OnDragDropTarget(DragDropTargetEventArgs e)
+        {
+            var folder = (e.Item as ShellFolder)?.FileSystemPath;
+            if (folder == null || !(e.DataObject["CF_HDROP"]?.ConvertedData is IEnumerable<string> files))
+                return;
+
+            e.Effect = e.AllowedEffect & DragDropEffects.Copy;
+            if (e.Type == DragDropTargetEventType.DragDrop && e.Effect != DragDropEffects.None)
+            {
+                using (var operation = new FileOperation(performOperationsOnDispose: true))
+                {
+                    foreach (var file in files)
+                    {
+                        operation.CopyItem(file, folder);
+                    }
+                }
+            }
+        }
     }
 
     /// <summary>The root folder: the library lists and opens the items of its FileSystemPath.</summary>
@@ -49,6 +72,12 @@ namespace Example
             : base(idList)
         {
             FileSystemPath = path;
+            // copied or dragged out, its items give their files' descriptors and contents on demand
+            GetOnDemandDataObject += (sender, e) =>
+            {
+                e.DataObject = new OnDemandDataObject();
+                e.DataObject.AddFormat(new OnDemandFileDescriptorsDataFormat(true));
+            };
         }
 
         // Explorer's details view opens sorted by name (column 0), the name shown when it is narrow.

@@ -29,6 +29,8 @@ namespace Explorer
             ["apply"] = (Apply, "apply PATH KEY VALUE  applies a property value to the item (read, then set)"),
             ["icon"] = (Icon, "icon PATH      the item's icon location"),
             ["thumb"] = (Thumb, "thumb PATH [SIZE]  the item's thumbnail location (SIZE pixels, default 96)"),
+            ["drop"] = (Drop, "drop FILE... FOLDER  drops local files on a folder (/ for the root): the effect the folder chose"),
+            ["copyout"] = (CopyOut, "copyout PATH   the item's data object: its formats and the files' contents it gives"),
             ["help"] = ((c, a) => Help(), "help           this list"),
             ["quit"] = ((c, a) => { }, "quit           leave"),
         };
@@ -254,6 +256,58 @@ namespace Explorer
             Print(client.ApplyPropertiesGet(pidl, new[] { key }));
             Console.WriteLine("after:");
             Print(client.ApplyPropertiesSet(pidl, new Dictionary<string, object> { [key] = Codec.Unvalue(value ?? throw new IOException("Expected a value.")) }));
+        }
+
+        private static void Drop(ExplorerClient client, string argument)
+        {
+            var parts = argument.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length < 2)
+                throw new IOException("Expected FILE... FOLDER.");
+
+            var effect = client.DropFiles(client.Parse(parts.Last()), parts.Take(parts.Length - 1).Select(Path.GetFullPath).ToArray());
+            Console.WriteLine("effect: " + (effect == ExplorerClient.DROPEFFECT_NONE ? "none (refused)" : string.Join("|", new[] { "copy", "move", "link" }.Where((name, bit) => (effect & (1 << bit)) != 0))));
+        }
+
+        // what a paste of the item reads from the folder's data object
+        private static void CopyOut(ExplorerClient client, string path)
+        {
+            var item = client.Parse(path);
+            var reply = client.GetDataObject(ExplorerClient.Parent(item), new[] { item });
+            var cookie = reply?.FirstOrDefault(kv => kv.Key == "IpcCookie").Value;
+            if (cookie == null)
+            {
+                // the shell's own data object over the item: its id list, its content through the item's stream
+                Console.WriteLine("(the shell's data object)\n  Shell IDList Array");
+                foreach (var format in (reply?.FirstOrDefault(kv => kv.Key == "Formats").Value as object[] ?? new object[0]).Cast<List<KeyValuePair<string, object>>>())
+                {
+                    Console.WriteLine("  " + ExplorerClient.FormatName((int)format.First(kv => kv.Key == "Format").Value) + " (folder's)");
+                }
+                Print(client.DisplayName(item), client.Read(item));
+                return;
+            }
+
+            foreach (var (format, tymed, index, _) in client.DataObjectFormats((long)cookie))
+            {
+                Console.WriteLine("  " + ExplorerClient.FormatName(format) + " " + (tymed == ExplorerClient.TYMED_ISTREAM ? "ISTREAM" : "HGLOBAL") + (index >= 0 ? " #" + index : ""));
+            }
+            var descriptors = client.DataObjectGetData((long)cookie, ExplorerClient.Format("FileGroupDescriptorW"));
+            if (descriptors == null)
+            {
+                Console.WriteLine("(no file descriptors)");
+                return;
+            }
+
+            var files = ExplorerClient.FileDescriptors(descriptors);
+            for (var index = 0; index < files.Count; index++)
+            {
+                Print(files[index].Name + ", " + files[index].Size + " bytes", client.DataObjectGetData((long)cookie, ExplorerClient.Format("FileContents"), ExplorerClient.TYMED_ISTREAM, index));
+            }
+        }
+
+        private static void Print(string name, byte[] content)
+        {
+            Console.WriteLine(name + ": (" + (content?.Length ?? 0) + " bytes)");
+            Console.WriteLine(content == null ? "(none)" : Encoding.UTF8.GetString(content));
         }
 
         private static void Icon(ExplorerClient client, string path)

@@ -316,16 +316,9 @@ namespace StandIns
             return S_OK;
         };
 
-        // the shell's data object and file system bind data: not stood in for yet
-        private static readonly IntPtrFn IpcCreateDataObject = unknown => NotImplemented(unknown);
-        private static readonly IntPtrFn IpcCreateFileSystemBindData = unknown => NotImplemented(unknown);
-
-        private static int NotImplemented(IntPtr result)
-        {
-            if (result != IntPtr.Zero)
-                Marshal.WriteIntPtr(result, IntPtr.Zero);
-            return E_NOTIMPL;
-        }
+        // the shell's data object and file system bind data (Proxy.ShellObjects.cs)
+        private static readonly IntPtrFn IpcCreateDataObject = ProxyShellObjects.CreateDataObject;
+        private static readonly IntPtrFn IpcCreateFileSystemBindData = ProxyShellObjects.CreateFileSystemBindData;
 
         // files here are never placeholders: no states, or invalid when the file is missing
         private static readonly IntPtrIntPtrFn IpcGetOnDemandFileState = (path, state) =>
