@@ -49,7 +49,7 @@ namespace Explorer
             var hdrop = new Dictionary<string, object> { ["Format"] = CF_HDROP, ["Name"] = FormatName(CF_HDROP), ["Data"] = DropFilesData(files) };
             var input = new Dictionary<string, object> { ["Hwnd"] = 0L, ["KeyState"] = MK_LBUTTON, ["X"] = 10, ["Y"] = 10, ["Effect"] = allowed, ["Formats"] = new object[] { hdrop } };
             // the folder's parameters of the drag (realized streams, buffer size), when it sets them
-            var parameters = Request("DictionaryCommand", CommandDragDropGetParams, folder, Codec.Dictionary(new Dictionary<string, object> { ["Command"] = CommandDragEnter }));
+            var parameters = DictionaryCommand(CommandDragDropGetParams, folder, new Dictionary<string, object> { ["Command"] = CommandDragEnter });
             if (HResult(parameters) == S_OK)
             {
                 foreach (var parameter in Codec.Undictionary(parameters[1]))
@@ -64,7 +64,7 @@ namespace Explorer
 
             if (effect == DROPEFFECT_NONE)
             {
-                Request("DictionaryCommand", CommandDragLeave, folder, Codec.Dictionary(new Dictionary<string, object>()));
+                DictionaryCommand(CommandDragLeave, folder, new Dictionary<string, object>());
                 return DROPEFFECT_NONE;
             }
 
@@ -75,7 +75,7 @@ namespace Explorer
         // the effect the folder chose, none when it failed
         private int DragEvent(int command, string folder, Dictionary<string, object> input)
         {
-            var reply = Request("DictionaryCommand", command, folder, Codec.Dictionary(input));
+            var reply = DictionaryCommand(command, folder, input);
             if (HResult(reply) < 0)
                 return DROPEFFECT_NONE;
 
@@ -97,11 +97,24 @@ namespace Explorer
             return data.ToArray();
         }
 
+        /// <summary>
+        /// A drag out of the view begins (BeginDragDrop) or has ended with an effect (DidDragDrop): the formats
+        /// (id, bytes) the folder's drag and drop handler adds to the dragged data object.
+        /// </summary>
+        public List<(int Format, byte[] Data)> DragOut(int command, string item, int effect)
+        {
+            var reply = Check(DictionaryCommand(command, item, new Dictionary<string, object> { ["Hwnd"] = 0L, ["Effect"] = effect }), "DictionaryCommand " + command);
+            var formats = Value(Codec.Undictionary(reply[1]), "Formats") as object[] ?? new object[0];
+            return formats.Cast<List<KeyValuePair<string, object>>>().Select(f => ((int)Value(f, "Format"), (byte[])Value(f, "Data"))).ToList();
+        }
+
+        public string[] DictionaryCommand(int command, string pidl, IEnumerable<KeyValuePair<string, object>> input) => Request("DictionaryCommand", command, pidl, Codec.Dictionary(input));
+
         /// <summary>The folder's data object for its items (absolute pidls): the folder's reply (IpcCookie of an on-demand one; else DataObjectsFolder, DataObjects, Formats), null when the shell's own is to be used.</summary>
         public List<KeyValuePair<string, object>> GetDataObject(string folder, IEnumerable<string> items)
         {
             var input = new Dictionary<string, object> { ["Hwnd"] = 0L, ["DataObjects"] = items.Select(item => (object)Codec.Unhex(item)).ToArray() };
-            var reply = Request("DictionaryCommand", CommandGetDataObject, folder, Codec.Dictionary(input));
+            var reply = DictionaryCommand(CommandGetDataObject, folder, input);
             return HResult(reply) == S_OK ? Codec.Undictionary(reply[1]) : null;
         }
 
@@ -137,7 +150,7 @@ namespace Explorer
         private List<KeyValuePair<string, object>> DataObjectRequest(int command, long cookie, Dictionary<string, object> input)
         {
             input["IpcCookie"] = cookie;
-            var reply = Request("DictionaryCommand", command, Codec.Null, Codec.Dictionary(input));
+            var reply = DictionaryCommand(command, Codec.Null, input);
             return HResult(reply) == S_OK ? Codec.Undictionary(reply[1]) : null;
         }
 

@@ -132,10 +132,10 @@ namespace StandIns
             {
                 Marshal.AddRef(handle);
             }
-            Marshal.WriteInt64(medium, 0); // tymed and its padding
-            Marshal.WriteInt32(medium, (int)format.Etc.tymed);
-            Marshal.WriteIntPtr(medium, IntPtr.Size, handle);
-            Marshal.WriteIntPtr(medium, 2 * IntPtr.Size, IntPtr.Zero);
+            Marshal.WriteInt64(medium, Ole32StgMedium.Tymed, 0); // tymed and its padding
+            Marshal.WriteInt32(medium, Ole32StgMedium.Tymed, (int)format.Etc.tymed);
+            Marshal.WriteIntPtr(medium, Ole32StgMedium.Handle, handle);
+            Marshal.WriteIntPtr(medium, Ole32StgMedium.Owner, IntPtr.Zero);
             return NativeComObject.S_OK;
         }
 
@@ -144,8 +144,8 @@ namespace StandIns
         private static int SetData(IntPtr self, IntPtr formatEtc, IntPtr medium, IntPtr release)
         {
             var etc = Marshal.PtrToStructure<FORMATETC>(formatEtc);
-            var tymed = Marshal.ReadInt32(medium);
-            var handle = Marshal.ReadIntPtr(medium, IntPtr.Size);
+            var tymed = Marshal.ReadInt32(medium, Ole32StgMedium.Tymed);
+            var handle = Marshal.ReadIntPtr(medium, Ole32StgMedium.Handle);
             var format = new Format { Etc = etc };
             format.Etc.ptd = IntPtr.Zero;
             format.Etc.tymed = (TYMED)tymed;
@@ -199,9 +199,13 @@ namespace StandIns
             }
         }
 
-        private static int Enumerate(FORMATETC[] formats, int position, IntPtr result) =>
-            Give(new NativeComObject(new Enumerator { Formats = formats, Position = position }).Add(IID_IEnumFORMATETC,
-                new NativeComObject.Method3((self, count, elements, fetched) => // Next
+        // the enumerator's methods in the slots where the runtime calls those of ComTypes.IEnumFORMATETC (Mono
+        // declares them alphabetically: Clone, Next, Reset, Skip)
+        private static int Enumerate(FORMATETC[] formats, int position, IntPtr result)
+        {
+            var methods = new Dictionary<string, Delegate>
+            {
+                ["Next"] = new NativeComObject.Method3((self, count, elements, fetched) =>
                 {
                     var e = NativeComObject.StateOf<Enumerator>(self);
                     var n = Math.Min(NativeComObject.Int(count), e.Formats.Length - e.Position);
@@ -214,18 +218,22 @@ namespace StandIns
 
                     return n == NativeComObject.Int(count) ? NativeComObject.S_OK : S_FALSE;
                 }),
-                new NativeComObject.Method1((self, count) => // Skip
+                ["Skip"] = new NativeComObject.Method1((self, count) =>
                 {
                     var e = NativeComObject.StateOf<Enumerator>(self);
                     var n = Math.Min(NativeComObject.Int(count), e.Formats.Length - e.Position);
                     e.Position += n;
                     return n == NativeComObject.Int(count) ? NativeComObject.S_OK : S_FALSE;
                 }),
-                new NativeComObject.Method((self) => { NativeComObject.StateOf<Enumerator>(self).Position = 0; return NativeComObject.S_OK; }), // Reset
-                new NativeComObject.Method1((self, clone) => // Clone
+                ["Reset"] = new NativeComObject.Method(self => { NativeComObject.StateOf<Enumerator>(self).Position = 0; return NativeComObject.S_OK; }),
+                ["Clone"] = new NativeComObject.Method1((self, clone) =>
                 {
                     var e = NativeComObject.StateOf<Enumerator>(self);
                     return Enumerate(e.Formats, e.Position, clone);
-                })), IID_IEnumFORMATETC, result);
+                }),
+            };
+            var slots = typeof(IEnumFORMATETC).GetMethods().OrderBy(Marshal.GetComSlotForMethodInfo).Select(m => methods[m.Name]).ToArray();
+            return Give(new NativeComObject(new Enumerator { Formats = formats, Position = position }).Add(IID_IEnumFORMATETC, slots), IID_IEnumFORMATETC, result);
+        }
     }
 }

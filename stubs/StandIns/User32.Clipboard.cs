@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.ComTypes;
 
 namespace StandIns
 {
@@ -98,15 +99,20 @@ namespace StandIns
     {
         private const int TYMED_HGLOBAL = 1, TYMED_ISTREAM = 4, TYMED_ISTORAGE = 8;
 
+        // a STGMEDIUM's fields where the runtime marshals ComTypes.STGMEDIUM (Mono declares pUnkForRelease first)
+        internal static readonly int Tymed = Marshal.OffsetOf<STGMEDIUM>(nameof(STGMEDIUM.tymed)).ToInt32();
+        internal static readonly int Handle = Marshal.OffsetOf<STGMEDIUM>(nameof(STGMEDIUM.unionmember)).ToInt32();
+        internal static readonly int Owner = Marshal.OffsetOf<STGMEDIUM>(nameof(STGMEDIUM.pUnkForRelease)).ToInt32();
+
         [UnmanagedFunctionPointer(CallingConvention.Winapi)]
         internal delegate void ReleaseStgMediumFn(IntPtr medium);
 
         // the medium's owner (pUnkForRelease) is released if it has one, else the medium itself is freed
         internal static readonly ReleaseStgMediumFn ReleaseStgMedium = medium =>
         {
-            var tymed = Marshal.ReadInt32(medium);
-            var handle = Marshal.ReadIntPtr(medium, IntPtr.Size);
-            var owner = Marshal.ReadIntPtr(medium, 2 * IntPtr.Size);
+            var tymed = Marshal.ReadInt32(medium, Tymed);
+            var handle = Marshal.ReadIntPtr(medium, Handle);
+            var owner = Marshal.ReadIntPtr(medium, Owner);
             if (owner != IntPtr.Zero)
             {
                 Marshal.Release(owner);
@@ -119,9 +125,9 @@ namespace StandIns
             {
                 Marshal.Release(handle);
             }
-            Marshal.WriteInt32(medium, 0); // TYMED_NULL
-            Marshal.WriteIntPtr(medium, IntPtr.Size, IntPtr.Zero);
-            Marshal.WriteIntPtr(medium, 2 * IntPtr.Size, IntPtr.Zero);
+            Marshal.WriteInt32(medium, Tymed, 0); // TYMED_NULL
+            Marshal.WriteIntPtr(medium, Handle, IntPtr.Zero);
+            Marshal.WriteIntPtr(medium, Owner, IntPtr.Zero);
         };
     }
 }
