@@ -29,6 +29,14 @@ namespace Explorer
             ["apply"] = (Apply, "apply PATH KEY VALUE  applies a property value to the item (read, then set)"),
             ["icon"] = (Icon, "icon PATH      the item's icon location"),
             ["thumb"] = (Thumb, "thumb PATH [SIZE]  the item's thumbnail location (SIZE pixels, default 96)"),
+            ["rename"] = (Rename, "rename PATH NEWNAME  renames the item (the file operation engine's RenameItem)"),
+            ["setname"] = (SetName, "setname PATH NEWNAME  renames the item in place (the view's edit box: name limits, then SetNameOf)"),
+            ["delete"] = (Delete, "delete PATH    deletes the item (RemoveItem: not into the Recycle Bin)"),
+            ["recycle"] = (Recycle, "recycle PATH   moves the item into the Recycle Bin (RecycleItem)"),
+            ["move"] = (Move, "move PATH FOLDER [NEWNAME]  moves the item into the folder FOLDER (/ for the root)"),
+            ["chars"] = (Chars, "chars [PATH]   the characters a name may and may not hold in the folder PATH"),
+            ["maxlen"] = (MaxLen, "maxlen PATH    the longest name the item may have in its folder"),
+            ["newitem"] = (NewItem, "newitem FOLDER NAME  the New menu makes a file NAME in FOLDER; its view selects it to edit its name"),
             ["help"] = ((c, a) => Help(), "help           this list"),
             ["quit"] = ((c, a) => { }, "quit           leave"),
         };
@@ -260,6 +268,93 @@ namespace Explorer
         {
             var icon = client.IconLocation(client.Parse(path));
             Console.WriteLine(icon == null ? "(none: the default icon of its type)" : icon.Value.Path + "," + icon.Value.Index + " GILOUT 0x" + icon.Value.Flags.ToString("X"));
+        }
+
+        // "A B [C]": two or three words
+        private static string[] Words(string argument, int count)
+        {
+            var words = argument.Split(new[] { ' ' }, count, StringSplitOptions.RemoveEmptyEntries);
+            return words.Length >= 2 ? words : throw new IOException("Expected two words, not '" + argument + "'.");
+        }
+
+        // Explorer offers an operation only for items whose attributes allow it
+        private static string Allowed(ExplorerClient client, string path, int attribute, string operation)
+        {
+            var pidl = client.Parse(path);
+            return (client.Attributes(pidl, attribute) & attribute) != 0 ? pidl : throw new IOException("Explorer offers no " + operation + " for '" + path + "'.");
+        }
+
+        private static void Done(ExplorerClient client, (int HResult, Dictionary<string, object> Output) reply)
+        {
+            if (reply.HResult < 0)
+            {
+                Console.WriteLine("failed: 0x" + reply.HResult.ToString("X8"));
+                return;
+            }
+            if (reply.Output != null && reply.Output.TryGetValue("Pidl", out var pidl))
+            {
+                Console.WriteLine("now: " + client.DisplayName(Codec.Hex((byte[])pidl), SHGDN_FORPARSING));
+            }
+            if (reply.Output != null && reply.Output.TryGetValue("FileSystemPath", out var path))
+            {
+                Console.WriteLine("was: " + path);
+            }
+        }
+
+        private const int SHGDN_FORPARSING = 0x8000;
+
+        private static void Rename(ExplorerClient client, string argument)
+        {
+            var words = Words(argument, 2);
+            Done(client, client.RenameItem(Allowed(client, words[0], ExplorerClient.SFGAO_CANRENAME, "Rename"), words[1]));
+        }
+
+        private static void SetName(ExplorerClient client, string argument)
+        {
+            var words = Words(argument, 2);
+            var pidl = Allowed(client, words[0], ExplorerClient.SFGAO_CANRENAME, "Rename");
+            var folder = ExplorerClient.ParentOf(pidl);
+            var characters = client.NameCharacters(folder);
+            var max = client.NameMaxLength(folder, client.DisplayName(pidl, ExplorerClient.SHGDN_INFOLDER_FOREDITING));
+            if (characters?.Invalid != null && words[1].IndexOfAny(characters.Value.Invalid.ToCharArray()) >= 0 || max < words[1].Length)
+            {
+                Console.WriteLine("The edit box refuses '" + words[1] + "' (the folder's name limits).");
+                return;
+            }
+            var (hr, renamed) = client.SetNameOf(pidl, words[1]);
+            Console.WriteLine(hr < 0 ? "failed: 0x" + hr.ToString("X8") : "now: " + client.DisplayName(renamed, SHGDN_FORPARSING));
+        }
+
+        private static void Delete(ExplorerClient client, string path) => Done(client, client.RemoveItem(Allowed(client, path, ExplorerClient.SFGAO_CANDELETE, "Delete")));
+
+        private static void Recycle(ExplorerClient client, string path) => Done(client, client.RecycleItem(Allowed(client, path, ExplorerClient.SFGAO_CANDELETE, "Delete")));
+
+        private static void Move(ExplorerClient client, string argument)
+        {
+            var words = Words(argument, 3);
+            Done(client, client.MoveItem(Allowed(client, words[0], ExplorerClient.SFGAO_CANMOVE, "Move"), client.Parse(words[1]), words.Length > 2 ? words[2] : null));
+        }
+
+        private static void Chars(ExplorerClient client, string path)
+        {
+            var characters = client.NameCharacters(client.Parse(path));
+            Console.WriteLine(characters == null ? "(no limits: any character)" : "valid: " + (characters.Value.Valid ?? "(any)") + "  invalid: " + characters.Value.Invalid);
+        }
+
+        private static void MaxLen(ExplorerClient client, string path)
+        {
+            var pidl = client.Parse(path);
+            var max = client.NameMaxLength(ExplorerClient.ParentOf(pidl), client.DisplayName(pidl, ExplorerClient.SHGDN_INFOLDER_FOREDITING));
+            Console.WriteLine(max == null ? "(no limit)" : max.ToString());
+        }
+
+        private static void NewItem(ExplorerClient client, string argument)
+        {
+            var words = Words(argument, 2);
+            var folder = client.Parse(words[0]);
+            File.WriteAllBytes(Path.Combine(client.DisplayName(folder, SHGDN_FORPARSING), words[1]), new byte[0]);
+            var hr = client.SelectAndEditItem(folder, client.Parse(words[0] + "/" + words[1]));
+            Console.WriteLine("made " + words[1] + "; SelectAndEditItem 0x" + hr.ToString("X8"));
         }
 
         private static void Thumb(ExplorerClient client, string argument)
