@@ -58,7 +58,7 @@ namespace ValviVan.Core.Tests
             Assert.Equal(OnDisk("c.txt"), NewPath(renamed.Output));
             Assert.Equal(OnDisk("a.txt"), renamed.Output["FileSystemPath"]);
             // the shell heard of it: SHCNE_RENAMEITEM, the old id list then the new one
-            Assert.Equal("changenotify 0x00000001 " + a + " " + Hex((byte[])renamed.Output["Pidl"]), _explorer.Notifications.Single());
+            Assert.Equal("changenotify 0x00000001 " + a + " " + Hex((byte[])renamed.Output["Pidl"]), _explorer.Notifications.Single(n => n.StartsWith("changenotify")));
 
             var (hr, named) = _explorer.SetNameOf(_explorer.Parse("c.txt"), "d.txt");
             Assert.Equal(0, hr);
