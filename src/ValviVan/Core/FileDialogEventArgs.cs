@@ -3,7 +3,7 @@ namespace ValviVan.Core
   using ValviVan.Core.WindowsShell;
   using System;
   using System.Linq;
-  using HRESULT = ShellN.HRESULT;
+  using WinError = ShellN.HRESULT;
 
   public class FileDialogEventArgs : EventArgs
   {
@@ -12,7 +12,7 @@ namespace ValviVan.Core
       Type = type;
       Folder = folder;
       // Starts as S_OK until a handler sets another code.
-      HResult = HRESULT.S_OK;
+      HResult = WinError.S_OK;
     }
 
     public FileDialogEventType Type { get; }

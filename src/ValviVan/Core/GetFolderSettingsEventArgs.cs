@@ -2,7 +2,7 @@ using ValviVan.Core.WindowsPropertySystem;
 using ValviVan.Core.WindowsShell;
 using System;
 using System.ComponentModel;
-using HRESULT = ShellN.HRESULT;
+using HR = ShellN.HRESULT;
 
 namespace ValviVan.Core
 {
@@ -24,7 +24,7 @@ namespace ValviVan.Core
             this.ViewMode = FOLDERVIEWMODE.FVM_AUTO;
             this.GroupSubsetCount = -1;
             this.IconSize = -1;
-            this.HResult = HRESULT.S_OK;
+            this.HResult = HR.S_OK;
             this.Hwnd = hwnd;
         }
 

@@ -12,6 +12,7 @@ using System.Windows.Forms;
 using ValviVan.Core.Utilities;
 using ValviVan.Core.WindowsShell;
 using ShellN;
+using HRESULTS = ShellN.HRESULT;
 
 namespace ValviVan.Core;
 
@@ -1032,7 +1033,7 @@ public sealed class ShellDataObjectFormat
 
         var hresult = native.GetData(ref fmtc, out var medium);
         // Bad data is treated as "no data" in every case, even when throwOnError is true.
-        if (hresult == (HRESULT)HRESULT.CLIPBRD_E_BAD_DATA)
+        if (hresult == (HRESULT)HRESULTS.CLIPBRD_E_BAD_DATA)
         {
             // no data for the format.
             return null;
@@ -1109,7 +1110,7 @@ public sealed class ShellDataObjectFormat
         }
 
         var hresult = native.GetData(ref fmtc, out var medium);
-        if (hresult == (HRESULT)HRESULT.CLIPBRD_E_BAD_DATA)
+        if (hresult == (HRESULT)HRESULTS.CLIPBRD_E_BAD_DATA)
         {
             // no data for the format.
             return null;
@@ -1502,7 +1503,7 @@ public sealed class ShellDataObjectFormat
                     }
                 }
 
-                size = (int)HRESULT.S_OK;
+                size = (int)HRESULTS.S_OK;
             }
         }
         catch (Exception e)
@@ -1579,7 +1580,7 @@ public sealed class ShellDataObjectFormat
         }
 
         var hresult = native.GetData(ref fileDescriptorFormatEtc, out var medium);
-        if (hresult == (HRESULT)HRESULT.CLIPBRD_E_BAD_DATA)
+        if (hresult == (HRESULT)HRESULTS.CLIPBRD_E_BAD_DATA)
         {
             // no data for the format.
             return [];
@@ -1623,7 +1624,7 @@ public sealed class ShellDataObjectFormat
             fmtetc.tymed &= TYMED.TYMED_HGLOBAL | TYMED.TYMED_ISTREAM;
 
             hresult = native.GetData(ref fmtetc, out medium);
-            if (hresult == (HRESULT)HRESULT.CLIPBRD_E_BAD_DATA)
+            if (hresult == (HRESULT)HRESULTS.CLIPBRD_E_BAD_DATA)
             {
                 // no data for the format.
                 return [];

@@ -17,6 +17,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using HRESULT = ShellN.HRESULT;
+using HResults = ShellN.HRESULT;
 
 namespace ValviVan.Core {
 	/// <summary>
@@ -1635,7 +1636,7 @@ namespace ValviVan.Core {
 				folder.OnGetDataObjectEvent(this, dof);
 				// E_NOINTERFACE when the folder opts out of the default data objects.
 				if (dof.DontUseDefaultDataObjects) {
-					e.HResult = HRESULT.E_NOINTERFACE;
+					e.HResult = HResults.E_NOINTERFACE;
 				} else {
 					// The parent of the first data object is sent as the folder, and the others as
 					// ids relative to their own parents. Objects without a relative id list are
@@ -1750,7 +1751,7 @@ namespace ValviVan.Core {
 				Thread.Sleep(100);
 				attempt++;
 			}
-			if (index < 0) return HRESULT.E_FAIL;
+			if (index < 0) return HResults.E_FAIL;
 			folderView.DeselectAllItems(false);
 			var hr = folderView.SelectItem(index, svsif);
 			return hr;
@@ -2478,7 +2479,7 @@ namespace ValviVan.Core {
 					item.OnMenuInvoke(invoke);
 					// Only S_OK from the item counts as handled; anything else lets each selected
 					// item try.
-					found = invoke.HResult == HRESULT.S_OK;
+					found = invoke.HResult == HResults.S_OK;
 				}
 				if (!found) {
 					foreach (var xItem in invoke.Items) {
@@ -2665,7 +2666,7 @@ namespace ValviVan.Core {
 				// E_FAIL for an index past the last column. A negative index leaves HResult as
 				// received.
 				if (e.ColumnIndex >= folder.Columns.Count) {
-					e.HResult = HRESULT.E_FAIL;
+					e.HResult = HResults.E_FAIL;
 				} else {
 					e.Property = folder.Columns[e.ColumnIndex].PropertyKey;
 					e.HResult = 0;

@@ -9,7 +9,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using HRESULT = ShellN.HRESULT;
+using HR = ShellN.HRESULT;
 
 namespace ValviVan.Core
 {
@@ -219,14 +219,14 @@ namespace ValviVan.Core
         internal Boolean Invoke(ShellMenuInvokeEventArgs e)
         {
             this.InvokeItem?.Invoke(this, e);
-            if (e.HResult == HRESULT.S_OK)
+            if (e.HResult == HR.S_OK)
             {
                 return true;
             }
             if (e.MenuItem != null)
             {
                 e.MenuItem.OnInvoke(e);
-                if (e.HResult == HRESULT.S_OK)
+                if (e.HResult == HR.S_OK)
                 {
                     return true;
                 }

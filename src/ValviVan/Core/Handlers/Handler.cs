@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.IO;
 using System.Runtime.CompilerServices;
+using HRESULTS = ShellN.HRESULT;
 
 namespace ValviVan.Core.Handlers
 {
@@ -77,7 +78,7 @@ namespace ValviVan.Core.Handlers
             // Stream wraps that same stream for .NET readers.
             Stream = new StreamOnIStream(NativeStream);
 
-            return HRESULT.S_OK;
+            return HRESULTS.S_OK;
         }
 
         HRESULT IInitializeWithFile.Initialize(string pszFilePath, STGM grfMode)
@@ -88,7 +89,7 @@ namespace ValviVan.Core.Handlers
             Mode = grfMode;
             FilePath = pszFilePath;
 
-            return HRESULT.S_OK;
+            return HRESULTS.S_OK;
         }
 
         HRESULT IInitializeWithItem.Initialize(IShellItem psi, STGM grfMode)
@@ -99,7 +100,7 @@ namespace ValviVan.Core.Handlers
             Mode = grfMode;
             Item = new Item(psi);
 
-            return HRESULT.S_OK;
+            return HRESULTS.S_OK;
         }
 
         #endregion IInitializeWith
@@ -148,7 +149,7 @@ namespace ValviVan.Core.Handlers
             // A null site is stored as given, so GetSite reports E_NOINTERFACE afterwards.
             Site = pUnkSite;
 
-            return HRESULT.S_OK;
+            return HRESULTS.S_OK;
         }
 
         HRESULT IObjectWithSite.GetSite(Guid riid, out IntPtr ppvSite)
@@ -156,7 +157,7 @@ namespace ValviVan.Core.Handlers
             if (Site == null)
             {
                 ppvSite = IntPtr.Zero;
-                return HRESULT.E_NOINTERFACE;
+                return HRESULTS.E_NOINTERFACE;
             }
 
             var pUnkSite = IntPtr.Zero;
@@ -170,7 +171,7 @@ namespace ValviVan.Core.Handlers
             if (pUnkSite == IntPtr.Zero)
             {
                 ppvSite = IntPtr.Zero;
-                return HRESULT.E_NOINTERFACE;
+                return HRESULTS.E_NOINTERFACE;
             }
             // The requested interface is looked up on the stored site; the temporary IUnknown
             // reference is released whether or not the query succeeds.

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
+using HRESULTS = ShellN.HRESULT;
 
 namespace ValviVan.Core.Handlers
 {
@@ -143,7 +144,7 @@ namespace ValviVan.Core.Handlers
 
             SetParentWindow(hwnd, prc);
 
-            return HRESULT.S_OK;
+            return HRESULTS.S_OK;
         }
 
         HRESULT IPreviewHandler.SetRect(ref RECT prc)
@@ -152,7 +153,7 @@ namespace ValviVan.Core.Handlers
 
             SetParentBounds(prc);
 
-            return HRESULT.S_OK;
+            return HRESULTS.S_OK;
         }
 
         HRESULT IPreviewHandler.DoPreview()
@@ -160,7 +161,7 @@ namespace ValviVan.Core.Handlers
             Trace(TraceLevel.Verbose, string.Empty);
 
             DoPreview();
-            return HRESULT.S_OK;
+            return HRESULTS.S_OK;
         }
 
         HRESULT IPreviewHandler.Unload()
@@ -168,7 +169,7 @@ namespace ValviVan.Core.Handlers
             Trace(TraceLevel.Verbose, string.Empty);
 
             Unload();
-            return HRESULT.S_OK;
+            return HRESULTS.S_OK;
         }
 
         HRESULT IPreviewHandler.SetFocus()
@@ -176,7 +177,7 @@ namespace ValviVan.Core.Handlers
             Trace(TraceLevel.Verbose, string.Empty);
 
             SetFocus();
-            return HRESULT.S_OK;
+            return HRESULTS.S_OK;
         }
 
         HRESULT IPreviewHandler.QueryFocus(IntPtr phwnd)
@@ -186,7 +187,7 @@ namespace ValviVan.Core.Handlers
             // The caller supplies the address that receives the handle, so a null pointer cannot
             // be written to.
             if (phwnd == IntPtr.Zero)
-                return HRESULT.E_INVALIDARG;
+                return HRESULTS.E_INVALIDARG;
 
             {
                 // This reports the thread's focused window, which need not be this handler's
@@ -195,7 +196,7 @@ namespace ValviVan.Core.Handlers
                 Marshal.WriteIntPtr(phwnd, focusHandle);
             }
 
-            return HRESULT.S_OK;
+            return HRESULTS.S_OK;
         }
 
         HRESULT IPreviewHandler.TranslateAcceleratorW(ref MSG pmsg)
@@ -203,7 +204,7 @@ namespace ValviVan.Core.Handlers
             Trace(TraceLevel.Verbose, "msg:" + pmsg.message.ToString() + " wParam:" + pmsg.wParam.ToHex() + " lParam:" + pmsg.lParam.ToHex());
 
             TranslateAcceleratorW(pmsg);
-            return HRESULT.S_OK;
+            return HRESULTS.S_OK;
         }
 
         #endregion IPreviewHandler
@@ -215,13 +216,13 @@ namespace ValviVan.Core.Handlers
             Trace(TraceLevel.Verbose, string.Empty);
 
             if (phwnd == IntPtr.Zero)
-                return HRESULT.E_INVALIDARG;
+                return HRESULTS.E_INVALIDARG;
 
             // The window reported to the host is the parent given by SetWindow, not this handler's
             // own Handle.
             Marshal.WriteIntPtr(phwnd, ParentHandle);
 
-            return HRESULT.S_OK;
+            return HRESULTS.S_OK;
         }
 
         HRESULT IOleWindow.ContextSensitiveHelp(bool enterMode)
@@ -230,7 +231,7 @@ namespace ValviVan.Core.Handlers
 
             EnterHelpMode = enterMode;
 
-            return HRESULT.S_OK;
+            return HRESULTS.S_OK;
         }
 
         #endregion IOleWindow
@@ -242,7 +243,7 @@ namespace ValviVan.Core.Handlers
             Trace(TraceLevel.Verbose, "color:" + color.ToHex());
 
             SetBackgroundColor(color);
-            return HRESULT.S_OK;
+            return HRESULTS.S_OK;
         }
 
         HRESULT IPreviewHandlerVisuals.SetFont(ref LOGFONT plf)
@@ -250,7 +251,7 @@ namespace ValviVan.Core.Handlers
             Trace(TraceLevel.Verbose, "faceName:" + plf.lfFaceName);
 
             SetFont(plf);
-            return HRESULT.S_OK;
+            return HRESULTS.S_OK;
         }
 
         HRESULT IPreviewHandlerVisuals.SetTextColor(int color)
@@ -258,7 +259,7 @@ namespace ValviVan.Core.Handlers
             Trace(TraceLevel.Verbose, "color:" + color.ToHex());
 
             SetTextColor(color);
-            return HRESULT.S_OK;
+            return HRESULTS.S_OK;
         }
 
         #endregion IPreviewHandlerVisuals

@@ -6,6 +6,7 @@ using System.Windows.Interop;
 using System.Windows;
 using System.Drawing.Imaging;
 using System.Drawing;
+using HRESULTS = ShellN.HRESULT;
 
 namespace ValviVan.Core.Handlers
 {
@@ -57,9 +58,9 @@ namespace ValviVan.Core.Handlers
             phbmp = GetThumbnailBitmapHandle(cx);
             Trace(TraceLevel.Verbose, "cx:" + cx.ToString() + " handle:" + phbmp);
             if (phbmp == IntPtr.Zero)
-                return HRESULT.E_FAIL;
+                return HRESULTS.E_FAIL;
 
-            return HRESULT.S_OK;
+            return HRESULTS.S_OK;
         }
 
         #endregion Methods

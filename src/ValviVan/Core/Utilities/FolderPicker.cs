@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using ValviVan.Core.WindowsShell;
 using ShellN;
+using HRESULTS = ShellN.HRESULT;
 
 namespace ValviVan.Core.Utilities
 {
@@ -225,7 +226,7 @@ namespace ValviVan.Core.Utilities
             var res = folderBrowser.Show(owner);
             // Cancel is checked before ThrowOnError so a user cancel returns null and never
             // throws, even when throwOnError is true.
-            if (res == (HRESULT)HRESULT.ERROR_CANCELLED)
+            if (res == (HRESULT)HRESULTS.ERROR_CANCELLED)
             {
                 return null;
             }

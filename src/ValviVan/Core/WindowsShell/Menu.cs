@@ -11,6 +11,7 @@ using Microsoft.Win32;
 using ValviVan.Core.Utilities;
 using ShellN;
 using IDataObject = System.Runtime.InteropServices.ComTypes.IDataObject;
+using HRESULTS = ShellN.HRESULT;
 
 namespace ValviVan.Core.WindowsShell
 {
@@ -1171,7 +1172,7 @@ namespace ValviVan.Core.WindowsShell
             public HRESULT GetWindow(nint phwnd)
             {
                 if (phwnd == IntPtr.Zero)
-                    return HRESULT.E_INVALIDARG;
+                    return (HRESULT)HRESULTS.E_INVALIDARG;
 
                 Marshal.WriteIntPtr(phwnd, _hwnd);
                 return HRESULT.S_OK;

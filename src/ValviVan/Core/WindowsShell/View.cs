@@ -8,6 +8,7 @@ using ShellN;
 using ValviVan.Core.ComTypes;
 using ValviVan.Core.Utilities;
 using ValviVan.Core.WindowsPropertySystem;
+using HResults = ShellN.HRESULT;
 
 namespace ValviVan.Core.WindowsShell
 {
@@ -545,7 +546,7 @@ namespace ValviVan.Core.WindowsShell
             {
                 // A null list is treated as nothing to change and succeeds without touching the
                 // view.
-                return HRESULT.S_OK;
+                return HResults.S_OK;
             }
             if (!(_view is IColumnManager cm))
             {
