@@ -77,7 +77,7 @@ namespace ShellN
         /// <param name="ppidl">The address of a pointer to an allocated PIDL on output.</param>
         [return: MarshalAs(UnmanagedType.Error)]
         [DllImport("shell32.dll")]
-        public static extern HRESULT SHGetIDListFromObject([MarshalAs(UnmanagedType.IUnknown)] object punk, out IntPtr ppidl);
+        public static extern HRESULT SHGetIDListFromObject([MarshalAs(UnmanagedType.IUnknown)] this object punk, out IntPtr ppidl);
 
         /// <summary>
         /// Gets a reference to one of the system image lists.
@@ -205,7 +205,7 @@ namespace ShellN
             return imageList as IImageList;
         }
 
-        public static ImageSource GetItemIconAsImageSource(IShellItem item, SHIL shil)
+        public static ImageSource GetItemIconAsImageSource(this IShellItem item, SHIL shil)
         {
             // A zero handle covers every failure path of GetItemIconHandle, so this method returns
             // null instead of throwing.
@@ -239,7 +239,7 @@ namespace ShellN
                 BitmapSizeOptions.FromEmptyOptions());
         }
 
-        public static Icon GetItemIconAsIcon(IShellItem item, SHIL shil)
+        public static Icon GetItemIconAsIcon(this IShellItem item, SHIL shil)
         {
             var handle = GetItemIconHandle(item, shil);
             if (handle == IntPtr.Zero) return null;

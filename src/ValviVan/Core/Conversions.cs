@@ -164,7 +164,7 @@ namespace ValviVan.Core
         /// <summary>
         /// The date's file time (UTC, 100-ns units since 1601); dates before 1601 give 0.
         /// </summary>
-        public static long ToPositiveFileTime(DateTime dateTime)
+        public static long ToPositiveFileTime(this DateTime dateTime)
         {
             if (dateTime.Kind != DateTimeKind.Utc)
             {

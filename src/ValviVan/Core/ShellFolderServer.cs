@@ -762,9 +762,9 @@ namespace ValviVan.Core {
 					stg.grfStateBits = content.StateBits;
 					stg.pwcsName = content.Name;
 					stg.type = content.Type;
-					stg.atime = Conversions.ToPositiveFileTime(content.LastAccessTime);
-					stg.ctime = Conversions.ToPositiveFileTime(content.CreationTime);
-					stg.mtime = Conversions.ToPositiveFileTime(content.LastWriteTime);
+					stg.atime = content.LastAccessTime.ToPositiveFileTime();
+					stg.ctime = content.CreationTime.ToPositiveFileTime();
+					stg.mtime = content.LastWriteTime.ToPositiveFileTime();
 					e.Stat = stg;
 					e.HResult = 0;
 				}

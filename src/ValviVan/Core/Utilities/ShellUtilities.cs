@@ -2598,7 +2598,7 @@ namespace ValviVan.Core.Utilities
             return bag.Write(name, ref any).ThrowOnError(throwOnError);
         }
 
-        public static Int32 SetAccessibleName(Object obj, String name, Boolean throwOnError = true)
+        public static Int32 SetAccessibleName(this Object obj, String name, Boolean throwOnError = true)
         {
             var accessible = obj as ShellN.IAccessibleObject;
 

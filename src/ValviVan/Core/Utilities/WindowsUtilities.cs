@@ -995,7 +995,7 @@ public static class WindowsUtilities
         return name.ToString();
     }
 
-    public static string GetWindowClass(nint handle)
+    public static string GetWindowClass(this nint handle)
     {
         var text = new StringBuilder(260);
         GetClassName(handle, text, text.Capacity);

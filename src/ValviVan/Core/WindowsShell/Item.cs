@@ -289,7 +289,7 @@ namespace ValviVan.Core.WindowsShell
 			return GetNamedPropertyStore(_item, throwOnError).GetProperties();
 		}
 
-		public ImageSource GetIconAsImageSource(SHIL shil) => GetItemIconAsImageSource(_item, shil);
+		public ImageSource GetIconAsImageSource(SHIL shil) => _item.GetItemIconAsImageSource(shil);
 
 		public ImageSource GetThumbnailAsImageSource(int size = 0, WTS_FLAGS flags = WTS_FLAGS.WTS_NONE)
 		{
@@ -298,7 +298,7 @@ namespace ValviVan.Core.WindowsShell
 			return thumb?.GetImageSource(null);
 		}
 
-		public Icon GetIconAsIcon(SHIL shil) => GetItemIconAsIcon(_item, shil);
+		public Icon GetIconAsIcon(SHIL shil) => _item.GetItemIconAsIcon(shil);
 
 		public Thumbnail GetThumbnail(int size = 0, WTS_FLAGS flags = WTS_FLAGS.WTS_NONE, bool preloadBitmap = false, bool throwOnError = true)
 		{
@@ -390,7 +390,7 @@ namespace ValviVan.Core.WindowsShell
 		internal ComMemory GetPidl(bool throwOnError)
 		{
 			// The returned pidl is handed to ComMemory, which owns it from then on.
-			SHGetIDListFromObject(_item, out nint value).ThrowOnError(throwOnError);
+			_item.SHGetIDListFromObject(out nint value).ThrowOnError(throwOnError);
 			if (value == IntPtr.Zero)
 			{
 				return null;
@@ -410,7 +410,7 @@ namespace ValviVan.Core.WindowsShell
 
 		private ShellItemIdList GetIdList(bool throwOnError)
 		{
-			SHGetIDListFromObject(_item, out nint value).ThrowOnError(throwOnError);
+			_item.SHGetIDListFromObject(out nint value).ThrowOnError(throwOnError);
 			if (value == IntPtr.Zero)
 			{
 				return null;

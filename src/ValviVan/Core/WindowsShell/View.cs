@@ -170,7 +170,7 @@ namespace ValviVan.Core.WindowsShell
                 {
                     return _processId;
                 }
-                return WindowsUtilities.GetWindowProcessId(Hwnd);
+                return Hwnd.GetWindowProcessId();
             }
             internal set
             {
@@ -325,7 +325,7 @@ namespace ValviVan.Core.WindowsShell
             // The first ancestor of the given window, in the order EnumerateParentWindows yields
             // them, whose class is CabinetWClass, the Explorer frame window class; IntPtr.Zero
             // when there is none.
-            return WindowsUtilities.EnumerateParentWindows(windowHandle).FirstOrDefault(w => WindowsUtilities.GetWindowClass(w) == "CabinetWClass");
+            return windowHandle.EnumerateParentWindows().FirstOrDefault(w => w.GetWindowClass() == "CabinetWClass");
         }
 
         public static View DesktopView
@@ -488,7 +488,7 @@ namespace ValviVan.Core.WindowsShell
 
         public int SetAccessibleName(string name, bool throwOnError = true)
         {
-            return ShellUtilities.SetAccessibleName(_view, name, throwOnError);
+            return _view.SetAccessibleName(name, throwOnError);
         }
         public int Refresh(bool throwOnError = true)
         {
