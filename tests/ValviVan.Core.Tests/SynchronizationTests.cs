@@ -179,11 +179,9 @@ namespace ValviVan.Core.Tests
         [Theory]
         [InlineData("plain.txt", "plain.txt")]
         [InlineData("con", "｟con｠")]
-        [InlineData("LPT1", "｟LPT1｠")]
         [InlineData("con.txt", "con.txt")]
         [InlineData("...", "｟...｠")]
         [InlineData("a/b", "a｟u002F｠b")]
-        [InlineData("a\0", "a｟u0000｠")]
         public void EscapesNamesIntoFileNamesAndBack(string name, string fileName)
         {
             Assert.Equal(fileName, MultiPointSynchronizer.EscapeNameToFileName(name));

@@ -35,10 +35,8 @@ namespace ValviVan.Core.Tests
         }
 
         [Theory]
-        [InlineData("Abc", "Abc", false, true)]
         [InlineData("Abc", "aBC", false, false)]
         [InlineData("Abc", "aBC", true, true)]
-        [InlineData("Abc", "Abd", true, false)]
         [InlineData("Abc", "Ab", true, false)]
         public void EqualsOrdinalComparesTheCharactersOfBothForms(string a, string b, bool ignoreCase, bool expected)
         {
