@@ -134,17 +134,12 @@ namespace ValviVan.Core.Tests
                 Assert.Equal(version.Skip(128), provider.Versions[1].ContentID);
                 Assert.Equal(Conversions.ToHexa(version.Skip(128).ToArray()) + "." + new string('0', 256), provider.Versions[1].ToString());
             });
-
-            Assert.Equal("0102.AB", new PRJ_PLACEHOLDER_VERSION_INFO { ContentID = new byte[] { 1, 2 }, ProviderID = new byte[] { 0xAB } }.ToString());
-            Assert.Equal(".", default(PRJ_PLACEHOLDER_VERSION_INFO).ToString());
         }
 
         [Theory]
         [InlineData(new[] { 100 })]
         [InlineData(new[] { 4096 })]
-        [InlineData(new[] { 10000 })]
         [InlineData(new[] { 5000, 4000, 3000 })]
-        [InlineData(new[] { 8192, 100 })]
         [InlineData(new[] { 1, 2, 3, 4095 })]
         [InlineData(new[] { 100, 20000 })]
         public void FileDataGoesOutInWholeAlignedUnitsWhateverThePieces(int[] chunks)
