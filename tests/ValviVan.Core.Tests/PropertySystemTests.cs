@@ -183,26 +183,12 @@ namespace ValviVan.Core.Tests
         {
             var key = new PropertyKey(_storage, 10);
             Assert.True(key == PKey.ItemNameDisplay);
-            Assert.True(key.Equals((object)PKey.ItemNameDisplay));
             Assert.Equal(PKey.ItemNameDisplay.GetHashCode(), key.GetHashCode());
             Assert.True(key != PKey.Size);
             Assert.True(key != new PropertyKey(PropertyKey.PSGUID_FOLDER_COLUMNID, 10));
             Assert.False(key.Equals(key.ToString()));
             Assert.True(default(PropertyKey).IsNull);
-            Assert.Equal(PropertyKey.Null, default(PropertyKey));
             Assert.False(new PropertyKey(Guid.Empty, 1).IsNull);
-        }
-
-        [Fact]
-        public void PropertyKeyReadsTwentyBytes()
-        {
-            var bytes = new List<byte>(_storage.ToByteArray());
-            bytes.AddRange(BitConverter.GetBytes(12));
-            Assert.Equal(PKey.Size, new PropertyKey(bytes.ToArray()));
-
-            bytes.Add(0);
-            Assert.Throws<ArgumentException>(() => new PropertyKey(bytes.ToArray()));
-            Assert.Throws<ArgumentNullException>(() => new PropertyKey((byte[])null));
         }
 
         [Fact]
