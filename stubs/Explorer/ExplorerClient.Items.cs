@@ -22,7 +22,7 @@ namespace Explorer
         // TRANSFER_SOURCE_FLAGS
         public const int TSF_NORMAL = 0;
         // NMCSAEI_FLAGS
-        public const int NMCSAEI_SELECT = 0, NMCSAEI_EDIT = 1;
+        public const int NMCSAEI_EDIT = 1;
         // the Recycle Bin's id under the desktop: a regitem holding CLSID_RecycleBin
         public static readonly string RecycleBin = Codec.Hex(new byte[] { 20, 0, 0x1F, 0x78 }.Concat(new Guid("645ff040-5081-101b-9f08-00aa002f954e").ToByteArray()).Concat(new byte[] { 0, 0 }).ToArray());
 

@@ -11,7 +11,6 @@ namespace StandIns
     public static class Shell32FileSystemItem
     {
         public static readonly Guid IID_IShellItem = new Guid("43826d1e-e718-42ee-bc55-a1e261c37bfe");
-        public const int HRESULT_FILE_NOT_FOUND = unchecked((int)0x80070002);
         private const int S_FALSE = 1;
         private const int SIGDN_DESKTOPABSOLUTEPARSING = unchecked((int)0x80028000);
         private const int SIGDN_DESKTOPABSOLUTEEDITING = unchecked((int)0x8004c000);
