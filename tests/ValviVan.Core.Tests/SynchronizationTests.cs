@@ -292,11 +292,13 @@ namespace ValviVan.Core.Tests
 
         private static bool WaitFor(Func<bool> condition)
         {
-            for (var i = 0; i < 150 && !condition(); i++)
+            for (var i = 0; i < 150; i++)
             {
+                if (condition())
+                    return true;
                 System.Threading.Thread.Sleep(100);
             }
-            return condition();
+            return false;
         }
 
         // J15: two local folders synchronized with the default SQLite state store, both ways.
