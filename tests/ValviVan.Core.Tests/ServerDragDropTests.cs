@@ -30,9 +30,8 @@ namespace ValviVan.Core.Tests
             File.WriteAllText(Path.Combine(_directory, "srv", "a.txt"), "hello world");
             File.WriteAllText(Path.Combine(_directory, "local", "d.txt"), "dropped");
             _server = new DirectoryServer(Path.Combine(_directory, "srv"));
-            _server.Start(new ShellFolderConfiguration { IpcFormat = "ncacn_ip_tcp:127.0.0.1[0]", NativeDllRegistration = RegistrationMode.User });
-            var binding = _server.NativeProxy.IpcStringBinding;
-            _explorer = new ExplorerClient(int.Parse(binding.Substring(binding.IndexOf('[') + 1).TrimEnd(']')));
+            TestHost.StartOnLoopback(_server);
+            _explorer = TestHost.Connect(_server);
         }
 
         public void Dispose()

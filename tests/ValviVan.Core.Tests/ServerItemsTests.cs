@@ -29,9 +29,8 @@ namespace ValviVan.Core.Tests
             File.WriteAllText(Path.Combine(_directory, "a.txt"), "a");
             File.WriteAllText(Path.Combine(_directory, "sub", "b.txt"), "b");
             _server = new DirectoryServer(_directory);
-            _server.Start(new ShellFolderConfiguration { IpcFormat = "ncacn_ip_tcp:127.0.0.1[0]", NativeDllRegistration = RegistrationMode.User });
-            var binding = _server.NativeProxy.IpcStringBinding;
-            _explorer = new ExplorerClient(int.Parse(binding.Substring(binding.IndexOf('[') + 1).TrimEnd(']')));
+            TestHost.StartOnLoopback(_server);
+            _explorer = TestHost.Connect(_server);
         }
 
         public void Dispose()

@@ -31,7 +31,7 @@ namespace ValviVan.Core.Tests
             File.WriteAllText(Path.Combine(_directory, "a.txt"), "hello world");
             File.WriteAllText(Path.Combine(_directory, "sub", "b.txt"), "inner");
             _server = new DirectoryServer(_directory);
-            _server.Start(new ShellFolderConfiguration { IpcFormat = "ncacn_ip_tcp:127.0.0.1[0]", NativeDllRegistration = RegistrationMode.User });
+            TestHost.StartOnLoopback(_server);
         }
 
         public void Dispose()
@@ -40,11 +40,7 @@ namespace ValviVan.Core.Tests
             Directory.Delete(_directory, true);
         }
 
-        private ExplorerClient Connect()
-        {
-            var binding = _server.NativeProxy.IpcStringBinding;
-            return new ExplorerClient(int.Parse(binding.Substring(binding.IndexOf('[') + 1).TrimEnd(']')));
-        }
+        private ExplorerClient Connect() => TestHost.Connect(_server);
 
         [Fact]
         public void StartFindsAndRegistersTheProxyAndStopEndsIt()

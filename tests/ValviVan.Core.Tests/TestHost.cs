@@ -1,4 +1,5 @@
 using System.IO;
+using Explorer;
 using StandIns;
 
 namespace ValviVan.Core.Tests
@@ -16,6 +17,17 @@ namespace ValviVan.Core.Tests
 
         public static void Ensure()
         {
+        }
+
+        /// <summary>Starts a folder server for the user, its proxy listening on a free loopback port.</summary>
+        public static void StartOnLoopback(ShellFolderServer server) =>
+            server.Start(new ShellFolderConfiguration { IpcFormat = "ncacn_ip_tcp:127.0.0.1[0]", NativeDllRegistration = RegistrationMode.User });
+
+        /// <summary>Connects the Explorer stand-in to a started server's proxy.</summary>
+        public static ExplorerClient Connect(ShellFolderServer server)
+        {
+            var binding = server.NativeProxy.IpcStringBinding;
+            return new ExplorerClient(int.Parse(binding.Substring(binding.IndexOf('[') + 1).TrimEnd(']')));
         }
     }
 }
