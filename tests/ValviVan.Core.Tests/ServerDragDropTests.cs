@@ -150,12 +150,12 @@ namespace ValviVan.Core.Tests
 
         private static string Hex(string name) => string.Concat(Encoding.UTF8.GetBytes(name).Select(b => b.ToString("x2")));
 
-        /// <summary>The example's server: dropped files copied in by a file operation; the root gives its items on demand.</summary>
-        private sealed class DirectoryServer : ShellFolderServer
+        /// <summary>The example's server, which copies dropped files in and whose root gives its items on demand, watched.</summary>
+        private sealed class DirectoryServer : Example.DirectoryServer
         {
             private readonly string _path;
 
-            public DirectoryServer(string path) => _path = path;
+            public DirectoryServer(string path) : base(path) => _path = path;
 
             /// <summary>Each drag event the target saw: its type and whether streams were realized.</summary>
             public List<string> Events { get; } = new List<string>();
@@ -175,35 +175,14 @@ namespace ValviVan.Core.Tests
                 {
                     e.AddFormat(ShellDataObjectFormat.CFSTR_PREFERREDDROPEFFECT, BitConverter.GetBytes((int)DragDropEffects.Copy));
                 }
-
-                var folder = (e.Item as ShellFolder)?.FileSystemPath;
-                if (folder == null || !(e.DataObject["CF_HDROP"]?.ConvertedData is IEnumerable<string> files))
-                    return;
-
-                e.Effect = e.AllowedEffect & DragDropEffects.Copy;
-                if (e.Type == DragDropTargetEventType.DragDrop && e.Effect != DragDropEffects.None)
-                {
-                    using (var operation = new FileOperation(performOperationsOnDispose: true))
-                    {
-                        foreach (var file in files)
-                        {
-                            operation.CopyItem(file, folder);
-                        }
-                    }
-                }
+                base.OnDragDropTarget(e);
             }
         }
 
-        private sealed class DirectoryRootFolder : RootShellFolder
+        private sealed class DirectoryRootFolder : Example.DirectoryRootFolder
         {
-            public DirectoryRootFolder(ShellItemIdList idList, string path) : base(idList)
+            public DirectoryRootFolder(ShellItemIdList idList, string path) : base(idList, path)
             {
-                FileSystemPath = path;
-                GetOnDemandDataObject += (sender, e) =>
-                {
-                    e.DataObject = new OnDemandDataObject();
-                    e.DataObject.AddFormat(new OnDemandFileDescriptorsDataFormat(true));
-                };
                 GetDragDropParameters += (sender, e) => e.StreamsAreRealized = true;
             }
         }
