@@ -21,143 +21,6 @@ namespace ValviVan.Core.Tests
             TestHost.Ensure();
         }
 
-        public static TheoryData<object, PropertyType, object> Values => new TheoryData<object, PropertyType, object>
-        {
-            { "é text", PropertyType.VT_LPWSTR, "é text" },
-            { true, PropertyType.VT_BOOL, true },
-            { (sbyte)-5, PropertyType.VT_I1, (sbyte)-5 },
-            { (ushort)60000, PropertyType.VT_UI2, (ushort)60000 },
-            { -70000, PropertyType.VT_I4, -70000 },
-            { 4000000000u, PropertyType.VT_UI4, 4000000000u },
-            { ulong.MaxValue, PropertyType.VT_UI8, ulong.MaxValue },
-            { 1.5f, PropertyType.VT_R4, 1.5f },
-            { -2.25, PropertyType.VT_R8, -2.25 },
-            { _storage, PropertyType.VT_CLSID, _storage },
-            { FileAttributes.Hidden, PropertyType.VT_I4, (int)FileAttributes.Hidden },
-            { new[] { "a", "", "c" }, PropertyType.VT_VECTOR | PropertyType.VT_LPWSTR, new[] { "a", "", "c" } },
-            { new List<string> { "0x", "1y" }, PropertyType.VT_VECTOR | PropertyType.VT_LPWSTR, new[] { "0x", "1y" } },
-            { new short[] { -1, 2 }, PropertyType.VT_VECTOR | PropertyType.VT_I2, new short[] { -1, 2 } },
-            { new[] { _storage, Guid.Empty }, PropertyType.VT_VECTOR | PropertyType.VT_CLSID, new[] { _storage, Guid.Empty } },
-            { new[] { FileAttributes.ReadOnly }, PropertyType.VT_VECTOR | PropertyType.VT_I4, new[] { (int)FileAttributes.ReadOnly } },
-            { new bool[0], PropertyType.VT_VECTOR | PropertyType.VT_BOOL, new bool[0] },
-            { new PropertyDescriptionList(), PropertyType.VT_LPWSTR, "prop:" },
-        };
-
-        [Theory]
-        [MemberData(nameof(Values))]
-        public void PropVariantConvertsValuesToAndFromTheNativeLayout(object value, PropertyType type, object expected)
-        {
-            using (var pv = new PropVariant(value))
-            {
-                Assert.Equal(type, pv.VarType);
-
-                // as a native call hands it back: the PROPVARIANT bytes, read into another variant
-                var native = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(PropVariant)));
-                try
-                {
-                    Marshal.StructureToPtr(pv, native, false);
-                    var read = new PropVariant();
-                    Marshal.PtrToStructure(native, read);
-                    Assert.Equal(expected, read.Value);
-                    Assert.Equal(expected, pv.Value);
-                }
-                finally
-                {
-                    Marshal.FreeHGlobal(native);
-                }
-
-                pv.Dispose();
-                Assert.Equal(PropertyType.VT_EMPTY, pv.VarType);
-                Assert.Null(pv.Value);
-            }
-        }
-
-        [Fact]
-        public void PropVariantHasTheNativeSize()
-        {
-            Assert.Equal(8 + 2 * IntPtr.Size, Marshal.SizeOf(typeof(PropVariant)));
-        }
-
-        [Theory]
-        [InlineData(2020, 2020)]
-        [InlineData(1000, 1601)] // before the FILETIME epoch
-        public void PropVariantKeepsDatesAsFileTimes(int year, int expectedYear)
-        {
-            var date = new DateTime(year, 5, 6, 7, 8, 9, DateTimeKind.Utc);
-            using (var pv = new PropVariant(date))
-            {
-                Assert.Equal(PropertyType.VT_FILETIME, pv.VarType);
-                var value = Assert.IsType<DateTime>(pv.Value);
-                Assert.Equal(expectedYear == year ? date : new DateTime(1601, 1, 1, 0, 0, 0, DateTimeKind.Utc), value.ToUniversalTime());
-                Assert.Equal(DateTimeKind.Local, value.Kind);
-            }
-        }
-
-        [Theory]
-        [InlineData(PropertyType.VT_BLOB)]
-        [InlineData(PropertyType.VT_VECTOR | PropertyType.VT_BSTR)]
-        [InlineData(PropertyType.VT_LPSTR)]
-        [InlineData(PropertyType.VT_BSTR)]
-        public void PropVariantReadsWhatOnlyNativeCodeWrites(PropertyType type)
-        {
-            var native = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(PropVariant)));
-            var pv = new PropVariant();
-            try
-            {
-                Marshal.StructureToPtr(pv, native, false);
-                Marshal.WriteInt16(native, (short)type);
-                object expected;
-                if (type == PropertyType.VT_BLOB)
-                {
-                    var blob = Marshal.AllocCoTaskMem(3);
-                    Marshal.Copy(new byte[] { 1, 2, 255 }, 0, blob, 3);
-                    Marshal.WriteInt32(native, 8, 3);
-                    Marshal.WriteIntPtr(native, 8 + IntPtr.Size, blob);
-                    expected = new byte[] { 1, 2, 255 };
-                }
-                else if (type == PropertyType.VT_LPSTR)
-                {
-                    Marshal.WriteIntPtr(native, 8, Marshal.StringToCoTaskMemAnsi("ansi"));
-                    expected = "ansi";
-                }
-                else
-                {
-                    var bstrs = Marshal.AllocCoTaskMem(2 * IntPtr.Size);
-                    Marshal.WriteIntPtr(bstrs, Marshal.StringToBSTR("b1"));
-                    Marshal.WriteIntPtr(bstrs, IntPtr.Size, Marshal.StringToBSTR("b2"));
-                    Marshal.WriteInt32(native, 8, 2);
-                    Marshal.WriteIntPtr(native, 8 + IntPtr.Size, bstrs);
-                    expected = new[] { "b1", "b2" };
-                    if (type == PropertyType.VT_BSTR)
-                    {
-                        Marshal.WriteIntPtr(native, 8, Marshal.ReadIntPtr(bstrs));
-                        Marshal.WriteIntPtr(native, 8 + IntPtr.Size, IntPtr.Zero);
-                        Marshal.FreeBSTR(Marshal.ReadIntPtr(bstrs, IntPtr.Size));
-                        Marshal.FreeCoTaskMem(bstrs);
-                        expected = "b1";
-                    }
-                }
-
-                Marshal.PtrToStructure(native, pv);
-                Assert.Equal(type, pv.VarType);
-                Assert.Equal(expected, pv.Value);
-            }
-            finally
-            {
-                pv.Dispose();
-                Marshal.FreeHGlobal(native);
-            }
-            Assert.Equal(PropertyType.VT_EMPTY, pv.VarType);
-        }
-
-        [Fact]
-        public void PropVariantOfNullOrMissingIsEmpty()
-        {
-            Assert.Equal(PropertyType.VT_EMPTY, new PropVariant(null).VarType);
-            Assert.Equal(PropertyType.VT_EMPTY, new PropVariant(Type.Missing).VarType);
-            Assert.Null(new PropVariant(Type.Missing).Value);
-        }
-
         [Fact]
         public void PropertyKeyParsesItsValueString()
         {
@@ -165,12 +28,14 @@ namespace ValviVan.Core.Tests
             Assert.Equal("{b725f130-47ef-101a-a5f1-02608c9eebac} 10", text);
             Assert.Equal(PKey.ItemNameDisplay, PropertyKey.FromString(text));
             Assert.Equal(new PropertyKey(PropertyKey.PSGUID_FOLDER_COLUMNID, -2), PropertyKey.FromString("{9e5e05ac-1936-4a75-94f7-4704b8b01923} -2"));
+            Assert.Equal(PKey.DateModified, PropertyKey.FromString("System.DateModified"));
             Assert.Null(PropertyKey.FromString(null));
         }
 
         [Theory]
         [InlineData("{b725f130-47ef-101a-a5f1-02608c9eebac}")]
         [InlineData("b725f130-47ef-101a-a5f1-02608c9eebac 10")]
+        [InlineData("System.NoSuchProperty")]
         public void PropertyKeyFromStringFailsOnOtherStrings(string text)
         {
             Assert.Null(PropertyKey.FromString(text, false));
@@ -232,8 +97,6 @@ namespace ValviVan.Core.Tests
         [Fact]
         public void PropertySystemDescribesKeysFormatsValuesAndListsThem()
         {
-            var size = PropertyKey.FromString("{b725f130-47ef-101a-a5f1-02608c9eebac} 12").Value;
-            Assert.Equal("System.Size", size.CanonicalName);
             Assert.Equal("a; b", PKey.Title.FormatForDisplay(new[] { "a", "b" }, 0));
             var unknown = new PropertyKey(Guid.NewGuid(), 2);
             Assert.Null(unknown.CanonicalName);

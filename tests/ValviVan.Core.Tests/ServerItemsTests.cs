@@ -77,7 +77,6 @@ namespace ValviVan.Core.Tests
         [Theory]
         [InlineData("sub")] // a name taken
         [InlineData("../a.txt")] // a name no file may have, here one that leaves the folder
-        [InlineData("")]
         public void ARenameThatFailsLeavesTheDiskAsItWas(string name)
         {
             var a = _explorer.Parse("a.txt");

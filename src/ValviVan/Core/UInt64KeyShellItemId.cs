@@ -5,7 +5,7 @@ namespace ValviVan.Core
     public class UInt64KeyShellItemId : KeyShellItemId
     {
         /// <summary>
-        /// The key is stored from an Int64 argument.
+        /// The key is stored from a UInt64 argument.
         /// </summary>
         public UInt64KeyShellItemId(UInt64 value) : base(value)
         {

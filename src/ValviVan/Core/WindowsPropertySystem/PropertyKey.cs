@@ -117,6 +117,12 @@ namespace ValviVan.Core.WindowsPropertySystem
 			int result = PSPropertyKeyFromString(value, ref key);
 			if (result != 0)
 			{
+				var description = PropertySystem.GetPropertyDescription(value, false);
+				if (description != null)
+				{
+					return description.PropertyKey;
+				}
+
 				if (throwOnError)
 				{
 					// The exception carries the HRESULT returned by the native call.

@@ -204,8 +204,7 @@ namespace ValviVan.Core.WindowsShell
                     return null;
                 }
                 // GetCurFolder allocates the id list with the COM allocator, so it is freed in the
-                // finally block below; disposeIdList is false so the Item does not free the same
-                // memory a second time.
+                // finally block below; the Item keeps no reference to it.
                 if (pf.GetCurFolder(out IntPtr idl).IsError || idl == IntPtr.Zero)
                 {
                     return null;
