@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection.Emit;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 
 namespace StandIns
 {
@@ -83,6 +84,21 @@ namespace StandIns
         private delegate void FreeAlignedBufferFn(IntPtr buffer);
         [UnmanagedFunctionPointer(CallingConvention.Winapi)]
         private delegate int WriteFileDataFn(IntPtr namespaceVirtualizationContext, IntPtr dataStreamId, IntPtr buffer, long byteOffset, int length);
+
+        [UnmanagedFunctionPointer(CallingConvention.Winapi, CharSet = CharSet.Unicode)]
+        [return: MarshalAs(UnmanagedType.U1)]
+        private delegate bool FileNameMatchFn(string fileNameToCheck, string pattern);
+        [UnmanagedFunctionPointer(CallingConvention.Winapi, CharSet = CharSet.Unicode)]
+        private delegate int FileNameCompareFn(string fileName1, string fileName2);
+        [UnmanagedFunctionPointer(CallingConvention.Winapi, CharSet = CharSet.Unicode)]
+        [return: MarshalAs(UnmanagedType.U1)]
+        private delegate bool DoesNameContainWildCardsFn(string fileName);
+
+        // names compare and match without case, as the file system does; the DOS wildcards (< > ") are taken as * ? and .
+        private static readonly FileNameMatchFn PrjFileNameMatch = (name, pattern) => Regex.IsMatch(name, "^" + string.Concat(pattern.Select(c =>
+            c == '*' || c == '<' ? ".*" : c == '?' || c == '>' ? "." : c == '"' ? "\\." : Regex.Escape(c.ToString()))) + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+        private static readonly FileNameCompareFn PrjFileNameCompare = (name1, name2) => Math.Sign(string.Compare(name1, name2, StringComparison.OrdinalIgnoreCase));
+        private static readonly DoesNameContainWildCardsFn PrjDoesNameContainWildCards = name => name.IndexOfAny(new[] { '*', '?', '<', '>', '"' }) >= 0;
 
         private static readonly MarkDirectoryAsPlaceholderFn PrjMarkDirectoryAsPlaceholder = (root, target, versionInfo, id) => root == null ? E_INVALIDARG : 0;
 

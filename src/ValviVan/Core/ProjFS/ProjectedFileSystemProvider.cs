@@ -106,10 +106,12 @@ namespace ValviVan.Core.ProjFS
         /// <returns>Information about the file or directory or <c>null</c> if not found.</returns>
         public virtual ProjectedFileSystemItem GetItem(string relativePath)
         {
-            // The first item whose name matches wins, and null is returned when nothing matches.
+            // The item's parent folder is enumerated (ProjFS paths use '\'), and the first item whose
+            // name matches the leaf name wins; null is returned when nothing matches.
             // The search expression passed on is null.
-            return EnumerateItems(relativePath, null)
-                .FirstOrDefault(i => ProjectedFileSystem.DoesFileNameMatch(i.Name, relativePath));
+            var index = relativePath.LastIndexOf('\\');
+            return EnumerateItems(index < 0 ? string.Empty : relativePath.Substring(0, index), null)
+                .FirstOrDefault(i => ProjectedFileSystem.DoesFileNameMatch(i.Name, relativePath.Substring(index + 1)));
         }
 
         /// <summary>
