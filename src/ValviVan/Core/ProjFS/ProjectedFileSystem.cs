@@ -964,9 +964,9 @@ namespace ValviVan.Core.ProjFS
                     if (res)
                     {
                         var size = Marshal.SizeOf(msg);
-                        // The placeholder is written under the item's Name as the host set it, not
-                        // under the requested FilePathName.
-                        hr = PrjWritePlaceholderInfo(data.NamespaceVirtualizationContext, item.Name, ref msg, size);
+                        // The placeholder is written under the requested FilePathName (the path
+                        // relative to the root), not under the item's leaf Name.
+                        hr = PrjWritePlaceholderInfo(data.NamespaceVirtualizationContext, data.FilePathName, ref msg, size);
                         CheckHr(hr, true);
                     }
                     return 0;
