@@ -1,11 +1,15 @@
 // Stands in for Windows' Projected File System (ProjectedFSLib.dll and its filter driver): the exports
 // that a provider calls to start and stop virtualizing, to answer enumeration, placeholder and file
-// data requests, and the requests themselves. Windows makes these requests when a program lists a
-// folder or reads a file under the virtualization root; here Enumerate and Read make them, calling the
-// provider's callbacks as ProjFS does, and check the provider's answers the way ProjFS does
-// (file data written from aligned buffers, in whole alignment units except at the end of the file).
+// data requests, to update and delete placeholders, and the requests themselves. Windows makes these
+// requests when a program lists a folder, reads, writes, renames or deletes a file under the
+// virtualization root; here Enumerate, Read, Write, Rename and Delete make them, calling the provider's
+// callbacks as ProjFS does (notifications as the provider's mappings and answers ask), and check the
+// provider's answers the way ProjFS does (file data written from aligned buffers, in whole alignment
+// units except at the end of the file). The files under the root are kept in memory: placeholders,
+// full files that programs wrote and tombstones of deleted ones.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection.Emit;
 using System.Runtime.InteropServices;
@@ -18,6 +22,12 @@ namespace StandIns
     {
         private const int E_INVALIDARG = unchecked((int)0x80070057);
         private const int ERROR_FILE_NOT_FOUND = unchecked((int)0x80070002);
+        private const int ERROR_FILE_SYSTEM_VIRTUALIZATION_INVALID_OPERATION = unchecked((int)0x80070181);
+        // PRJ_FILE_STATE
+        private const int Placeholder = 1, Hydrated = 2, Dirty = 4, Full = 8, Tombstone = 16;
+        // PRJ_NOTIFICATION
+        private const int Opened = 2, NewFileCreated = 4, Overwritten = 8, PreDelete = 16, PreRename = 32, Renamed = 128,
+            ClosedNoModification = 512, ClosedModified = 1024, ClosedDeleted = 2048, PreConvertToFull = 4096;
         private const int PlaceholderVersionOffset = 80; // PRJ_PLACEHOLDER_INFO.VersionInfo
         private const int VersionInfoSize = 256;
 
@@ -31,6 +41,8 @@ namespace StandIns
             public long Size;
             public int Attributes;
             public byte[] VersionInfo; // PRJ_PLACEHOLDER_VERSION_INFO: ProviderID then ContentID
+            public int State; // PRJ_FILE_STATE
+            public byte[] Content; // a full file's
         }
 
         private sealed class Instance
@@ -39,6 +51,9 @@ namespace StandIns
             public IntPtr InstanceContext;
             public IntPtr[] Callbacks; // PRJ_CALLBACKS, in its order
             public Guid Id = Guid.NewGuid();
+            public int Flags; // PRJ_STARTVIRTUALIZING_FLAGS
+            public readonly List<KeyValuePair<string, int>> Mappings = new List<KeyValuePair<string, int>>(); // notification roots and masks
+            public readonly HashSet<string> NegativePaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             public readonly Dictionary<string, Entry> Placeholders = new Dictionary<string, Entry>(StringComparer.OrdinalIgnoreCase);
             public readonly Dictionary<Guid, byte[]> Streams = new Dictionary<Guid, byte[]>();
         }
@@ -77,6 +92,14 @@ namespace StandIns
         [UnmanagedFunctionPointer(CallingConvention.Winapi, CharSet = CharSet.Unicode)]
         private delegate int WritePlaceholderInfoFn(IntPtr namespaceVirtualizationContext, string destinationFileName, IntPtr placeholderInfo, int placeholderInfoSize);
         [UnmanagedFunctionPointer(CallingConvention.Winapi, CharSet = CharSet.Unicode)]
+        private delegate int DeleteFileFn(IntPtr namespaceVirtualizationContext, string destinationFileName, int updateFlags, out int failureReason);
+        [UnmanagedFunctionPointer(CallingConvention.Winapi, CharSet = CharSet.Unicode)]
+        private delegate int UpdateFileIfNeededFn(IntPtr namespaceVirtualizationContext, string destinationFileName, IntPtr placeholderInfo, int placeholderInfoSize, int updateFlags, out int failureReason);
+        [UnmanagedFunctionPointer(CallingConvention.Winapi)]
+        private delegate int ClearNegativePathCacheFn(IntPtr namespaceVirtualizationContext, out int totalEntryNumber);
+        [UnmanagedFunctionPointer(CallingConvention.Winapi, CharSet = CharSet.Unicode)]
+        private delegate int GetOnDiskFileStateFn(string destinationFileName, out int fileState);
+        [UnmanagedFunctionPointer(CallingConvention.Winapi, CharSet = CharSet.Unicode)]
         private delegate int FillDirEntryBufferFn(string fileName, IntPtr fileBasicInfo, IntPtr dirEntryBufferHandle);
         [UnmanagedFunctionPointer(CallingConvention.Winapi)]
         private delegate IntPtr AllocateAlignedBufferFn(IntPtr namespaceVirtualizationContext, IntPtr size);
@@ -114,6 +137,18 @@ namespace StandIns
                 instance.Callbacks[i] = Marshal.ReadIntPtr(callbacks, i * IntPtr.Size);
             }
 
+            // PRJ_STARTVIRTUALIZING_OPTIONS: Flags, then the PRJ_NOTIFICATION_MAPPINGs (mask, root) at 16 and their count at 24
+            var mappings = options == IntPtr.Zero ? IntPtr.Zero : Marshal.ReadIntPtr(options, 16);
+            for (int i = 0; mappings != IntPtr.Zero && i < Marshal.ReadInt32(options, 24); i++)
+            {
+                instance.Mappings.Add(new KeyValuePair<string, int>(Marshal.PtrToStringUni(Marshal.ReadIntPtr(mappings, i * 16 + 8)), Marshal.ReadInt32(mappings, i * 16)));
+            }
+            if (instance.Mappings.Count == 0) // ProjFS's default without mappings
+            {
+                instance.Mappings.Add(new KeyValuePair<string, int>("", Opened | NewFileCreated | Overwritten));
+            }
+            instance.Flags = options == IntPtr.Zero ? 0 : Marshal.ReadInt32(options);
+
             lock (_instances)
             {
                 context = new IntPtr(_nextContext++);
@@ -147,11 +182,79 @@ namespace StandIns
             if (instance == null || name == null || size < PlaceholderVersionOffset + VersionInfoSize)
                 return E_INVALIDARG;
 
-            var entry = ReadBasicInfo(name, info);
-            entry.VersionInfo = new byte[VersionInfoSize];
-            Marshal.Copy(info + PlaceholderVersionOffset, entry.VersionInfo, 0, VersionInfoSize);
-            instance.Placeholders[name] = entry;
+            instance.Placeholders[name] = ReadPlaceholder(name, info);
             return 0;
+        };
+
+        private static readonly DeleteFileFn PrjDeleteFile = (IntPtr context, string name, int flags, out int cause) =>
+        {
+            cause = 0;
+            var instance = Find(context);
+            if (instance == null || name == null)
+                return E_INVALIDARG;
+
+            if (!instance.Placeholders.TryGetValue(name, out var entry))
+                return ERROR_FILE_NOT_FOUND;
+
+            cause = Blocked(entry, flags);
+            if (cause != 0)
+                return ERROR_FILE_SYSTEM_VIRTUALIZATION_INVALID_OPERATION;
+
+            instance.Placeholders.Remove(name);
+            return 0;
+        };
+
+        // a placeholder of another version takes the new one's place, back to a placeholder without data
+        private static readonly UpdateFileIfNeededFn PrjUpdateFileIfNeeded = (IntPtr context, string name, IntPtr info, int size, int flags, out int cause) =>
+        {
+            cause = 0;
+            var instance = Find(context);
+            if (instance == null || name == null || size < PlaceholderVersionOffset + VersionInfoSize)
+                return E_INVALIDARG;
+
+            if (!instance.Placeholders.TryGetValue(name, out var entry))
+                return ERROR_FILE_NOT_FOUND;
+
+            var placeholder = ReadPlaceholder(name, info);
+            if (entry.VersionInfo != null && entry.VersionInfo.SequenceEqual(placeholder.VersionInfo))
+                return 0;
+
+            cause = Blocked(entry, flags);
+            if (cause != 0)
+                return ERROR_FILE_SYSTEM_VIRTUALIZATION_INVALID_OPERATION;
+
+            instance.Placeholders[name] = placeholder;
+            return 0;
+        };
+
+        private static readonly ClearNegativePathCacheFn PrjClearNegativePathCache = (IntPtr context, out int count) =>
+        {
+            count = 0;
+            var instance = Find(context);
+            if (instance == null)
+                return E_INVALIDARG;
+
+            count = instance.NegativePaths.Count;
+            instance.NegativePaths.Clear();
+            return 0;
+        };
+
+        private static readonly GetOnDiskFileStateFn PrjGetOnDiskFileState = (string path, out int state) =>
+        {
+            state = 0;
+            lock (_instances)
+            {
+                foreach (var instance in _instances.Values)
+                {
+                    var root = instance.Root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                    if (path != null && path.StartsWith(root, StringComparison.OrdinalIgnoreCase) && instance.Placeholders.TryGetValue(path.Substring(root.Length).Replace('/', '\\'), out var entry))
+                    {
+                        state = entry.State;
+                        return 0;
+                    }
+                }
+            }
+            return ERROR_FILE_NOT_FOUND;
         };
 
         private static readonly FillDirEntryBufferFn PrjFillDirEntryBuffer = (name, info, handle) =>
@@ -213,6 +316,10 @@ namespace StandIns
         public static List<Entry> Enumerate(string root, string relativePath)
         {
             var instance = FindByRoot(root);
+            relativePath = relativePath.Replace('/', '\\'); // as ProjFS gives paths
+            if (relativePath.Length > 0 && PlaceholderOf(instance, relativePath) == null)
+                throw new DirectoryNotFoundException("No folder " + relativePath + " under the root");
+
             var entries = new List<Entry>();
             var handle = GCHandle.Alloc(entries);
             var enumerationId = Guid.NewGuid().ToByteArray();
@@ -242,20 +349,14 @@ namespace StandIns
         /// <summary>
         /// Reads a file under the root, as ProjFS does when a program opens it the first time: asks for its placeholder,
         /// then for its data (from byteOffset, length bytes; the whole file by default); null if the provider has no such file.
+        /// A file that a program wrote is read as it wrote it.
         /// </summary>
         public static byte[] Read(string root, string relativePath, long byteOffset = 0, int length = -1)
         {
             var instance = FindByRoot(root);
-            if (!instance.Placeholders.TryGetValue(relativePath, out var entry))
-            {
-                var hr = Call(instance, relativePath, Guid.Empty, data => CallBack(instance.Callbacks[3], data));
-                if (hr == ERROR_FILE_NOT_FOUND)
-                    return null;
-
-                Check(hr);
-                if (!instance.Placeholders.TryGetValue(relativePath, out entry))
-                    throw new InvalidOperationException("The provider wrote no placeholder for " + relativePath);
-            }
+            var entry = PlaceholderOf(instance, relativePath = relativePath.Replace('/', '\\'));
+            if (entry == null || entry.Content != null)
+                return entry?.Content;
 
             var streamId = Guid.NewGuid();
             var bytes = new byte[entry.Size];
@@ -268,15 +369,137 @@ namespace StandIns
             {
                 instance.Streams.Remove(streamId);
             }
+            entry.State = Hydrated;
             return bytes;
         }
 
-        /// <summary>The placeholder that the provider wrote for a file under the root, or null.</summary>
-        public static Entry GetPlaceholder(string root, string relativePath)
+        /// <summary>
+        /// A program writes a file under the root, making it or writing over it: ProjFS notifies the provider that the
+        /// placeholder is about to become a full file, that the file was made or overwritten, and that its handle closed.
+        /// </summary>
+        public static void Write(string root, string relativePath, byte[] content)
         {
-            FindByRoot(root).Placeholders.TryGetValue(relativePath, out var entry);
+            var instance = FindByRoot(root);
+            var entry = PlaceholderOf(instance, relativePath = relativePath.Replace('/', '\\'));
+            var mask = Mask(instance, relativePath);
+            if (entry != null && entry.State != Full)
+                Check(Notify(instance, ref mask, relativePath, entry, PreConvertToFull));
+
+            var file = instance.Placeholders[relativePath] = new Entry { Name = relativePath, Size = content.Length, Attributes = 0x80, State = Full, Content = content };
+            Notify(instance, ref mask, relativePath, file, entry == null ? NewFileCreated : Overwritten);
+            Notify(instance, ref mask, relativePath, file, ClosedModified);
+        }
+
+        /// <summary>A program renames a file under the root: ProjFS notifies the provider as it opens it, before and after the rename, and as its handle closes.</summary>
+        public static void Rename(string root, string relativePath, string newRelativePath)
+        {
+            var instance = FindByRoot(root);
+            var entry = Open(instance, relativePath = relativePath.Replace('/', '\\'), out var mask);
+            newRelativePath = newRelativePath.Replace('/', '\\');
+            Check(Notify(instance, ref mask, relativePath, entry, PreRename, newRelativePath));
+
+            instance.Placeholders[relativePath] = new Entry { Name = relativePath, State = Tombstone };
+            entry.Name = newRelativePath;
+            instance.Placeholders[newRelativePath] = entry;
+            Notify(instance, ref mask, relativePath, entry, Renamed, newRelativePath);
+            Notify(instance, ref mask, newRelativePath, entry, ClosedNoModification);
+        }
+
+        /// <summary>A program deletes a file under the root: ProjFS notifies the provider as it opens it, before the delete, and as its handle closes, leaving a tombstone.</summary>
+        public static void Delete(string root, string relativePath)
+        {
+            var instance = FindByRoot(root);
+            var entry = Open(instance, relativePath = relativePath.Replace('/', '\\'), out var mask);
+            Check(Notify(instance, ref mask, relativePath, entry, PreDelete));
+
+            instance.Placeholders[relativePath] = new Entry { Name = relativePath, State = Tombstone };
+            Notify(instance, ref mask, relativePath, entry, ClosedDeleted);
+        }
+
+        // The file or folder at a path as a program that opens it finds it: a placeholder, file or tombstone (null) under the root, else the
+        // provider is asked for its placeholder (after its folder's), as ProjFS does; null if there is none, or when the negative path
+        // cache (PRJ_FLAG_USE_NEGATIVE_PATH_CACHE) remembers that the provider had none.
+        private static Entry PlaceholderOf(Instance instance, string relativePath)
+        {
+            var index = relativePath.LastIndexOf('\\');
+            if (index >= 0 && PlaceholderOf(instance, relativePath.Substring(0, index)) == null)
+                return null;
+
+            if (!instance.Placeholders.TryGetValue(relativePath, out var entry))
+            {
+                if (instance.NegativePaths.Contains(relativePath))
+                    return null;
+
+                var hr = Call(instance, relativePath, Guid.Empty, data => CallBack(instance.Callbacks[3], data));
+                if (hr == ERROR_FILE_NOT_FOUND)
+                {
+                    if ((instance.Flags & 1) != 0)
+                        instance.NegativePaths.Add(relativePath);
+                    return null;
+                }
+
+                Check(hr);
+                if (!instance.Placeholders.TryGetValue(relativePath, out entry))
+                    throw new InvalidOperationException("The provider wrote no placeholder for " + relativePath);
+            }
+            return entry.State == Tombstone ? null : entry;
+        }
+
+        // a program opens an existing file: the file opened notification; gives the handle's notification mask
+        private static Entry Open(Instance instance, string relativePath, out int mask)
+        {
+            var entry = PlaceholderOf(instance, relativePath) ?? throw new FileNotFoundException("No file " + relativePath + " under the root");
+            mask = Mask(instance, relativePath);
+            Notify(instance, ref mask, relativePath, entry, Opened);
             return entry;
         }
+
+        // the notifications that the mapping nearest to a path asks for
+        private static int Mask(Instance instance, string relativePath) => instance.Mappings
+            .Where(m => m.Key.Length == 0 || relativePath.Equals(m.Key, StringComparison.OrdinalIgnoreCase) || relativePath.StartsWith(m.Key + "\\", StringComparison.OrdinalIgnoreCase))
+            .OrderByDescending(m => m.Key.Length).Select(m => m.Value).FirstOrDefault();
+
+        // Sends a notification if the handle's mask has it. PRJ_NOTIFICATION_PARAMETERS: after a file is opened, made, overwritten or
+        // renamed the provider answers the handle's new mask there (0 or PRJ_NOTIFY_USE_EXISTING_MASK keeps it); a deleted file's tells
+        // whether it was modified. Gives the provider's answer, which fails the operation of a PRE_ notification.
+        private static int Notify(Instance instance, ref int mask, string relativePath, Entry entry, int notification, string destination = null)
+        {
+            if ((mask & notification) == 0)
+                return 0;
+
+            var parameters = Marshal.AllocHGlobal(4);
+            var destinationName = destination == null ? IntPtr.Zero : Marshal.StringToHGlobalUni(destination);
+            try
+            {
+                Marshal.WriteInt32(parameters, notification == ClosedDeleted && (entry.State & (Dirty | Full)) != 0 ? 1 : 0);
+                var hr = Call(instance, relativePath, Guid.Empty, data => CallBack(instance.Callbacks[6], data, new IntPtr(entry.IsDirectory ? 1 : 0), new IntPtr(notification), destinationName, parameters), entry.VersionInfo);
+                var answer = Marshal.ReadInt32(parameters);
+                if ((notification & (Opened | NewFileCreated | Overwritten | Renamed)) != 0 && answer != 0 && answer != -1)
+                    mask = answer;
+                return hr;
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(parameters);
+                Marshal.FreeHGlobal(destinationName);
+            }
+        }
+
+        // PRJ_PLACEHOLDER_INFO: the basic info, then the version at PlaceholderVersionOffset
+        private static Entry ReadPlaceholder(string name, IntPtr info)
+        {
+            var entry = ReadBasicInfo(name, info);
+            entry.VersionInfo = new byte[VersionInfoSize];
+            Marshal.Copy(info + PlaceholderVersionOffset, entry.VersionInfo, 0, VersionInfoSize);
+            entry.State = Placeholder;
+            return entry;
+        }
+
+        // PRJ_UPDATE_FAILURE_CAUSES of a file that PrjDeleteFile or PrjUpdateFileIfNeeded may not change without the PRJ_UPDATE_TYPES that allow it
+        private static int Blocked(Entry entry, int updateFlags) =>
+            ((entry.State & (Dirty | Full)) != 0 && (updateFlags & 2) == 0 ? 2 : 0) |
+            (entry.State == Tombstone && (updateFlags & 4) == 0 ? 4 : 0) |
+            ((entry.Attributes & 1) != 0 && (updateFlags & 32) == 0 ? 8 : 0);
 
         private static int Call(Instance instance, string relativePath, Guid streamId, Func<IntPtr, int> callback, byte[] versionInfo = null)
         {

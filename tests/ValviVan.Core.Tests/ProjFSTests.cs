@@ -124,15 +124,14 @@ namespace ValviVan.Core.Tests
                 File.SetLastWriteTime(path, lastWrite);
 
                 ProjectedFSLib.Read(root, "f.bin");
-                var version = ProjectedFSLib.GetPlaceholder(root, "f.bin").VersionInfo; // ProviderID then ContentID
-                Assert.Equal(300, BitConverter.ToInt64(version, 128 + 4));
-                Assert.Equal(lastWrite.Ticks, BitConverter.ToInt64(version, 128 + 12));
 
-                // the file data request comes with the placeholder's version
+                // the file data request comes with the version written in the placeholder
                 Assert.Equal(2, provider.Versions.Count);
                 Assert.Equal(new byte[128], provider.Versions[0].ContentID);
-                Assert.Equal(version.Skip(128), provider.Versions[1].ContentID);
-                Assert.Equal(Conversions.ToHexa(version.Skip(128).ToArray()) + "." + new string('0', 256), provider.Versions[1].ToString());
+                var contentId = provider.Versions[1].ContentID;
+                Assert.Equal(300, BitConverter.ToInt64(contentId, 4));
+                Assert.Equal(lastWrite.Ticks, BitConverter.ToInt64(contentId, 12));
+                Assert.Equal(Conversions.ToHexa(contentId) + "." + new string('0', 256), provider.Versions[1].ToString());
             });
         }
 
