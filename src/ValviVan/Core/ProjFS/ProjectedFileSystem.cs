@@ -73,6 +73,10 @@ namespace ValviVan.Core.ProjFS
             public int NotificationMappingsCount;
         }
 
+        // PRJ_NOTIFICATION_MAPPING
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct PRJ_NOTIFICATION_MAPPING { public PRJ_NOTIFY_TYPES NotificationBitMask; public string NotificationRoot; }
+
 
         // ProjectedFileSystem.PRJ_PLACEHOLDER_INFO 
         private struct PRJ_PLACEHOLDER_INFO
@@ -490,7 +494,7 @@ namespace ValviVan.Core.ProjFS
             var id = Guid.NewGuid();
             // prepares command
             PRJ_STARTVIRTUALIZING_OPTIONS options = default;
-            // Only Flags is set. Thread counts and notification mappings stay zero.
+            // Flags is set, and one notification mapping below. Thread counts stay zero.
             options.Flags = flags;
             // The callback table is copied into a local because PrjStartVirtualizing takes it by
             // ref, and a static readonly field cannot be passed by ref outside a static
@@ -525,8 +529,22 @@ namespace ValviVan.Core.ProjFS
                 throw new ValviVanException("SHB0025: Cannot load ProjFS binaries. Please make sure 1) you have installed the optional 'Windows Projected File System' component and 2) you have enabled it using the following Powershell command 'Enable-WindowsOptionalFeature -Online -FeatureName Client-ProjFS -NoRestart' (requires elevation).", ex);
             }
 
-            // starts virtualization now
-            CheckHr(PrjStartVirtualizing(directoryPath, ref callbacks, new IntPtr(_cookie), ref options, out _handle), true);
+            // starts virtualization now, with every notification (0x1FFE, the Types a notification's
+            // arguments start with) for the whole root (""): without a mapping ProjFS sends only file
+            // opened, new file created and file overwritten, and renames and deletes never come
+            var mapping = new PRJ_NOTIFICATION_MAPPING { NotificationBitMask = (PRJ_NOTIFY_TYPES)0x1FFE, NotificationRoot = string.Empty };
+            options.NotificationMappings = Marshal.AllocHGlobal(Marshal.SizeOf(mapping));
+            options.NotificationMappingsCount = 1;
+            Marshal.StructureToPtr(mapping, options.NotificationMappings, false);
+            try
+            {
+                CheckHr(PrjStartVirtualizing(directoryPath, ref callbacks, new IntPtr(_cookie), ref options, out _handle), true);
+            }
+            finally
+            {
+                Marshal.DestroyStructure<PRJ_NOTIFICATION_MAPPING>(options.NotificationMappings);
+                Marshal.FreeHGlobal(options.NotificationMappings);
+            }
         }
 
         /// <summary>
