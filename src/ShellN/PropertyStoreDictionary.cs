@@ -205,8 +205,9 @@ namespace ShellN
 
             using (var propVariant = new PropVariant())
             {
+                // A key never set (or removed) answers S_OK with VT_EMPTY.
                 var hr = _ps.GetValue(ref key, propVariant);
-                return hr.IsOk;
+                return hr.IsOk && propVariant.VarType != PropertyType.VT_EMPTY;
             }
         }
 
@@ -216,7 +217,7 @@ namespace ShellN
             {
                 using (var propVariant = new PropVariant())
                 {
-                    if (_ps.GetValue(ref key, propVariant).IsOk)
+                    if (_ps.GetValue(ref key, propVariant).IsOk && propVariant.VarType != PropertyType.VT_EMPTY)
                     {
                         value = propVariant.Value;
                         return true;

@@ -29,6 +29,7 @@ namespace StandIns
             var path = Path.Combine(folder, machine ? "StandIns.dpapi-machine.key" : "StandIns.dpapi-user.key");
             lock (Magic)
             {
+                Directory.CreateDirectory(folder); // a new home has no application data folder yet
                 if (File.Exists(path))
                     return File.ReadAllBytes(path);
 

@@ -1,6 +1,7 @@
 // Stands in for propsys's PSCreateMemoryPropertyStore: an in-memory IPropertyStore that also loads
 // a serialized property storage (IPersistSerializedPropStorage.SetPropertyStorage, the "1SPS"
-// format: storages of { size, '1SPS', format id, values { size, id, reserved byte, typed value } }).
+// format: storages of { size, '1SPS', format id, values { size, id, reserved byte, typed value } }),
+// and keeps values by name (IPropertyBag: Read, Write; what a bind context's property bag holds).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,6 +18,7 @@ namespace StandIns
         private const int Signature = 0x53505331;
         private static readonly Guid IID_IPropertyStore = new Guid("886d8eeb-8cf2-4446-8d02-cdba1dbdcf99");
         private static readonly Guid IID_IPersistSerializedPropStorage = new Guid("e318ad57-0aa0-450f-aca5-6fab7103d917");
+        private static readonly Guid IID_IPropertyBag = new Guid("55272a00-42cb-11ce-8135-00aa004bb851");
 
         // the format id of storages whose values are named, not numbered: an IPropertyStore skips them
         private static readonly Guid FMTID_Named = new Guid("d5cdd505-2e9c-101b-9397-08002b2cf9ae");
@@ -24,8 +26,14 @@ namespace StandIns
         [UnmanagedFunctionPointer(CallingConvention.Winapi)]
         private delegate int CreateFn(IntPtr riid, IntPtr ppv);
 
+        // the values by key, and those by name
+        private sealed class Store : List<KeyValuePair<PropertyKey, object>>
+        {
+            public readonly Dictionary<string, object> Named = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        }
+
         private static readonly CreateFn PSCreateMemoryPropertyStore = (riid, ppv) =>
-            new NativeComObject(new List<KeyValuePair<PropertyKey, object>>())
+            new NativeComObject(new Store())
                 .Add(IID_IPropertyStore,
                     new NativeComObject.Method1((self, pcount) =>
                     {
@@ -72,6 +80,20 @@ namespace StandIns
                         {
                             return NativeComObject.E_INVALIDARG;
                         }
+                    }))
+                .Add(IID_IPropertyBag,
+                    new NativeComObject.Method3((self, name, pv, errorLog) =>
+                    {
+                        if (!NativeComObject.StateOf<Store>(self).Named.TryGetValue(Marshal.PtrToStringUni(name), out var value))
+                            return NativeComObject.E_INVALIDARG; // as Windows's bags answer a name never written
+
+                        Marshal.GetNativeVariantForObject(value, pv);
+                        return NativeComObject.S_OK;
+                    }),
+                    new NativeComObject.Method2((self, name, pv) =>
+                    {
+                        NativeComObject.StateOf<Store>(self).Named[Marshal.PtrToStringUni(name)] = Marshal.GetObjectForNativeVariant(pv);
+                        return NativeComObject.S_OK;
                     }))
                 .Give(riid, ppv);
 

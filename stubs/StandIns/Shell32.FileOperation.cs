@@ -1,6 +1,7 @@
 // Stands in for the shell's file operation object (CLSID_FileOperation, IFileOperation, made by
 // CoCreateInstance): the operations queued by RenameItem, MoveItem, CopyItem, DeleteItem and
-// NewItem run on the file system at PerformOperations, in their order, each announced to the
+// NewItem, and one per item of a shell item array by RenameItems, MoveItems, CopyItems and
+// DeleteItems, run on the file system at PerformOperations, in their order, each announced to the
 // advised progress sinks (IFileOperationProgressSink: StartOperations, Pre/Post per item,
 // UpdateProgress, FinishOperations). A sink failing a Pre call cancels the rest, as a person
 // pressing Cancel would: PerformOperations returns ERROR_CANCELLED and GetAnyOperationsAborted
@@ -84,13 +85,13 @@ namespace StandIns
             NotImplemented, // ApplyPropertiesToItem
             NotImplemented, // ApplyPropertiesToItems
             new NativeComObject.Method3((self, psi, name, sink) => Queue(self, new Operation { Kind = Sink.PreRenameItem, Path = Shell32FileSystemItem.PathOf(psi), Name = Marshal.PtrToStringUni(name), ItemSink = sink })),
-            NotImplemented, // RenameItems
+            new NativeComObject.Method2((self, items, name) => QueueAll(self, items, path => new Operation { Kind = Sink.PreRenameItem, Path = path, Name = Marshal.PtrToStringUni(name) })),
             new Method4((self, psi, folder, name, sink) => Queue(self, new Operation { Kind = Sink.PreMoveItem, Path = Shell32FileSystemItem.PathOf(psi), Folder = Shell32FileSystemItem.PathOf(folder), Name = Marshal.PtrToStringUni(name), ItemSink = sink })),
-            NotImplemented, // MoveItems
+            new NativeComObject.Method2((self, items, folder) => QueueAll(self, items, path => new Operation { Kind = Sink.PreMoveItem, Path = path, Folder = Shell32FileSystemItem.PathOf(folder) })),
             new Method4((self, psi, folder, name, sink) => Queue(self, new Operation { Kind = Sink.PreCopyItem, Path = Shell32FileSystemItem.PathOf(psi), Folder = Shell32FileSystemItem.PathOf(folder), Name = Marshal.PtrToStringUni(name), ItemSink = sink })),
-            NotImplemented, // CopyItems
+            new NativeComObject.Method2((self, items, folder) => QueueAll(self, items, path => new Operation { Kind = Sink.PreCopyItem, Path = path, Folder = Shell32FileSystemItem.PathOf(folder) })),
             new NativeComObject.Method2((self, psi, sink) => Queue(self, new Operation { Kind = Sink.PreDeleteItem, Path = Shell32FileSystemItem.PathOf(psi), ItemSink = sink })),
-            NotImplemented, // DeleteItems
+            new NativeComObject.Method1((self, items) => QueueAll(self, items, path => new Operation { Kind = Sink.PreDeleteItem, Path = path })),
             new Method5((self, folder, attributes, name, template, sink) => Queue(self, new Operation { Kind = Sink.PreNewItem, Path = Shell32FileSystemItem.PathOf(folder), Attributes = NativeComObject.Int(attributes), Name = Marshal.PtrToStringUni(name), Template = Marshal.PtrToStringUni(template), ItemSink = sink })),
             new NativeComObject.Method(PerformOperations),
             new NativeComObject.Method1((self, paborted) =>
@@ -112,6 +113,21 @@ namespace StandIns
             }
             NativeComObject.StateOf<State>(self).Operations.Add(operation);
             return NativeComObject.S_OK;
+        }
+
+        // RenameItems, MoveItems, CopyItems, DeleteItems: one operation per item of a shell item array
+        private static int QueueAll(IntPtr self, IntPtr items, Func<string, Operation> operation)
+        {
+            var paths = Shell32ItemArray.PathsOf(items);
+            if (paths == null)
+                return NativeComObject.E_INVALIDARG;
+
+            int hr = NativeComObject.S_OK;
+            for (int i = 0; i < paths.Count && hr >= 0; i++)
+            {
+                hr = Queue(self, operation(paths[i]));
+            }
+            return hr;
         }
 
         private static int PerformOperations(IntPtr self)

@@ -40,6 +40,7 @@ namespace StandIns
         public static readonly Guid IID_IEnumShellItems = new Guid("70629033-e363-4a28-a567-0db78006e6d7");
         public static readonly Guid IID_IPropertyStore = new Guid("886d8eeb-8cf2-4446-8d02-cdba1dbdcf99");
         public static readonly Guid IID_IStream = new Guid("0000000c-0000-0000-c000-000000000046");
+        public static readonly Guid IID_IPropertyBag = new Guid("55272a00-42cb-11ce-8135-00aa004bb851");
         public static readonly Guid CLSID_ShellDesktop = new Guid("00021400-0000-0000-c000-000000000046");
         public static readonly Guid CLSID_ShellFSFolder = new Guid("f3364ba0-65b9-11ce-a9ba-00aa004ae837");
 
@@ -402,7 +403,7 @@ namespace StandIns
             }
 
             if (bhid == BHID.BHID_EnumItems && iid == IID_IEnumShellItems)
-                return Directory.Exists(path) ? ShellItems(Children(path, SHCONTF_FOLDERS | SHCONTF_NONFOLDERS | SHCONTF_INCLUDEHIDDEN)).Give(riid, ppv) : NativeComObject.E_NOINTERFACE;
+                return Directory.Exists(path) ? ShellItems(Children(path, EnumerationFlags(pbc) ?? SHCONTF_FOLDERS | SHCONTF_NONFOLDERS | SHCONTF_INCLUDEHIDDEN)).Give(riid, ppv) : NativeComObject.E_NOINTERFACE;
 
             if (bhid == BHID.BHID_Stream && iid == IID_IStream)
                 return OpenStream(path, pbc, ppv);
@@ -414,6 +415,36 @@ namespace StandIns
                 return Shell32Menus.UIObject(parent, new[] { path }, riid, ppv);
 
             return NativeComObject.E_NOINTERFACE;
+        }
+
+        // the SHCONTF flags of a bind context: "SHCONTF" (STR_ENUM_ITEMS_FLAGS) in its property bag, "SHBindCtxPropertyBag"
+        private static int? EnumerationFlags(IntPtr pbc)
+        {
+            object bag = null;
+            (BindContext(pbc) as IBindCtx)?.GetObjectParam("SHBindCtxPropertyBag", out bag);
+            if (bag == null)
+                return null;
+
+            var iid = IID_IPropertyBag;
+            var unknown = Marshal.GetIUnknownForObject(bag);
+            var hr = Marshal.QueryInterface(unknown, ref iid, out var pointer);
+            Marshal.Release(unknown);
+            if (hr != 0)
+                return null;
+
+            var name = Marshal.StringToCoTaskMemUni("SHCONTF");
+            var variant = Marshal.AllocHGlobal(24);
+            try
+            {
+                Marshal.GetNativeVariantForObject(null, variant);
+                return NativeCall.Method(pointer, 3, name, variant, IntPtr.Zero) == 0 ? Convert.ToInt32(Marshal.GetObjectForNativeVariant(variant)) : (int?)null; // Read
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(variant);
+                Marshal.FreeCoTaskMem(name);
+                Marshal.Release(pointer);
+            }
         }
 
         private static int OpenStream(string path, IntPtr pbc, IntPtr ppv)

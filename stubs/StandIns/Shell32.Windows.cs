@@ -503,7 +503,7 @@ namespace StandIns
         }
 
         /// <summary>A shell item array (IShellItemArray) of paths.</summary>
-        private static NativeComObject ItemArray(List<string> paths)
+        internal static NativeComObject ItemArray(List<string> paths)
         {
             var getCount = new NativeComObject.Method1((self, pdwNumItems) =>
             {

@@ -1,8 +1,8 @@
 // Stands in for the clipboard formats and global memory that data objects use: user32's
 // RegisterClipboardFormat and GetClipboardFormatName (ClipboardFormats.cs), kernel32's GlobalLock,
 // GlobalUnlock and GlobalSize over fixed memory (Marshal.AllocHGlobal's, as LocalAlloc's on Windows: the
-// handle is the pointer; the size is the one recorded for the stand-ins' blocks, else what the C
-// allocator reports, which may be larger as GlobalSize's may), and ole32's ReleaseStgMedium.
+// handle is the pointer; the size is the one asked for, recorded for the stand-ins' blocks here and
+// for the runtime's by interop.c's allocation tracking), and ole32's ReleaseStgMedium.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -39,8 +39,17 @@ namespace StandIns
     {
         private static readonly Dictionary<IntPtr, int> _sizes = new Dictionary<IntPtr, int>();
 
+        [DllImport("standininterop")]
+        private static extern int StandInTrackAllocations();
+
+        [DllImport("standininterop")]
+        private static extern IntPtr StandInAllocationSize(IntPtr pointer);
+
         [DllImport("libc")]
         private static extern UIntPtr malloc_usable_size(IntPtr pointer);
+
+        // the runtime's blocks allocated from now on have their size recorded
+        static Kernel32Global() => StandInTrackAllocations();
 
         /// <summary>A new block holding <paramref name="bytes"/> (an HGLOBAL handed to a caller, who frees it).</summary>
         public static IntPtr Alloc(byte[] bytes)
@@ -73,7 +82,8 @@ namespace StandIns
                 if (_sizes.TryGetValue(block, out var size))
                     return size;
             }
-            return (int)malloc_usable_size(block);
+            var asked = (int)StandInAllocationSize(block);
+            return asked >= 0 ? asked : (int)malloc_usable_size(block); // a block older than the tracking
         }
 
         /// <summary>A copy of a block's bytes.</summary>

@@ -5,9 +5,10 @@
 // or changes that control (Bounds, Parent, Owner, Visible, WindowState...). Monitors are the
 // Screen.AllScreens, the desktop window is the virtual screen. A thread id is the managed thread id
 // of the thread that created the window (Mono gives no OS thread id of a Thread), which is also what
-// GetCurrentThreadId returns.
+// GetCurrentThreadId returns; the process is this one. The keyboard focus is Mono's own (XplatUI's).
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
 using System.Reflection;
@@ -192,6 +193,40 @@ namespace StandIns
                 return Fail(ERROR_INVALID_WINDOW_HANDLE, IntPtr.Zero);
             var previous = HandleOf(ActiveWindowOfThisThread());
             form.Activate();
+            return previous;
+        };
+
+        // --- threads and keyboard focus ---
+
+        [UnmanagedFunctionPointer(CallingConvention.Winapi)]
+        private delegate int GetWindowThreadProcessIdFn(IntPtr handle, out int processId);
+
+        // the windows are this process's: gives the thread that created the window, 0 for no window
+        private static readonly GetWindowThreadProcessIdFn GetWindowThreadProcessId = (IntPtr handle, out int processId) =>
+        {
+            var control = Window(handle);
+            processId = control == null ? 0 : Process.GetCurrentProcess().Id;
+            return control == null ? Fail(ERROR_INVALID_WINDOW_HANDLE, 0) : ThreadOf(control);
+        };
+
+        private static readonly Type _xplatUI = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI");
+
+        // the window that has Mono's keyboard focus, if it is one of the calling thread's
+        private static IntPtr FocusOfThisThread()
+        {
+            var focus = (IntPtr)_xplatUI.GetMethod("GetFocus", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(null, null);
+            return Window(focus) is Control control && ThreadOf(control) == Thread.CurrentThread.ManagedThreadId ? focus : IntPtr.Zero;
+        }
+
+        private static readonly NoArgumentFn GetFocus = FocusOfThisThread;
+
+        // moves Mono's keyboard focus to the window (which gets WM_SETFOCUS, the one losing it WM_KILLFOCUS); gives the window that had it
+        private static readonly WindowToWindowFn SetFocus = handle =>
+        {
+            if (Window(handle) == null)
+                return Fail(ERROR_INVALID_WINDOW_HANDLE, IntPtr.Zero);
+            var previous = FocusOfThisThread();
+            _xplatUI.GetMethod("SetFocus", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(null, new object[] { handle });
             return previous;
         };
 

@@ -302,10 +302,10 @@ public sealed class ShellDataObjectFormat
         }
         else if (name == "HTML Format")
         {
-            if (data.Length >= 2)
+            if (data.Length >= 1)
             {
                 // string ends with '\0'
-                value = Encoding.UTF8.GetString(data, 0, data.Length - 2);
+                value = Encoding.UTF8.GetString(data, 0, data.Length - 1);
                 return true;
             }
         }
@@ -1452,16 +1452,18 @@ public sealed class ShellDataObjectFormat
                     if (realizeStreams)
                     {
                         MemoryStream ms;
-                        // An existing MemoryStream is used as it is. ToArray copies its whole
-                        // buffer no matter where its position is.
-                        if (descriptors[i].Stream is MemoryStream ms2)
+                        // The descriptor's Stream, else its GetStreamFunc's. An existing
+                        // MemoryStream is used as it is. ToArray copies its whole buffer no matter
+                        // where its position is.
+                        var stream = descriptors[i].GetStream(true);
+                        if (stream is MemoryStream ms2)
                         {
                             ms = ms2;
                         }
                         else
                         {
                             ms = new MemoryStream();
-                            descriptors[i].Stream.CopyTo(ms);
+                            stream.CopyTo(ms);
                         }
 
                         ms.Position = 0;

@@ -324,8 +324,8 @@ namespace ValviVan.Core.WindowsShell
         public int SelectItems(IEnumerable<Item> pidls, SVSIF flags = SVSIF.SVSI_SELECT, bool throwOnError = true)
         {
             // A null sequence passes through as null and selects nothing; a null element throws
-            // here.
-            return SelectItems(pidls?.Select(p => p.IdList), flags, throwOnError);
+            // here. Each item's last id is passed, as the view takes ids relative to its folder.
+            return SelectItems(pidls?.Select(p => new ShellItemIdList(p.IdList.Last)), flags, throwOnError);
         }
 
         /// <summary>
@@ -457,9 +457,9 @@ namespace ValviVan.Core.WindowsShell
                 return null;
             }
 
-            // The ID list is disposed when the call ends, so the pointer is only valid inside this
-            // block.
-            using (var pidl = item.GetPidl(throwOnError))
+            // The view takes the id relative to its folder: the item's last id, copied for the call
+            // and freed when it ends.
+            using (var pidl = new ComMemory(new ShellItemIdList(item.IdList.Last).CopyToPointer()))
             {
                 var hr = _view2.GetSelectionState(pidl.Pointer, out var stateResult);
                 if (hr.IsError)
@@ -534,7 +534,7 @@ namespace ValviVan.Core.WindowsShell
         {
             if (item == null) throw new ArgumentNullException(nameof(item));
 
-            using (var pidl = item.GetPidl(throwOnError))
+            using (var pidl = new ComMemory(new ShellItemIdList(item.IdList.Last).CopyToPointer()))
             {
                 var point = new POINT();
                 var hr = _view.GetItemPosition(pidl.Pointer, ref point);

@@ -179,16 +179,8 @@ namespace ValviVan.Core.WindowsShell
             // nothing half-written.
             Validate();
 
-            // Writes the extension key
-            String pathAndOptionalHive;
-            if (hive == RegistryHive.LocalMachine)
-            {
-                pathAndOptionalHive = FileExtension;
-            }
-            else
-            {
-                pathAndOptionalHive = Path.Combine(@"SOFTWARE", @"Classes", FileExtension);
-            }
+            // Writes the extension key, under the hive's classes
+            String pathAndOptionalHive = Path.Combine(@"SOFTWARE", @"Classes", FileExtension);
             using (RegistryKey deskey = Microsoft.Win32.RegistryKey.OpenBaseKey(hive, view))
             {
                 using (RegistryKey extkey = Utilities.WindowsUtilities.EnsureSubKey(deskey, pathAndOptionalHive))
@@ -248,16 +240,8 @@ namespace ValviVan.Core.WindowsShell
             }
             Validate();
 
-            // Deletes the extension key
-            String pathAndOptionalHive;
-            if (hive == RegistryHive.LocalMachine)
-            {
-                pathAndOptionalHive = FileExtension;
-            }
-            else
-            {
-                pathAndOptionalHive = Path.Combine(@"SOFTWARE", @"Classes", FileExtension);
-            }
+            // Deletes the extension key, under the hive's classes
+            String pathAndOptionalHive = Path.Combine(@"SOFTWARE", @"Classes", FileExtension);
             using (RegistryKey deskey = Microsoft.Win32.RegistryKey.OpenBaseKey(hive, view))
             {
                 // false: a missing key is not an error.
