@@ -1,11 +1,12 @@
 // Stands in for Explorer's shell namespace over the Linux file system: shell32's item and id-list
 // exports (SHCreateItemFromParsingName, SHCreateItemFromIDList, SHCreateItemWithParent,
-// SHGetIDListFromObject, SHBindToParent, SHParseDisplayName) and shlwapi's StrRetToBSTR, with the
-// shell items (IShellItem, IShellItem2), folders (IShellFolder, IPersistFolder2), enumerators
-// (IEnumIDList, IEnumShellItems), property stores and streams they hand out. The namespace root
-// (the Desktop, the empty id list) is the file system root "/"; each id of a list is one path
-// segment in the library's file-system id layout (ShellItemId.FromFileSystem); parsing names are
-// absolute Linux paths. Items are native COM objects (the library's interfaces are internal).
+// SHGetIDListFromObject, SHBindToParent, SHParseDisplayName, SHGetPropertyStoreFromParsingName) and
+// shlwapi's StrRetToBSTR, with the shell items (IShellItem, IShellItem2), folders (IShellFolder,
+// IPersistFolder2), enumerators (IEnumIDList, IEnumShellItems), property stores and streams they
+// hand out. The namespace root (the Desktop, the empty id list) is the file system root "/"; each
+// id of a list is one path segment in the library's file-system id layout
+// (ShellItemId.FromFileSystem); parsing names are absolute Linux paths. Items are native COM
+// objects (the library's interfaces are internal).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -92,6 +93,17 @@ namespace StandIns
             Marshal.WriteIntPtr(ppv, IntPtr.Zero);
             var hr = Resolve(path, pbc, out var full);
             return hr != 0 ? hr : Item(full).Give(riid, ppv);
+        };
+
+        [UnmanagedFunctionPointer(CallingConvention.Winapi, CharSet = CharSet.Unicode)]
+        private delegate int SHGetPropertyStoreFromParsingNameFn(string path, IntPtr pbc, int flags, IntPtr riid, IntPtr ppv);
+
+        // the item's property store, whatever the GETPROPERTYSTOREFLAGS (a memory store takes any change)
+        private static readonly SHGetPropertyStoreFromParsingNameFn SHGetPropertyStoreFromParsingName = (path, pbc, flags, riid, ppv) =>
+        {
+            Marshal.WriteIntPtr(ppv, IntPtr.Zero);
+            var hr = Resolve(path, pbc, out var full);
+            return hr != 0 ? hr : PropertyStore(full, riid, ppv);
         };
 
         private static readonly Fn3 SHCreateItemFromIDList = (pidl, riid, ppv) =>
