@@ -122,6 +122,7 @@ namespace StandIns
                 Marshal.WriteInt32(pstate, state);
                 return NativeComObject.S_OK;
             });
+            methods[18] = new NativeComObject.Method1((self, propvar) => PropsysCoerce.Coerce(key, propvar));
             methods[19] = new NativeComObject.Method3((self, propvar, flags, ppsz) => NativeComObject.GiveString(Format(propvar), ppsz));
             return new NativeComObject(key).Add(IID_IPropertyDescription, methods).Give(riid, ppv);
         }

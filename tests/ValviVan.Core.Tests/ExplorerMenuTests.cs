@@ -62,6 +62,12 @@ namespace ValviVan.Core.Tests
             }
 
             Assert.False(File.Exists(target.FilePath));
+
+            // for the machine, the extension's class is under HKLM\SOFTWARE\Classes as well
+            target.Register(Microsoft.Win32.RegistryHive.LocalMachine);
+            Assert.NotNull(Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Classes\.vvsendto"));
+            target.Unregister(Microsoft.Win32.RegistryHive.LocalMachine);
+            Assert.Null(Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Classes\.vvsendto"));
         }
     }
 }

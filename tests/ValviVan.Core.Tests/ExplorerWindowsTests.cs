@@ -37,9 +37,10 @@ namespace ValviVan.Core.Tests
             Assert.Equal(new[] { "a.txt", "b.txt" }, folderView.Selection.Select(i => i.SIGDN_NORMALDISPLAY));
             Assert.Equal(3, folderView.GetItemCount(SVGIO.SVGIO_ALLVIEW));
             Assert.Equal("a.txt", folderView.FocusedItem.SIGDN_NORMALDISPLAY);
+            Assert.Equal(SVSIF.SVSI_SELECT | (SVSIF)0x10, folderView.GetSelectionState(a)); // and SVSI_FOCUSED
             Assert.NotEqual(IntPtr.Zero, view.Browser.Hwnd);
 
-            folderView.SelectItems(new[] { b.IdList.Last }.Select(id => new ShellItemIdList(id)), SVSIF.SVSI_SELECT | SVSIF.SVSI_DESELECTOTHERS);
+            folderView.SelectItems(new[] { b }, SVSIF.SVSI_SELECT | SVSIF.SVSI_DESELECTOTHERS);
             Assert.Equal(new[] { "b.txt" }, folderView.Selection.Select(i => i.SIGDN_NORMALDISPLAY));
             view.DeselectAllItems();
             Assert.Empty(folderView.Selection);

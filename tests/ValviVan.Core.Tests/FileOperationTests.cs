@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using ValviVan.Core.Utilities;
 using Xunit;
 
@@ -63,6 +64,19 @@ namespace ValviVan.Core.Tests
                 "new " + P("sub/made") + " Directory", "progress",
                 "finish 0",
             }, events);
+
+            // the same for sets of items, one operation each
+            using (var operation = new FileOperation())
+            {
+                operation.CopyItems(new[] { P("c.txt"), P("sub/b.txt") }, P("sub/made"));
+                operation.MoveItems(new[] { P("sub/moved.txt") }, _dir);
+                operation.RenameItems(new[] { P("sub/b.txt") }, "r.txt");
+                operation.DeleteItems(new[] { P("c.txt") });
+                operation.PerformOperations();
+            }
+            Assert.Equal(new[] { "b.txt", "c.txt" }, Directory.GetFiles(P("sub/made")).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal(new[] { "moved.txt" }, Directory.GetFiles(_dir).Select(Path.GetFileName));
+            Assert.Equal(new[] { "r.txt" }, Directory.GetFiles(P("sub")).Select(Path.GetFileName));
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text;
 using Xunit;
@@ -51,9 +52,28 @@ namespace ValviVan.Core.Tests
             Assert.Equal(new[] { "a", "bc" }, (IEnumerable<string>)names);
         }
 
+        [Fact]
+        public void FileContentsAreRealizedFromADescriptorThatGivesItsStreamOnDemand()
+        {
+            TestHost.Ensure();
+            var path = Path.GetTempFileName();
+            File.WriteAllText(path, "hello");
+            try
+            {
+                var data = ShellDataObject.CreateShellDataObject();
+                Assert.Equal(0, ShellDataObjectFormat.SetCFSTR_FILECONTENTS(data, new[] { Utilities.FileStreamDescriptor.FromFilePath(path) }, realizeStreams: true));
+                Assert.Equal("hello", new StreamReader(Assert.Single(ShellDataObjectFormat.GetCFSTR_FILECONTENTS(data)).Stream).ReadToEnd());
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
         [Theory]
         [InlineData(ShellDataObjectFormat.CFSTR_PREFERREDDROPEFFECT, new byte[] { 2, 0, 0, 0 }, "Move")]
         [InlineData("13", new byte[] { (byte)'h', 0, (byte)'i', 0, 0, 0 }, "hi")]
+        [InlineData("HTML Format", new byte[] { (byte)'<', (byte)'b', (byte)'>', (byte)'x', (byte)'<', (byte)'/', (byte)'b', (byte)'>', 0 }, "<b>x</b>")]
         [InlineData("Shell Object Offsets", new byte[] { 1, 0, 0, 0, 2, 0, 0 }, null)] // a pair cut short
         [InlineData(ShellDataObjectFormat.CFSTR_FILEDESCRIPTORW, new byte[] { 1, 0, 0, 0, 0 }, null)] // one descriptor announced, none there
         public void KnownFormatsAreParsedByName(string name, byte[] data, string expected)

@@ -39,10 +39,23 @@ namespace ValviVan.Core.Tests
             }
 
             Assert.Equal(file.SIGDN_FILESYSPATH, Item.FromIDList(file.IdList).SIGDN_FILESYSPATH);
+            Assert.Equal(new[] { "a.txt" }, folder.EnumerateChildren(SHCONTF.SHCONTF_NONFOLDERS).Select(c => c.SIGDN_NORMALDISPLAY));
             var core = folder.CoreShellFolder;
             Assert.Equal(new[] { "sub", "a.txt" }, core.EnumObjects().Select(id => core.GetDisplayNameOf(id)));
+            Assert.Equal(_root, core.Item.SIGDN_FILESYSPATH);
         }
     
+
+        [Fact]
+        public void AnItemsPropertiesAsADictionaryHoldOnlyTheKeysSet()
+        {
+            var properties = Item.FromParsingName(Path.Combine(_root, "a.txt")).GetPropertiesAsDictionary();
+
+            Assert.True(properties.ContainsKey(WindowsPropertySystem.System.Size));
+            Assert.False(properties.ContainsKey(WindowsPropertySystem.System.Title) || properties.TryGetValue(WindowsPropertySystem.System.Title, out _));
+            Assert.True(properties.Remove(WindowsPropertySystem.System.Size));
+            Assert.False(properties.ContainsKey(WindowsPropertySystem.System.Size));
+        }
 
         [Fact]
         public void KnownFoldersResolveToTheirItems()
