@@ -789,13 +789,17 @@ namespace ValviVan.Core.WindowsShell
 		{
 			var resolved = shellFolder as IShellFolder;
 			if (resolved == null) return null;
-			// The shell's item object is created and initialized from the folder, giving a shell
-			// item for the folder itself.
-			var folder = new ShellUtilities.ShellItem();
-			var initItem = folder as IInitializeWithFolder;
-			if (initItem == null) return null;
-			initItem.Initialize(resolved);
-			return FromNativeObject(folder, noFolder);
+			// The folder's id list (the shell reads it from the folder's IPersistFolder2) gives the
+			// shell item for the folder itself.
+			if (resolved.SHGetIDListFromObject(out var pidl).IsError) return null;
+			try
+			{
+				return noFolder ? FromIDListNoFolder(pidl, false) : FromIDList(pidl, false);
+			}
+			finally
+			{
+				Marshal.FreeCoTaskMem(pidl);
+			}
 		}
 
 		internal static Item FromItem(IShellItem item, bool noFolder)
