@@ -63,6 +63,11 @@ namespace ValviVan.Core.Tests
                 var data = ShellDataObject.CreateShellDataObject();
                 Assert.Equal(0, ShellDataObjectFormat.SetCFSTR_FILECONTENTS(data, new[] { Utilities.FileStreamDescriptor.FromFilePath(path) }, realizeStreams: true));
                 Assert.Equal("hello", new StreamReader(Assert.Single(ShellDataObjectFormat.GetCFSTR_FILECONTENTS(data)).Stream).ReadToEnd());
+
+                // a stream that cannot be opened: an error, the descriptors freed once, by the data object
+                var gone = Utilities.FileStreamDescriptor.FromFilePath(path);
+                File.Delete(path);
+                Assert.True(ShellDataObjectFormat.SetCFSTR_FILECONTENTS(ShellDataObject.CreateShellDataObject(), new[] { gone }, true, false) < 0);
             }
             finally
             {

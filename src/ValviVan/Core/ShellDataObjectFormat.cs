@@ -1446,6 +1446,7 @@ public sealed class ShellDataObjectFormat
             }
             else
             {
+                ptr = IntPtr.Zero; // the data object owns the descriptors now: not freed below
                 var fileContentsFormat = RegisterClipboardFormat(CFSTR_FILECONTENTS);
                 for (int i = 0; i < descriptors.Count; i++)
                 {
