@@ -59,6 +59,19 @@ namespace ValviVan.Core.Tests
         }
 
         [Fact]
+        public void ASecondStartTheProxyRefusesLeavesTheRunningServerServing()
+        {
+            Assert.ThrowsAny<Exception>(() => TestHost.StartOnLoopback(new DirectoryServer(_directory)));
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            using (var explorer = Connect())
+            {
+                Assert.Equal(new[] { "licensing LicenseDataIsValid=bool:0" }, explorer.Notifications);
+                Assert.Equal(2, explorer.List(explorer.Root).Count());
+            }
+        }
+
+        [Fact]
         public void BrowseListsFoldersWithNamesAndAttributes()
         {
             using (var explorer = Connect())

@@ -215,7 +215,7 @@ namespace ValviVan.Core.Ipc
         public void Start(string ipcFormat, bool throwOnDuplicateEndPoint)
         {
             HookNativeProcs();
-            _callbacks = new Delegate[]
+            var callbacks = new Delegate[]
             {
                 new LicensingProc(OnLicensing),
                 new CommandProc(OnCommand),
@@ -240,7 +240,7 @@ namespace ValviVan.Core.Ipc
                 new IconGetLocationProc(OnIconGetLocation),
                 new ImageGetLocationProc(OnImageGetLocation),
             };
-            var pointers = Array.ConvertAll(_callbacks, d => Marshal.GetFunctionPointerForDelegate(d));
+            var pointers = Array.ConvertAll(callbacks, d => Marshal.GetFunctionPointerForDelegate(d));
             var hr = _startServer(ipcFormat, pointers, pointers.Length);
             if (hr == RPC_E_DUPLICATE_ENDPOINT && !throwOnDuplicateEndPoint)
             {
@@ -249,6 +249,7 @@ namespace ValviVan.Core.Ipc
             else
             {
                 Check(hr);
+                _callbacks = callbacks; // the table in use stays referenced until the proxy accepts this one
             }
             _started = this;
         }
