@@ -112,10 +112,16 @@ namespace ValviVan.Core.Tests
             var reply = _explorer.ManageColumns(_explorer.Root, visible).ToDictionary(kv => kv.Key, kv => kv.Value);
             // the folder added Size and narrowed the name: a reset, with every column of the view
             Assert.Equal(true, reply["Reset"]);
-            var columns = ((object[])reply["Columns"]).Cast<List<KeyValuePair<string, object>>>().Select(c => c.ToDictionary(kv => kv.Key, kv => kv.Value)).ToList();
+            List<Dictionary<string, object>> Columns() => ((object[])reply["Columns"]).Cast<List<KeyValuePair<string, object>>>().Select(c => c.ToDictionary(kv => kv.Key, kv => kv.Value)).ToList();
+            var columns = Columns();
             Assert.Equal(new[] { ItemNameDisplay, ItemType, Size }, columns.Select(c => c["Key"]));
             Assert.Equal(10, columns[0]["Width"]);
             Assert.Equal(ExplorerClient.CM_STATE_VISIBLE, columns[2]["State"]);
+
+            // a removal alone: the folder takes the title out of a view showing it
+            reply = _explorer.ManageColumns(_explorer.Root, new[] { (ItemNameDisplay, ExplorerClient.CM_STATE_VISIBLE), (Title, ExplorerClient.CM_STATE_VISIBLE) }).ToDictionary(kv => kv.Key, kv => kv.Value);
+            Assert.Equal(true, reply["Reset"]);
+            Assert.Equal(new[] { ItemNameDisplay }, Columns().Select(c => c["Key"]));
 
             Assert.Empty(_explorer.ManageColumns(_explorer.Parse("sub"), visible));
         }
@@ -184,6 +190,9 @@ namespace ValviVan.Core.Tests
 
             protected override void OnManageColumnsEvent(object sender, ManageColumnsEventArgs e)
             {
+                if (e.RemoveVisibleColumn(PKey.Title))
+                    return;
+
                 e.GetColumn(PKey.ItemNameDisplay).Width = 10;
                 e.SetVisibleColumn(new ShellColumn(PKey.Size) { State = CM_STATE.CM_STATE_VISIBLE });
             }

@@ -87,7 +87,8 @@ namespace ValviVan.Core
         return false;
       }
       // A column added during this event and then removed is not flagged deleted, so the two
-      // cancel out; a pre-existing one is. Either way it leaves the list.
+      // cancel out, and it leaves the list; a pre-existing one is flagged and stays in the list,
+      // where HasChanged and Reset find it.
       if(existing.IsNew)
       {
         existing.IsDeleted = false;
@@ -98,7 +99,7 @@ namespace ValviVan.Core
       }
       existing.HasChanged = false;
       existing.IsNew = false;
-      return _columns.Remove(existing);
+      return existing.IsDeleted || _columns.Remove(existing);
     }
   }
 }
