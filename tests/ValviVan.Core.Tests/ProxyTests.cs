@@ -49,6 +49,7 @@ namespace ValviVan.Core.Tests
             Assert.Equal(new Patcher(new ProxyCharacteristics(proxy.Id)).FolderClassId, proxy.FolderId);
             Assert.Equal("ValviVan Example", proxy.DisplayName);
             Assert.Equal("Desktop", proxy.Location);
+            Assert.Equal((SFGAO)0xA0C00108, proxy.Attributes); // HASSUBFOLDER: the high bit set
             Assert.False(proxy.LicenseDataIsValid);
             Assert.Throws<InvalidOperationException>(() => proxy.LicenseRegisteredCompany);
             Assert.Equal(new Size(16, 16), Assert.Single(proxy.Icons).Size);

@@ -245,7 +245,9 @@ namespace ValviVan.Core
                     }
                     else
                     {
-                        value = Enum.ToObject(conversionType, Convert.ChangeType(input, Enum.GetUnderlyingType(conversionType), provider));
+                        // an integral value converts bit for bit (an Int32 with its high bit set to an enum over UInt32)
+                        var code = Convert.GetTypeCode(input);
+                        value = Enum.ToObject(conversionType, code >= TypeCode.SByte && code <= TypeCode.UInt64 ? input : Convert.ChangeType(input, Enum.GetUnderlyingType(conversionType), provider));
                     }
 
                     // a number that names no member converts only to a flags enum
