@@ -61,7 +61,9 @@ namespace ValviVan.Core.Tests
         [Fact]
         public void ASecondStartTheProxyRefusesLeavesTheRunningServerServing()
         {
-            Assert.ThrowsAny<Exception>(() => TestHost.StartOnLoopback(new DirectoryServer(_directory)));
+            var second = new DirectoryServer(_directory);
+            Assert.ThrowsAny<Exception>(() => TestHost.StartOnLoopback(second));
+            second.Stop(ServerStopOptions.DontStopListening); // its handlers leave the proxy, which keeps serving
             GC.Collect();
             GC.WaitForPendingFinalizers();
             using (var explorer = Connect())
