@@ -298,7 +298,7 @@ namespace StandIns
             if (module == null)
                 return Fail(ERROR_INVALID_HANDLE, IntPtr.Zero);
 
-            var address = module.IsProxy ? Interop.GetProxyExport(procName) : IntPtr.Zero;
+            var address = module.IsProxy ? Proxy.Export(module, procName) : IntPtr.Zero;
             return address == IntPtr.Zero ? Fail(ERROR_PROC_NOT_FOUND, IntPtr.Zero) : address;
         };
 

@@ -35,9 +35,58 @@ namespace StandIns
         private const int CachedPidlMinCount = 30, DefaultCachedPidlMinCount = 31, ServerStartCommandLine = 32, ServerStartWait = 37;
 
         private static readonly object _lock = new object();
-        private static readonly Dictionary<int, object> _set = new Dictionary<int, object>();
-        private static Dictionary<int, object> _values = new Dictionary<int, object>();
-        private static string _dllPath;
+        // Each proxy file loaded has its own settings, as each proxy DLL has its own state on Windows: its
+        // exports (its own copy of libvalvivanproxy.so, see Export) run the ones below with its state Current.
+        private static readonly Dictionary<Kernel32Modules.Module, State> _states = new Dictionary<Kernel32Modules.Module, State>();
+        [ThreadStatic] private static State _current;
+
+        internal sealed class State
+        {
+            public readonly Dictionary<int, object> Set = new Dictionary<int, object>();
+            public Dictionary<int, object> Values = new Dictionary<int, object>();
+            public string DllPath;
+            public IntPtr Library;
+            public readonly Dictionary<string, Interop.ForwardFn> Exports = new Dictionary<string, Interop.ForwardFn>();
+        }
+
+        /// <summary>The state of the proxy file whose export runs on this thread (on the transport's threads, the one that started it).</summary>
+        internal static State Current { get => _current; set => _current = value; }
+
+        /// <summary>
+        /// GetProcAddress of a proxy file loaded as the proxy: the export of the file's own copy of
+        /// libvalvivanproxy.so, which runs this class's export with the file's state; zero for another file.
+        /// </summary>
+        internal static IntPtr Export(Kernel32Modules.Module module, string name)
+        {
+            lock (_lock)
+            {
+                var original = Interop.GetProxyExport(name);
+                if (!_states.TryGetValue(module, out var state) || original == IntPtr.Zero)
+                    return IntPtr.Zero;
+
+                if (state.Library == IntPtr.Zero)
+                    state.Library = Interop.LoadCopy(original);
+                if (!state.Exports.ContainsKey(name))
+                {
+                    Interop.ForwardFn forward = (a1, a2, a3, a4, a5, a6, a7, a8, a9, a10, a11, a12) =>
+                    {
+                        var caller = _current;
+                        _current = state;
+                        try
+                        {
+                            return Interop.Forward(original, a1, a2, a3, a4, a5, a6, a7, a8, a9, a10, a11, a12);
+                        }
+                        finally
+                        {
+                            _current = caller;
+                        }
+                    };
+                    state.Exports.Add(name, forward);
+                    Interop.SetExport(state.Library, name, forward);
+                }
+                return Interop.Symbol(state.Library, name);
+            }
+        }
 
         /// <summary>Called by the LoadLibrary stand-in when it loads a proxy file: its string table gives the proxy's settings.</summary>
         internal static void Loaded(Kernel32Modules.Module module)
@@ -78,8 +127,10 @@ namespace StandIns
             };
             lock (_lock)
             {
-                _values = values;
-                _dllPath = module.Path;
+                if (!_states.TryGetValue(module, out var state))
+                    _states.Add(module, state = new State());
+                state.Values = values;
+                state.DllPath = module.Path;
             }
         }
 
@@ -102,7 +153,7 @@ namespace StandIns
                 if (id == IpcStringBinding)
                     return ProxyTransport.StringBinding;
 
-                if (_set.TryGetValue(id, out var value))
+                if (Current.Set.TryGetValue(id, out var value))
                     return value;
 
                 switch (id)
@@ -114,7 +165,7 @@ namespace StandIns
                     case CachedPidlMinCount:
                         return Get(id + 1);
                 }
-                return _values.TryGetValue(id, out value) ? value : null;
+                return Current.Values.TryGetValue(id, out value) ? value : null;
             }
         }
 
@@ -195,7 +246,7 @@ namespace StandIns
                     key.SetValue("System.IsPinnedToNameSpaceTree", 1, RegistryValueKind.DWord);
                     using (var server = key.CreateSubKey("InprocServer32"))
                     {
-                        server.SetValue(null, _dllPath);
+                        server.SetValue(null, Current.DllPath);
                         server.SetValue("ThreadingModel", "Apartment");
                     }
                     using (var folder = key.CreateSubKey("ShellFolder"))
@@ -207,7 +258,7 @@ namespace StandIns
                         settings.SetValue("ProxyId", Get(ProxyId));
                         lock (_lock)
                         {
-                            foreach (var set in _set)
+                            foreach (var set in Current.Set)
                             {
                                 if (set.Value != null)
                                     settings.SetValue(Name(set.Key), set.Value is bool b ? (b ? 1 : 0) : set.Value);
@@ -260,11 +311,11 @@ namespace StandIns
             {
                 if (value == null)
                 {
-                    _set.Remove(id);
+                    Current.Set.Remove(id);
                 }
                 else
                 {
-                    _set[id] = value;
+                    Current.Set[id] = value;
                 }
             }
             return S_OK;
@@ -300,7 +351,7 @@ namespace StandIns
                 return E_POINTER;
 
             var diagnostics = new ProxyDictionary();
-            diagnostics.Set("DllPath", _dllPath);
+            diagnostics.Set("DllPath", Current.DllPath);
             diagnostics.Set("ProcessId", Process.GetCurrentProcess().Id);
             diagnostics.Set("IpcStringBinding", ProxyTransport.StringBinding);
             diagnostics.Set("IsListening", ProxyTransport.IsListening);

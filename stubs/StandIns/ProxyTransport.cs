@@ -77,6 +77,7 @@ namespace StandIns
         private static readonly List<Connection> _connections = new List<Connection>();
         private static TcpListener _listener;
         private static IntPtr[] _callbacks;
+        private static Proxy.State _proxy; // the settings of the proxy file that started listening
         private static int _callsInProgress;
         private static long _calls;
         private static int _nextBinding = 1;
@@ -141,6 +142,7 @@ namespace StandIns
 
                 _listener = listener;
                 _callbacks = table;
+                _proxy = Proxy.Current;
                 StringBinding = "ncacn_ip_tcp:127.0.0.1[" + ((IPEndPoint)listener.LocalEndpoint).Port + "]";
                 new Thread(() => Accept(listener)) { IsBackground = true, Name = "proxy stand-in listener" }.Start();
                 return Proxy.S_OK;
@@ -256,6 +258,7 @@ namespace StandIns
             public void Run()
             {
                 _current = this;
+                Proxy.Current = _proxy;
                 try
                 {
                     var reader = new StreamReader(_client.GetStream(), new UTF8Encoding(false));

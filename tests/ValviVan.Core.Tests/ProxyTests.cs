@@ -131,6 +131,13 @@ namespace ValviVan.Core.Tests
             Assert.Equal(Color.Red.ToArgb(), IconUtilities.LoadIcons(target).Single().GetPixel(8, 8).ToArgb());
             System.Reflection.AssemblyName.GetAssemblyName(target); // still an image the runtime reads
             Assert.Equal(File.ReadAllBytes(NativeProxy.Default.DllPath), File.ReadAllBytes(source));
+
+            // patched again after discovery read it, the copy has the new ProgId; each proxy loaded keeps its own settings
+            new Patcher(new ProxyCharacteristics(id) { ProgId = "Second.ProgId" }).CreateProxy(source);
+            var copy = NativeProxy.AddProxy(target);
+            Assert.Equal("Second.ProgId", copy.ProgId);
+            Assert.Equal("ValviVan.Example", NativeProxy.Default.ProgId);
+            Assert.Equal(target, copy.GetDiagnostics()["DllPath"]);
         }
 
         [Fact]

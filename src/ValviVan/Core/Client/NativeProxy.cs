@@ -653,15 +653,16 @@ namespace ValviVan.Core.Client
 
         private static Guid ReadId(string dllPath)
         {
-            var resourceFile = new ResourceFile(dllPath, false);
-
-            foreach (var resource in resourceFile.Resources.OfType<StringResource>())
+            using (var resourceFile = new ResourceFile(dllPath, false))
             {
-                // String id 108 in the DLL's string table holds the project id. The first table
-                // that has a parseable, non-empty GUID wins, and Guid.Empty means no id was found.
-                var p = resource.Strings.FirstOrDefault(s => s.Key == 108);
-                if (p.Value != null && Guid.TryParse(p.Value, out var id) && id != Guid.Empty)
-                    return id;
+                foreach (var resource in resourceFile.Resources.OfType<StringResource>())
+                {
+                    // String id 108 in the DLL's string table holds the project id. The first table
+                    // that has a parseable, non-empty GUID wins, and Guid.Empty means no id was found.
+                    var p = resource.Strings.FirstOrDefault(s => s.Key == 108);
+                    if (p.Value != null && Guid.TryParse(p.Value, out var id) && id != Guid.Empty)
+                        return id;
+                }
             }
 
             return Guid.Empty;
