@@ -153,6 +153,9 @@ namespace Explorer
             return (int)Codec.Int(reply[1]);
         }
 
+        /// <summary>The name and size IStream::Stat gave in the last Read.</summary>
+        public (string Name, long Size) Stat { get; private set; }
+
         /// <summary>Reads an item's content as Explorer's stream does: init, stat, reads until none is left.</summary>
         public byte[] Read(string pidl, int chunk = 4096)
         {
@@ -163,6 +166,11 @@ namespace Explorer
 
             try
             {
+                var stat = Request("ItemStreamStat", cookie);
+                if (HResult(stat) < 0)
+                    throw new IOException("ItemStreamStat failed: " + stat[0]);
+
+                Stat = (Codec.Unstr(stat[1]), Codec.Int(stat[2]));
                 var content = new List<byte>();
                 while (true)
                 {

@@ -310,7 +310,7 @@ namespace Explorer
         {
             var pidl = client.Parse(path);
             var content = client.Read(pidl);
-            Console.WriteLine("(" + content.Length + " bytes)");
+            Console.WriteLine("(" + client.Stat.Name + ": " + client.Stat.Size + " bytes)");
             Console.WriteLine(Encoding.UTF8.GetString(content));
         }
 

@@ -156,9 +156,8 @@ namespace StandIns
                         var stat = native.Alloc(Marshal.SizeOf<STATSTG>());
                         hr = Interop.CallInt(fn, c, Codec.Int(r[1]), stat.ToInt64());
                         var s = Marshal.PtrToStructure<STATSTG>(stat);
-                        var name = s.pwcsName == IntPtr.Zero ? null : Marshal.PtrToStringUni(s.pwcsName);
-                        Marshal.FreeCoTaskMem(s.pwcsName);
-                        return Reply(hr, string.Join(" ", Codec.Str(name), s.cbSize, Time(s.mtime), Time(s.ctime), Time(s.atime), Hex32(s.grfMode), s.type));
+                        Marshal.DestroyStructure<STATSTG>(stat); // the name freed as the runtime's StructureToPtr allocated it
+                        return Reply(hr, string.Join(" ", Codec.Str(s.pwcsName), s.cbSize, Time(s.mtime), Time(s.ctime), Time(s.atime), Hex32(s.grfMode), s.type));
                     }
 
                     case 18: // ItemStreamRead(call, cookie, BYTE* buffer, count, int* read)
@@ -242,7 +241,8 @@ namespace StandIns
         [StructLayout(LayoutKind.Sequential)]
         private struct STATSTG
         {
-            public IntPtr pwcsName;
+            [MarshalAs(UnmanagedType.LPWStr)]
+            public string pwcsName;
             public int type;
             public long cbSize;
             public long mtime;

@@ -95,6 +95,7 @@ namespace ValviVan.Core.Tests
             using (var explorer = Connect())
             {
                 Assert.Equal("inner", Encoding.UTF8.GetString(explorer.Read(explorer.Parse("sub/b.txt"), 2)));
+                Assert.Equal(("b.txt", 5L), explorer.Stat);
             }
         }
 
