@@ -26,7 +26,8 @@
 //                                   ClientProcessId=PID}) and, unless a handler cancelled (S_FALSE), tells
 //                                   the client: "! licensing LicenseDataIsValid=bool:0"
 //   info                            the proxy's runtime values -> HR STORE
-// Requests of the callback table (IpcServer.cs), with their reply values:
+// Requests of the callback table (IpcServer.cs), with their reply values (Licensing is the proxy's own: a
+// client's is refused with E_ACCESSDENIED):
 //   Licensing HASEXPIRED STORE                               -> HR
 //   Command COOKIE COMMAND PIDL VALUE                        -> HR VALUE
 //   DictionaryCommand COMMAND PIDL STORE                     -> HR STORE
@@ -306,6 +307,9 @@ namespace StandIns
 
                         case "info":
                             return Codec.Hr(Proxy.S_OK) + " " + Codec.Dictionary(Proxy.All());
+
+                        case "Licensing": // licence data comes from the proxy alone (CheckLicence)
+                            return Codec.Hr(Proxy.E_ACCESSDENIED);
                     }
 
                     return Call(request);

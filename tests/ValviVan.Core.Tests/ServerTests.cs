@@ -139,6 +139,10 @@ namespace ValviVan.Core.Tests
                 Assert.Equal(false, heard.Data["LicenseDataIsValid"]);
                 Assert.Equal(Process.GetCurrentProcess().Id, heard.Data["ClientProcessId"]);
                 Assert.Equal(new[] { "licensing LicenseDataIsValid=bool:0" }, explorer.Notifications);
+
+                // licence data comes from the proxy alone: a client's own Licensing request is refused
+                Assert.True(ExplorerClient.HResult(explorer.Request("Licensing", 0, "LicenseDataIsValid=bool:1")) < 0);
+                Assert.Equal(false, heard.Data["LicenseDataIsValid"]);
             }
             Assert.False(ShellFolderServer.LicenseDataIsValid);
             Assert.Throws<InvalidOperationException>(() => ShellFolderServer.LicenseHasExpired);
