@@ -6,8 +6,10 @@
 // for items with SFGAO_CANRENAME, SFGAO_CANDELETE, SFGAO_CANMOVE.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using StandIns;
+using ValviVan.Core;
 
 namespace Explorer
 {
@@ -85,5 +87,16 @@ namespace Explorer
         /// <summary>INewMenuClient::SelectAndEditItem: the folder's view selects the new item, and with NMCSAEI_EDIT edits its name.</summary>
         public int SelectAndEditItem(string folder, string item, int flags = NMCSAEI_EDIT) =>
             ItemCommand(CommandSelectAndEditItem, folder, new Dictionary<string, object> { ["Item"] = Codec.Unhex(item), ["Flags"] = flags }).HResult;
+
+        /// <summary>
+        /// The New menu makes the empty file <paramref name="name"/> in <paramref name="folder"/>'s directory, then hands the view
+        /// the shell's id list of the file (file-system ids: the path's segments under the desktop "/") to select and edit.
+        /// </summary>
+        public int NewItem(string folder, string name)
+        {
+            var path = Path.Combine(DisplayName(folder, 0x8000), name); // SHGDN_FORPARSING
+            File.WriteAllBytes(path, new byte[0]);
+            return SelectAndEditItem(folder, Codec.Hex(ShellItemIdList.FromFileSystem(null, path.TrimStart('/'), FileAttributes.Normal).Data));
+        }
     }
 }

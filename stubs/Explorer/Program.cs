@@ -557,9 +557,7 @@ namespace Explorer
         private static void NewItem(ExplorerClient client, string argument)
         {
             var words = Words(argument, 2);
-            var folder = client.Parse(words[0]);
-            File.WriteAllBytes(Path.Combine(client.DisplayName(folder, SHGDN_FORPARSING), words[1]), new byte[0]);
-            var hr = client.SelectAndEditItem(folder, client.Parse(words[0] + "/" + words[1]));
+            var hr = client.NewItem(client.Parse(words[0]), words[1]);
             Console.WriteLine("made " + words[1] + "; SelectAndEditItem 0x" + hr.ToString("X8"));
         }
 

@@ -115,10 +115,9 @@ namespace ValviVan.Core.Tests
         [Fact]
         public void ANewItemIsSelectedInTheFolderView()
         {
-            File.WriteAllText(OnDisk("new.txt"), "");
-            // the shell's id list of the file the New menu made (Shell32.Namespace.cs: path segments under "/")
-            var item = ShellItemIdList.FromFileSystem(null, OnDisk("new.txt").TrimStart('/'), FileAttributes.Normal);
-            Assert.Equal(0, _explorer.SelectAndEditItem(_explorer.Root, Hex(item.Data)));
+            // the New menu makes the file, then hands the view the shell's id list of it
+            Assert.Equal(0, _explorer.NewItem(_explorer.Root, "new.txt"));
+            Assert.True(File.Exists(OnDisk("new.txt")));
             // no handler took it: the server tells the shell the folder changed (SHCNE_UPDATEDIR | SHCNF_FLUSH), then
             // selects the item in the folder's view of the calling Explorer (none here: no context cookie)
             var expected = "changenotify 0x00001000 " + _explorer.Root + " -";
