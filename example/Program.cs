@@ -141,9 +141,9 @@ namespace Example
     }
 
     /// <summary>
-    /// A subfolder. The example's folders give their files and subfolders SFGAO_CANRENAME, CANDELETE and
-    /// CANMOVE, do Explorer's operations on them on disk (and tell the shell), and state the names a file
-    /// may have.
+    /// A subfolder. The example's folders give their files and subfolders SFGAO_CANRENAME, CANDELETE,
+    /// CANMOVE and CANCOPY (and their subfolders DROPTARGET: files dropped on them are copied in), do
+    /// Explorer's operations on them on disk (and tell the shell), and state the names a file may have.
     /// </summary>
     public class DirectoryFolder : ShellFolder
     {
@@ -165,7 +165,8 @@ namespace Example
 
         public static ShellItem Allow(ShellItem item)
         {
-            item.SetPropertyValue(ValviVan.Core.WindowsPropertySystem.System.SFGAOFlags, item.Attributes | SFGAO.SFGAO_CANRENAME | SFGAO.SFGAO_CANDELETE | SFGAO.SFGAO_CANMOVE);
+            item.SetPropertyValue(ValviVan.Core.WindowsPropertySystem.System.SFGAOFlags, item.Attributes | SFGAO.SFGAO_CANRENAME | SFGAO.SFGAO_CANDELETE | SFGAO.SFGAO_CANMOVE
+                | SFGAO.SFGAO_CANCOPY | (item is ShellFolder ? SFGAO.SFGAO_DROPTARGET : SFGAO.SFGAO_NONE));
             return item;
         }
 

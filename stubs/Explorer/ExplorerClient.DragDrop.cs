@@ -5,6 +5,7 @@
 // data, queries and data set on it (DataObjectEnumFormatEtc, DataObjectGetData, DataObjectQueryData,
 // DataObjectSetData), a stream medium read by its cookie; a drag out of the view begins (BeginDragDrop)
 // and ends (DidDragDrop). Clipboard format ids and names are registered as Explorer registers them (ClipboardFormats.cs).
+// Explorer offers Copy only for items with SFGAO_CANCOPY, and drops onto a folder item only with SFGAO_DROPTARGET.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,6 +23,7 @@ namespace Explorer
         public const int CommandDataObjectGetData = 37, CommandDataObjectQueryData = 38;
         public const int CF_HDROP = 15, MK_LBUTTON = 1, TYMED_HGLOBAL = 1, TYMED_ISTREAM = 4;
         public const int DROPEFFECT_NONE = 0, DROPEFFECT_COPY = 1, DROPEFFECT_MOVE = 2, DROPEFFECT_LINK = 4;
+        public const int SFGAO_CANCOPY = 0x1, SFGAO_DROPTARGET = 0x100;
 
         private static readonly Dictionary<int, string> _predefinedFormats = new Dictionary<int, string>
         {

@@ -424,14 +424,16 @@ namespace Explorer
             if (parts.Length < 2)
                 throw new IOException("Expected FILE... FOLDER.");
 
-            var effect = client.DropFiles(client.Parse(parts.Last()), parts.Take(parts.Length - 1).Select(Path.GetFullPath).ToArray());
+            // on the root: into its view; on a folder item of the view
+            var folder = parts.Last().Trim('/').Length == 0 ? client.Parse(parts.Last()) : Allowed(client, parts.Last(), ExplorerClient.SFGAO_DROPTARGET, "drop");
+            var effect = client.DropFiles(folder, parts.Take(parts.Length - 1).Select(Path.GetFullPath).ToArray());
             Console.WriteLine("effect: " + (effect == ExplorerClient.DROPEFFECT_NONE ? "none (refused)" : string.Join("|", new[] { "copy", "move", "link" }.Where((name, bit) => (effect & (1 << bit)) != 0))));
         }
 
         // what a paste of the item reads from the folder's data object
         private static void CopyOut(ExplorerClient client, string path)
         {
-            var item = client.Parse(path);
+            var item = Allowed(client, path, ExplorerClient.SFGAO_CANCOPY, "Copy");
             var reply = client.GetDataObject(ExplorerClient.Parent(item), new[] { item });
             var cookie = reply?.FirstOrDefault(kv => kv.Key == "IpcCookie").Value;
             if (cookie == null)

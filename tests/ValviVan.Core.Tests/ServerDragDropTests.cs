@@ -52,7 +52,8 @@ namespace ValviVan.Core.Tests
             Assert.Equal("dropped", File.ReadAllText(Served("d.txt")));
             Assert.Equal(new[] { "DragEnter True", "DragOver True", "DragDrop True" }, _server.Events);
 
-            // a subfolder made by the library takes drops through the server
+            // a subfolder made by the library takes drops through the server (Explorer drops on it: SFGAO_DROPTARGET)
+            Assert.Equal(ExplorerClient.SFGAO_DROPTARGET, _explorer.Attributes(_explorer.Parse("sub")) & ExplorerClient.SFGAO_DROPTARGET);
             _server.Events.Clear();
             Assert.Equal(ExplorerClient.DROPEFFECT_COPY, _explorer.DropFiles(_explorer.Parse("sub"), new[] { Local("d.txt") }));
             Assert.Equal("dropped", File.ReadAllText(Served("sub/d.txt")));
@@ -84,6 +85,7 @@ namespace ValviVan.Core.Tests
         public void OnDemandDataObjectGivesItsFormatsDescriptorsAndContents()
         {
             var file = _explorer.Parse("a.txt");
+            Assert.Equal(ExplorerClient.SFGAO_CANCOPY, _explorer.Attributes(file) & ExplorerClient.SFGAO_CANCOPY); // Explorer offers Copy
             var reply = _explorer.GetDataObject(_explorer.Root, new[] { file });
             var cookie = (long)reply.Single(kv => kv.Key == "IpcCookie").Value;
 
