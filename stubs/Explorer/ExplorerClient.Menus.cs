@@ -2,7 +2,9 @@
 // callback messages become requests): whether the folder keeps the default items, the flags it changes,
 // the merges (plain, then top and bottom, which attach to the plain one's cookie) into the default items
 // Explorer built from the selection's attributes, each added item's verb and help text, a verb mapped to a
-// command id and a command invoked; and the view's menu bar merged and unmerged (MergeMenu, UnmergeMenu).
+// command id and a command invoked; and the view's menu bar merged and unmerged (MergeMenu, UnmergeMenu), and
+// a folder's command chosen in it meanwhile (the view callback's SFVM_INVOKECOMMAND: InvokeCommand with the
+// merge's cookie and the command's id).
 // The selection goes as the proxy packs it (each absolute pidl after its Int32 size, then 0) under a
 // selection cookie, which later requests send alone and the Dispose command releases.
 using System;
@@ -203,8 +205,9 @@ namespace Explorer
         /// <summary>
         /// The folder's view menus merged into the window's menu bar, then unmerged as the view goes: the bar
         /// with the folder's items, and what the unmerge removed or changed (RemoveIds, ChangedStates).
+        /// <paramref name="whileMerged"/> is given the bar and the merge's cookie before the unmerge.
         /// </summary>
-        public (List<MenuEntry> Merged, Dictionary<string, object> Unmerged) MergeViewMenu(string folder)
+        public (List<MenuEntry> Merged, Dictionary<string, object> Unmerged) MergeViewMenu(string folder, Action<List<MenuEntry>, long> whileMerged = null)
         {
             var bar = new List<MenuEntry>();
             foreach (var (text, menuId, command) in _menuBar)
@@ -219,8 +222,16 @@ namespace Explorer
             Apply(bar, merged, 0, ViewMenuIdBase);
             input["Items"] = Store(bar);
             input["IpcCookie"] = merged.TryGetValue("IpcCookie", out var cookie) ? cookie : 0L;
+            whileMerged?.Invoke(bar, Convert.ToInt64(input["IpcCookie"]));
             return (bar, StoreReply(CommandUnmergeMenu, folder, input));
         }
+
+        /// <summary>A command of the bar (its menu id) chosen while the folder's view menus are merged under <paramref name="cookie"/>: the folder's HRESULT.</summary>
+        public int ChooseViewMenu(string folder, long cookie, int menuId) =>
+            HResult(Request("DictionaryCommand", CommandInvokeCommand, folder, Codec.Dictionary(new Dictionary<string, object>
+            {
+                ["Folder"] = Codec.Unhex(folder), ["IpcCookie"] = cookie, ["Id"] = menuId - ViewMenuIdBase, ["Mask"] = CMIC_MASK_UNICODE,
+            })));
 
         private static Dictionary<string, object> Selection(ContextMenu menu) =>
             new Dictionary<string, object> { ["Folder"] = Codec.Unhex(menu.Folder), ["DataObjects$Cookie"] = menu.SelectionCookie };

@@ -42,6 +42,7 @@ namespace Explorer
             ["menu"] = (Menu, "menu PATH...   the context menu of items of one folder (PATH/ : the folder's background): ids, texts, verbs, states, submenus"),
             ["invoke"] = (Invoke, "invoke PATH... ID|VERB  invokes a command of that context menu"),
             ["viewmenu"] = (ViewMenu, "viewmenu [PATH]  the folder's view menus merged into the window's menu bar, then unmerged"),
+            ["viewmenu-choose"] = (ViewMenuChoose, "viewmenu-choose ID [PATH]  chooses the folder's command ID in the merged menu bar (its view is told: InvokeCommand)"),
             ["drop"] = (Drop, "drop FILE... FOLDER  drops local files on a folder (/ for the root): the effect the folder chose"),
             ["copyout"] = (CopyOut, "copyout PATH   the item's data object: its formats and the files' contents it gives"),
             ["rename"] = (Rename, "rename PATH NEWNAME  renames the item (the file operation engine's RenameItem)"),
@@ -655,6 +656,17 @@ namespace Explorer
             PrintMenu(merged, 0);
             Console.WriteLine("unmerged:" + (unmerged.Count == 0 ? " (the folder removed or changed nothing)" : ""));
             Print(unmerged);
+        }
+
+        private static void ViewMenuChoose(ExplorerClient client, string argument)
+        {
+            var (id, path) = Split(argument);
+            var folder = client.Parse(path);
+            client.MergeViewMenu(folder, (bar, cookie) =>
+            {
+                var entry = bar.SelectMany(e => e.All).FirstOrDefault(e => e.MenuId == int.Parse(id) && e.FromFolder && e.Items.Count == 0) ?? throw new IOException("The folder merged no command " + id + ".");
+                Console.WriteLine("chose '" + entry.Text.Replace("&", "") + "': " + Codec.Hr(client.ChooseViewMenu(folder, cookie, entry.MenuId)));
+            });
         }
     }
 }

@@ -104,12 +104,14 @@ namespace ValviVan.Core.Tests
         [Fact]
         public void ViewMenusAreMergedIntoTheMenuBarAndUnmergedThroughTheirCookie()
         {
-            var (merged, unmerged) = _explorer.MergeViewMenu(_explorer.Root);
+            var (merged, unmerged) = _explorer.MergeViewMenu(_explorer.Root, (bar, cookie) => _explorer.ChooseViewMenu(_explorer.Root, cookie, bar[3].Items[0].MenuId));
             Assert.Equal(new[] { "&File", "&Edit", "&View", "&Tools", "&Help" }, merged.Select(e => e.Text));
             Assert.Equal("options", merged[3].Items.Single().Verb);
             Assert.Equal(ExplorerClient.MFS_GRAYED, merged[2].Items.Single().State);
             // the folder removes what it merged: reported by the bar's menu ids
             Assert.Equal(merged[3].All.Select(e => e.MenuId), ((Array)unmerged["RemoveIds"]).Cast<int>());
+            // Options chosen in the bar meanwhile: the folder's OnMenuInvoke is told its id
+            Assert.Equal(new[] { "OnMenuInvoke " + merged[3].Items[0].Id }, _server.Root.Invoked);
 
             Assert.Equal(E_NOTIMPL, ExplorerClient.HResult(_explorer.Request("DictionaryCommand", ExplorerClient.CommandUnmergeMenu, _explorer.Root, "Folder=blob:" + _explorer.Root + ",IpcCookie=i8:12345")));
         }
