@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Explorer;
@@ -96,6 +97,52 @@ namespace ValviVan.Core.Tests
             {
                 Assert.Equal("inner", Encoding.UTF8.GetString(explorer.Read(explorer.Parse("sub/b.txt"), 2)));
                 Assert.Equal(("b.txt", 5L), explorer.Stat);
+            }
+        }
+
+        [Fact]
+        public void WebContentsAreReadThroughTheItemStream()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            var prefix = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
+            free.Stop();
+            var url = prefix + "a.txt";
+            using (var http = new HttpListener())
+            {
+                http.Prefixes.Add(prefix);
+                http.Start();
+                new System.Threading.Thread(() =>
+                {
+                    try
+                    {
+                        while (true)
+                        {
+                            var response = http.GetContext().Response;
+                            var body = Encoding.UTF8.GetBytes("from the web");
+                            response.ContentLength64 = body.Length;
+                            response.OutputStream.Write(body, 0, body.Length);
+                            response.Close();
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        // stopped
+                    }
+                }) { IsBackground = true }.Start();
+
+                var cache = new WebFileCache(Path.Combine(_directory, "cache"));
+                var reads = 0;
+                _server.Setup = folder => folder.Content = () => reads++ < 3 ? new WebFileShellContent(url) : (ShellContent)new WebCacheShellContent(cache, url);
+                using (var explorer = Connect())
+                {
+                    // Stat then reads, each stream disposed when done (a client keeps two connections to a host)
+                    for (var i = 0; i < 6; i++)
+                    {
+                        Assert.Equal("from the web", Encoding.UTF8.GetString(explorer.Read(explorer.Parse("a.txt"))));
+                        Assert.Equal(12L, explorer.Stat.Size);
+                    }
+                }
             }
         }
 
@@ -336,6 +383,11 @@ namespace ValviVan.Core.Tests
 
             public InformationBar Bar { get; set; }
 
+            /// <summary>The content its files give, when set.</summary>
+            public Func<ShellContent> Content { get; set; }
+
+            protected override ShellItem CreateFileSystemItem(ShellItemId id, string path) => Content == null ? base.CreateFileSystemItem(id, path) : new ContentItem(this, id, path);
+
             public List<(Guid, string, int)> Chosen { get; } = new List<(Guid, string, int)>();
 
             protected override InformationBar GetInformationBar() => Bar;
@@ -343,6 +395,15 @@ namespace ValviVan.Core.Tests
             protected override void CreateInformationBarMenu(InformationBar bar, ShellMenu menu) => menu.Items.Add(new ShellMenuItem(menu, "&Open " + bar.Message));
 
             protected override void HandleInformationBarMenu(InformationBar bar, IntPtr hwndOwner, int id) => Chosen.Add((bar.Guid, bar.Message, id));
+        }
+
+        private sealed class ContentItem : ShellItem
+        {
+            private readonly DirectoryRootFolder _root;
+
+            public ContentItem(DirectoryRootFolder root, ShellItemId id, string path) : base(root, id, path) => _root = root;
+
+            public override ShellContent GetContent() => _root.Content();
         }
     }
 }

@@ -7,7 +7,7 @@ namespace ValviVan.Core
     /// <summary>
     /// Wraps the caller's stream without copying it. Reads and seeks move that stream's position.
     /// </summary>
-    public class StreamShellContent : ShellContent
+    public class StreamShellContent : ShellContent, IDisposable
     {
         private readonly Nullable<Int64> _length;
 
