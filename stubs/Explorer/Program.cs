@@ -42,6 +42,7 @@ namespace Explorer
             ["menu"] = (Menu, "menu PATH...   the context menu of items of one folder (PATH/ : the folder's background): ids, texts, verbs, states, submenus"),
             ["invoke"] = (Invoke, "invoke PATH... ID|VERB  invokes a command of that context menu"),
             ["viewmenu"] = (ViewMenu, "viewmenu [PATH]  the folder's view menus merged into the window's menu bar, then unmerged"),
+            ["viewmenu-choose"] = (ViewMenuChoose, "viewmenu-choose ID [PATH]  chooses the folder's command ID in the merged menu bar (its view is told: InvokeCommand)"),
             ["drop"] = (Drop, "drop FILE... FOLDER  drops local files on a folder (/ for the root): the effect the folder chose"),
             ["copyout"] = (CopyOut, "copyout PATH   the item's data object: its formats and the files' contents it gives"),
             ["rename"] = (Rename, "rename PATH NEWNAME  renames the item (the file operation engine's RenameItem)"),
@@ -310,7 +311,7 @@ namespace Explorer
         {
             var pidl = client.Parse(path);
             var content = client.Read(pidl);
-            Console.WriteLine("(" + content.Length + " bytes)");
+            Console.WriteLine("(" + client.Stat.Name + ": " + client.Stat.Size + " bytes)");
             Console.WriteLine(Encoding.UTF8.GetString(content));
         }
 
@@ -424,14 +425,16 @@ namespace Explorer
             if (parts.Length < 2)
                 throw new IOException("Expected FILE... FOLDER.");
 
-            var effect = client.DropFiles(client.Parse(parts.Last()), parts.Take(parts.Length - 1).Select(Path.GetFullPath).ToArray());
+            // on the root: into its view; on a folder item of the view
+            var folder = parts.Last().Trim('/').Length == 0 ? client.Parse(parts.Last()) : Allowed(client, parts.Last(), ExplorerClient.SFGAO_DROPTARGET, "drop");
+            var effect = client.DropFiles(folder, parts.Take(parts.Length - 1).Select(Path.GetFullPath).ToArray());
             Console.WriteLine("effect: " + (effect == ExplorerClient.DROPEFFECT_NONE ? "none (refused)" : string.Join("|", new[] { "copy", "move", "link" }.Where((name, bit) => (effect & (1 << bit)) != 0))));
         }
 
         // what a paste of the item reads from the folder's data object
         private static void CopyOut(ExplorerClient client, string path)
         {
-            var item = client.Parse(path);
+            var item = Allowed(client, path, ExplorerClient.SFGAO_CANCOPY, "Copy");
             var reply = client.GetDataObject(ExplorerClient.Parent(item), new[] { item });
             var cookie = reply?.FirstOrDefault(kv => kv.Key == "IpcCookie").Value;
             if (cookie == null)
@@ -557,9 +560,7 @@ namespace Explorer
         private static void NewItem(ExplorerClient client, string argument)
         {
             var words = Words(argument, 2);
-            var folder = client.Parse(words[0]);
-            File.WriteAllBytes(Path.Combine(client.DisplayName(folder, SHGDN_FORPARSING), words[1]), new byte[0]);
-            var hr = client.SelectAndEditItem(folder, client.Parse(words[0] + "/" + words[1]));
+            var hr = client.NewItem(client.Parse(words[0]), words[1]);
             Console.WriteLine("made " + words[1] + "; SelectAndEditItem 0x" + hr.ToString("X8"));
         }
 
@@ -655,6 +656,17 @@ namespace Explorer
             PrintMenu(merged, 0);
             Console.WriteLine("unmerged:" + (unmerged.Count == 0 ? " (the folder removed or changed nothing)" : ""));
             Print(unmerged);
+        }
+
+        private static void ViewMenuChoose(ExplorerClient client, string argument)
+        {
+            var (id, path) = Split(argument);
+            var folder = client.Parse(path);
+            client.MergeViewMenu(folder, (bar, cookie) =>
+            {
+                var entry = bar.SelectMany(e => e.All).FirstOrDefault(e => e.MenuId == int.Parse(id) && e.FromFolder && e.Items.Count == 0) ?? throw new IOException("The folder merged no command " + id + ".");
+                Console.WriteLine("chose '" + entry.Text.Replace("&", "") + "': " + Codec.Hr(client.ChooseViewMenu(folder, cookie, entry.MenuId)));
+            });
         }
     }
 }

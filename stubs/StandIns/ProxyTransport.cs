@@ -26,7 +26,8 @@
 //                                   ClientProcessId=PID}) and, unless a handler cancelled (S_FALSE), tells
 //                                   the client: "! licensing LicenseDataIsValid=bool:0"
 //   info                            the proxy's runtime values -> HR STORE
-// Requests of the callback table (IpcServer.cs), with their reply values:
+// Requests of the callback table (IpcServer.cs), with their reply values (Licensing is the proxy's own: a
+// client's is refused with E_ACCESSDENIED):
 //   Licensing HASEXPIRED STORE                               -> HR
 //   Command COOKIE COMMAND PIDL VALUE                        -> HR VALUE
 //   DictionaryCommand COMMAND PIDL STORE                     -> HR STORE
@@ -77,6 +78,7 @@ namespace StandIns
         private static readonly List<Connection> _connections = new List<Connection>();
         private static TcpListener _listener;
         private static IntPtr[] _callbacks;
+        private static Proxy.State _proxy; // the settings of the proxy file that started listening
         private static int _callsInProgress;
         private static long _calls;
         private static int _nextBinding = 1;
@@ -141,6 +143,7 @@ namespace StandIns
 
                 _listener = listener;
                 _callbacks = table;
+                _proxy = Proxy.Current;
                 StringBinding = "ncacn_ip_tcp:127.0.0.1[" + ((IPEndPoint)listener.LocalEndpoint).Port + "]";
                 new Thread(() => Accept(listener)) { IsBackground = true, Name = "proxy stand-in listener" }.Start();
                 return Proxy.S_OK;
@@ -256,6 +259,7 @@ namespace StandIns
             public void Run()
             {
                 _current = this;
+                Proxy.Current = _proxy;
                 try
                 {
                     var reader = new StreamReader(_client.GetStream(), new UTF8Encoding(false));
@@ -303,6 +307,9 @@ namespace StandIns
 
                         case "info":
                             return Codec.Hr(Proxy.S_OK) + " " + Codec.Dictionary(Proxy.All());
+
+                        case "Licensing": // licence data comes from the proxy alone (CheckLicence)
+                            return Codec.Hr(Proxy.E_ACCESSDENIED);
                     }
 
                     return Call(request);
