@@ -1743,7 +1743,7 @@ namespace ValviVan.Core {
 			int attempt = 0;
 			while (true) {
 				index = folderView.GetItemIndex((i) => Conversions.EqualsIgnoreCase(i.GetPropertyValue<string>(PropertyStore.FileSystemPath, null), path, false),
-					SVGIO.SVGIO_FLAG_VIEWORDER);
+					SVGIO.SVGIO_ALLVIEW | SVGIO.SVGIO_FLAG_VIEWORDER);
 				// Polls up to 52 times with 100 ms pauses, about 5.1 seconds in all, because the
 				// item may not show in the view right away. Items are matched on their file system
 				// path, ignoring case.
