@@ -94,9 +94,20 @@ namespace Explorer
         /// </summary>
         public int NewItem(string folder, string name)
         {
+            Show(folder); // the New menu is the menu of the folder's view
             var path = Path.Combine(DisplayName(folder, 0x8000), name); // SHGDN_FORPARSING
             File.WriteAllBytes(path, new byte[0]);
             return SelectAndEditItem(folder, Codec.Hex(ShellItemIdList.FromFileSystem(null, path.TrimStart('/'), FileAttributes.Normal).Data));
         }
+
+        /// <summary>Explorer shows the folder: the proxy makes its view of it and publishes it for the server.</summary>
+        public void Show(string folder)
+        {
+            if (HResult(Request("view", folder)) < 0)
+                throw new IOException("The proxy made no view of the folder.");
+        }
+
+        /// <summary>The items selected in the shown folder's view (absolute pidls).</summary>
+        public List<string> Selection() => Request("selection").Skip(1).ToList();
     }
 }

@@ -36,7 +36,9 @@ namespace Explorer
             _client = new TcpClient("127.0.0.1", port);
             _reader = new StreamReader(_client.GetStream(), new UTF8Encoding(false));
             _writer = new StreamWriter(_client.GetStream(), new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
-            Request("hello", Process.GetCurrentProcess().Id);
+            // the context cookie of the calls from this client's view: unique among the connected clients
+            ContextCookie = ((System.Net.IPEndPoint)_client.Client.LocalEndPoint).Port;
+            Request("hello", Process.GetCurrentProcess().Id, ContextCookie);
             var info = Codec.Undictionary(Request("info")[1]);
             Info = info.ToDictionary(kv => kv.Key, kv => kv.Value);
             var folderId = Guid.Parse((string)Info["FolderId"]);
@@ -47,6 +49,8 @@ namespace Explorer
             Root = Codec.Hex(root.ToArray());
             BatchSize = Info.TryGetValue("EnumerationBatchSize", out var size) ? (int)size : 64;
         }
+
+        public long ContextCookie { get; }
 
         /// <summary>The proxy's runtime values ("info").</summary>
         public IReadOnlyDictionary<string, object> Info { get; }

@@ -562,6 +562,14 @@ namespace Explorer
             var words = Words(argument, 2);
             var hr = client.NewItem(client.Parse(words[0]), words[1]);
             Console.WriteLine("made " + words[1] + "; SelectAndEditItem 0x" + hr.ToString("X8"));
+            // the view selects the item in a while, as a person sees it
+            var selection = client.Selection();
+            for (var i = 0; i < 60 && selection.Count == 0; i++)
+            {
+                System.Threading.Thread.Sleep(100);
+                selection = client.Selection();
+            }
+            Console.WriteLine("selected in the view: " + (selection.Count == 0 ? "(nothing)" : string.Join(", ", selection.Select(pidl => client.DisplayName(pidl)))));
         }
 
         private static void Thumb(ExplorerClient client, string argument)

@@ -26,6 +26,9 @@
 //                                   ClientProcessId=PID}) and, unless a handler cancelled (S_FALSE), tells
 //                                   the client: "! licensing LicenseDataIsValid=bool:0"
 //   info                            the proxy's runtime values -> HR STORE
+//   view PIDL                       Explorer shows the folder: the proxy's view of it for this client, published
+//                                   in the running object table (Proxy.View.cs; the client's previous one revoked) -> HR
+//   selection                       the items selected in that view -> HR PIDL...
 // Requests of the callback table (IpcServer.cs), with their reply values (Licensing is the proxy's own: a
 // client's is refused with E_ACCESSDENIED):
 //   Licensing HASEXPIRED STORE                               -> HR
@@ -232,6 +235,7 @@ namespace StandIns
             public IntPtr Binding;
             public int ProcessId;
             public long ContextCookie;
+            public ProxyView View;
 
             public Connection(TcpClient client)
             {
@@ -290,6 +294,7 @@ namespace StandIns
                     {
                         _connections.Remove(this);
                     }
+                    View?.Dispose();
                     _client.Close();
                 }
             }
@@ -307,6 +312,26 @@ namespace StandIns
 
                         case "info":
                             return Codec.Hr(Proxy.S_OK) + " " + Codec.Dictionary(Proxy.All());
+
+                        case "view": // on the library's threads, the view's calls carry this client's call info
+                            View?.Dispose();
+                            View = new ProxyView(request[1], "ValviVan:" + Proxy.Folder.ToString("B") + ":" + ProcessId + ":" + ContextCookie, r =>
+                            {
+                                var proxy = Proxy.Current;
+                                Proxy.Current = _proxy;
+                                try
+                                {
+                                    return Call(r);
+                                }
+                                finally
+                                {
+                                    Proxy.Current = proxy;
+                                }
+                            });
+                            return Codec.Hr(Proxy.S_OK);
+
+                        case "selection":
+                            return View == null ? Codec.Hr(Proxy.E_FAIL) : string.Join(" ", new[] { Codec.Hr(Proxy.S_OK) }.Concat(View.Selection));
 
                         case "Licensing": // licence data comes from the proxy alone (CheckLicence)
                             return Codec.Hr(Proxy.E_ACCESSDENIED);

@@ -118,16 +118,16 @@ namespace ValviVan.Core.Tests
             Assert.Equal(0, _explorer.NewItem(_explorer.Root, "new.txt"));
             Assert.True(File.Exists(OnDisk("new.txt")));
             // no handler took it: the server tells the shell the folder changed (SHCNE_UPDATEDIR | SHCNF_FLUSH), then
-            // selects the item in the folder's view of the calling Explorer (none here: no context cookie)
+            // selects the item in the folder's view of the calling Explorer, the one its proxy published
             var expected = "changenotify 0x00001000 " + _explorer.Root + " -";
-            for (var i = 0; i < 50 && !_explorer.Notifications.Contains(expected); i++)
+            var selection = _explorer.Selection();
+            for (var i = 0; i < 60 && selection.Count == 0; i++)
             {
                 Thread.Sleep(100);
-                _explorer.Request("info");
+                selection = _explorer.Selection();
             }
             Assert.Contains(expected, _explorer.Notifications);
-
-            Assert.Equal(E_NOTIMPL, _explorer.ItemCommand(ExplorerClient.CommandSelectAndEditItem, _explorer.Root, new Dictionary<string, object>()).HResult);
+            Assert.Equal(new[] { OnDisk("new.txt") }, selection.Select(pidl => _explorer.DisplayName(pidl, SHGDN_FORPARSING)));
         }
     }
 }
