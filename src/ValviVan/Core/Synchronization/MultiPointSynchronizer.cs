@@ -415,6 +415,7 @@ namespace ValviVan.Core.Synchronization
             {
                 var stopped = _stopped.WaitOne(waitTimeout);
                 IsStarted = false;
+                OnStopped(this, EventArgs.Empty);
                 return stopped;
             }
             else
@@ -1664,14 +1665,14 @@ namespace ValviVan.Core.Synchronization
                     continue;
                 }
                 // Find next
-                var end = fileName.IndexOf('\uff60', Math.Min(fileName.Length, index + 4));
+                var end = fileName.IndexOf('\uff60', Math.Min(fileName.Length, index + 2));
                 if (end < 0)
                 {
                     builder.Append(c);
                     continue;
                 }
-                // This index is in range because a closing bracket was found at least four
-                // characters further on.
+                // This index is in range because a closing bracket was found at least two
+                // characters further on ("｟.｠" is the shortest escape).
                 if (fileName[index + 1] == 'u')
                 {
                     // The text between "｟u" and the closing bracket is read as hexadecimal, so
