@@ -876,8 +876,9 @@ namespace ValviVan.Core.Utilities
                 }
 
                 // Freed even from the finalizer, since the GCHandle pins this object's
-                // reachability until freed.
-                _thisHandle.Free();
+                // reachability until freed; a constructor that refused its path allocated none.
+                if (_thisHandle.IsAllocated)
+                    _thisHandle.Free();
 
                 _disposedValue = true;
 
