@@ -763,10 +763,10 @@ namespace StandIns
             }
         }
 
-        // FILE_NOTIFY_EXTENDED_INFORMATION: name relative to the watched folder, with backslashes as on Windows
+        // FILE_NOTIFY_EXTENDED_INFORMATION: name relative to the watched folder, with this machine's separator as Windows gives its own
         private static byte[] Record(int action, string relativePath, Node node)
         {
-            var name = relativePath.Replace('/', '\\');
+            var name = relativePath;
             var record = new byte[(84 + name.Length * 2 + 7) & ~7];
             void Put(int at, long value) => BitConverter.GetBytes(value).CopyTo(record, at);
             void Put32(int at, int value) => BitConverter.GetBytes(value).CopyTo(record, at);
