@@ -2266,9 +2266,9 @@ public class EndPointSynchronizer : ISyncEntryComparer, IDisposable
 	{
 		// Apply content change
 
-		if (!FileSystem.HasCapability(SyncFileSystemCapability.OnDemandContent) && DirectContentAccess is not null)
+		if (!entry.IsDirectory && !FileSystem.HasCapability(SyncFileSystemCapability.OnDemandContent) && DirectContentAccess is not null)
 		{
-			// Direct content access (no temp file involved)
+			// Direct content access (no temp file involved); a directory has no content and is created below
 
 			Log(TraceLevel.Verbose, "Calling " + FileSystem.GetType().FullName + ".ApplyContentChange entry:" + entry.Trace(), nameof(ApplyCreatedOrChangedChangeAsync));
 			// Direct content access writes the content itself, and the implementation must set the

@@ -1199,16 +1199,12 @@ namespace ValviVan.Core.Synchronization
 
         /// <summary>
         /// Overwriting is expected to surface as a delete followed by a create of the destination,
-        /// so both actions are filtered. The source must also lie under the sync root. Otherwise
-        /// nothing is copied and only a warning is logged.
+        /// so both actions are filtered. The source may lie anywhere (with direct content access it
+        /// is the sending end point's own file). The destination must lie under the sync root.
+        /// Otherwise nothing is copied and only a warning is logged.
         /// </summary>
         private void FileOverwriteNoEvents(string sourceFullPath, string destinationFullPath, bool unprotect = true, bool throwOnError = true)
         {
-            if (!IOUtilities.PathIsChild(DirectoryPath, sourceFullPath))
-            {
-                Log(TraceLevel.Warning, "Cannot copy file at path '" + sourceFullPath + "' to '" + destinationFullPath + "' as source is not under sync root path.", nameof(FileOverwriteNoEvents));
-                return;
-            }
             if (!IOUtilities.PathIsChild(DirectoryPath, destinationFullPath))
             {
                 Log(TraceLevel.Warning, "Cannot copy file at path '" + sourceFullPath + "' to '" + destinationFullPath + "' as destination is not under sync root path.", nameof(FileOverwriteNoEvents));
