@@ -2433,6 +2433,9 @@ public class EndPointSynchronizer : ISyncEntryComparer, IDisposable
 				+ "' in its source end point '" + sourceEndPoint + "'. Cannot apply deleted change. Retrying.", nameof(ApplyDeletedChangeAsync));
 			return ApplyChangeStatus.Retry; // Retry, the entry may be created eventually
 		}
+		// The source end point's state entry is what lets the other destinations apply the same
+		// delete, so only the last destination with a job for this change removes it.
+		bool lastDestination = !StateProvider.EnumerateJobs().Any(j => j.Id != jobChange.State.JobId && StateProvider.EnumerateJobChanges(j.Id).Any(c => c.ChangeId == jobChange.State.ChangeId));
 		var entry = StateProvider.GetEntryByFilePath(this, jobChange.Change.FilePath);
 		if (entry is null)
 		{
@@ -2441,7 +2444,8 @@ public class EndPointSynchronizer : ISyncEntryComparer, IDisposable
 			Log(TraceLevel.Warning, "Entry for change " + jobChange.Trace() + " was not found by path '" + jobChange.Change.FilePath + "'. Cannot apply deleted change.", nameof(ApplyDeletedChangeAsync));
 			// The path is already absent here, so the delete counts as done and the source end
 			// point's state entry is removed.
-			StateProvider.DeleteEntries(sourceEndPoint, jobChange.Change.EntryId);
+			if (lastDestination)
+				StateProvider.DeleteEntries(sourceEndPoint, jobChange.Change.EntryId);
 			return ApplyChangeStatus.Success;
 		}
 
@@ -2488,7 +2492,8 @@ public class EndPointSynchronizer : ISyncEntryComparer, IDisposable
 			StateProvider.CommitTransaction(txName);
 			// The source end point's state entry is removed only after the commit, outside the
 			// transaction.
-			StateProvider.DeleteEntries(sourceEndPoint, jobChange.Change.EntryId);
+			if (lastDestination)
+				StateProvider.DeleteEntries(sourceEndPoint, jobChange.Change.EntryId);
 			return ApplyChangeStatus.Success;
 		}
 		catch
