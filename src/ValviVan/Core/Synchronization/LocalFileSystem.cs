@@ -1091,7 +1091,8 @@ namespace ValviVan.Core.Synchronization
 
         private void EntryRenameNoEvents(string fullPath, string newName, bool throwOnError = true)
         {
-            if (!IOUtilities.PathIsChild(DirectoryPath, fullPath))
+            // An uploaded temporary entry is moved from TempDirectoryPath onto its place (UpdateEntry).
+            if (!IOUtilities.PathIsChild(DirectoryPath, fullPath) && !IOUtilities.PathIsChild(TempDirectoryPath, fullPath))
             {
                 Log(TraceLevel.Warning, "Cannot rename path '" + fullPath + "' to '" + newName + "' as it's not under sync root path.", nameof(EntryRenameNoEvents));
                 return;
@@ -1163,7 +1164,8 @@ namespace ValviVan.Core.Synchronization
 
         private void FileCreateNoEvents(string fullPath, bool throwOnError = true)
         {
-            if (!IOUtilities.PathIsChild(DirectoryPath, fullPath))
+            // Temporary entries are created in TempDirectoryPath (GetOrCreateEntry), under the root or not.
+            if (!IOUtilities.PathIsChild(DirectoryPath, fullPath) && !IOUtilities.PathIsChild(TempDirectoryPath, fullPath))
             {
                 Log(TraceLevel.Warning, "Cannot create file at path '" + fullPath + "' as it's not under sync root path.", nameof(FileCreateNoEvents));
                 return;
