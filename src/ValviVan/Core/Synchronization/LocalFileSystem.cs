@@ -767,7 +767,7 @@ namespace ValviVan.Core.Synchronization
             if (id == null)
                 return null;
             Tuple<string, Guid> tuple = ParseId(id);
-            return Entry.FromId(tuple.Item1,tuple.Item2);
+            return Entry.FromId(tuple.Item1,tuple.Item2, false);
         }
 
         protected virtual bool IncludeEntry(Entry entry)
