@@ -117,6 +117,8 @@ namespace ValviVan.Core.Synchronization
 
                 void StartUpload()
                 {
+                    // Marked before the task runs, so a pass that comes first starts no second upload.
+                    _uploadings[jobChange.State.ChangeId] = true;
                     jobChange.State.Status = SyncJobChangeStatus.Uploading;
                     this.Synchronizer.StateProvider.SaveJobChange(jobChange.State);
                     // The upload runs in the background. Uploading is saved before the task
@@ -280,7 +282,10 @@ namespace ValviVan.Core.Synchronization
                     case SyncJobChangeStatus.Downloaded:
                         if (jobChange.DestinationSynchronizer.NeedsUpload)
                         {
-                            StartUpload();
+                            if (_uploadings.ContainsKey(jobChange.State.ChangeId) == false)
+                            {
+                                StartUpload();
+                            }
                             return SyncJobMovingState.ContentMoving;
                         }
                         break;
@@ -490,6 +495,7 @@ namespace ValviVan.Core.Synchronization
             if (entry == null)
             {
                 Log(TraceLevel.Warning, jobChange.DestinationSynchronizer, $"Cannot find destination entry for change {jobChange.Trace()}.");
+                _uploadings.TryRemove(jobChange.State.ChangeId, out _);
                 return;
             }
 
@@ -502,9 +508,9 @@ namespace ValviVan.Core.Synchronization
                     throw new SynchronizationException($"SYN0018: JobChange {jobChange.Trace()} destination endpoint {jobChange.DestinationSynchronizer?.ToString()} is not writable.");
             }
             
-            // The mark is set only after the destination entry is resolved and a writer is found.
-            // The finally block clears it on every exit after this point, including returns on
-            // context errors and exceptions.
+            // The mark, set by StartUpload, is set again for a direct call. The finally block
+            // clears it on every exit after this point, including returns on context errors and
+            // exceptions.
             _uploadings[jobChange.State.ChangeId] = true;
             try
             {
