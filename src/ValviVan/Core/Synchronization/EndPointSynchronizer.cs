@@ -2264,6 +2264,8 @@ public class EndPointSynchronizer : ISyncEntryComparer, IDisposable
 
 	async Task<ApplyChangeStatus> ApplyCreatedOrChangedChangeAsync(SyncContext context, SyncJobChange jobChange, StateSyncEntry entry, CancellationToken cancellationToken)
 	{
+		// A changed entry whose file gets another id is saved under the new id, its old one removed
+		string? oldId = entry.Id;
 		// Apply content change
 
 		if (!entry.IsDirectory && !FileSystem.HasCapability(SyncFileSystemCapability.OnDemandContent) && DirectContentAccess is not null)
@@ -2374,6 +2376,8 @@ public class EndPointSynchronizer : ISyncEntryComparer, IDisposable
 			// system write. A failure here rolls both back, so the change stays in the job and is
 			// retried even though the write already happened.
 			SaveEntry(entry);
+			if (oldId is not null && oldId != entry.Id)
+				StateProvider.DeleteEntries(this, oldId);
 			StateProvider.DeleteJobChanges(jobChange.State.JobId, jobChange.State.ChangeId);
 			StateProvider.CommitTransaction(txName);
 		}

@@ -1901,8 +1901,11 @@ namespace ValviVan.Core.Utilities
 
             try
             {
+                // An existing file at the destination is replaced (a synchronized file's new content
+                // is renamed onto it from its temporary file).
                 var info = new FILE_RENAME_INFO
                 {
+                    ReplaceIfExists = true,
                     FileNameLength = dest.Length * 2
                 };
                 var foffsetFileName = (Int32)Marshal.OffsetOf<FILE_RENAME_INFO>(nameof(FILE_RENAME_INFO.FileName));
