@@ -1478,7 +1478,8 @@ namespace ValviVan.Core.Synchronization
         #region IDirectContentAccess
 
         /// <summary>
-        /// The handle is owned by the SafeFileHandle and closes when the stream is disposed.
+        /// The handle is owned by the SafeFileHandle and closes when it is disposed after the stream
+        /// (a runtime's FileStream may not own a handle it is given, as Mono's does not).
         /// Readers may share the file while it is being written. A positive Offset seeks first. A
         /// positive Count copies only that many bytes and returns right away.
         /// </summary>
@@ -1493,7 +1494,8 @@ namespace ValviVan.Core.Synchronization
 
             Tuple<string, Guid> eid = ParseId(entry.Id);
             IntPtr handle = Entry.OpenById(eid.Item1, eid.Item2, FileAccess.Write, FileShare.Read, true);
-            using (FileStream output = new FileStream(new SafeFileHandle(handle, true), FileAccess.Write))
+            using (SafeFileHandle safeHandle = new SafeFileHandle(handle, true))
+            using (FileStream output = new FileStream(safeHandle, FileAccess.Write))
             {
                 if (options != null)
                 {
@@ -1535,7 +1537,8 @@ namespace ValviVan.Core.Synchronization
             // Opened with read, write and delete sharing, so reading content never blocks other
             // writers or a delete of the same file.
             IntPtr handle = Entry.OpenById(eid.Item1, eid.Item2, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-            using (FileStream input = new FileStream(new SafeFileHandle(handle, true), FileAccess.Read))
+            using (SafeFileHandle safeHandle = new SafeFileHandle(handle, true))
+            using (FileStream input = new FileStream(safeHandle, FileAccess.Read))
             {
                 if (options != null)
                 {
