@@ -1100,8 +1100,12 @@ namespace ValviVan.Core.Synchronization
 
             LocalFileSystemEventFilter filter = new LocalFileSystemEventFilter(SelfEventsFilterMaximumDuration);
             string newPath = Path.Combine(Path.GetDirectoryName(fullPath), newName);
-            // A rename is matched by both its new and its old full path.
+            // A rename is matched by both its new and its old full path. A rename onto an existing
+            // file (a synchronized file's new content) may also surface as a delete and a create
+            // of the new path, as an overwrite does (FileOverwriteNoEvents).
             filter.Defs.Add(new LocalFileSystemEventFilterDef(WatcherChangeTypes.Renamed, newPath, fullPath));
+            filter.Defs.Add(new LocalFileSystemEventFilterDef(WatcherChangeTypes.Deleted, newPath));
+            filter.Defs.Add(new LocalFileSystemEventFilterDef(WatcherChangeTypes.Created, newPath));
             WithSelfEventFilter(filter, () => EntryRename(fullPath, newName, throwOnError));
         }
 
