@@ -2264,8 +2264,9 @@ public class EndPointSynchronizer : ISyncEntryComparer, IDisposable
 
 	async Task<ApplyChangeStatus> ApplyCreatedOrChangedChangeAsync(SyncContext context, SyncJobChange jobChange, StateSyncEntry entry, CancellationToken cancellationToken)
 	{
-		// A changed entry whose file gets another id is saved under the new id, its old one removed
-		string? oldId = entry.Id;
+		// An entry whose file gets another id (a new file replaces the one at its path) is saved
+		// under the new id, the state entry under the old one removed
+		string? oldId = entry.Id ?? StateProvider.GetEntryByFilePath(this, jobChange.Change.FilePath!)?.Id;
 		// Apply content change
 
 		if (!entry.IsDirectory && !FileSystem.HasCapability(SyncFileSystemCapability.OnDemandContent) && DirectContentAccess is not null)
