@@ -180,7 +180,7 @@ namespace ValviVan.Core.Tests
         [InlineData("plain.txt", "plain.txt")]
         [InlineData("con", "｟con｠")]
         [InlineData("con.txt", "con.txt")]
-        [InlineData("...", "｟...｠")]
+        [InlineData(".", "｟.｠")]
         [InlineData("a/b", "a｟u002F｠b")]
         public void EscapesNamesIntoFileNamesAndBack(string name, string fileName)
         {
@@ -273,20 +273,20 @@ namespace ValviVan.Core.Tests
                 Assert.Equal("new.txt", created.Entry.Name);
                 Assert.Equal(((ISyncFileSystem)fs).RootId, created.Entry.ParentId);
             }
+            // a watcher refused its relative path; finalizing it must not end the process
+            Assert.Throws<ArgumentException>(() => new ValviVan.Core.Utilities.LocalFileSystemWatcher("relative"));
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
         }
 
-        private MultiPointSynchronizer NewSynchronizer(out string left, out string right)
+        // The default options but a quicker grouping of events and the state file in the test's folder.
+        private MultiPointSynchronizer NewSynchronizer(EndPointSynchronizerOptions options, params string[] names)
         {
-            left = Directory.CreateDirectory(Path.Combine(_dir, "left")).FullName;
-            right = Directory.CreateDirectory(Path.Combine(_dir, "right")).FullName;
-            var options = new MultiPointSynchronizerOptions { ContentDownloaderPath = Path.Combine(_dir, "sources"), EventsGroupingTimeout = 200 };
-            options.StateProviderProperties["filepath"] = Path.Combine(_dir, "state.db");
-            var mps = new MultiPointSynchronizer("j15", null, options);
-            // Content goes through the content mover (a download, then an upload): a folder copies content directly only from
-            // under its own root (FileOverwriteNoEvents), and creates its temporary files only there (FileCreateNoEvents).
-            var moved = new EndPointSynchronizerOptions { EnableDirectContentAccess = false };
-            mps.AddEndPoint("left", new LocalFileSystem(left, new LocalFileSystemOptions { TempDirectoryPath = Path.Combine(left, ".temp"), NotifyShell = false }), moved);
-            mps.AddEndPoint("right", new LocalFileSystem(right, new LocalFileSystemOptions { TempDirectoryPath = Path.Combine(right, ".temp"), NotifyShell = false }), moved);
+            var mpsOptions = new MultiPointSynchronizerOptions { EventsGroupingTimeout = 200 };
+            mpsOptions.StateProviderProperties["filepath"] = Path.Combine(_dir, "state.db");
+            var mps = new MultiPointSynchronizer("j15", null, mpsOptions);
+            foreach (var name in names)
+                mps.AddEndPoint(name, new LocalFileSystem(Directory.CreateDirectory(Path.Combine(_dir, name)).FullName), options);
             return mps;
         }
 
@@ -294,27 +294,43 @@ namespace ValviVan.Core.Tests
         {
             for (var i = 0; i < 150; i++)
             {
-                if (condition())
-                    return true;
+                try
+                {
+                    if (condition())
+                        return true;
+                }
+                catch (IOException) { } // a file being written
                 System.Threading.Thread.Sleep(100);
             }
             return false;
         }
 
-        // J15: two local folders synchronized with the default SQLite state store, both ways.
+        // J15: three local folders synchronized with the default options (direct content access): creates both ways, a
+        // content change, and a delete that reaches every other folder; Stop raises Stopped.
         [Fact]
-        public void SynchronizesTwoLocalFolders()
+        public void SynchronizesLocalFoldersWithDefaultOptions()
         {
             TestHost.Ensure();
-            using (var mps = NewSynchronizer(out var left, out var right))
+            var names = new[] { "left", "right", "third" };
+            string P(string name, params string[] path) => Path.Combine(_dir, name, Path.Combine(path));
+            bool Everywhere(string text, params string[] path) => names.All(n => text == null ? !File.Exists(P(n, path)) : File.Exists(P(n, path)) && File.ReadAllText(P(n, path)) == text);
+            using (var mps = NewSynchronizer(null, names))
             {
-                Directory.CreateDirectory(Path.Combine(left, "before"));
+                var stopped = false;
+                mps.Stopped += (s, e) => stopped = true;
+                Directory.CreateDirectory(P("left", "d"));
+                File.WriteAllText(P("left", "d", "a.txt"), "before");
                 mps.Start();
-                Assert.True(WaitFor(() => Directory.Exists(Path.Combine(right, "before"))));
-                File.WriteAllText(Path.Combine(right, "after.txt"), "after");
-                Assert.True(WaitFor(() => File.Exists(Path.Combine(left, "after.txt")) && new FileInfo(Path.Combine(left, "after.txt")).Length == 5));
-                Assert.Equal("after", File.ReadAllText(Path.Combine(left, "after.txt")));
+                Assert.True(WaitFor(() => Everywhere("before", "d", "a.txt")));
+                File.WriteAllText(P("right", "d", "b.txt"), "from right");
+                Assert.True(WaitFor(() => Everywhere("from right", "d", "b.txt")));
+                File.WriteAllText(P("left", "d", "b.txt"), "changed on left");
+                Assert.True(WaitFor(() => Everywhere("changed on left", "d", "b.txt")));
+                System.Threading.Thread.Sleep(2100); // the folders' own writes are not taken for changes for 2 s
+                File.Delete(P("third", "d", "b.txt"));
+                Assert.True(WaitFor(() => Everywhere(null, "d", "b.txt")));
                 Assert.True(mps.Stop(10000));
+                Assert.True(stopped);
             }
         }
 
@@ -323,10 +339,11 @@ namespace ValviVan.Core.Tests
         public void EscapesNamesAndTellsWhetherInSync()
         {
             TestHost.Ensure();
-            using (var mps = NewSynchronizer(out var left, out var right))
+            using (var mps = NewSynchronizer(null, "left", "right"))
             {
+                var right = Path.Combine(_dir, "right");
                 mps.Start();
-                Directory.CreateDirectory(Path.Combine(left, "con"));
+                Directory.CreateDirectory(Path.Combine(_dir, "left", "con"));
                 Assert.True(WaitFor(() => Directory.Exists(Path.Combine(right, "｟con｠"))));
                 var endPoint = mps.GetEndPoint("right");
                 Assert.True(WaitFor(() => endPoint.IsSynchronized("｟con｠")));
@@ -335,19 +352,22 @@ namespace ValviVan.Core.Tests
             }
         }
 
-        // J17: a file's content is moved (downloaded from one folder, uploaded into the other), in several copy blocks.
+        // J17: with direct content access off, a file's content is moved (downloaded, then uploaded through the receiving
+        // folder's default temporary folder) in several copy blocks, and so is a change of it.
         [Fact]
         public void MovesFileContentBetweenFolders()
         {
             TestHost.Ensure();
-            using (var mps = NewSynchronizer(out var left, out var right))
+            using (var mps = NewSynchronizer(new EndPointSynchronizerOptions { EnableDirectContentAccess = false }, "left", "right"))
             {
                 mps.Start();
                 var content = Enumerable.Range(0, 200000).Select(i => (byte)(i * 7 / 3)).ToArray();
-                File.WriteAllBytes(Path.Combine(left, "a.bin"), content);
-                var copy = Path.Combine(right, "a.bin");
-                Assert.True(WaitFor(() => File.Exists(copy) && new FileInfo(copy).Length == content.Length));
-                Assert.Equal(content, File.ReadAllBytes(copy));
+                var copy = Path.Combine(_dir, "right", "a.bin");
+                foreach (var version in new[] { content, content.Skip(50000).ToArray() })
+                {
+                    File.WriteAllBytes(Path.Combine(_dir, "left", "a.bin"), version);
+                    Assert.True(WaitFor(() => File.Exists(copy) && File.ReadAllBytes(copy).SequenceEqual(version)));
+                }
                 Assert.True(mps.Stop(10000));
             }
         }
