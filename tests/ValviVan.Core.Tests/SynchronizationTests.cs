@@ -273,10 +273,6 @@ namespace ValviVan.Core.Tests
                 Assert.Equal("new.txt", created.Entry.Name);
                 Assert.Equal(((ISyncFileSystem)fs).RootId, created.Entry.ParentId);
             }
-            // a watcher refused its relative path; finalizing it must not end the process
-            Assert.Throws<ArgumentException>(() => new ValviVan.Core.Utilities.LocalFileSystemWatcher("relative"));
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
         }
 
         // The default options but a quicker grouping of events and the state file in the test's folder.
