@@ -5,7 +5,9 @@
 // BindIoCompletionCallback. The work is done on the Linux file system: paths as the library passes
 // them ("\\?\" prefix, backslashes) are turned into Linux paths here, a volume is a mounted device
 // (its GUID made from the device number, its serial number the device number), a file id is the
-// inode number, and directory changes are found by comparing snapshots of the watched tree.
+// inode number with, as NTFS's sequence number, 16 bits of the file's birth time in its top bits (an
+// inode number given again to a new file makes another id), and directory changes are found by
+// comparing snapshots of the watched tree.
 // Also stands in for the file kernel32.dll of the Windows system directory, whose version resource
 // WindowsUtilities.KernelVersion reads: made when the stand-ins are installed, with the Linux
 // kernel's release as file version (Mono's system directory is "", so it goes in the current one).
@@ -58,7 +60,7 @@ namespace StandIns
 
         private sealed class Node
         {
-            public ulong Inode;
+            public ulong Inode;             // the file id (FileId)
             public ulong ParentInode;
             public Stat Stat;
         }
@@ -188,11 +190,25 @@ namespace StandIns
 
         private static long Size(Stat s) => IsDirectory(s) ? 0 : s.st_size;
 
-        private static void WriteFileId(IntPtr at, ulong inode)
+        private static void WriteFileId(IntPtr at, ulong id)
         {
-            Marshal.WriteInt64(at, (long)inode);
+            Marshal.WriteInt64(at, (long)id);
             Marshal.WriteInt64(at + 8, 0);
         }
+
+        internal static ulong FileId(string path, Stat stat, bool followLinks)
+        {
+            // statx(AT_FDCWD, path, AT_SYMLINK_NOFOLLOW unless following, STATX_BTIME): stx_mask at 0, stx_btime at 80 (seconds) and 88 (nanoseconds)
+            var statx = new byte[256];
+            var sequence = 0L;
+            if (Statx(-100, path, followLinks ? 0 : 0x100, 0x800, statx) == 0 && (BitConverter.ToUInt32(statx, 0) & 0x800) != 0)
+                sequence = BitConverter.ToInt64(statx, 80) * 1000000000 + BitConverter.ToUInt32(statx, 88);
+            sequence ^= sequence >> 16 ^ sequence >> 32 ^ sequence >> 48;
+            return (stat.st_ino & 0xFFFFFFFFFFFF) | (ulong)(ushort)sequence << 48;
+        }
+
+        [DllImport("libc", EntryPoint = "statx")]
+        private static extern int Statx(int directory, string path, int flags, uint mask, byte[] statx);
 
         // --- volumes: the mounted devices, from /proc/self/mountinfo ---
 
@@ -367,8 +383,7 @@ namespace StandIns
             var volume = Get(volumeHint);
             if (volume == null)
                 return Fail(ERROR_INVALID_HANDLE, new IntPtr(-1));
-            var inode = (ulong)Marshal.ReadInt64(fileId + 8);
-            var path = FindByInode(volume.Device, inode);
+            var path = FindById(volume.Device, (ulong)Marshal.ReadInt64(fileId + 8));
             if (path == null)
                 return Fail(ERROR_INVALID_PARAMETER, new IntPtr(-1));
             if ((desiredAccess & unchecked((int)0xC0000000)) != 0 && !Directory.Exists(path))
@@ -377,9 +392,10 @@ namespace StandIns
         };
 
         // Paths are remembered by inode when seen; a stale one is looked for again under the watched trees.
-        private static string FindByInode(ulong device, ulong inode)
+        private static string FindById(ulong device, ulong id)
         {
-            bool Matches(string candidate) => candidate != null && Syscall.lstat(candidate, out var s) == 0 && s.st_ino == inode && s.st_dev == device;
+            var inode = id & 0xFFFFFFFFFFFF;
+            bool Matches(string candidate) => candidate != null && Syscall.lstat(candidate, out var s) == 0 && (s.st_ino & 0xFFFFFFFFFFFF) == inode && s.st_dev == device && FileId(candidate, s, false) == id;
             if (_pathsByInode.TryGetValue(inode, out var path) && Matches(path))
                 return path;
             foreach (var root in _handles.Values.Where(h => h.Watch != null).Select(h => h.Path).Distinct())
@@ -489,7 +505,7 @@ namespace StandIns
                     return true;
                 case FileIdInfo when bufferSize >= 24:
                     Marshal.WriteInt64(info, (long)stat.st_dev);
-                    WriteFileId(info + 8, stat.st_ino);
+                    WriteFileId(info + 8, FileId(handle.Path, stat, true));
                     return true;
                 case FileBasicInfo:
                 case FileStandardInfo:
@@ -575,7 +591,7 @@ namespace StandIns
                 Marshal.WriteInt32(record + 56, attributes);
                 Marshal.WriteInt32(record + 60, name.Length * 2);
                 Marshal.WriteInt32(record + 68, (attributes & FILE_ATTRIBUTE_REPARSE_POINT) != 0 ? unchecked((int)IO_REPARSE_TAG_SYMLINK) : 0);
-                WriteFileId(record + 72, stat.st_ino);
+                WriteFileId(record + 72, FileId(path, stat, false));
                 Marshal.Copy(name.ToCharArray(), 0, record + 88, name.Length);
                 if (previous >= 0)
                 {
@@ -672,14 +688,15 @@ namespace StandIns
                     if (!TryStat(path, false, out var stat))
                         continue;
                     var relative = prefix + name;
-                    nodes[relative] = new Node { Inode = stat.st_ino, ParentInode = parentInode, Stat = stat };
+                    var id = FileId(path, stat, false);
+                    nodes[relative] = new Node { Inode = id, ParentInode = parentInode, Stat = stat };
                     if (subtree && IsDirectory(stat))
                     {
-                        Walk(path, stat.st_ino, relative + "/");
+                        Walk(path, id, relative + "/");
                     }
                 }
             }
-            Walk(root, rootStat.st_ino, string.Empty);
+            Walk(root, FileId(root, rootStat, true), string.Empty);
             return nodes;
         }
 

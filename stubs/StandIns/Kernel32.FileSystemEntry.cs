@@ -134,8 +134,8 @@ namespace StandIns
             var attributes = (IsDirectory(stat) ? FILE_ATTRIBUTE_DIRECTORY : 0) | (IsReadOnly(stat) ? FILE_ATTRIBUTE_READONLY : 0);
             BitConverter.GetBytes(record.Length).CopyTo(record, 0);
             BitConverter.GetBytes((ushort)2).CopyTo(record, 4);       // major version
-            BitConverter.GetBytes(stat.st_ino).CopyTo(record, 8);     // file reference number
-            BitConverter.GetBytes(parent.st_ino).CopyTo(record, 16);  // parent's
+            BitConverter.GetBytes(Kernel32FileSystem.FileId(path, stat, true)).CopyTo(record, 8);     // file reference number
+            BitConverter.GetBytes(Kernel32FileSystem.FileId(Path.GetDirectoryName(path) ?? "/", parent, true)).CopyTo(record, 16);  // parent's
             BitConverter.GetBytes(changeTime).CopyTo(record, 24);     // USN
             BitConverter.GetBytes(changeTime).CopyTo(record, 32);     // time stamp
             BitConverter.GetBytes(attributes == 0 ? FILE_ATTRIBUTE_NORMAL : attributes).CopyTo(record, 52);
