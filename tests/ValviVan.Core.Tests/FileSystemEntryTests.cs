@@ -70,15 +70,14 @@ namespace ValviVan.Core.Tests
         }
 
         [Fact]
-        public void RenameByPathDoesNotReplaceAnExistingEntry()
+        public void RenameByPathReplacesAnExistingFile()
         {
             var path = NewFile("a.txt", "a");
             NewFile("b.txt", "b");
 
-            Assert.False(FileSystemEntry.RenameByPath(path, "b.txt", false));
-            Assert.Equal("b", File.ReadAllText(Path.Combine(_folder, "b.txt")));
-            Assert.True(FileSystemEntry.RenameByPath(path, "c.txt"));
-            Assert.Equal("a", File.ReadAllText(Path.Combine(_folder, "c.txt")));
+            Assert.True(FileSystemEntry.RenameByPath(path, "b.txt"));
+            Assert.Equal("a", File.ReadAllText(Path.Combine(_folder, "b.txt")));
+            Assert.False(File.Exists(path));
         }
 
         [Fact]

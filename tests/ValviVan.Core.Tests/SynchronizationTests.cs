@@ -302,7 +302,7 @@ namespace ValviVan.Core.Tests
         }
 
         // J15: three local folders synchronized with the default options (direct content access): creates both ways, a
-        // content change, and a delete that reaches every other folder; Stop raises Stopped.
+        // content change, and a folder's delete that reaches every other folder with a create made with it; Stop raises Stopped.
         [Fact]
         public void SynchronizesLocalFoldersWithDefaultOptions()
         {
@@ -323,8 +323,9 @@ namespace ValviVan.Core.Tests
                 File.WriteAllText(P("left", "d", "b.txt"), "changed on left");
                 Assert.True(WaitFor(() => Everywhere("changed on left", "d", "b.txt")));
                 System.Threading.Thread.Sleep(2100); // the folders' own writes are not taken for changes for 2 s
-                File.Delete(P("third", "d", "b.txt"));
-                Assert.True(WaitFor(() => Everywhere(null, "d", "b.txt")));
+                Directory.Delete(P("third", "d"), true);
+                File.WriteAllText(P("third", "c.txt"), "c");
+                Assert.True(WaitFor(() => Everywhere(null, "d", "b.txt") && names.All(n => !Directory.Exists(P(n, "d"))) && Everywhere("c", "c.txt")));
                 Assert.True(mps.Stop(10000));
                 Assert.True(stopped);
             }
@@ -349,7 +350,7 @@ namespace ValviVan.Core.Tests
         }
 
         // J17: with direct content access off, a file's content is moved (downloaded, then uploaded through the receiving
-        // folder's default temporary folder) in several copy blocks, and so is a change of it.
+        // folder's default temporary folder) in several copy blocks, and so is a change of the received file.
         [Fact]
         public void MovesFileContentBetweenFolders()
         {
@@ -358,10 +359,10 @@ namespace ValviVan.Core.Tests
             {
                 mps.Start();
                 var content = Enumerable.Range(0, 200000).Select(i => (byte)(i * 7 / 3)).ToArray();
-                var copy = Path.Combine(_dir, "right", "a.bin");
-                foreach (var version in new[] { content, content.Skip(50000).ToArray() })
+                foreach (var (from, to, version) in new[] { ("left", "right", content), ("right", "left", content.Skip(50000).ToArray()) })
                 {
-                    File.WriteAllBytes(Path.Combine(_dir, "left", "a.bin"), version);
+                    File.WriteAllBytes(Path.Combine(_dir, from, "a.bin"), version);
+                    var copy = Path.Combine(_dir, to, "a.bin");
                     Assert.True(WaitFor(() => File.Exists(copy) && File.ReadAllBytes(copy).SequenceEqual(version)));
                 }
                 Assert.True(mps.Stop(10000));
