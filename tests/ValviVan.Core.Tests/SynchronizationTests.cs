@@ -302,7 +302,8 @@ namespace ValviVan.Core.Tests
         }
 
         // J15: three local folders synchronized with the default options (direct content access): creates both ways, a
-        // content change, and a folder's delete that reaches every other folder with a create made with it; Stop raises Stopped.
+        // content change, and a folder's delete that reaches every other folder with a create made with it (in a new folder,
+        // whose state is updated after the deleted one's); Stop raises Stopped.
         [Fact]
         public void SynchronizesLocalFoldersWithDefaultOptions()
         {
@@ -324,8 +325,9 @@ namespace ValviVan.Core.Tests
                 Assert.True(WaitFor(() => Everywhere("changed on left", "d", "b.txt")));
                 System.Threading.Thread.Sleep(2100); // the folders' own writes are not taken for changes for 2 s
                 Directory.Delete(P("third", "d"), true);
-                File.WriteAllText(P("third", "c.txt"), "c");
-                Assert.True(WaitFor(() => Everywhere(null, "d", "b.txt") && names.All(n => !Directory.Exists(P(n, "d"))) && Everywhere("c", "c.txt")));
+                Directory.CreateDirectory(P("third", "e"));
+                File.WriteAllText(P("third", "e", "c.txt"), "c");
+                Assert.True(WaitFor(() => names.All(n => !Directory.Exists(P(n, "d"))) && Everywhere("c", "e", "c.txt")));
                 Assert.True(mps.Stop(10000));
                 Assert.True(stopped);
             }
