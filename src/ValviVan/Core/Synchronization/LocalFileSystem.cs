@@ -1483,7 +1483,7 @@ namespace ValviVan.Core.Synchronization
 
         /// <summary>
         /// The handle is owned by the SafeFileHandle and closes when it is disposed after the stream
-        /// (a runtime's FileStream may not own a handle it is given, as Mono's does not).
+        /// (Mono's FileStream leaves a handle it is given open until the SafeFileHandle is finalized).
         /// Readers may share the file while it is being written. A positive Offset seeks first. A
         /// positive Count copies only that many bytes and returns right away.
         /// </summary>
