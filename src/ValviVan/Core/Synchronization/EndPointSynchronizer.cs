@@ -2264,11 +2264,14 @@ public class EndPointSynchronizer : ISyncEntryComparer, IDisposable
 
 	async Task<ApplyChangeStatus> ApplyCreatedOrChangedChangeAsync(SyncContext context, SyncJobChange jobChange, StateSyncEntry entry, CancellationToken cancellationToken)
 	{
+		// An entry whose file gets another id (a new file replaces the one at its path) is saved
+		// under the new id, the state entry under the old one removed
+		string? oldId = entry.Id ?? StateProvider.GetEntryByFilePath(this, jobChange.Change.FilePath!)?.Id;
 		// Apply content change
 
-		if (!FileSystem.HasCapability(SyncFileSystemCapability.OnDemandContent) && DirectContentAccess is not null)
+		if (!entry.IsDirectory && !FileSystem.HasCapability(SyncFileSystemCapability.OnDemandContent) && DirectContentAccess is not null)
 		{
-			// Direct content access (no temp file involved)
+			// Direct content access (no temp file involved); a directory has no content and is created below
 
 			Log(TraceLevel.Verbose, "Calling " + FileSystem.GetType().FullName + ".ApplyContentChange entry:" + entry.Trace(), nameof(ApplyCreatedOrChangedChangeAsync));
 			// Direct content access writes the content itself, and the implementation must set the
@@ -2374,6 +2377,8 @@ public class EndPointSynchronizer : ISyncEntryComparer, IDisposable
 			// system write. A failure here rolls both back, so the change stays in the job and is
 			// retried even though the write already happened.
 			SaveEntry(entry);
+			if (oldId is not null && oldId != entry.Id)
+				StateProvider.DeleteEntries(this, oldId);
 			StateProvider.DeleteJobChanges(jobChange.State.JobId, jobChange.State.ChangeId);
 			StateProvider.CommitTransaction(txName);
 		}
@@ -2433,6 +2438,9 @@ public class EndPointSynchronizer : ISyncEntryComparer, IDisposable
 				+ "' in its source end point '" + sourceEndPoint + "'. Cannot apply deleted change. Retrying.", nameof(ApplyDeletedChangeAsync));
 			return ApplyChangeStatus.Retry; // Retry, the entry may be created eventually
 		}
+		// The source end point's state entry is what lets the other destinations apply the same
+		// delete, so only the last destination with a job for this change removes it.
+		bool lastDestination = !StateProvider.EnumerateJobs().Any(j => j.Id != jobChange.State.JobId && StateProvider.EnumerateJobChanges(j.Id).Any(c => c.ChangeId == jobChange.State.ChangeId));
 		var entry = StateProvider.GetEntryByFilePath(this, jobChange.Change.FilePath);
 		if (entry is null)
 		{
@@ -2441,7 +2449,8 @@ public class EndPointSynchronizer : ISyncEntryComparer, IDisposable
 			Log(TraceLevel.Warning, "Entry for change " + jobChange.Trace() + " was not found by path '" + jobChange.Change.FilePath + "'. Cannot apply deleted change.", nameof(ApplyDeletedChangeAsync));
 			// The path is already absent here, so the delete counts as done and the source end
 			// point's state entry is removed.
-			StateProvider.DeleteEntries(sourceEndPoint, jobChange.Change.EntryId);
+			if (lastDestination)
+				StateProvider.DeleteEntries(sourceEndPoint, jobChange.Change.EntryId);
 			return ApplyChangeStatus.Success;
 		}
 
@@ -2488,7 +2497,8 @@ public class EndPointSynchronizer : ISyncEntryComparer, IDisposable
 			StateProvider.CommitTransaction(txName);
 			// The source end point's state entry is removed only after the commit, outside the
 			// transaction.
-			StateProvider.DeleteEntries(sourceEndPoint, jobChange.Change.EntryId);
+			if (lastDestination)
+				StateProvider.DeleteEntries(sourceEndPoint, jobChange.Change.EntryId);
 			return ApplyChangeStatus.Success;
 		}
 		catch

@@ -767,7 +767,7 @@ namespace ValviVan.Core.Synchronization
             if (id == null)
                 return null;
             Tuple<string, Guid> tuple = ParseId(id);
-            return Entry.FromId(tuple.Item1,tuple.Item2);
+            return Entry.FromId(tuple.Item1,tuple.Item2, false);
         }
 
         protected virtual bool IncludeEntry(Entry entry)
@@ -1091,7 +1091,8 @@ namespace ValviVan.Core.Synchronization
 
         private void EntryRenameNoEvents(string fullPath, string newName, bool throwOnError = true)
         {
-            if (!IOUtilities.PathIsChild(DirectoryPath, fullPath))
+            // An uploaded temporary entry is moved from TempDirectoryPath onto its place (UpdateEntry).
+            if (!IOUtilities.PathIsChild(DirectoryPath, fullPath) && !IOUtilities.PathIsChild(TempDirectoryPath, fullPath))
             {
                 Log(TraceLevel.Warning, "Cannot rename path '" + fullPath + "' to '" + newName + "' as it's not under sync root path.", nameof(EntryRenameNoEvents));
                 return;
@@ -1099,8 +1100,12 @@ namespace ValviVan.Core.Synchronization
 
             LocalFileSystemEventFilter filter = new LocalFileSystemEventFilter(SelfEventsFilterMaximumDuration);
             string newPath = Path.Combine(Path.GetDirectoryName(fullPath), newName);
-            // A rename is matched by both its new and its old full path.
+            // A rename is matched by both its new and its old full path. A rename onto an existing
+            // file (a synchronized file's new content) may also surface as a delete and a create
+            // of the new path, as an overwrite does (FileOverwriteNoEvents).
             filter.Defs.Add(new LocalFileSystemEventFilterDef(WatcherChangeTypes.Renamed, newPath, fullPath));
+            filter.Defs.Add(new LocalFileSystemEventFilterDef(WatcherChangeTypes.Deleted, newPath));
+            filter.Defs.Add(new LocalFileSystemEventFilterDef(WatcherChangeTypes.Created, newPath));
             WithSelfEventFilter(filter, () => EntryRename(fullPath, newName, throwOnError));
         }
 
@@ -1163,7 +1168,8 @@ namespace ValviVan.Core.Synchronization
 
         private void FileCreateNoEvents(string fullPath, bool throwOnError = true)
         {
-            if (!IOUtilities.PathIsChild(DirectoryPath, fullPath))
+            // Temporary entries are created in TempDirectoryPath (GetOrCreateEntry), under the root or not.
+            if (!IOUtilities.PathIsChild(DirectoryPath, fullPath) && !IOUtilities.PathIsChild(TempDirectoryPath, fullPath))
             {
                 Log(TraceLevel.Warning, "Cannot create file at path '" + fullPath + "' as it's not under sync root path.", nameof(FileCreateNoEvents));
                 return;
@@ -1199,16 +1205,12 @@ namespace ValviVan.Core.Synchronization
 
         /// <summary>
         /// Overwriting is expected to surface as a delete followed by a create of the destination,
-        /// so both actions are filtered. The source must also lie under the sync root. Otherwise
-        /// nothing is copied and only a warning is logged.
+        /// so both actions are filtered. The source may lie anywhere (with direct content access it
+        /// is the sending end point's own file). The destination must lie under the sync root.
+        /// Otherwise nothing is copied and only a warning is logged.
         /// </summary>
         private void FileOverwriteNoEvents(string sourceFullPath, string destinationFullPath, bool unprotect = true, bool throwOnError = true)
         {
-            if (!IOUtilities.PathIsChild(DirectoryPath, sourceFullPath))
-            {
-                Log(TraceLevel.Warning, "Cannot copy file at path '" + sourceFullPath + "' to '" + destinationFullPath + "' as source is not under sync root path.", nameof(FileOverwriteNoEvents));
-                return;
-            }
             if (!IOUtilities.PathIsChild(DirectoryPath, destinationFullPath))
             {
                 Log(TraceLevel.Warning, "Cannot copy file at path '" + sourceFullPath + "' to '" + destinationFullPath + "' as destination is not under sync root path.", nameof(FileOverwriteNoEvents));
@@ -1480,7 +1482,8 @@ namespace ValviVan.Core.Synchronization
         #region IDirectContentAccess
 
         /// <summary>
-        /// The handle is owned by the SafeFileHandle and closes when the stream is disposed.
+        /// The handle is owned by the SafeFileHandle and closes when it is disposed after the stream
+        /// (Mono's FileStream leaves a handle it is given open until the SafeFileHandle is finalized).
         /// Readers may share the file while it is being written. A positive Offset seeks first. A
         /// positive Count copies only that many bytes and returns right away.
         /// </summary>
@@ -1495,7 +1498,8 @@ namespace ValviVan.Core.Synchronization
 
             Tuple<string, Guid> eid = ParseId(entry.Id);
             IntPtr handle = Entry.OpenById(eid.Item1, eid.Item2, FileAccess.Write, FileShare.Read, true);
-            using (FileStream output = new FileStream(new SafeFileHandle(handle, true), FileAccess.Write))
+            using (SafeFileHandle safeHandle = new SafeFileHandle(handle, true))
+            using (FileStream output = new FileStream(safeHandle, FileAccess.Write))
             {
                 if (options != null)
                 {
@@ -1537,7 +1541,8 @@ namespace ValviVan.Core.Synchronization
             // Opened with read, write and delete sharing, so reading content never blocks other
             // writers or a delete of the same file.
             IntPtr handle = Entry.OpenById(eid.Item1, eid.Item2, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-            using (FileStream input = new FileStream(new SafeFileHandle(handle, true), FileAccess.Read))
+            using (SafeFileHandle safeHandle = new SafeFileHandle(handle, true))
+            using (FileStream input = new FileStream(safeHandle, FileAccess.Read))
             {
                 if (options != null)
                 {
