@@ -754,6 +754,10 @@ namespace StandIns
                 if (!beforeByInode.TryGetValue(kv.Value.Inode, out var oldPath))
                 {
                     if (Named(kv.Value)) watch.Records.Add(Record(ADDED, kv.Key, kv.Value));
+                    // a file with content was also written: Windows reports that write after the addition, and a write made
+                    // between two polls would otherwise be lost in the addition
+                    if (!IsDirectory(kv.Value.Stat) && Size(kv.Value.Stat) > 0 && (watch.Filter & (NOTIFY_SIZE | NOTIFY_LAST_WRITE)) != 0)
+                        watch.Records.Add(Record(MODIFIED, kv.Key, kv.Value));
                 }
                 else if (oldPath != kv.Key && Named(kv.Value))
                 {
