@@ -7,7 +7,8 @@
 // (its GUID made from the device number, its serial number the device number), a file id is the
 // inode number with, as NTFS's sequence number, 16 bits of the file's birth time in its top bits (an
 // inode number given again to a new file makes another id), and directory changes are found by
-// comparing snapshots of the watched tree.
+// comparing snapshots of the watched tree (a file that appears with content is reported added, then
+// modified, as Windows reports the write that gave it its content).
 // Also stands in for the file kernel32.dll of the Windows system directory, whose version resource
 // WindowsUtilities.KernelVersion reads: made when the stand-ins are installed, with the Linux
 // kernel's release as file version (Mono's system directory is "", so it goes in the current one).
