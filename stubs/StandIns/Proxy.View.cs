@@ -23,7 +23,7 @@ namespace StandIns
         private static readonly Guid IID_IShellView = new Guid("000214e3-0000-0000-c000-000000000046"); // also SID_DefView
         private static readonly Guid IID_IFolderView = new Guid("cde725b0-ccc9-4519-917e-325d72fab4ce"); // also SID_SFolderView
         private static readonly Guid IID_IShellItemArray = new Guid("b63ea76d-1f85-456f-a19c-48159efa858b");
-        private static readonly IntPtr RefShellItem = Shell32Namespace.IID_IShellItem.Ptr(), RefServiceProvider = IID_IServiceProvider.Ptr();
+        private static readonly IntPtr RefServiceProvider = IID_IServiceProvider.Ptr();
         private static long _lastCookie = 0x70000000; // the view's enumerations, apart from the client's cookies
 
         private readonly Func<string[], string> _call;
@@ -89,7 +89,7 @@ namespace StandIns
                     return NativeComObject.E_NOINTERFACE;
 
                 var pidls = type == SVGIO_ALLVIEW ? v.Items() : v.Selection.ToList();
-                return ItemArray(pidls.Select(p => v.Item(p)).ToList()).Give(riid, ppv);
+                return ExplorerWindows.ItemArray(pidls.Select(p => v.Item(p)).ToList()).Give(riid, ppv);
             });
             var selectItem = new NativeComObject.Method2((self, index, flags) =>
             {
@@ -141,27 +141,6 @@ namespace StandIns
             return new NativeComObject(pidl)
                 .Add(Shell32Namespace.IID_IShellItem, notImpl, notImpl, notImpl, getAttributes, notImpl)
                 .Add(Shell32Namespace.IID_IShellItem2, notImpl, notImpl, notImpl, getAttributes, notImpl, getPropertyStore);
-        }
-
-        /// <summary>A shell item array (IShellItemArray: GetCount, GetItemAt) of shell items.</summary>
-        private static NativeComObject ItemArray(List<NativeComObject> items)
-        {
-            var notImpl = new NativeComObject.Method(self => NativeComObject.E_NOTIMPL);
-            var getCount = new NativeComObject.Method1((self, pdwNumItems) =>
-            {
-                Marshal.WriteInt32(pdwNumItems, NativeComObject.StateOf<List<NativeComObject>>(self).Count);
-                return NativeComObject.S_OK;
-            });
-            var getItemAt = new NativeComObject.Method2((self, index, ppsi) =>
-            {
-                var list = NativeComObject.StateOf<List<NativeComObject>>(self);
-                int i = NativeComObject.Int(index);
-                Marshal.WriteIntPtr(ppsi, IntPtr.Zero);
-                return i < 0 || i >= list.Count ? NativeComObject.E_INVALIDARG : list[i].Give(RefShellItem, ppsi);
-            });
-
-            // BindToHandler, GetPropertyStore, GetPropertyDescriptionList, GetAttributes, GetCount, GetItemAt, EnumItems
-            return new NativeComObject(items).Add(IID_IShellItemArray, notImpl, notImpl, notImpl, notImpl, getCount, getItemAt, notImpl);
         }
     }
 }

@@ -503,23 +503,26 @@ namespace StandIns
         }
 
         /// <summary>A shell item array (IShellItemArray) of paths.</summary>
-        internal static NativeComObject ItemArray(List<string> paths)
+        internal static NativeComObject ItemArray(List<string> paths) => ItemArray(paths.Select(Shell32Namespace.Item).ToList());
+
+        /// <summary>A shell item array (IShellItemArray: GetCount, GetItemAt) of shell items.</summary>
+        internal static NativeComObject ItemArray(List<NativeComObject> items)
         {
             var getCount = new NativeComObject.Method1((self, pdwNumItems) =>
             {
-                Marshal.WriteInt32(pdwNumItems, NativeComObject.StateOf<List<string>>(self).Count);
+                Marshal.WriteInt32(pdwNumItems, NativeComObject.StateOf<List<NativeComObject>>(self).Count);
                 return NativeComObject.S_OK;
             });
             var getItemAt = new NativeComObject.Method2((self, index, ppsi) =>
             {
-                var list = NativeComObject.StateOf<List<string>>(self);
+                var list = NativeComObject.StateOf<List<NativeComObject>>(self);
                 int i = NativeComObject.Int(index);
                 Marshal.WriteIntPtr(ppsi, IntPtr.Zero);
-                return i < 0 || i >= list.Count ? NativeComObject.E_INVALIDARG : Shell32Namespace.Item(list[i]).Give(RefShellItem, ppsi);
+                return i < 0 || i >= list.Count ? NativeComObject.E_INVALIDARG : list[i].Give(RefShellItem, ppsi);
             });
 
             // BindToHandler, GetPropertyStore, GetPropertyDescriptionList, GetAttributes, GetCount, GetItemAt, EnumItems
-            return new NativeComObject(paths).Add(IID_IShellItemArray, NotImpl, NotImpl, NotImpl, NotImpl, getCount, getItemAt, NotImpl);
+            return new NativeComObject(items).Add(IID_IShellItemArray, NotImpl, NotImpl, NotImpl, NotImpl, getCount, getItemAt, NotImpl);
         }
     }
 
