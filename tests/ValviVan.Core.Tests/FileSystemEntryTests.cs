@@ -70,14 +70,15 @@ namespace ValviVan.Core.Tests
         }
 
         [Fact]
-        public void RenameByPathReplacesAnExistingFile()
+        public void RenameByPathDoesNotReplaceAnExistingEntry()
         {
             var path = NewFile("a.txt", "a");
             NewFile("b.txt", "b");
 
-            Assert.True(FileSystemEntry.RenameByPath(path, "b.txt"));
-            Assert.Equal("a", File.ReadAllText(Path.Combine(_folder, "b.txt")));
-            Assert.False(File.Exists(path));
+            Assert.False(FileSystemEntry.RenameByPath(path, "b.txt", false));
+            Assert.Equal("b", File.ReadAllText(Path.Combine(_folder, "b.txt")));
+            Assert.True(FileSystemEntry.RenameByPath(path, "c.txt"));
+            Assert.Equal("a", File.ReadAllText(Path.Combine(_folder, "c.txt")));
         }
 
         [Fact]

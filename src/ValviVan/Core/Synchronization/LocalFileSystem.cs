@@ -1100,18 +1100,23 @@ namespace ValviVan.Core.Synchronization
 
             LocalFileSystemEventFilter filter = new LocalFileSystemEventFilter(SelfEventsFilterMaximumDuration);
             string newPath = Path.Combine(Path.GetDirectoryName(fullPath), newName);
-            // A rename is matched by both its new and its old full path. A rename onto an existing
-            // file (a synchronized file's new content) may also surface as a delete and a create
-            // of the new path, as an overwrite does (FileOverwriteNoEvents).
+            // A rename is matched by both its new and its old full path.
             filter.Defs.Add(new LocalFileSystemEventFilterDef(WatcherChangeTypes.Renamed, newPath, fullPath));
-            filter.Defs.Add(new LocalFileSystemEventFilterDef(WatcherChangeTypes.Deleted, newPath));
-            filter.Defs.Add(new LocalFileSystemEventFilterDef(WatcherChangeTypes.Created, newPath));
-            WithSelfEventFilter(filter, () => EntryRename(fullPath, newName, throwOnError));
+            // Only an uploaded temporary file replaces the file it updates; that rename may also
+            // surface as a delete and a create of the new path, as an overwrite does
+            // (FileOverwriteNoEvents). Any other rename refuses a taken name.
+            bool replaceIfExists = IOUtilities.PathIsChild(TempDirectoryPath, fullPath);
+            if (replaceIfExists)
+            {
+                filter.Defs.Add(new LocalFileSystemEventFilterDef(WatcherChangeTypes.Deleted, newPath));
+                filter.Defs.Add(new LocalFileSystemEventFilterDef(WatcherChangeTypes.Created, newPath));
+            }
+            WithSelfEventFilter(filter, () => EntryRename(fullPath, newName, throwOnError, replaceIfExists));
         }
 
-        protected virtual void EntryRename(string fullPath, string newName, bool throwOnError = true)
+        protected virtual void EntryRename(string fullPath, string newName, bool throwOnError = true, bool replaceIfExists = false)
         {
-            Entry.RenameByPath(fullPath, newName, throwOnError);
+            Entry.RenameByPath(fullPath, newName, throwOnError, replaceIfExists);
         }
 
         private void FileDeleteNoEvents(string fullPath, bool unprotect = false, bool throwOnError = true)

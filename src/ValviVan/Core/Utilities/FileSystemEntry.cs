@@ -1854,8 +1854,9 @@ namespace ValviVan.Core.Utilities
         /// <param name="path"></param>
         /// <param name="newName"></param>
         /// <param name="throwOnError"></param>
+        /// <param name="replaceIfExists">An existing file at the destination is replaced, otherwise the rename fails.</param>
         /// <returns></returns>
-        public static bool RenameByPath(string path, string newName, bool throwOnError = true)
+        public static bool RenameByPath(string path, string newName, bool throwOnError = true, bool replaceIfExists = false)
         {
             if (path == null)
             {
@@ -1901,11 +1902,9 @@ namespace ValviVan.Core.Utilities
 
             try
             {
-                // An existing file at the destination is replaced (a synchronized file's new content
-                // is renamed onto it from its temporary file).
                 var info = new FILE_RENAME_INFO
                 {
-                    ReplaceIfExists = true,
+                    ReplaceIfExists = replaceIfExists,
                     FileNameLength = dest.Length * 2
                 };
                 var foffsetFileName = (Int32)Marshal.OffsetOf<FILE_RENAME_INFO>(nameof(FILE_RENAME_INFO.FileName));
