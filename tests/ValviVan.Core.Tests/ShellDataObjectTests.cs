@@ -61,8 +61,11 @@ namespace ValviVan.Core.Tests
             try
             {
                 var data = ShellDataObject.CreateShellDataObject();
-                Assert.Equal(0, ShellDataObjectFormat.SetCFSTR_FILECONTENTS(data, new[] { Utilities.FileStreamDescriptor.FromFilePath(path) }, realizeStreams: true));
+                FileStream opened = null;
+                var descriptor = Utilities.FileStreamDescriptor.FromFileInfo(new FileInfo(path), d => opened = File.OpenRead(path));
+                Assert.Equal(0, ShellDataObjectFormat.SetCFSTR_FILECONTENTS(data, new[] { descriptor }, realizeStreams: true));
                 Assert.Equal("hello", new StreamReader(Assert.Single(ShellDataObjectFormat.GetCFSTR_FILECONTENTS(data)).Stream).ReadToEnd());
+                Assert.False(opened.CanRead); // the file is closed once copied
 
                 // a stream that cannot be opened: an error, the descriptors freed once, by the data object
                 var gone = Utilities.FileStreamDescriptor.FromFilePath(path);

@@ -1465,6 +1465,11 @@ public sealed class ShellDataObjectFormat
                         {
                             ms = new MemoryStream();
                             stream.CopyTo(ms);
+                            // A stream that GetStreamFunc made is closed once copied; a caller's own Stream stays open.
+                            if (stream != descriptors[i].Stream)
+                            {
+                                stream.Dispose();
+                            }
                         }
 
                         ms.Position = 0;
