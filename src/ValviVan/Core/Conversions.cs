@@ -245,9 +245,12 @@ namespace ValviVan.Core
                     }
                     else
                     {
-                        // an integral value converts bit for bit (an Int32 with its high bit set to an enum over UInt32)
+                        // an integral value of the enum's own width converts bit for bit (an Int32 with its high bit
+                        // set to an enum over UInt32); TypeCode pairs the signed and unsigned types of each width
                         var code = Convert.GetTypeCode(input);
-                        value = Enum.ToObject(conversionType, code >= TypeCode.SByte && code <= TypeCode.UInt64 ? input : Convert.ChangeType(input, Enum.GetUnderlyingType(conversionType), provider));
+                        var integralType = Enum.GetUnderlyingType(conversionType);
+                        var sameWidth = code >= TypeCode.SByte && code <= TypeCode.UInt64 && (code - TypeCode.SByte) / 2 == (Type.GetTypeCode(integralType) - TypeCode.SByte) / 2;
+                        value = Enum.ToObject(conversionType, sameWidth ? input : Convert.ChangeType(input, integralType, provider));
                     }
 
                     // a number that names no member converts only to a flags enum
