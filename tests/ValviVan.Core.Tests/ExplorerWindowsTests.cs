@@ -36,6 +36,8 @@ namespace ValviVan.Core.Tests
             var folderView = view.FolderView;
             Assert.Equal(new[] { "a.txt", "b.txt" }, folderView.Selection.Select(i => i.SIGDN_NORMALDISPLAY));
             Assert.Equal(3, folderView.GetItemCount(SVGIO.SVGIO_ALLVIEW));
+            Assert.Equal(new[] { "a.txt", "b.txt", "sub" }, folderView.Items.Select(i => i.SIGDN_NORMALDISPLAY).OrderBy(n => n));
+            Assert.Equal(folderView.Items.ToList().FindIndex(i => i.SIGDN_NORMALDISPLAY == "b.txt"), folderView.GetItemIndex(i => i.SIGDN_NORMALDISPLAY == "b.txt"));
             Assert.Equal("a.txt", folderView.FocusedItem.SIGDN_NORMALDISPLAY);
             Assert.Equal(SVSIF.SVSI_SELECT | (SVSIF)0x10, folderView.GetSelectionState(a)); // and SVSI_FOCUSED
             Assert.NotEqual(IntPtr.Zero, view.Browser.Hwnd);

@@ -285,7 +285,7 @@ namespace ValviVan.Core.WindowsShell
             }
         }
 
-        public IEnumerable<Item> EnumerateItems(SVGIO flags = SVGIO.SVGIO_FLAG_VIEWORDER, bool throwOnError = true)
+        public IEnumerable<Item> EnumerateItems(SVGIO flags = SVGIO.SVGIO_ALLVIEW | SVGIO.SVGIO_FLAG_VIEWORDER, bool throwOnError = true)
         {
             // When throwOnError is false a failed call gives a null array, which yields an empty
             // sequence.
@@ -412,7 +412,7 @@ namespace ValviVan.Core.WindowsShell
         /// Returns the position, in the order set by flags, of the first item the predicate
         /// matches, or -1 if none match or the array cannot be read.
         /// </summary>
-        public int GetItemIndex(Func<Item, bool> predicate, SVGIO flags = SVGIO.SVGIO_FLAG_VIEWORDER, bool throwOnError = true)
+        public int GetItemIndex(Func<Item, bool> predicate, SVGIO flags = SVGIO.SVGIO_ALLVIEW | SVGIO.SVGIO_FLAG_VIEWORDER, bool throwOnError = true)
         {
             if (predicate == null) throw new ArgumentNullException(nameof(predicate));
 
