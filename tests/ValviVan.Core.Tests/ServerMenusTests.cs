@@ -104,14 +104,21 @@ namespace ValviVan.Core.Tests
         [Fact]
         public void ViewMenusAreMergedIntoTheMenuBarAndUnmergedThroughTheirCookie()
         {
-            var (merged, unmerged) = _explorer.MergeViewMenu(_explorer.Root, (bar, cookie) => _explorer.ChooseViewMenu(_explorer.Root, cookie, bar[3].Items[0].MenuId));
+            var help = "";
+            var (merged, unmerged) = _explorer.MergeViewMenu(_explorer.Root, (bar, cookie) =>
+            {
+                // Options chosen in the bar meanwhile, its help text asked for: the merged menu answers, as a context menu does
+                Assert.Equal(S_OK, _explorer.ChooseViewMenu(_explorer.Root, cookie, bar[3].Items[0].MenuId));
+                help = Assert.Single(_explorer.Request("DictionaryCommand", ExplorerClient.CommandGetVerb, _explorer.Root, "Type=i4:" + ExplorerClient.GCS_HELPTEXTW + ",Id=i4:" + bar[3].Items[0].Id + ",IpcCookie=i8:" + cookie), r => r.Contains("Help"));
+            });
             Assert.Equal(new[] { "&File", "&Edit", "&View", "&Tools", "&Help" }, merged.Select(e => e.Text));
             Assert.Equal("options", merged[3].Items.Single().Verb);
             Assert.Equal(ExplorerClient.MFS_GRAYED, merged[2].Items.Single().State);
             // the folder removes what it merged: reported by the bar's menu ids
             Assert.Equal(merged[3].All.Select(e => e.MenuId), ((Array)unmerged["RemoveIds"]).Cast<int>());
-            // Options chosen in the bar meanwhile: the folder's OnMenuInvoke is told its id
-            Assert.Equal(new[] { "OnMenuInvoke " + merged[3].Items[0].Id }, _server.Root.Invoked);
+            // the menu's InvokeItem, then the item's Invoke
+            Assert.Equal(new[] { "InvokeItem &Options", "options " }, _server.Root.Invoked);
+            Assert.Equal("Help=str:Sets%20options.", help);
 
             Assert.Equal(E_NOTIMPL, ExplorerClient.HResult(_explorer.Request("DictionaryCommand", ExplorerClient.CommandUnmergeMenu, _explorer.Root, "Folder=blob:" + _explorer.Root + ",IpcCookie=i8:12345")));
         }
@@ -200,7 +207,8 @@ namespace ValviVan.Core.Tests
             protected override void MergeViewMenu(ShellFolder folder, ShellMenu existingMenu, ShellMenu appendMenu)
             {
                 var tools = new ShellMenuItem(appendMenu, "&Tools") { InsertBeforeItem = existingMenu.Items.Single(i => i.Text == "&Help").Id };
-                tools.Items.Add(new ShellMenuItem(appendMenu, "&Options") { Verb = "options" });
+                tools.Items.Add(Command(appendMenu, "&Options", "options", help: "Sets options."));
+                appendMenu.InvokeItem += (sender, e) => Invoked.Add("InvokeItem " + e.MenuItem.Text);
                 appendMenu.Items.Add(tools);
                 appendMenu.ChangeStatesWhere(existingMenu.AllItems.Where(i => i.Text == "&Refresh"), i => MFS.MFS_GRAYED);
             }

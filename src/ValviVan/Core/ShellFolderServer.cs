@@ -2249,7 +2249,12 @@ namespace ValviVan.Core {
 
 		IEnumerable<ShellMenu> GetContextMenus(IpcServerDictionaryCommandEventArgs e) {
 			var composite = GetCompositeMenu(e);
-			if (composite == null) yield break;
+			if (composite == null) {
+				// A view menu merged into the window's menu (MergeMenu) is found by its own cookie.
+				var merged = IpcCookie.GetShellMenu(e.Input.GetValue<long>("IpcCookie", 0), true);
+				if (merged != null) yield return merged;
+				yield break;
+			}
 			// Search order is top, then bottom, then the main menu.
 			if (composite.Top != null) yield return composite.Top;
 			if (composite.Bottom != null) yield return composite.Bottom;
