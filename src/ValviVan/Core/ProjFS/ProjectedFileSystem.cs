@@ -75,8 +75,11 @@ namespace ValviVan.Core.ProjFS
 
         // PRJ_NOTIFICATION_MAPPING
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        private struct PRJ_NOTIFICATION_MAPPING { public PRJ_NOTIFY_TYPES NotificationBitMask; public string NotificationRoot; }
-
+        private struct PRJ_NOTIFICATION_MAPPING
+        {
+            public PRJ_NOTIFY_TYPES NotificationBitMask;
+            public string NotificationRoot;
+        }
 
         // ProjectedFileSystem.PRJ_PLACEHOLDER_INFO 
         private struct PRJ_PLACEHOLDER_INFO
@@ -529,10 +532,17 @@ namespace ValviVan.Core.ProjFS
                 throw new ValviVanException("SHB0025: Cannot load ProjFS binaries. Please make sure 1) you have installed the optional 'Windows Projected File System' component and 2) you have enabled it using the following Powershell command 'Enable-WindowsOptionalFeature -Online -FeatureName Client-ProjFS -NoRestart' (requires elevation).", ex);
             }
 
-            // starts virtualization now, with every notification (0x1FFE, the Types a notification's
-            // arguments start with) for the whole root (""): without a mapping ProjFS sends only file
-            // opened, new file created and file overwritten, and renames and deletes never come
-            var mapping = new PRJ_NOTIFICATION_MAPPING { NotificationBitMask = (PRJ_NOTIFY_TYPES)0x1FFE, NotificationRoot = string.Empty };
+            // starts virtualization now, with every notification for the whole root (""): without a
+            // mapping ProjFS sends only file opened, new file created and file overwritten, and
+            // renames and deletes never come
+            var mapping = new PRJ_NOTIFICATION_MAPPING
+            {
+                NotificationBitMask = PRJ_NOTIFY_TYPES.PRJ_NOTIFY_FILE_OPENED | PRJ_NOTIFY_TYPES.PRJ_NOTIFY_NEW_FILE_CREATED | PRJ_NOTIFY_TYPES.PRJ_NOTIFY_FILE_OVERWRITTEN |
+                    PRJ_NOTIFY_TYPES.PRJ_NOTIFY_PRE_DELETE | PRJ_NOTIFY_TYPES.PRJ_NOTIFY_PRE_RENAME | PRJ_NOTIFY_TYPES.PRJ_NOTIFY_PRE_SET_HARDLINK |
+                    PRJ_NOTIFY_TYPES.PRJ_NOTIFY_FILE_RENAMED | PRJ_NOTIFY_TYPES.PRJ_NOTIFY_HARDLINK_CREATED | PRJ_NOTIFY_TYPES.PRJ_NOTIFY_FILE_HANDLE_CLOSED_NO_MODIFICATION |
+                    PRJ_NOTIFY_TYPES.PRJ_NOTIFY_FILE_HANDLE_CLOSED_FILE_MODIFIED | PRJ_NOTIFY_TYPES.PRJ_NOTIFY_FILE_HANDLE_CLOSED_FILE_DELETED | PRJ_NOTIFY_TYPES.PRJ_NOTIFY_FILE_PRE_CONVERT_TO_FULL,
+                NotificationRoot = string.Empty
+            };
             options.NotificationMappings = Marshal.AllocHGlobal(Marshal.SizeOf(mapping));
             options.NotificationMappingsCount = 1;
             Marshal.StructureToPtr(mapping, options.NotificationMappings, false);
