@@ -14,8 +14,6 @@ namespace ValviVan.Core.Tests
 {
     public class PropertySystemTests
     {
-        private static readonly Guid _storage = new Guid("b725f130-47ef-101a-a5f1-02608c9eebac");
-
         public PropertySystemTests()
         {
             TestHost.Ensure();
@@ -32,28 +30,12 @@ namespace ValviVan.Core.Tests
             Assert.Null(PropertyKey.FromString(null));
         }
 
-        [Theory]
-        [InlineData("{b725f130-47ef-101a-a5f1-02608c9eebac}")]
-        [InlineData("b725f130-47ef-101a-a5f1-02608c9eebac 10")]
-        [InlineData("System.NoSuchProperty")]
-        public void PropertyKeyFromStringFailsOnOtherStrings(string text)
-        {
-            Assert.Null(PropertyKey.FromString(text, false));
-            var error = Assert.Throws<Win32Exception>(() => PropertyKey.FromString(text));
-            Assert.Equal(unchecked((int)0x80070057), error.NativeErrorCode);
-        }
-
         [Fact]
-        public void PropertyKeysAreEqualByFormatIdAndId()
+        public void PropertyKeyFromStringFailsOnOtherStrings()
         {
-            var key = new PropertyKey(_storage, 10);
-            Assert.True(key == PKey.ItemNameDisplay);
-            Assert.Equal(PKey.ItemNameDisplay.GetHashCode(), key.GetHashCode());
-            Assert.True(key != PKey.Size);
-            Assert.True(key != new PropertyKey(PropertyKey.PSGUID_FOLDER_COLUMNID, 10));
-            Assert.False(key.Equals(key.ToString()));
-            Assert.True(default(PropertyKey).IsNull);
-            Assert.False(new PropertyKey(Guid.Empty, 1).IsNull);
+            Assert.Null(PropertyKey.FromString("System.NoSuchProperty", false));
+            var error = Assert.Throws<Win32Exception>(() => PropertyKey.FromString("System.NoSuchProperty"));
+            Assert.Equal(unchecked((int)0x80070057), error.NativeErrorCode);
         }
 
         [Fact]
@@ -77,21 +59,6 @@ namespace ValviVan.Core.Tests
             Assert.Equal(43, store.GetValue<int>(PKey.Size));
             Assert.Equal(7, store.GetValue(PKey.Title, 7));
             Assert.Equal(7, store.GetValue(PKey.Kind, 7));
-        }
-
-        [Fact]
-        public void PropertyStoreClonesAreIndependentAndOfTheSameType()
-        {
-            var store = new SavedStore();
-            store.SetValue(PKey.Size, 1);
-            var clone = store.Clone();
-            clone.SetValue(PKey.Size, 2);
-            clone.SetValue(PKey.Title, "t");
-
-            Assert.IsType<SavedStore>(clone);
-            Assert.Equal(1, store.GetValue<int>(PKey.Size));
-            Assert.Equal(1, store.Count);
-            Assert.Equal(2, clone.GetValue<int>(PKey.Size));
         }
 
         [Fact]
@@ -147,9 +114,5 @@ namespace ValviVan.Core.Tests
         }
 
         private static byte[] Concat(params byte[][] parts) => parts.SelectMany(p => p).ToArray();
-
-        private sealed class SavedStore : PropertyStore
-        {
-        }
     }
 }

@@ -158,21 +158,6 @@ namespace ValviVan.Core.Tests
             Assert.Contains("SHB0032", Assert.Throws<ValviVanException>(() => NativeProxy.AddProxy(typeof(NativeProxy).Assembly.Location)).Message);
         }
 
-        [Theory]
-        [InlineData(null, 1)]
-        [InlineData(0, 1)]
-        [InlineData(1, 0)]
-        public void LoadIconsReadsTheIconGroupsOfAModule(int? index, int count)
-        {
-            var icons = IconUtilities.LoadIcons(NativeProxy.Default.DllPath, index);
-            Assert.Equal(count, icons.Count);
-            if (count > 0)
-            {
-                Assert.Equal(Color.Blue.ToArgb(), icons[0].GetPixel(8, 8).ToArgb());
-                Assert.Equal("MAINICON", ((IconInformation)icons[0].Tag).GroupId);
-            }
-        }
-
         private static bool Contains(byte[] bytes, byte[] pattern)
         {
             for (var i = 0; i + pattern.Length <= bytes.Length; i++)

@@ -138,9 +138,8 @@ namespace ValviVan.Core.Tests
             ShellDataObjectFormat.SetHGlobalFormat(dataObject, ShellDataObjectFormat.CFSTR_PREFERREDDROPEFFECT, new byte[] { 2, 0, 0, 0 });
             ShellDataObjectFormat.SetCF_HDROP(dataObject, new[] { "/d" }); // replaces the first
             Assert.Equal(new[] { 15, ShellDataObjectFormat.RegisterClipboardFormat(ShellDataObjectFormat.CFSTR_PREFERREDDROPEFFECT) }, ShellDataObjectFormat.EnumerateFormats(dataObject).Select(f => (int)(ushort)f.cfFormat));
-            // (a block the runtime allocated has no recorded size here: its bytes come back with the allocator's slack)
-            Assert.Equal("/d", ShellDataObjectFormat.GetCF_HDROP(dataObject)[0]);
-            Assert.Equal(2, BitConverter.ToInt32(ShellDataObjectFormat.GetBytes(dataObject, ShellDataObjectFormat.CFSTR_PREFERREDDROPEFFECT), 0));
+            Assert.Equal(new[] { "/d" }, ShellDataObjectFormat.GetCF_HDROP(dataObject));
+            Assert.Equal(new byte[] { 2, 0, 0, 0 }, ShellDataObjectFormat.GetBytes(dataObject, ShellDataObjectFormat.CFSTR_PREFERREDDROPEFFECT));
             Assert.Null(ShellDataObjectFormat.GetBytes(dataObject, ShellDataObjectFormat.CFSTR_SHELLIDLIST));
 
             // an item for a file that doesn't exist, described by the bind data

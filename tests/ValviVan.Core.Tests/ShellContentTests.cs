@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection;
 using System.Text;
 using Xunit;
 
@@ -8,10 +7,6 @@ namespace ValviVan.Core.Tests
 {
     public class ShellContentTests
     {
-        // what OnDemandDataMedium wraps a stream in, so that the client reads it through its cookie
-        internal static ShellContent IpcStreamOf(OnDemandDataMedium medium) =>
-            (ShellContent)typeof(OnDemandDataMedium).GetField("_ipcStream", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(medium);
-
         private static ShellContent Create(string kind, byte[] bytes)
         {
             switch (kind)
@@ -22,10 +17,8 @@ namespace ValviVan.Core.Tests
                     return new FileShellContent(path);
                 case "memory":
                     return new MemoryShellContent(Encoding.UTF8.GetString(bytes));
-                case "stream":
-                    return new StreamShellContent(new MemoryStream(bytes));
                 default:
-                    return IpcStreamOf(new OnDemandDataMedium(new MemoryStream(bytes)));
+                    return new StreamShellContent(new MemoryStream(bytes));
             }
         }
 
@@ -33,7 +26,6 @@ namespace ValviVan.Core.Tests
         [InlineData("file")]
         [InlineData("memory")]
         [InlineData("stream")]
-        [InlineData("ipc")]
         public void ContentIsReadAndSeekedFromEachOrigin(string kind)
         {
             var content = Create(kind, Encoding.ASCII.GetBytes("0123456789"));

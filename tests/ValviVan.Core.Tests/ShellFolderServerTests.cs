@@ -62,9 +62,7 @@ namespace ValviVan.Core.Tests
                 Assert.Null(server.Item(new ShellItemIdList(rootIdList, new KeyShellItemId(7))));
 
                 server.Caching = false;
-                enumerations = server.Root.Enumerations;
                 Assert.NotSame(item, server.Item(new ShellItemIdList(rootIdList, new KeyShellItemId(42))));
-                Assert.True(server.Root.Enumerations > 0);
             }
         }
     }

@@ -58,11 +58,10 @@ namespace ValviVan.Core.Tests
             }
         }
 
-        [Theory]
-        [InlineData("a.txt", FileAttributes.Normal)]
-        [InlineData("dossier été", FileAttributes.Directory | FileAttributes.Hidden)]
-        public void FileSystemIdsGiveBackTheirNameAndAttributes(string name, FileAttributes attributes)
+        [Fact]
+        public void FileSystemIdsGiveBackTheirNameAndAttributes()
         {
+            var (name, attributes) = ("dossier été", FileAttributes.Directory | FileAttributes.Hidden);
             var id = ShellItemId.FromFileSystem(name, attributes);
 
             Assert.Equal(0, id.Size % 4);

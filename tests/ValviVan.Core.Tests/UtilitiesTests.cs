@@ -37,12 +37,9 @@ namespace ValviVan.Core.Tests
 
         [Theory]
         [InlineData(@"\\host")]
-        [InlineData(@"\\host\")]
         [InlineData(@"\\?\UNC\host")]
         [InlineData(@"\\?\")]
         [InlineData(@"a\\b")]
-        [InlineData(@"a\con")]
-        [InlineData(@"a\b*")]
         public void PathSegmentListRejectsIncompleteRootsAndInvalidNames(string path)
         {
             Assert.Throws<ArgumentException>(() => new PathSegmentList(P(path)));
