@@ -4,7 +4,8 @@
 // the view (SID_DefView, SID_SFolderView: IShellView, IFolderView). Here the view lives in the server's
 // process and speaks for the connected Explorer stand-in: it lists the folder's children through the
 // callback table each time it is asked (IFolderView::Items: all or the selection; the background gives no
-// items), selects them (SelectItem), and gives them as shell items (IShellItem, IShellItem2) whose
+// items), selects them (SelectItem), places them as a details view does (GetItemPosition: one row an item, in
+// their order), and gives them as shell items (IShellItem, IShellItem2) whose
 // attributes and property values (GetPropertyStore: GetValue) are asked of the callback table as Explorer
 // asks the proxy. Revoked when the client shows another folder or goes.
 using System;
@@ -18,7 +19,7 @@ namespace StandIns
 {
     internal sealed class ProxyView : IDisposable
     {
-        private const int SVSI_SELECT = 0x1, SVSI_DESELECTOTHERS = 0x4, SVGIO_SELECTION = 1, SVGIO_ALLVIEW = 2, SVGIO_TYPE_MASK = 0xf;
+        private const int SVSI_SELECT = 0x1, SVSI_DESELECTOTHERS = 0x4, SVGIO_SELECTION = 1, SVGIO_ALLVIEW = 2, SVGIO_TYPE_MASK = 0xf, RowHeight = 22;
         private static readonly Guid IID_IServiceProvider = new Guid("6d5140c1-7436-11ce-8034-00aa006009fa");
         private static readonly Guid IID_IShellView = new Guid("000214e3-0000-0000-c000-000000000046"); // also SID_DefView
         private static readonly Guid IID_IFolderView = new Guid("cde725b0-ccc9-4519-917e-325d72fab4ce"); // also SID_SFolderView
@@ -105,13 +106,21 @@ namespace StandIns
                     v.Selection.Add(children[i]);
                 return NativeComObject.S_OK;
             });
+            var getItemPosition = new NativeComObject.Method2((self, pidl, ppt) =>
+            {
+                var v = Of(self);
+                var index = v.Items().IndexOf(v.Folder.Substring(0, v.Folder.Length - 4) + Codec.Pidl(pidl));
+                Marshal.WriteInt32(ppt, 0);
+                Marshal.WriteInt32(ppt, 4, index * RowHeight);
+                return index < 0 ? NativeComObject.E_INVALIDARG : NativeComObject.S_OK;
+            });
 
             // IFolderView: GetCurrentViewMode, SetCurrentViewMode, GetFolder, Item, ItemCount, Items, GetSelectionMarkedItem,
             // GetFocusedItem, GetItemPosition, GetSpacing, GetDefaultSpacing, GetAutoArrange, SelectItem, SelectAndPositionItems
             return new NativeComObject(view)
                 .Add(IID_IServiceProvider, queryService)
                 .Add(IID_IShellView, Enumerable.Repeat<Delegate>(notImpl, 13).ToArray())
-                .Add(IID_IFolderView, Enumerable.Repeat<Delegate>(notImpl, 5).Concat(new Delegate[] { items }).Concat(Enumerable.Repeat<Delegate>(notImpl, 6)).Concat(new Delegate[] { selectItem, notImpl }).ToArray());
+                .Add(IID_IFolderView, Enumerable.Repeat<Delegate>(notImpl, 5).Concat(new Delegate[] { items }).Concat(Enumerable.Repeat<Delegate>(notImpl, 2)).Concat(new Delegate[] { getItemPosition, notImpl, notImpl, notImpl, selectItem, notImpl }).ToArray());
         }
 
         /// <summary>A child as a shell item: its attributes and property values asked of the callback table.</summary>

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using Example;
 using Explorer;
+using ValviVan.Core.WindowsShell;
 using Xunit;
 
 namespace ValviVan.Core.Tests
@@ -19,7 +20,7 @@ namespace ValviVan.Core.Tests
         private const int E_NOTIMPL = unchecked((int)0x80004001);
         private const int SHGDN_FORPARSING = 0x8000;
         private readonly string _directory = Path.Combine(Path.GetTempPath(), "ServerItemsTests-" + Guid.NewGuid().ToString("N"));
-        private readonly DirectoryServer _server;
+        private readonly PositionsServer _server;
         private readonly ExplorerClient _explorer;
 
         public ServerItemsTests()
@@ -28,7 +29,7 @@ namespace ValviVan.Core.Tests
             Directory.CreateDirectory(Path.Combine(_directory, "sub"));
             File.WriteAllText(Path.Combine(_directory, "a.txt"), "a");
             File.WriteAllText(Path.Combine(_directory, "sub", "b.txt"), "b");
-            _server = new DirectoryServer(_directory);
+            _server = new PositionsServer(_directory);
             TestHost.StartOnLoopback(_server);
             _explorer = TestHost.Connect(_server);
         }
@@ -38,6 +39,21 @@ namespace ValviVan.Core.Tests
             _explorer.Dispose();
             _server.Dispose();
             Directory.Delete(_directory, true);
+        }
+
+        /// <summary>The example's server; once its folder's view shows a new item, it asks the view where each file of the folder is.</summary>
+        private sealed class PositionsServer : DirectoryServer
+        {
+            public PositionsServer(string path) : base(path) { }
+
+            public Dictionary<string, int> Rows { get; private set; }
+
+            protected override int SelectAndEditItem(FolderView folderView, NMCSAEI_FLAGS flags, string path)
+            {
+                var hr = base.SelectAndEditItem(folderView, flags, path);
+                Rows = Directory.GetFileSystemEntries(Path.GetDirectoryName(path)).ToDictionary(p => p, p => folderView.GetItemPosition(Item.FromParsingName(p)).Value.y);
+                return hr;
+            }
         }
 
         private string OnDisk(string path) => Path.Combine(_directory, path);
@@ -128,6 +144,20 @@ namespace ValviVan.Core.Tests
             }
             Assert.Contains(expected, _explorer.Notifications);
             Assert.Equal(new[] { OnDisk("new.txt") }, selection.Select(pidl => _explorer.DisplayName(pidl, SHGDN_FORPARSING)));
+        }
+
+        [Fact]
+        public void TheFolderViewGivesItsItemsPositionsInViewOrder()
+        {
+            Assert.Equal(0, _explorer.NewItem(_explorer.Root, "new.txt"));
+            for (var i = 0; i < 60 && _server.Rows == null; i++)
+            {
+                Thread.Sleep(100);
+            }
+            // a row for each item, in the order the folder lists them
+            var rows = _explorer.List(_explorer.Root).Select(pidl => _server.Rows[_explorer.DisplayName(pidl, SHGDN_FORPARSING)]).ToList();
+            Assert.Equal(3, rows.Distinct().Count());
+            Assert.Equal(rows.OrderBy(y => y), rows);
         }
     }
 }
