@@ -6,6 +6,8 @@
 //   aspect, index and medium type (DV_E_FORMATETC when the id is missing, DV_E_TYMED when only the medium
 //   differs) and GetData hands a copy (a new HGLOBAL, or the stream with one more reference);
 //   EnumFormatEtc lists the formats in the order they were first set (DATADIR_GET only); no advise sinks.
+//   Made by SHCreateDataObject over an inner data object, it hands the formats whose id it lacks on to
+//   it (GetData, QueryGetData) and lists them after its own.
 // - the file system bind data (IFileSystemBindData2): the WIN32_FIND_DATAW, file id and junction class
 //   id set on it, given back (GetJunctionCLSID fails while none is set).
 using System;
@@ -37,6 +39,11 @@ namespace StandIns
             public IntPtr Stream; // TYMED_ISTREAM, one reference held
         }
 
+        private sealed class Data : List<Format>
+        {
+            public IntPtr Inner; // SHCreateDataObject's inner data object, one reference held
+        }
+
         private sealed class Enumerator
         {
             public FORMATETC[] Formats;
@@ -51,7 +58,10 @@ namespace StandIns
         }
 
         /// <summary>IpcCreateDataObject: a new empty data object.</summary>
-        public static int CreateDataObject(IntPtr result) => Give(new NativeComObject(new List<Format>()).Add(IID_IDataObject,
+        public static int CreateDataObject(IntPtr result) => CreateDataObject(IntPtr.Zero, result);
+
+        /// <summary>A new empty data object that hands the formats it does not hold on to <paramref name="inner"/>, if any.</summary>
+        public static int CreateDataObject(IntPtr inner, IntPtr result) => Give(new NativeComObject(new Data { Inner = inner }).Add(IID_IDataObject,
             new NativeComObject.Method2(GetData), new NativeComObject.Method2(NotImplemented), new NativeComObject.Method1(QueryGetData),
             new NativeComObject.Method2(NotImplemented), new NativeComObject.Method3(SetData), new NativeComObject.Method2(EnumFormatEtc),
             new Method4((self, formatEtc, advf, sink, connection) => OLE_E_ADVISENOTSUPPORTED),
@@ -117,9 +127,14 @@ namespace StandIns
             }
         }
 
+        private static IntPtr Inner(IntPtr self) => NativeComObject.StateOf<Data>(self).Inner;
+
         private static int GetData(IntPtr self, IntPtr formatEtc, IntPtr medium)
         {
             var hr = Find(self, formatEtc, out var format);
+            if (hr == DV_E_FORMATETC && Inner(self) != IntPtr.Zero)
+                return NativeCall.Method(Inner(self), 3, formatEtc, medium); // GetData
+
             if (hr != NativeComObject.S_OK)
                 return hr;
 
@@ -139,7 +154,11 @@ namespace StandIns
             return NativeComObject.S_OK;
         }
 
-        private static int QueryGetData(IntPtr self, IntPtr formatEtc) => Find(self, formatEtc, out _);
+        private static int QueryGetData(IntPtr self, IntPtr formatEtc)
+        {
+            var hr = Find(self, formatEtc, out _);
+            return hr == DV_E_FORMATETC && Inner(self) != IntPtr.Zero ? NativeCall.Method(Inner(self), 5, formatEtc) : hr; // QueryGetData
+        }
 
         private static int SetData(IntPtr self, IntPtr formatEtc, IntPtr medium, IntPtr release)
         {
@@ -193,9 +212,20 @@ namespace StandIns
                 return NativeComObject.E_NOTIMPL;
 
             var formats = Formats(self);
+            var inner = new List<FORMATETC>(); // then the inner object's formats whose id this one lacks
+            if (Inner(self) != IntPtr.Zero && NativeCall.Method(Inner(self), 8, direction, result) == NativeComObject.S_OK) // EnumFormatEtc, into result until ours
+            {
+                var all = (IEnumFORMATETC)Marshal.GetObjectForIUnknown(Marshal.ReadIntPtr(result));
+                Marshal.Release(Marshal.ReadIntPtr(result));
+                var one = new FORMATETC[1];
+                while (all.Next(1, one, null) == NativeComObject.S_OK)
+                {
+                    inner.Add(one[0]);
+                }
+            }
             lock (formats)
             {
-                return Enumerate(formats.Select(f => f.Etc).ToArray(), 0, result);
+                return Enumerate(formats.Select(f => f.Etc).Concat(inner.Where(i => !formats.Any(f => f.Etc.cfFormat == i.cfFormat))).ToArray(), 0, result);
             }
         }
 

@@ -1,7 +1,7 @@
 // Stands in for shell32's SHCreateDataObject: the shell's data object (Proxy.ShellObjects.cs's: formats
 // set on it kept and given back) holding, for the items given (id lists relative to a folder), the
 // Shell IDList Array (a CIDA of the folder's and the items' id lists, as given) and CF_HDROP (their
-// paths). An inner data object to delegate to is not taken (E_NOTIMPL).
+// paths); the formats it does not hold are asked of the inner data object given, if any.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,9 +22,6 @@ namespace StandIns
         private static readonly SHCreateDataObjectFn SHCreateDataObject = (pidlFolder, cidl, apidl, pdtInner, riid, ppv) =>
         {
             Marshal.WriteIntPtr(ppv, IntPtr.Zero);
-            if (pdtInner != IntPtr.Zero)
-                return NativeComObject.E_NOTIMPL;
-
             var pidls = Enumerable.Range(0, cidl).Select(i => Marshal.ReadIntPtr(apidl, i * IntPtr.Size)).ToList();
             var folder = pidlFolder == IntPtr.Zero ? "/" : Shell32Namespace.PathOf(pidlFolder);
             var paths = pidls.Select(p => folder == null ? null : Shell32Namespace.ChildPath(folder, p)).ToList();
@@ -34,7 +31,9 @@ namespace StandIns
             var result = Marshal.AllocHGlobal(IntPtr.Size);
             try
             {
-                ProxyShellObjects.CreateDataObject(result);
+                if (pdtInner != IntPtr.Zero)
+                    Marshal.AddRef(pdtInner);
+                ProxyShellObjects.CreateDataObject(pdtInner, result);
                 var dataObject = Marshal.ReadIntPtr(result);
                 if (cidl > 0)
                 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices.ComTypes;
 using System.Text;
 using Xunit;
 
@@ -73,6 +74,18 @@ namespace ValviVan.Core.Tests
             {
                 File.Delete(path);
             }
+        }
+
+        [Fact]
+        public void AShellDataObjectGivesTheFormatsOfItsInnerObject()
+        {
+            TestHost.Ensure();
+            var inner = ShellDataObject.CreateDataObject();
+            Assert.Equal(0, ShellDataObjectFormat.SetHGlobalFormat(inner, "Inner Format", new byte[] { 1, 2, 3 }));
+
+            var data = ShellDataObject.CreateShellDataObject(new[] { WindowsShell.Item.FromParsingName(Path.GetTempPath()) }, (IDataObject)inner);
+            Assert.Equal(new byte[] { 1, 2, 3 }, ShellDataObjectFormat.GetBytes(data, "Inner Format"));
+            Assert.Equal(Path.GetTempPath().TrimEnd('/'), Assert.Single(ShellDataObjectFormat.GetCF_HDROP(data))); // and its own
         }
 
         [Theory]
