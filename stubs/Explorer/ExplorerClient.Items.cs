@@ -1,7 +1,7 @@
 // What Explorer sends to act on items: an in-place rename (IShellFolder::SetNameOf, its edit box first
 // limited by the folder's IItemNameLimits: valid and invalid characters, the longest name), the file
 // operation engine's calls on the folder's ITransferSource (RenameItem, RemoveItem, RecycleItem into the
-// Recycle Bin, MoveItem into another folder), and a new item made by the New menu then selected and put in
+// Recycle Bin, MoveItem into another folder), and a new item made by the New menu (under a free name) then selected and put in
 // edit mode in the view (INewMenuClient::SelectAndEditItem). Explorer offers rename, delete and move only
 // for items with SFGAO_CANRENAME, SFGAO_CANDELETE, SFGAO_CANMOVE.
 using System;
@@ -89,13 +89,19 @@ namespace Explorer
             ItemCommand(CommandSelectAndEditItem, folder, new Dictionary<string, object> { ["Item"] = Codec.Unhex(item), ["Flags"] = flags }).HResult;
 
         /// <summary>
-        /// The New menu makes the empty file <paramref name="name"/> in <paramref name="folder"/>'s directory, then hands the view
-        /// the shell's id list of the file (file-system ids: the path's segments under the desktop "/") to select and edit.
+        /// The New menu makes the empty file <paramref name="name"/> in <paramref name="folder"/>'s directory (when the name is
+        /// taken, "name (2).ext" or the next free number), then hands the view the shell's id list of the file (file-system ids:
+        /// the path's segments under the desktop "/") to select and edit.
         /// </summary>
         public int NewItem(string folder, string name)
         {
             Show(folder); // the New menu is the menu of the folder's view
-            var path = Path.Combine(DisplayName(folder, 0x8000), name); // SHGDN_FORPARSING
+            var directory = DisplayName(folder, 0x8000); // SHGDN_FORPARSING
+            var path = Path.Combine(directory, name);
+            for (var n = 2; File.Exists(path) || Directory.Exists(path); n++)
+            {
+                path = Path.Combine(directory, Path.GetFileNameWithoutExtension(name) + " (" + n + ")" + Path.GetExtension(name));
+            }
             File.WriteAllBytes(path, new byte[0]);
             return SelectAndEditItem(folder, Codec.Hex(ShellItemIdList.FromFileSystem(null, path.TrimStart('/'), FileAttributes.Normal).Data));
         }

@@ -52,7 +52,7 @@ namespace Explorer
             ["move"] = (Move, "move PATH FOLDER [NEWNAME]  moves the item into the folder FOLDER (/ for the root)"),
             ["chars"] = (Chars, "chars [PATH]   the characters a name may and may not hold in the folder PATH"),
             ["maxlen"] = (MaxLen, "maxlen PATH    the longest name the item may have in its folder"),
-            ["newitem"] = (NewItem, "newitem FOLDER NAME  the New menu makes a file NAME in FOLDER; its view selects it to edit its name"),
+            ["newitem"] = (NewItem, "newitem FOLDER NAME  the New menu makes a file NAME in FOLDER (NAME (2)... if taken); its view selects it to edit its name"),
             ["help"] = ((c, a) => Help(), "help           this list"),
             ["quit"] = ((c, a) => { }, "quit           leave"),
         };
@@ -561,7 +561,7 @@ namespace Explorer
         {
             var words = Words(argument, 2);
             var hr = client.NewItem(client.Parse(words[0]), words[1]);
-            Console.WriteLine("made " + words[1] + "; SelectAndEditItem 0x" + hr.ToString("X8"));
+            Console.WriteLine("made a file; SelectAndEditItem 0x" + hr.ToString("X8"));
             // the view selects the item in a while, as a person sees it
             var selection = client.Selection();
             for (var i = 0; i < 60 && selection.Count == 0; i++)
