@@ -222,8 +222,16 @@ namespace Explorer
             Apply(bar, merged, 0, ViewMenuIdBase);
             input["Items"] = Store(bar);
             input["IpcCookie"] = merged.TryGetValue("IpcCookie", out var cookie) ? cookie : 0L;
-            whileMerged?.Invoke(bar, Convert.ToInt64(input["IpcCookie"]));
-            return (bar, StoreReply(CommandUnmergeMenu, folder, input));
+            Dictionary<string, object> unmerged;
+            try
+            {
+                whileMerged?.Invoke(bar, Convert.ToInt64(input["IpcCookie"]));
+            }
+            finally
+            {
+                unmerged = StoreReply(CommandUnmergeMenu, folder, input); // the menu bar goes back, whatever happened while merged
+            }
+            return (bar, unmerged);
         }
 
         /// <summary>A command of the bar (its menu id) chosen while the folder's view menus are merged under <paramref name="cookie"/>: the folder's HRESULT.</summary>
