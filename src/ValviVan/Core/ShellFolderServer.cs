@@ -2049,8 +2049,8 @@ namespace ValviVan.Core {
 				if (xFolder != null) {
 					var appendMenu = ShellMenu.FromIpcValue(this, CMF.CMF_NORMAL, e.Input.GetValue<object>("Items", null), ShellMenuMergeType.Menu);
 					var mergedMenu = new ShellMenu(this, ShellMenuMergeType.Menu);
-					// The cookie lets the matching UnmergeMenu request find this merged menu
-					// again.
+					// The cookie lets the matching UnmergeMenu request, and the GetVerb and
+					// InvokeCommand requests of its commands, find this merged menu again.
 					var cookie = IpcCookie.AssociateShellMenu(mergedMenu);
 					e.Output.SetValue("IpcCookie", cookie);
 					item.MergeViewMenu(xFolder, appendMenu, mergedMenu);
