@@ -62,11 +62,14 @@ namespace StandIns
             while (Codec.Int(reply[0]) == Proxy.S_OK)
             {
                 reply = _call(new[] { "FolderEnumNext", cookie, "64" }).Split(' ');
-                items.AddRange(Codec.Int(reply[0]) < 0 ? new string[0] : reply.Skip(2).Select(child => Folder.Substring(0, Folder.Length - 4) + child));
+                items.AddRange(Codec.Int(reply[0]) < 0 ? new string[0] : reply.Skip(2).Select(Child));
             }
             _call(new[] { "Command", cookie, "3", Codec.Null, "0" }); // Dispose
             return items;
         }
+
+        /// <summary>A child's id list: the folder's (without its terminator) and the child's id.</summary>
+        private string Child(string child) => Folder.Substring(0, Folder.Length - 4) + child;
 
         public void Dispose() => NativeCall.Method(RunningObjects.Table, 4, (IntPtr)_registration); // Revoke
 
@@ -109,7 +112,7 @@ namespace StandIns
             var getItemPosition = new NativeComObject.Method2((self, pidl, ppt) =>
             {
                 var v = Of(self);
-                var index = v.Items().IndexOf(v.Folder.Substring(0, v.Folder.Length - 4) + Codec.Pidl(pidl));
+                var index = v.Items().IndexOf(v.Child(Codec.Pidl(pidl)));
                 Marshal.WriteInt32(ppt, 0);
                 Marshal.WriteInt32(ppt, 4, index * RowHeight);
                 return index < 0 ? NativeComObject.E_INVALIDARG : NativeComObject.S_OK;

@@ -1091,8 +1091,10 @@ namespace ValviVan.Core.Synchronization
 
         private void EntryRenameNoEvents(string fullPath, string newName, bool throwOnError = true)
         {
-            // An uploaded temporary entry is moved from TempDirectoryPath onto its place (UpdateEntry).
-            if (!IOUtilities.PathIsChild(DirectoryPath, fullPath) && !IOUtilities.PathIsChild(TempDirectoryPath, fullPath))
+            // An uploaded temporary entry is moved from TempDirectoryPath onto its place (UpdateEntry);
+            // only it replaces the file it updates. Any other rename refuses a taken name.
+            bool replaceIfExists = IOUtilities.PathIsChild(TempDirectoryPath, fullPath);
+            if (!IOUtilities.PathIsChild(DirectoryPath, fullPath) && !replaceIfExists)
             {
                 Log(TraceLevel.Warning, "Cannot rename path '" + fullPath + "' to '" + newName + "' as it's not under sync root path.", nameof(EntryRenameNoEvents));
                 return;
@@ -1102,10 +1104,8 @@ namespace ValviVan.Core.Synchronization
             string newPath = Path.Combine(Path.GetDirectoryName(fullPath), newName);
             // A rename is matched by both its new and its old full path.
             filter.Defs.Add(new LocalFileSystemEventFilterDef(WatcherChangeTypes.Renamed, newPath, fullPath));
-            // Only an uploaded temporary file replaces the file it updates; that rename may also
-            // surface as a delete and a create of the new path, as an overwrite does
-            // (FileOverwriteNoEvents). Any other rename refuses a taken name.
-            bool replaceIfExists = IOUtilities.PathIsChild(TempDirectoryPath, fullPath);
+            // A replacing rename may also surface as a delete and a create of the new path, as an
+            // overwrite does (FileOverwriteNoEvents).
             if (replaceIfExists)
             {
                 filter.Defs.Add(new LocalFileSystemEventFilterDef(WatcherChangeTypes.Deleted, newPath));
