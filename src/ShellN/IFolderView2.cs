@@ -63,11 +63,11 @@ namespace ShellN
         HRESULT GetGroupBy(out PropertyKey pkey, out bool pfAscending);
 
         /// <summary>
-        /// The property value is passed as a ref to a managed array, so the native side receives a
-        /// pointer to the array reference, not to a single PROPVARIANT.
+        /// The property value is passed In, so the native side receives a pointer to a single
+        /// PROPVARIANT.
         /// </summary>
         [PreserveSig]
-        HRESULT SetViewProperty(IntPtr pidl, ref PropertyKey propkey, ref PropVariant[] propvar);
+        HRESULT SetViewProperty(IntPtr pidl, ref PropertyKey propkey, [In] PropVariant propvar);
         
         /// <summary>
         /// The PropVariant is passed as In, Out so the value written by the view is copied back
