@@ -45,11 +45,10 @@ namespace ShellN
         HRESULT GetIcon(int i, ILD flags, out IntPtr picon);
 
         /// <summary>
-        /// The out int stands where the native side expects an image info structure, so it gives
-        /// room for only one int.
+        /// The out IMAGEINFO receives the whole image info structure written by the native side.
         /// </summary>
         [PreserveSig]
-        HRESULT GetImageInfo(int i, out int pImageInfo);
+        HRESULT GetImageInfo(int i, out IMAGEINFO pImageInfo);
 
         [PreserveSig]
         HRESULT Copy(int iDst, [In, MarshalAs(UnmanagedType.IUnknown)] object punkSrc, int iSrc, uint uFlags);
@@ -116,5 +115,15 @@ namespace ShellN
 
         [PreserveSig]
         HRESULT GetOverlayImage(int iOverlay, out int piIndex);
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    struct IMAGEINFO
+    {
+        public IntPtr hbmImage;
+        public IntPtr hbmMask;
+        public int Unused1;
+        public int Unused2;
+        public RECT rcImage;
     }
 }
