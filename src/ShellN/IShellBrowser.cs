@@ -78,7 +78,7 @@ namespace ShellN
 
 		//	STDMETHOD(SetToolbarItems)(THIS_ LPTBBUTTONSB lpButtons, UINT nButtons, UINT uFlags) PURE;
 		[PreserveSig]
-		HRESULT SetToolbarItems([MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1)] IntPtr lpButtons, int nButtons, uint uFlags);
+		HRESULT SetToolbarItems(IntPtr lpButtons, int nButtons, uint uFlags);
 
 	}
 
