@@ -22,7 +22,7 @@ namespace ShellN
 		// STDMETHOD(GetPath)(THIS_ LPWSTR pszFile, int cch, WIN32_FIND_DATAW *pfd, DWORD fFlags) PURE;		
 		[PreserveSig]
 		HRESULT GetPath
-			([MarshalAs(UnmanagedType.LPWStr)] string pszFile, int cch,
+			([MarshalAs(UnmanagedType.LPWStr)] StringBuilder pszFile, int cch,
 			ref WIN32_FIND_DATA pfd, uint fFlags);
 		// STDMETHOD(GetIDList)(THIS_ LPITEMIDLIST * ppidl) PURE;
 		[PreserveSig]
