@@ -58,7 +58,7 @@ namespace ShellN
 		//	STDMETHOD(AddPropertySheetPages)(THIS_ DWORD dwReserved, 
 		//	  LPFNSVADDPROPSHEETPAGE pfn, LPARAM lparam) PURE;
 		[PreserveSig]
-		HRESULT AddPropertySheetPages(uint dwReserved, IntPtr pfn, long lparam);
+		HRESULT AddPropertySheetPages(uint dwReserved, IntPtr pfn, IntPtr lparam);
 
 		//	STDMETHOD(SaveViewState)(THIS) PURE;
 		[PreserveSig]
