@@ -71,7 +71,7 @@ interface IShellView2 : IShellView, IOleWindow
     /// unchanged.
     /// </summary>
     [PreserveSig]
-    HRESULT AddPropertySheetPages(uint dwReserved, IntPtr pfn, long lparam);
+    HRESULT AddPropertySheetPages(uint dwReserved, IntPtr pfn, IntPtr lparam);
     /// <summary>
     /// This takes no arguments. Its position is what keeps the later IShellView2 slots aligned.
     /// </summary>
@@ -263,7 +263,7 @@ interface IWebBrowser
 
     /// <summary> Gets the left edge coordinate. </summary>
     [PreserveSig]
-    HRESULT get_Left(out long pl);
+    HRESULT get_Left(out int pl);
 
     /// <summary> Sets the left edge coordinate. </summary>
     [PreserveSig]
@@ -271,7 +271,7 @@ interface IWebBrowser
 
     /// <summary> Gets the top edge coordinate. </summary>
     [PreserveSig]
-    HRESULT get_Top(out long pl);
+    HRESULT get_Top(out int pl);
 
     /// <summary> Sets the top edge coordinate. </summary>
     [PreserveSig]
@@ -279,7 +279,7 @@ interface IWebBrowser
 
     /// <summary> Gets the element width. </summary>
     [PreserveSig]
-    HRESULT get_Width(out long pl);
+    HRESULT get_Width(out int pl);
 
     /// <summary> Sets the element width. </summary>
     [PreserveSig]
@@ -287,7 +287,7 @@ interface IWebBrowser
 
     /// <summary> Gets the element height. </summary>
     [PreserveSig]
-    HRESULT get_Height(out long pl);
+    HRESULT get_Height(out int pl);
 
     /// <summary> Sets the element height. </summary>
     [PreserveSig]
@@ -370,7 +370,7 @@ interface IWebBrowser2 : IWebBrowserApp, IWebBrowser
 
     /// <summary> Gets the left edge coordinate. </summary>
     [PreserveSig]
-    new HRESULT get_Left(out long pl);
+    new HRESULT get_Left(out int pl);
 
     /// <summary> Sets the left edge coordinate. </summary>
     [PreserveSig]
@@ -378,7 +378,7 @@ interface IWebBrowser2 : IWebBrowserApp, IWebBrowser
 
     /// <summary> Gets the top edge coordinate. </summary>
     [PreserveSig]
-    new HRESULT get_Top(out long pl);
+    new HRESULT get_Top(out int pl);
 
     /// <summary> Sets the top edge coordinate. </summary>
     [PreserveSig]
@@ -386,7 +386,7 @@ interface IWebBrowser2 : IWebBrowserApp, IWebBrowser
 
     /// <summary> Gets the element width. </summary>
     [PreserveSig]
-    new HRESULT get_Width(out long pl);
+    new HRESULT get_Width(out int pl);
 
     /// <summary> Sets the element width. </summary>
     [PreserveSig]
@@ -394,7 +394,7 @@ interface IWebBrowser2 : IWebBrowserApp, IWebBrowser
 
     /// <summary> Gets the element height. </summary>
     [PreserveSig]
-    new HRESULT get_Height(out long pl);
+    new HRESULT get_Height(out int pl);
 
     /// <summary> Sets the element height. </summary>
     [PreserveSig]
@@ -426,7 +426,7 @@ interface IWebBrowser2 : IWebBrowserApp, IWebBrowser
 
     /// <summary> Gets a named property. </summary>
     [PreserveSig]
-    HRESULT GetProperty([MarshalAs(UnmanagedType.BStr)] string Property, out IntPtr pvtValue);
+    HRESULT GetProperty([MarshalAs(UnmanagedType.BStr)] string Property, out object? pvtValue);
 
     /// <summary> Gets the name of the application. </summary>
     [PreserveSig]
@@ -502,7 +502,7 @@ interface IWebBrowser2 : IWebBrowserApp, IWebBrowser
 
     /// <summary> Executes a command. </summary>
     [PreserveSig]
-    HRESULT ExecWB(OLECMDID cmdID, OLECMDEXECOPT cmdexecopt, IntPtr pvaIn, out IntPtr pvaOut);
+    HRESULT ExecWB(OLECMDID cmdID, OLECMDEXECOPT cmdexecopt, IntPtr pvaIn, out object? pvaOut);
 
     /// <summary> Shows or hides Browser bars using their class identifier (CLSID) or their title. </summary>
     [PreserveSig]
