@@ -65,13 +65,13 @@ namespace ShellN
                 string displayName;
                 if (throwOnError)
                 {
-                    moniker.GetDisplayName(ctx, moniker, out displayName);
+                    moniker.GetDisplayName(ctx, null, out displayName);
                 }
                 else
                 {
                     try
                     {
-                        moniker.GetDisplayName(ctx, moniker, out displayName);
+                        moniker.GetDisplayName(ctx, null, out displayName);
                     }
                     catch
                     {
