@@ -96,7 +96,7 @@ namespace ValviVan.Core
         {
             if (item1 is null)
             {
-                return item2 != null;
+                return !(item2 is null);
             }
             return !item1.Equals(item2);
         }
