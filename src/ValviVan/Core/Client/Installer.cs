@@ -163,7 +163,7 @@ namespace ValviVan.Core.Client
         /// </summary>
         private static readonly Lazy<bool> _isNetCore = new Lazy<bool>(() =>
         {
-            return new System.Globalization.RegionInfo("en-US").Name.EqualsIgnoreCase("US");
+            return !new System.Globalization.RegionInfo("en-US").Name.EqualsIgnoreCase("US");
         }, true);
 
         /// <param name="configuration">Debug or Release</param>
