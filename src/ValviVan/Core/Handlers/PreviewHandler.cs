@@ -82,9 +82,8 @@ namespace ValviVan.Core.Handlers
             ParentBounds = parentBounds;
 
             var handle = Handle;
-            // SWP_NOMOVE makes the left and top values ignored, so only the size follows the
-            // parent rectangle. For example, left 10, top 20, right 410, bottom 320 resizes the
-            // window to 400 by 300 without moving it.
+            // Both the position and the size follow the parent rectangle. For example, left 10,
+            // top 20, right 410, bottom 320 places the window at 10, 20 and sizes it to 400 by 300.
             if (handle != IntPtr.Zero)
                 WindowsUtilities.SetWindowPos(
                     handle,
@@ -93,7 +92,7 @@ namespace ValviVan.Core.Handlers
                     parentBounds.top,
                     parentBounds.Width,
                     parentBounds.Height,
-                    SWP.SWP_NOMOVE | SWP.SWP_NOZORDER | SWP.SWP_NOACTIVATE);
+                    SWP.SWP_NOZORDER | SWP.SWP_NOACTIVATE);
         }
 
         protected virtual void TranslateAcceleratorW(MSG msg)
