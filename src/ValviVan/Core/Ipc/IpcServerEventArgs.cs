@@ -147,14 +147,18 @@ namespace ValviVan.Core.Ipc
             // again.
             if (!IsDisposed)
             {
-                RevertToSelf();
+                if (disposing)
+                {
+                    RevertToSelf();
+                }
+
                 IsDisposed = true;
             }
         }
 
         ~IpcServerEventArgs()
         {
-            // Also reverts impersonation, so undisposed args still end impersonation when
+            // Does not revert impersonation, since the binding handle may no longer be valid when
             // finalized.
             Dispose(disposing: false);
         }
