@@ -18,7 +18,11 @@ namespace ValviVan.Core
             // For extended events the first item's payload carries the event data.
             // ExtendedEventData stays null for other events and for a null or empty list.
             if (Event == SHCNE.SHCNE_EXTENDED_EVENT && idList != null && idList.Count > 0)
+            {
                 ExtendedEventData = idList[0].Payload;
+                if (ExtendedEventData != null && ExtendedEventData.Length >= sizeof(int))
+                    ExtendedEvent = (SHCNEE)BitConverter.ToInt32(ExtendedEventData, 0);
+            }
         }
 
         /// <summary>
