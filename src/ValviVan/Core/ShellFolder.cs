@@ -5,6 +5,7 @@ namespace ValviVan.Core
     using System.ComponentModel;
     using System.IO;
     using System.Linq;
+    using System.Threading;
     using Utilities;
     using WindowsPropertySystem;
     using WindowsShell;
@@ -74,11 +75,11 @@ namespace ValviVan.Core
 
         private void ResetRootNames()
         {
-            // Lazy with thread safety set to true, so the root names are computed once, on first
-            // use, even when several threads ask. They need a started server, which is why they
-            // are not computed in the constructor.
-            _fullRootDisplayName = new Lazy<string>(this.GetRootFullDisplayName, true);
-            _fullRootParsingName = new Lazy<string>(this.GetRootFullParsingName, true);
+            // Lazy in publication-only mode, so the root names are computed on first use and a
+            // single value is kept even when several threads ask, while a failure is not kept.
+            // They need a started server, which is why they are not computed in the constructor.
+            _fullRootDisplayName = new Lazy<string>(this.GetRootFullDisplayName, LazyThreadSafetyMode.PublicationOnly);
+            _fullRootParsingName = new Lazy<string>(this.GetRootFullParsingName, LazyThreadSafetyMode.PublicationOnly);
         }
 
         private void CheckRoot()
@@ -294,12 +295,10 @@ namespace ValviVan.Core
 
             this.CheckRoot();
 
-            var idParentList = idList.Parent;
-            // The walk starts at the depth of idList.Parent, so only the last id of the list is
-            // looked up from this root folder. Each step must resolve to a ShellFolder or the walk
-            // ends with null.
+            // The walk starts at the first id of the list and goes down one level per id from
+            // this root folder. Each step must resolve to a ShellFolder or the walk ends with null.
             var folder = this;
-            for (var id = idParentList.IdCount; id < idList.IdCount; id++)
+            for (var id = 0; id < idList.IdCount; id++)
             {
                 var item = folder.GetItem(idList[id]);
                 // The last id returns whatever was found, folder or not, including null.
