@@ -115,10 +115,10 @@ namespace ValviVan.Core {
                 throw new ArgumentNullException("location");
             }
 
-            // Only reads, yet it opens the key writable, so it needs the same rights as Toggle.
+            // Only reads, so it opens the key read-only.
             using (var key = (mode == RegistrationMode.Machine
                     ? Registry.LocalMachine : Registry.CurrentUser)
-                    .OpenSubKey(Path.Combine(ExplorerKeyPath, location, "NameSpace"), true)) {
+                    .OpenSubKey(Path.Combine(ExplorerKeyPath, location, "NameSpace"), false)) {
                 if (key == null) {
                     return false;
                 }
