@@ -2633,7 +2633,7 @@ namespace ValviVan.Core {
 							// column in the lower 32 bits. With sort 2 and display 1 the value is
 							// 0x0000000200000001. A reply is sent only when at least one index is
 							// not negative.
-							e.Value = ((long)sort << 32) | display;
+							e.Value = ((long)sort << 32) | (uint)display;
 							e.HResult = 0;
 						}
 					}
