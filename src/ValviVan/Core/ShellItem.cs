@@ -1552,7 +1552,6 @@ namespace ValviVan.Core
 				}
 			}
 
-			value = CompareIdReturnValue.LeftEqualsRight;
 			return true;
 		}
 
