@@ -17,7 +17,7 @@ namespace ValviVan.Core
         private const Int32 FCIDM_SHVIEWLAST = 0x7FFF;
         private IntPtr _bitmapHandle;
         private Bitmap _bitmap;
-        private readonly Lazy<String> _savedBitmapPath;
+        private Lazy<String> _savedBitmapPath;
         private String _bitmapPath;
         private Boolean _disposedValue;
 
@@ -68,7 +68,7 @@ namespace ValviVan.Core
             }
             InsertBeforeItem = -1;
             // The saved path is computed on the first read of BitmapPath and then cached, even
-            // across threads.
+            // across threads, until the bitmap changes.
             _savedBitmapPath = new Lazy<String>(SaveBitmap, isThreadSafe: true);
         }
 
@@ -149,6 +149,7 @@ namespace ValviVan.Core
                 _bitmap?.Dispose();
                 _bitmap = value;
                 _bitmapHandle = IntPtr.Zero;
+                _savedBitmapPath = new Lazy<String>(SaveBitmap, isThreadSafe: true);
             }
         }
 
@@ -166,6 +167,7 @@ namespace ValviVan.Core
                 _bitmap?.Dispose();
                 _bitmap = null;
                 _bitmapHandle = value;
+                _savedBitmapPath = new Lazy<String>(SaveBitmap, isThreadSafe: true);
             }
         }
 
