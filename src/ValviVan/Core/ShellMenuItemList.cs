@@ -55,7 +55,32 @@ namespace ValviVan.Core
             }
         }
 
-        public ShellMenuItem this[int index] { get => _list[index]; set => _list[index] = value; }
+        public ShellMenuItem this[int index]
+        {
+            get => _list[index];
+            set
+            {
+                CheckReadOnly();
+
+                if (value is null)
+                {
+                    throw new ArgumentNullException(nameof(value));
+                }
+
+                var old = _list[index];
+                var menu = Menu;
+                if (menu != null)
+                {
+                    menu._byId.Remove(old.Id);
+                    if (!value.IsSeparator && value is not ShellMenuSendToItem)
+                    {
+                        menu._byId[value.Id] = value; // Map item id to ShellMenuItem instance, not id to ShellMenu.Id, not unique id
+                    }
+                }
+
+                _list[index] = value;
+            }
+        }
 
         /// <summary>
         /// Rebuilds items from IPC dictionaries, recursing into "Items" for non-separator entries.
