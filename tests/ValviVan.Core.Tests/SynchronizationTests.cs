@@ -333,6 +333,27 @@ namespace ValviVan.Core.Tests
             }
         }
 
+        // Two names in one folder that differ only by case are both left out; the one synchronized before is not taken
+        // for deleted on the other side.
+        [Fact]
+        public void ANameClashingByCaseDeletesNothingElsewhere()
+        {
+            TestHost.Ensure();
+            string P(string name, string file) => Path.Combine(_dir, name, file);
+            using (var mps = NewSynchronizer(null, "left", "right"))
+            {
+                File.WriteAllText(P("left", "a.txt"), "a");
+                mps.Start();
+                Assert.True(WaitFor(() => File.Exists(P("right", "a.txt"))));
+                File.WriteAllText(P("left", "A.txt"), "A");
+                File.WriteAllText(P("left", "b.txt"), "b");
+                Assert.True(WaitFor(() => File.Exists(P("right", "b.txt"))));
+                System.Threading.Thread.Sleep(1000);
+                Assert.Equal("a", File.ReadAllText(P("right", "a.txt")));
+                Assert.True(mps.Stop(10000));
+            }
+        }
+
         // J17: a reserved name is escaped on the other side, and the path is then in sync there.
         [Fact]
         public void EscapesNamesAndTellsWhetherInSync()

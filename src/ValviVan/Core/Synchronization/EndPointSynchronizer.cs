@@ -339,6 +339,8 @@ public class EndPointSynchronizer : ISyncEntryComparer, IDisposable
 					newEntriesMap.Remove(existingEntryId);
 					conflicts.Add(entry.Id);
 					conflicts.Add(existingEntryId);
+					existingEntriesMap.Remove(entry.Id);
+					existingEntriesMap.Remove(existingEntryId);
 				}
 				else
 				{
