@@ -273,7 +273,7 @@ namespace ValviVan.Core.Synchronization
                             continue;
                         Log(TraceLevel.Info, "Creating missing parent entry for deleted job change " + jobChange.Trace() + ".", nameof(OnJobChanged));
                         SyncContext context = ep.MultiPointSynchronizer.NewContext(null, null, null);
-                        CreateEntry(context, parentFilePath, existingParentEntry);
+                        CreateEntry(context, Path.Combine(DirectoryPath, parentFilePath), existingParentEntry);
                     }
                 }
             }
