@@ -101,13 +101,13 @@ public class LocalFileSystemEventFilterDef : IEquatable<LocalFileSystemEventFilt
         }
         if (Path != null)
         {
-            // This hash is case-sensitive, while Equals ignores case, so filters that differ only
-            // in path case compare equal but may hash differently.
-            result ^= Path.GetHashCode();
+            // This hash ignores case, as Equals does, so filters that differ only in path case
+            // hash alike.
+            result ^= StringComparer.OrdinalIgnoreCase.GetHashCode(Path);
         }
         if (OldPath != null)
         {
-            result ^= OldPath.GetHashCode();
+            result ^= StringComparer.OrdinalIgnoreCase.GetHashCode(OldPath);
         }
         return result;
     }
