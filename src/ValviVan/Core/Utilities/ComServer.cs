@@ -230,15 +230,15 @@ namespace ValviVan.Core.Utilities
 
             string keyName = string.IsNullOrWhiteSpace(path) ? Path.Combine("CLSID", ClassId.ToString("B")) : Path.Combine("CLSID", ClassId.ToString("B"), path);
             // The CLSID was found only in the view other than this process's own, so the base key
-            // is opened explicitly in that view. A CLSID registered in both views always takes
-            // this branch or the next, never the default one.
-            if (InRegistry64 && IntPtr.Size == 4)
+            // is opened explicitly in that view. A CLSID registered in both views takes the
+            // default branch, which reads the process's own view.
+            if (InRegistry64 && !InRegistry32 && IntPtr.Size == 4)
             {
                 // Opening from 32-bit process to the 64-bit registry view.
                 using (RegistryKey classesRoot = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, RegistryView.Registry64))
                     return classesRoot.OpenSubKey(keyName, writeAttr);
             }
-            else if (InRegistry32 && IntPtr.Size == 8)
+            else if (InRegistry32 && !InRegistry64 && IntPtr.Size == 8)
             {
                 // Opening from 64-bit process to the 32-bit registry view.
                 using (RegistryKey classesRoot = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, RegistryView.Registry32))
@@ -246,8 +246,8 @@ namespace ValviVan.Core.Utilities
             }
             else
             {
-                // The default branch is used when the CLSID is registered only in the process's
-                // own view, or in neither view. In the second case OpenSubKey returns null, which
+                // The default branch is used when the CLSID is registered in the process's own
+                // view, or in neither view. In the second case OpenSubKey returns null, which
                 // every caller handles.
                 return Registry.ClassesRoot.OpenSubKey(keyName, writeAttr); // In a 32-bit process, accessing this will natively project to the 32-bit registry view.
             }
