@@ -328,7 +328,7 @@ namespace ValviVan.Core.Utilities
 
                 if (commonRoot == null)
                 {
-                    var root = new ShellItemIdList(new ShellItemId[] { idList.IdList.First() });
+                    var root = idList.IdList.Any() ? new ShellItemIdList(new ShellItemId[] { idList.IdList.First() }) : null;
                     if (root != null)
                     {
                         // Cloned so the returned list does not share state with the caller's item.
@@ -342,7 +342,7 @@ namespace ValviVan.Core.Utilities
                 }
                 else
                 {
-                    var otherRoot = new ShellItemIdList(new ShellItemId[] { idList.IdList.First() });
+                    var otherRoot = idList.IdList.Any() ? new ShellItemIdList(new ShellItemId[] { idList.IdList.First() }) : null;
                     if (otherRoot != null)
                     {
                         if (otherRoot != commonRoot)
