@@ -734,7 +734,7 @@ namespace ValviVan.Core.Utilities
                 {
                     yield return child;
                     // Only the directories of this level are kept in memory, not the whole tree.
-                    if (child.IsDirectory) dirs.Add(child);
+                    if (child.IsDirectory && child.ReparsePointTag != IO_REPARSE_TAG_MOUNT_POINT && child.ReparsePointTag != IO_REPARSE_TAG_SYMLINK) dirs.Add(child);
                 }
                 foreach (var d in dirs)
                 {
@@ -750,7 +750,7 @@ namespace ValviVan.Core.Utilities
                 foreach (var child in EnumerateChildren(bufferSize, throwOnError))
                 {
                     yield return child;
-                    if (child.IsDirectory)
+                    if (child.IsDirectory && child.ReparsePointTag != IO_REPARSE_TAG_MOUNT_POINT && child.ReparsePointTag != IO_REPARSE_TAG_SYMLINK)
                     {
                         foreach (var c in child.EnumerateAllChildren(options, bufferSize, throwOnError))
                         {
@@ -919,9 +919,11 @@ namespace ValviVan.Core.Utilities
             var fid = new FILE_ID_INFO();
             if (!GetFileInformationByHandleEx(h, FILE_INFO_BY_HANDLE_CLASS.FileIdInfo, ref fid, Marshal.SizeOf<FILE_ID_INFO>()))
             {
+                var gle = Marshal.GetLastWin32Error();
+                CloseHandle(h);
                 if (throwOnError)
                 {
-                    ThrowObjectIdError(Marshal.GetLastWin32Error());
+                    ThrowObjectIdError(gle);
                 }
                 return null;
             }
