@@ -40,8 +40,8 @@ namespace ValviVan.Core.Tests
             var shown = seen[0];
             Assert.Equal(_dir, shown.Folder);
             Assert.True(shown.PickFolders);
-            Assert.Equal(new[] { "Pick", "Use" }, new[] { shown.Title, shown.OkButtonLabel });
-            Assert.Equal("Photos", shown.FileName); // the name box, prefilled with FileNameLabel, holds what the person typed
+            Assert.Equal(new[] { "Pick", "Use", "Photos?" }, new[] { shown.Title, shown.OkButtonLabel, shown.FileNameLabel });
+            Assert.Equal("Photos", shown.FileName); // the name box holds what the person typed
             Assert.NotEqual(IntPtr.Zero, shown.Owner); // no owner given: the desktop window
             Assert.Equal(2, seen.Count); // the folder that doesn't exist was refused
             Assert.Equal(Path.Combine(_dir, "Photos"), picker.ResultPath);

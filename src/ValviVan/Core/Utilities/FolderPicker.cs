@@ -207,9 +207,9 @@ namespace ValviVan.Core.Utilities
 
             if (FileNameLabel != null)
             {
-                // FileNameLabel is passed to SetFileName, so it fills the name text box rather
-                // than the label beside it.
-                folderBrowser.SetFileName(FileNameLabel);
+                // FileNameLabel is passed to SetFileNameLabel, so it sets the label beside the
+                // name text box.
+                folderBrowser.SetFileNameLabel(FileNameLabel);
             }
 
             // With no owner given, fall back to the process main window, then the desktop window,
