@@ -31,7 +31,7 @@ namespace StandIns
         private const int ERROR_FILE_NOT_FOUND = 2, ERROR_PATH_NOT_FOUND = 3, ERROR_ACCESS_DENIED = 5, ERROR_INVALID_HANDLE = 6;
         private const int ERROR_NO_MORE_FILES = 18, ERROR_FILE_EXISTS = 80, ERROR_INVALID_PARAMETER = 87, ERROR_INSUFFICIENT_BUFFER = 122;
         private const int ERROR_ALREADY_EXISTS = 183;
-        private const int STATUS_CANCELLED = unchecked((int)0xC0000120);
+        private const int ERROR_OPERATION_ABORTED = 995;
         private const int CREATE_NEW = 1, CREATE_ALWAYS = 2, OPEN_EXISTING = 3, OPEN_ALWAYS = 4, TRUNCATE_EXISTING = 5;
         private const int FILE_FLAG_OPEN_REPARSE_POINT = 0x00200000;
         private const int FILE_ATTRIBUTE_READONLY = 0x1, FILE_ATTRIBUTE_HIDDEN = 0x2, FILE_ATTRIBUTE_DIRECTORY = 0x10;
@@ -664,7 +664,7 @@ namespace StandIns
                     return Fail(1168 /* ERROR_NOT_FOUND */, false);
                 watch.Pending = false;
                 // delivered before CancelIoEx returns, while the caller's OVERLAPPED is still there
-                Caller.Call(Get(file).Completion, STATUS_CANCELLED, 0, watch.Overlapped);
+                Caller.Call(Get(file).Completion, ERROR_OPERATION_ABORTED, 0, watch.Overlapped);
             }
             return true;
         };

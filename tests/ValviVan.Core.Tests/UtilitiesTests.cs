@@ -71,6 +71,23 @@ namespace ValviVan.Core.Tests
         }
 
         [Fact]
+        public void StoppingAWatcherIsNoErrorNorABufferTooSmall()
+        {
+            TestHost.Ensure();
+            var directory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "vvwatch-" + Guid.NewGuid().ToString("N"))).FullName;
+            var raised = new System.Collections.Generic.List<string>();
+            using (var watcher = new LocalFileSystemWatcher(directory))
+            {
+                watcher.Error += (s, e) => raised.Add("Error");
+                watcher.BufferTooSmall += (s, e) => raised.Add("BufferTooSmall");
+                watcher.Start();
+                watcher.Stop();
+            }
+            Directory.Delete(directory);
+            Assert.Empty(raised);
+        }
+
+        [Fact]
         public void WatcherFileIdsRoundTripThroughGuids()
         {
             const ulong id = 0x0123456789ABCDEFUL;

@@ -24,6 +24,7 @@ namespace ValviVan.Core.Utilities
         /// This NTSTATUS value is compared against the error code given to CompletionRoutine.
         /// </summary>
         private const int STATUS_CANCELLED = unchecked((int)0xC0000120);
+        private const int ERROR_OPERATION_ABORTED = 995;
         private static readonly IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
 
         [DllImport("kernel32", EntryPoint = "ReadDirectoryChangesExW", SetLastError = true)]

@@ -372,8 +372,8 @@ namespace ValviVan.Core.Utilities
             IntPtr handle = Interlocked.Exchange(ref _directoryHandle, IntPtr.Zero);
             if (handle != IntPtr.Zero)
             {
-                // Cancelling before closing makes the pending read complete with STATUS_CANCELLED,
-                // which CompletionRoutine ignores.
+                // Cancelling before closing makes the pending read complete with
+                // ERROR_OPERATION_ABORTED, which CompletionRoutine ignores.
                 CancelIoEx(handle, IntPtr.Zero);
 
                 CloseHandle(handle);
@@ -823,9 +823,9 @@ namespace ValviVan.Core.Utilities
         /// </summary>
         private static void CompletionRoutine(int errorCode, uint numberOfBytesTransfered, ref OVERLAPPED overlapped)
         {
-            // This is the status produced by CancelIoEx in Stop. The watcher may already be
-            // stopping or freed, so nothing is touched.
-            if (errorCode == STATUS_CANCELLED)
+            // This is the code produced by CancelIoEx in Stop. The watcher may already be stopping
+            // or freed, so nothing is touched.
+            if (errorCode == STATUS_CANCELLED || errorCode == ERROR_OPERATION_ABORTED)
             {
                 return;
             }
