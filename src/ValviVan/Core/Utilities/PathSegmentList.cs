@@ -53,7 +53,7 @@ namespace ValviVan.Core.Utilities
                 {
                     // A leading empty segment comes from a leading separator, as in "\dir" or
                     // "\\host".
-                    if (pathSegment.Length == 0)
+                    if (pathSegment.Length == 0 && pathSegments.Length > 1)
                     {
                         IsAbsolute = true;
 
@@ -293,7 +293,7 @@ namespace ValviVan.Core.Utilities
                     return null;
                 }
             }
-            if (_list.Count == 1)
+            if (_list.Count <= 1)
             {
                 return null;
             }
@@ -406,15 +406,23 @@ namespace ValviVan.Core.Utilities
                 throw new ArgumentNullException(nameof(other));
             }
 
-            // Orders by segment count first, then by the last segment using string.CompareTo
-            // rather than StringComparer.
+            // Orders by segment count first, then by each segment in turn using StringComparer.
             int result = _list.Count.CompareTo(other._list.Count);
             if (result != 0)
             {
                 return result;
             }
 
-            return Last.CompareTo(other.Last);
+            for (int i = 0; i < _list.Count; i++)
+            {
+                result = StringComparer.Compare(_list[i], other._list[i]);
+                if (result != 0)
+                {
+                    return result;
+                }
+            }
+
+            return 0;
         }
 
         public override int GetHashCode()
