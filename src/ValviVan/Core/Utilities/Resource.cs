@@ -258,6 +258,8 @@ namespace ValviVan.Core.Utilities
 
         public bool SetValue(ushort id, string str)
         {
+            // Reading Data first makes sure _strings has been filled from the stored block.
+            var data = Data;
             if (str == null)
             {
                 if (!_strings.Remove(id))
