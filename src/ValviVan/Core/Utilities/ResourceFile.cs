@@ -107,12 +107,20 @@ namespace ValviVan.Core.Utilities
 
             // The callbacks run synchronously inside this call and fill _resources. A module with
             // no resources makes the call fail, which throws only when throwIfNoResources is set.
-            if (!EnumResourceTypesEx(_handle, EnumResTypes, IntPtr.Zero, RESOURCE_ENUM.RESOURCE_ENUM_DEFAULT, 0))
+            try
             {
-                if (throwIfNoResources)
+                if (!EnumResourceTypesEx(_handle, EnumResTypes, IntPtr.Zero, RESOURCE_ENUM.RESOURCE_ENUM_DEFAULT, 0))
                 {
-                    throw new ValviVanException("SHB0039: Native proxy '" + filePath + "' has no available resources.", new Win32Exception(Marshal.GetLastWin32Error()));
+                    if (throwIfNoResources)
+                    {
+                        throw new ValviVanException("SHB0039: Native proxy '" + filePath + "' has no available resources.", new Win32Exception(Marshal.GetLastWin32Error()));
+                    }
                 }
+            }
+            catch
+            {
+                Dispose();
+                throw;
             }
         }
 
