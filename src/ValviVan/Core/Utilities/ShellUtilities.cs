@@ -1674,9 +1674,9 @@ namespace ValviVan.Core.Utilities
             // The native call cuts off the ",index" part by writing a terminator into the buffer;
             // the return value is that parsed index.
             Int32 result = PathParseIconLocation(path);
-            // The managed length does not change, so the text is cut at the last NUL; for
+            // The managed length does not change, so the text is cut at the first NUL; for
             // "shell32.dll,-4" the result is "shell32.dll" and -4.
-            Int32 index = path.LastIndexOf('\0');
+            Int32 index = path.IndexOf('\0');
 
             if (index >= 0)
             {
