@@ -201,6 +201,10 @@ namespace ValviVan.Core.Utilities
         public static System.Windows.Media.Imaging.BitmapSource GetStockBitmap(StockIconId id, SHGSI flags = (SHGSI)SHGSI_ICON | SHGSI.SHGSI_SMALLICON)
         {
             var hIcon = GetStockIconHandle(id, flags);
+            if (hIcon == IntPtr.Zero)
+            {
+                return null;
+            }
             var result = Imaging.CreateBitmapSourceFromHIcon(
                 hIcon, System.Windows.Int32Rect.Empty, null);
             ShellUtilities.DestroyIcon(hIcon);
