@@ -100,6 +100,16 @@ namespace ValviVan.Core.Tests
         }
 
         [Fact]
+        public void ShowModalHandsAFailureOfTheDialogToItsCaller()
+        {
+            TestHost.Ensure();
+            var dialog = new Form();
+            dialog.Dispose();
+
+            Assert.Throws<ObjectDisposedException>(() => WindowsUtilities.ShowModal(dialog));
+        }
+
+        [Fact]
         public void GetModalWindowFindsTheDeepestVisibleWindowOwnedByTheOwner()
         {
             TestHost.Ensure();

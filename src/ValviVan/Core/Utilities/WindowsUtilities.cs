@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Security.Cryptography;
@@ -1360,11 +1361,19 @@ public static class WindowsUtilities
         }
 
         T result = default;
+        Exception error = null;
         // The thread is joined right away, so the caller blocks until the UI code returns; an
-        // exception thrown inside it is not propagated to the caller.
+        // exception thrown inside it is rethrown to the caller.
         Thread thread = new Thread((_) =>
         {
-            result = func();
+            try
+            {
+                result = func();
+            }
+            catch (Exception ex)
+            {
+                error = ex;
+            }
         });
         // STA is set before Start because WPF and Windows Forms windows require a single-threaded
         // apartment and it cannot be changed once the thread runs.
@@ -1374,6 +1383,10 @@ public static class WindowsUtilities
         thread.IsBackground = true;
         thread.Start();
         thread.Join();
+        if (error != null)
+        {
+            ExceptionDispatchInfo.Capture(error).Throw();
+        }
         return result;
     }
 
@@ -1567,7 +1580,7 @@ public static class WindowsUtilities
             return null;
         }
 
-        return path.EqualsIgnoreCase(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "PickerHost.exe"));
+        return path.EqualsIgnoreCase(Path.Combine(Environment.SystemDirectory, "PickerHost.exe"));
     }
 
     public static bool? IsOutlook(Process process)
@@ -1983,8 +1996,8 @@ public static class WindowsUtilities
         Stream stream = CreateStream("CONIN$", FileAccess.Read, FileShare.Read);
         if (stream != null)
         {
-            Console.SetIn(new StreamReader(stream));
             Console.InputEncoding = new UTF8Encoding(false);
+            Console.SetIn(new StreamReader(stream));
         }
 
         stream = CreateStream("CONOUT$", FileAccess.Write, FileShare.Write);
