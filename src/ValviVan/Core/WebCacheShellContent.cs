@@ -153,7 +153,7 @@ namespace ValviVan.Core
             {
                 return 0;
             }
-            return _stream.Read(array, 0, count);
+            return stream.Read(array, 0, count);
         }
 
         public override long? Seek(long offset, SeekOrigin origin)
@@ -163,7 +163,7 @@ namespace ValviVan.Core
             {
                 return null;
             }
-            return _stream.Seek(offset, origin);
+            return stream.Seek(offset, origin);
         }
 
         #region IDisposable Support
