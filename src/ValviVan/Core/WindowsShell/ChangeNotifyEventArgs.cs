@@ -21,6 +21,10 @@ namespace ValviVan.Core.WindowsShell
                 if (idl1 != null && idl1.Count > 0)
                 {
                     ExtendedEventData1 = idl1[0].Payload;
+                    if (ExtendedEventData1 != null && ExtendedEventData1.Length >= 4)
+                    {
+                        ExtendedEvent = (SHCNEE)BitConverter.ToInt32(ExtendedEventData1, 0);
+                    }
                 }
 
                 if (idl2 != null && idl2.Count > 0)
