@@ -651,7 +651,7 @@ namespace ValviVan.Core.WindowsShell
         /// <returns>The list of <see cref="ShellItemIdList" />.</returns>
         /// <exception cref="Win32Exception"><paramref name="throwOnError" /> failed.</exception>
         public IEnumerable<ShellItemIdList> EnumObjects(IntPtr hwnd, SHCONTF flags = SHCONTF.SHCONTF_FOLDERS | SHCONTF.SHCONTF_NONFOLDERS, bool throwOnError = true)
-            => EnumObjectsPidls(hwnd, flags, throwOnError).Select(p => ShellItemIdList.FromPointer(p));
+            => EnumObjectsPidls(hwnd, flags, throwOnError).Select(p => ShellItemIdList.FromPointer(p, freePidl: true));
 
         /// <summary>
         /// Enumerates the objects in a folder.
@@ -693,11 +693,11 @@ namespace ValviVan.Core.WindowsShell
                 // calls.
                 var pidls = new IntPtr[1];
                 var hr = enumerator.Next(1, pidls, IntPtr.Zero);
-                // With throwOnError false, a failing HRESULT that is not S_FALSE is not caught
-                // here, and pidls[0] is still yielded, likely IntPtr.Zero.
+                // With throwOnError false, a failing HRESULT ends the enumeration like S_FALSE
+                // does.
                 hr.ThrowOnError(throwOnError);
                 // S_FALSE marks the end of the list.
-                if (hr.IsFalse)
+                if (hr.IsFalse || hr.IsError)
                 {
                     yield break;
                 }
