@@ -363,9 +363,9 @@ namespace ValviVan.Core.WindowsShell
                 }
                 catch
                 {
-                    // An item whose fetch throws is skipped, and enumeration continues with the
-                    // next call.
-                    continue;
+                    // A fetch that throws ends the enumeration, since retrying the same call
+                    // would fail again.
+                    break;
                 }
 
                 var item = Item.FromItem(itemObj, false);
