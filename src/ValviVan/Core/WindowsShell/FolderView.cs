@@ -173,7 +173,7 @@ namespace ValviVan.Core.WindowsShell
             }
         }
 
-        public bool IsMoveInSameFolder => _view2 != null && _view2.IsMoveInSameFolder().IsSuccess;
+        public bool IsMoveInSameFolder => _view2 != null && _view2.IsMoveInSameFolder().IsOk;
 
         public SORTDIRECTION GroupByDirection
         {
