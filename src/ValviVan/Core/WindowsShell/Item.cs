@@ -566,7 +566,7 @@ namespace ValviVan.Core.WindowsShell
 				{
 					Marshal.WriteInt32(textPtr, Marshal.OffsetOf<OLECMDTEXT>(nameof(OLECMDTEXT.cmdtextf)).ToInt32(), unchecked((int)text.cmdtextf));
 					Marshal.WriteInt32(textPtr, Marshal.OffsetOf<OLECMDTEXT>(nameof(OLECMDTEXT.cwActual)).ToInt32(), text.cwActual);
-					Marshal.WriteInt32(textPtr, Marshal.OffsetOf<OLECMDTEXT>(nameof(OLECMDTEXT.cwBuf)).ToInt32(), textInit);
+					Marshal.WriteInt32(textPtr, Marshal.OffsetOf<OLECMDTEXT>(nameof(OLECMDTEXT.cwBuf)).ToInt32(), text.cwActual);
 					result = target2.QueryStatus(commandGroup, 1, commands, textPtr);
 					result.ThrowOnError(throwOnError);
 					if (result.IsError)
