@@ -1,6 +1,6 @@
 // Stands in for user32's TrackPopupMenu (a person's choice in a shown popup menu: `Person` answers
 // it from the menu, e.g. by an item's text with ChooseByText; unset, the menu is dismissed, as with
-// Escape; TPM_RETURNCMD gives the chosen item's id) and for window properties (SetProp, GetProp)
+// Escape; TPM_RETURNCMD gives the chosen item's id) and for window properties (SetProp, GetProp, RemoveProp)
 // over an in-memory table of window handles.
 using System;
 using System.Collections.Generic;
@@ -81,6 +81,18 @@ namespace StandIns
                 lock (_properties)
                 {
                     return _properties.TryGetValue(Tuple.Create(hWnd, name.ToUpperInvariant()), out var data) ? data : IntPtr.Zero;
+                }
+            };
+
+            private static readonly GetPropFn RemoveProp = (hWnd, name) =>
+            {
+                lock (_properties)
+                {
+                    var key = Tuple.Create(hWnd, name.ToUpperInvariant());
+                    if (!_properties.TryGetValue(key, out var data))
+                        return IntPtr.Zero;
+                    _properties.Remove(key);
+                    return data;
                 }
             };
         }

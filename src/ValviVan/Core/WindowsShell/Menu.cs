@@ -714,6 +714,11 @@ namespace ValviVan.Core.WindowsShell
 
         public static bool HandleContextMenuMessage(Message message)
         {
+            return HandleContextMenuMessage(ref message);
+        }
+
+        private static bool HandleContextMenuMessage(ref Message message)
+        {
             // Since IContextMenu3::HandleMenuMsg2 requires a pointer to the
             // result and we're the only ones that need it, we can be a bit
             // lazier and just stash the interface in the HWND's properties.
@@ -872,94 +877,102 @@ namespace ValviVan.Core.WindowsShell
             Menu result = null;
 
             object site = options.Site ?? folder;
-            int hr = ShellUtilities.WithSite(cm, site, () =>
+            int hr;
+            try
             {
-                nint menuHandle = ShellUtilities.CreatePopupMenu();
-
-                if (menuHandle == IntPtr.Zero)
+                hr = ShellUtilities.WithSite(cm, site, () =>
                 {
-                    if (throwOnError)
+                    nint menuHandle = ShellUtilities.CreatePopupMenu();
+
+                    if (menuHandle == IntPtr.Zero)
                     {
-                        throw new Win32Exception(Marshal.GetLastWin32Error());
-                    }
-
-                    return Marshal.GetLastWin32Error();
-                }
-
-                try
-                {
-                    int hr_ = cm.QueryContextMenu(menuHandle, 0, 0, 0x7FFF, options.QueryContextMenuFlags)
-                        .ThrowOnError(throwOnError);
-
-                    // Reached only when throwOnError is false.
-                    if (hr_ < 0)
-                    {
-                        return hr_;
-                    }
-
-                    if (options.ExtractMenu)
-                    {
-                        result = new Menu((IContextMenu2)cm);
-                        ExtractMenu(result, result._items, menuHandle, false, (IContextMenu2)cm);
-                    }
-
-                    if (options.InvokeCommandShow != 0)
-                    {
-                        TPM TrackPopupMenuFlags = options.TrackPopupMenuFlags;
-                        TrackPopupMenuFlags |= TPM.TPM_RETURNCMD;
-                        // TPM_RETURNCMD makes TrackPopupMenu return the chosen id instead of
-                        // posting WM_COMMAND; 0 means the menu was dismissed.
-                        int i = ShellUtilities.TrackPopupMenu(menuHandle, TrackPopupMenuFlags, options.TrackPopupMenuX, options.TrackPopupMenuY, 0, handle, IntPtr.Zero);
-
-                        if (i != 0)
+                        if (throwOnError)
                         {
-                            CMINVOKECOMMANDINFOEX info = new CMINVOKECOMMANDINFOEX();
-                            info.cbSize = Marshal.SizeOf<CMINVOKECOMMANDINFOEX>();
-                            // The id is passed as is because the menu was built with idCmdFirst 0,
-                            // so the id equals the command offset.
-                            info.lpVerb = (IntPtr)i;
-                            info.hwnd = handle;
-                            info.nShow = options.InvokeCommandShow;
-
-                            CMIC_MASK mask = options.InvokeCommandFlags;
-
-                            // Only the command id is passed, with no Unicode strings, icon or hot key.
-                            mask &= ~CMIC_MASK.CMIC_MASK_UNICODE;
-                            mask &= ~CMIC_MASK.CMIC_MASK_ICON;
-                            mask &= ~CMIC_MASK.CMIC_MASK_HOTKEY;
-
-                            if (options.InvokeCommandPoint != null)
-                            {
-                                mask |= CMIC_MASK.CMIC_MASK_PTINVOKE;
-                                info.ptInvoke = options.InvokeCommandPoint.Value;
-                            }
-
-                            // Ctrl and Shift held when the choice is made are passed on, as some
-                            // verbs act differently with them.
-                            if (Control.ModifierKeys.HasFlag(Keys.Control))
-                            {
-                                mask |= CMIC_MASK.CMIC_MASK_CONTROL_DOWN;
-                            }
-
-                            if (Control.ModifierKeys.HasFlag(Keys.Shift))
-                            {
-                                mask |= CMIC_MASK.CMIC_MASK_SHIFT_DOWN;
-                            }
-
-                            info.fMask = mask;
-
-                            return cm.InvokeCommand(ref info).ThrowOnError(throwOnError);
+                            throw new Win32Exception(Marshal.GetLastWin32Error());
                         }
+
+                        return Marshal.GetLastWin32Error();
                     }
 
-                    // Nothing was invoked: the menu was cancelled or InvokeCommandShow is 0.
-                    return 0;
-                }
-                finally
-                {
-                    ShellUtilities.DestroyMenu(menuHandle);
-                }
-            }, throwOnError);
+                    try
+                    {
+                        int hr_ = cm.QueryContextMenu(menuHandle, 0, 0, 0x7FFF, options.QueryContextMenuFlags)
+                            .ThrowOnError(throwOnError);
+
+                        // Reached only when throwOnError is false.
+                        if (hr_ < 0)
+                        {
+                            return hr_;
+                        }
+
+                        if (options.ExtractMenu)
+                        {
+                            result = new Menu((IContextMenu2)cm);
+                            ExtractMenu(result, result._items, menuHandle, false, (IContextMenu2)cm);
+                        }
+
+                        if (options.InvokeCommandShow != 0)
+                        {
+                            TPM TrackPopupMenuFlags = options.TrackPopupMenuFlags;
+                            TrackPopupMenuFlags |= TPM.TPM_RETURNCMD;
+                            // TPM_RETURNCMD makes TrackPopupMenu return the chosen id instead of
+                            // posting WM_COMMAND; 0 means the menu was dismissed.
+                            int i = ShellUtilities.TrackPopupMenu(menuHandle, TrackPopupMenuFlags, options.TrackPopupMenuX, options.TrackPopupMenuY, 0, handle, IntPtr.Zero);
+
+                            if (i != 0)
+                            {
+                                CMINVOKECOMMANDINFOEX info = new CMINVOKECOMMANDINFOEX();
+                                info.cbSize = Marshal.SizeOf<CMINVOKECOMMANDINFOEX>();
+                                // The id is passed as is because the menu was built with idCmdFirst 0,
+                                // so the id equals the command offset.
+                                info.lpVerb = (IntPtr)i;
+                                info.hwnd = handle;
+                                info.nShow = options.InvokeCommandShow;
+
+                                CMIC_MASK mask = options.InvokeCommandFlags;
+
+                                // Only the command id is passed, with no Unicode strings, icon or hot key.
+                                mask &= ~CMIC_MASK.CMIC_MASK_UNICODE;
+                                mask &= ~CMIC_MASK.CMIC_MASK_ICON;
+                                mask &= ~CMIC_MASK.CMIC_MASK_HOTKEY;
+
+                                if (options.InvokeCommandPoint != null)
+                                {
+                                    mask |= CMIC_MASK.CMIC_MASK_PTINVOKE;
+                                    info.ptInvoke = options.InvokeCommandPoint.Value;
+                                }
+
+                                // Ctrl and Shift held when the choice is made are passed on, as some
+                                // verbs act differently with them.
+                                if (Control.ModifierKeys.HasFlag(Keys.Control))
+                                {
+                                    mask |= CMIC_MASK.CMIC_MASK_CONTROL_DOWN;
+                                }
+
+                                if (Control.ModifierKeys.HasFlag(Keys.Shift))
+                                {
+                                    mask |= CMIC_MASK.CMIC_MASK_SHIFT_DOWN;
+                                }
+
+                                info.fMask = mask;
+
+                                return cm.InvokeCommand(ref info).ThrowOnError(throwOnError);
+                            }
+                        }
+
+                        // Nothing was invoked: the menu was cancelled or InvokeCommandShow is 0.
+                        return 0;
+                    }
+                    finally
+                    {
+                        ShellUtilities.DestroyMenu(menuHandle);
+                    }
+                }, throwOnError);
+            }
+            finally
+            {
+                WindowsUtilities.RemoveProp(handle, typeof(Menu).FullName);
+            }
 
             menu = result;
             return hr;
@@ -1074,7 +1087,7 @@ namespace ValviVan.Core.WindowsShell
 
             protected override void WndProc(ref Message m)
             {
-                if (HandleContextMenuMessage(m))
+                if (HandleContextMenuMessage(ref m))
                 {
                     return;
                 }
