@@ -66,7 +66,7 @@ namespace ShellN
 
 		//	STDMETHOD(SendControlMsg)(THIS_ UINT id, UINT uMsg, WPARAM wParam, LPARAM lParam, LRESULT *pret) PURE;
 		[PreserveSig]
-		HRESULT SendControlMsg(uint id, uint uMsg, ulong wParam, long lParam, out long pret);
+		HRESULT SendControlMsg(uint id, uint uMsg, IntPtr wParam, IntPtr lParam, out IntPtr pret);
 
 		//	STDMETHOD(QueryActiveShellView)(THIS_  struct IShellView ** ppshv) PURE;
 		[PreserveSig]

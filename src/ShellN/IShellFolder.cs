@@ -38,7 +38,7 @@ namespace ShellN
 
 		//	STDMETHOD(CompareIDs)(THIS_ LPARAM lParam, LPCITEMIDLIST pidl1, LPCITEMIDLIST pidl2) PURE;
 		[PreserveSig]
-		HRESULT CompareIDs(long lParam, IntPtr pidl1, IntPtr pidl2);
+		HRESULT CompareIDs(IntPtr lParam, IntPtr pidl1, IntPtr pidl2);
 
 		//	STDMETHOD(CreateViewObject)(THIS_ HWND hwndOwner, REFIID riid, void **ppv) PURE;
 		[PreserveSig]

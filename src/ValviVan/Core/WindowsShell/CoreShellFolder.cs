@@ -872,7 +872,7 @@ namespace ValviVan.Core.WindowsShell
         /// </returns>
         /// <exception cref="Win32Exception"><paramref name="throwOnError" /> failed.</exception>
         public int CompareIds(long lParam, IntPtr pidl1, IntPtr pidl2, bool throwOnError = true)
-            => _folder.CompareIDs(lParam, pidl1, pidl2).ThrowOnError(throwOnError);
+            => _folder.CompareIDs((nint)lParam, pidl1, pidl2).ThrowOnError(throwOnError);
 
         /// <summary>
         /// Determines the relative order of two file objects or folders, given their item identifier lists.
@@ -895,7 +895,7 @@ namespace ValviVan.Core.WindowsShell
         public int CompareIds(long lParam, IWithIdList idList1, IWithIdList idList2, bool throwOnError = true)
             => idList1.WithPointer(p1
                 => idList2.WithPointer(p2
-                    => _folder.CompareIDs(lParam, p1, p2).ThrowOnError(throwOnError)));
+                    => _folder.CompareIDs((nint)lParam, p1, p2).ThrowOnError(throwOnError)));
 
         /// <summary>
         /// Sets the display name of a file object or subfolder, changing the item identifier in the process.

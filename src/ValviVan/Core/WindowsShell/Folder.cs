@@ -323,7 +323,7 @@ namespace ValviVan.Core.WindowsShell
             // turns that code into a signed order. For example, 0x0000FFFF becomes -1, meaning the
             // first item sorts before the second.
             return (short)_folder.CompareIDs(
-                    (int)comparison, relativePidl1, relativePidl2)
+                    (nint)comparison, relativePidl1, relativePidl2)
                 .ThrowOnError(throwOnError);
         }
 

@@ -1209,7 +1209,7 @@ namespace ValviVan.Core.WindowsShell
                 return unchecked((HRESULT)0x80004002); // E_NOINTERFACE
             }
 
-            public HRESULT CompareIDs(long lParam, nint pidl1, nint pidl2)
+            public HRESULT CompareIDs(nint lParam, nint pidl1, nint pidl2)
             {
                 return (HRESULT)1;
             }
