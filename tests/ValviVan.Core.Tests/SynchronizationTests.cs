@@ -255,7 +255,7 @@ namespace ValviVan.Core.Tests
                 Assert.True(ep.HasEntryChanged(dir, newerDir));
             }
         }
-        // J16: the local folder end point sees a file created on disk through its watcher.
+        // The local folder end point sees a file created on disk through its watcher.
         [Fact]
         public void LocalFileSystemReportsAFileCreatedOnDisk()
         {
@@ -280,7 +280,7 @@ namespace ValviVan.Core.Tests
         {
             var mpsOptions = new MultiPointSynchronizerOptions { EventsGroupingTimeout = 200 };
             mpsOptions.StateProviderProperties["filepath"] = Path.Combine(_dir, "state.db");
-            var mps = new MultiPointSynchronizer("j15", null, mpsOptions);
+            var mps = new MultiPointSynchronizer("local", null, mpsOptions);
             foreach (var name in names)
                 mps.AddEndPoint(name, new LocalFileSystem(Directory.CreateDirectory(Path.Combine(_dir, name)).FullName), options);
             return mps;
@@ -301,7 +301,7 @@ namespace ValviVan.Core.Tests
             return false;
         }
 
-        // J15: three local folders synchronized with the default options (direct content access): creates both ways, a
+        // Three local folders synchronized with the default options (direct content access): creates both ways, a
         // content change, and a folder's delete that reaches every other folder with a create made with it (in a new folder,
         // whose state is updated after the deleted one's); Stop raises Stopped.
         [Fact]
@@ -354,7 +354,7 @@ namespace ValviVan.Core.Tests
             }
         }
 
-        // J17: a reserved name is escaped on the other side, and the path is then in sync there.
+        // A reserved name is escaped on the other side, and the path is then in sync there.
         [Fact]
         public void EscapesNamesAndTellsWhetherInSync()
         {
@@ -372,7 +372,7 @@ namespace ValviVan.Core.Tests
             }
         }
 
-        // J17: with direct content access off, a file's content is moved (downloaded, then uploaded through the receiving
+        // With direct content access off, a file's content is moved (downloaded, then uploaded through the receiving
         // folder's default temporary folder) in several copy blocks, and so is a change of the received file.
         [Fact]
         public void MovesFileContentBetweenFolders()

@@ -2624,10 +2624,10 @@ namespace ValviVan.Core {
 					break;
 
 				case IcpServerCommand.GetDefaultColumn:
-					var xxFolder = GetFolder(e.IdList);
-					if (xxFolder != null) {
-						var sort = xxFolder.GetDefaultSortedColumn();
-						var display = xxFolder.GetDefaultDisplayColumn();
+					var columnsFolder = GetFolder(e.IdList);
+					if (columnsFolder != null) {
+						var sort = columnsFolder.GetDefaultSortedColumn();
+						var display = columnsFolder.GetDefaultDisplayColumn();
 						if (sort >= 0 || display >= 0) {
 							// The sort column index goes in the upper 32 bits and the display
 							// column in the lower 32 bits. With sort 2 and display 1 the value is
