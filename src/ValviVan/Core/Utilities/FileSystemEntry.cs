@@ -832,9 +832,11 @@ namespace ValviVan.Core.Utilities
             var info = new FILE_BASIC_INFO();
             if (!GetFileInformationByHandleEx(h, FILE_INFO_BY_HANDLE_CLASS.FileBasicInfo, ref info, Marshal.SizeOf<FILE_BASIC_INFO>()))
             {
+                var gle = Marshal.GetLastWin32Error();
+                CloseHandle(h);
                 if (throwOnError)
                 {
-                    throw new Win32Exception(Marshal.GetLastWin32Error());
+                    throw new Win32Exception(gle);
                 }
                 return null;
             }
