@@ -21,7 +21,7 @@ namespace ValviVan.Core.WindowsShell
                 if (idl1 != null && idl1.Count > 0)
                 {
                     ExtendedEventData1 = idl1[0].Payload;
-                    if (ExtendedEventData1 != null && ExtendedEventData1.Length >= 4)
+                    if (ExtendedEventData1 != null && ExtendedEventData1.Length >= sizeof(int))
                     {
                         ExtendedEvent = (SHCNEE)BitConverter.ToInt32(ExtendedEventData1, 0);
                     }
