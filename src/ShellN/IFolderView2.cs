@@ -63,8 +63,8 @@ namespace ShellN
         HRESULT GetGroupBy(out PropertyKey pkey, out bool pfAscending);
 
         /// <summary>
-        /// The property value is passed In, so the native side receives a pointer to a single
-        /// PROPVARIANT.
+        /// The property value is marshaled in only, so the native side receives a pointer to a
+        /// single PROPVARIANT.
         /// </summary>
         [PreserveSig]
         HRESULT SetViewProperty(IntPtr pidl, ref PropertyKey propkey, [In] PropVariant propvar);

@@ -823,8 +823,9 @@ namespace ValviVan.Core.Utilities
         /// </summary>
         private static void CompletionRoutine(int errorCode, uint numberOfBytesTransfered, ref OVERLAPPED overlapped)
         {
-            // This is the code produced by CancelIoEx in Stop. The watcher may already be stopping
-            // or freed, so nothing is touched.
+            // A read cancelled by CancelIoEx in Stop completes with ERROR_OPERATION_ABORTED (the
+            // Win32 code of STATUS_CANCELLED). The watcher may already be stopping or freed, so
+            // nothing is touched.
             if (errorCode == STATUS_CANCELLED || errorCode == ERROR_OPERATION_ABORTED)
             {
                 return;
