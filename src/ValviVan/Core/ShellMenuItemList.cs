@@ -67,18 +67,9 @@ namespace ValviVan.Core
                     throw new ArgumentNullException(nameof(value));
                 }
 
-                var old = _list[index];
-                var menu = Menu;
-                if (menu != null)
-                {
-                    menu._byId.Remove(old.Id);
-                    if (!value.IsSeparator && value is not ShellMenuSendToItem)
-                    {
-                        menu._byId[value.Id] = value; // Map item id to ShellMenuItem instance, not id to ShellMenu.Id, not unique id
-                    }
-                }
-
-                _list[index] = value;
+                // The old item's id is unmapped and the new one's mapped as RemoveAt and Insert do.
+                RemoveAt(index);
+                Insert(index, value);
             }
         }
 
