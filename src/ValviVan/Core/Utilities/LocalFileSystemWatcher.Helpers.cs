@@ -21,9 +21,8 @@ namespace ValviVan.Core.Utilities
         private const int FILE_FLAG_BACKUP_SEMANTICS = 0x02000000;
         private const int FILE_FLAG_OVERLAPPED = 0x40000000;
         /// <summary>
-        /// This NTSTATUS value is compared against the error code given to CompletionRoutine.
+        /// This Win32 error code is compared against the error code given to CompletionRoutine.
         /// </summary>
-        private const int STATUS_CANCELLED = unchecked((int)0xC0000120);
         private const int ERROR_OPERATION_ABORTED = 995;
         private static readonly IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
 

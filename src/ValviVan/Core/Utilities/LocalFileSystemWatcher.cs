@@ -826,7 +826,7 @@ namespace ValviVan.Core.Utilities
             // A read cancelled by CancelIoEx in Stop completes with ERROR_OPERATION_ABORTED (the
             // Win32 code of STATUS_CANCELLED). The watcher may already be stopping or freed, so
             // nothing is touched.
-            if (errorCode == STATUS_CANCELLED || errorCode == ERROR_OPERATION_ABORTED)
+            if (errorCode == ERROR_OPERATION_ABORTED)
             {
                 return;
             }
