@@ -174,6 +174,9 @@ namespace ValviVan.Core.Tests
                 Assert.Single(state.EnumerateJobs());
                 Assert.ThrowsAny<Exception>(() => state.SaveJob(new StateSyncJob { EventEndPointIdentifier = "a" }));
             }
+            var options = new MultiPointSynchronizerOptions { IsStateReadOnly = true };
+            options.StateProviderProperties["filepath"] = file;
+            new MultiPointSynchronizer("m", null, options).Dispose(); // nothing to stop
         }
 
         [Theory]
@@ -275,6 +278,8 @@ namespace ValviVan.Core.Tests
             }
         }
 
+        private Func<string, LocalFileSystem> _newFolder = root => new LocalFileSystem(root);
+
         // The default options but a quicker grouping of events and the state file in the test's folder.
         private MultiPointSynchronizer NewSynchronizer(EndPointSynchronizerOptions options, params string[] names)
         {
@@ -282,8 +287,41 @@ namespace ValviVan.Core.Tests
             mpsOptions.StateProviderProperties["filepath"] = Path.Combine(_dir, "state.db");
             var mps = new MultiPointSynchronizer("local", null, mpsOptions);
             foreach (var name in names)
-                mps.AddEndPoint(name, new LocalFileSystem(Directory.CreateDirectory(Path.Combine(_dir, name)).FullName), options);
+                mps.AddEndPoint(name, _newFolder(Directory.CreateDirectory(Path.Combine(_dir, name)).FullName), options);
             return mps;
+        }
+
+        // A folder that gives its content from an offset on and whose first reads, writes and job saves fail: a read
+        // after half the bytes asked.
+        private sealed class FailingFolder : LocalFileSystem, ISyncFileSystemSynchronizationEventsSink
+        {
+            private readonly int _failures;
+            private int _reads, _writes, _jobs;
+
+            public FailingFolder(string root, int failures) : base(root) => _failures = failures;
+
+            public override bool HasCapability(SyncFileSystemCapability capability) => capability == SyncFileSystemCapability.GetPartialContent || base.HasCapability(capability);
+
+            public override async System.Threading.Tasks.Task GetEntryContentAsync(SyncContext context, StateSyncEntry entry, Stream output, SyncGetEntryContentOptions options = null)
+            {
+                if (_reads++ >= _failures)
+                {
+                    await base.GetEntryContentAsync(context, entry, output, options);
+                    return;
+                }
+                var all = new MemoryStream();
+                await base.GetEntryContentAsync(context, entry, all, options);
+                output.Write(all.GetBuffer(), 0, (int)all.Length / 2);
+                throw new IOException("The read stopped.");
+            }
+
+            public override System.Threading.Tasks.Task SetEntryContentAsync(SyncContext context, StateSyncEntry entry, Stream input, SyncSetEntryContentOptions options = null) =>
+                _writes++ >= _failures ? base.SetEntryContentAsync(context, entry, input, options) : throw new IOException("The write failed.");
+
+            public bool OnSavingJob(StateSyncJob job) => _jobs++ >= _failures ? true : throw new IOException("The job was not saved.");
+            public void OnSavedJob(StateSyncJob job) { }
+            public bool OnSavingChange(StateSyncChange change, StateEvent stateEvent) => true;
+            public void OnSavedChange(StateSyncChange change, StateEvent stateEvent) { }
         }
 
         private static bool WaitFor(Func<bool> condition)
@@ -373,11 +411,17 @@ namespace ValviVan.Core.Tests
         }
 
         // With direct content access off, a file's content is moved (downloaded, then uploaded through the receiving
-        // folder's default temporary folder) in several copy blocks, and so is a change of the received file.
-        [Fact]
-        public void MovesFileContentBetweenFolders()
+        // folder's default temporary folder) in several copy blocks, and so is a change of the received file; a job
+        // whose save failed is built again, and a failed download or upload made again, a download from where the
+        // partial file stopped.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void MovesFileContentBetweenFolders(bool failingOnce)
         {
             TestHost.Ensure();
+            if (failingOnce)
+                _newFolder = root => new FailingFolder(root, 1);
             using (var mps = NewSynchronizer(new EndPointSynchronizerOptions { EnableDirectContentAccess = false }, "left", "right"))
             {
                 mps.Start();
@@ -388,6 +432,31 @@ namespace ValviVan.Core.Tests
                     var copy = Path.Combine(_dir, to, "a.bin");
                     Assert.True(WaitFor(() => File.Exists(copy) && File.ReadAllBytes(copy).SequenceEqual(version)));
                 }
+                Assert.True(mps.Stop(10000));
+            }
+        }
+
+        // Stop ends the jobs loop when made at once after Start, and while every pass fails to build a job.
+        [Fact]
+        public void StopEndsTheJobsLoop()
+        {
+            TestHost.Ensure();
+            using (var mps = NewSynchronizer(null, "left", "right"))
+            {
+                for (var i = 0; i < 5; i++)
+                {
+                    mps.Start();
+                    mps.Stop();
+                    System.Threading.Thread.Sleep(500);
+                    Assert.False(mps.IsStarted);
+                }
+            }
+            _newFolder = root => new FailingFolder(root, int.MaxValue);
+            using (var mps = NewSynchronizer(null, "failing", "other"))
+            {
+                File.WriteAllText(Path.Combine(_dir, "other", "a.txt"), "a");
+                mps.Start();
+                System.Threading.Thread.Sleep(1000);
                 Assert.True(mps.Stop(10000));
             }
         }

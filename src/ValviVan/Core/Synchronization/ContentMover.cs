@@ -496,6 +496,7 @@ namespace ValviVan.Core.Synchronization
             {
                 Log(TraceLevel.Warning, jobChange.DestinationSynchronizer, $"Cannot find destination entry for change {jobChange.Trace()}.");
                 _uploadings.TryRemove(jobChange.State.ChangeId, out _);
+                context.Throw();
                 return;
             }
 
@@ -509,8 +510,8 @@ namespace ValviVan.Core.Synchronization
             }
             
             // The mark, set by StartUpload, is set again for a direct call. The finally block
-            // clears it on every exit after this point, including returns on context errors and
-            // exceptions.
+            // clears it on every exit after this point, including the context's errors thrown
+            // and other exceptions.
             _uploadings[jobChange.State.ChangeId] = true;
             try
             {
@@ -577,10 +578,9 @@ namespace ValviVan.Core.Synchronization
                                 SetEntryContentAsync(context, fsa, entry, stream, options),
                                 nameof(UploadDestination)).ConfigureAwait(false);
                         }
-                        // On error, return before UpdateEntry, so attributes and times are not
-                        // pushed for incomplete content.
-                        if (context.HasErrors)
-                            return;
+                        // On error, throw before UpdateEntry, so attributes and times are not
+                        // pushed for incomplete content and the change stays Uploading.
+                        context.Throw();
                     }
                 }
                 else
@@ -601,8 +601,7 @@ namespace ValviVan.Core.Synchronization
                                 SetEntryContentAsync(context, fsa, entry, stream, options),
                                 nameof(UploadDestination)).ConfigureAwait(false);
                         }
-                        if (context.HasErrors)
-                            return;
+                        context.Throw();
                     }
                 }
 
@@ -622,8 +621,7 @@ namespace ValviVan.Core.Synchronization
                     await MultiPointSynchronizer.SafeCall(context, () => fsa.UpdateEntryAsync(context, entry, null), nameof(UploadDestination)).ConfigureAwait(false);
                 }
 
-                if (context.HasErrors)
-                    return;
+                context.Throw();
 
                 Log(TraceLevel.Verbose, jobChange.DestinationSynchronizer, $"Uploaded destination for change {jobChange.Trace()}.");
             }
@@ -683,8 +681,8 @@ namespace ValviVan.Core.Synchronization
                 var info = new FileInfo(path);
                 // This resumes a partial download from whatever the local file already holds.
                 // Example: change Size 1000 and an existing 400 byte file give Offset 400 and
-                // Count 600. LoggedStream opened with Open and Write seeks to the end, so new
-                // bytes are appended.
+                // Count 600. LoggedStream opened with OpenOrCreate and Write seeks to the end, so
+                // new bytes are appended; a first download creates the file.
                 if (sourceEp.FileSystem.HasCapability(SyncFileSystemCapability.GetPartialContent))
                 {
                     options.Count = jobChange.Change.Size;
@@ -693,13 +691,12 @@ namespace ValviVan.Core.Synchronization
                         options.Offset = info.Length;
                         options.Count -= options.Offset;
                     }
-                    using (var stream = new LoggedStream(sourceEp, jobChange, info.FullName, FileMode.Open, FileAccess.Write))
+                    using (var stream = new LoggedStream(sourceEp, jobChange, info.FullName, FileMode.OpenOrCreate, FileAccess.Write))
                     {
                         await MultiPointSynchronizer.SafeCallAsync(context,
                             GetEntryContentAsync(context, sourceEp, jobChange.Change, stream, options),
                             nameof(DownloadSource)).ConfigureAwait(false);
-                        if (context.HasErrors)
-                            return;
+                        context.Throw();
                     }
                 }
                 else
@@ -713,8 +710,7 @@ namespace ValviVan.Core.Synchronization
                             GetEntryContentAsync(context, sourceEp, jobChange.Change, stream, options),
                             nameof(DownloadSource)).ConfigureAwait(false);
 
-                        if (context.HasErrors)
-                            return;
+                        context.Throw();
                     }
                 }
 
@@ -825,7 +821,7 @@ namespace ValviVan.Core.Synchronization
                 }
                 // Opening an existing file for write starts at its end, which is what lets a
                 // partial download append.
-                if (mode == FileMode.Open && access == FileAccess.Write)
+                if ((mode == FileMode.Open || mode == FileMode.OpenOrCreate) && access == FileAccess.Write)
                     _stream.Seek(0, SeekOrigin.End);
             }
 

@@ -365,6 +365,11 @@ namespace ValviVan.Core.Synchronization
             StartEndPoints();
             UpdateEndPoints();
             StartEndPointsEventMonitoring();
+            // These resets discard signals left over from an earlier run, which would otherwise
+            // end or shorten the first wait. They come before the loop starts, so a Stop made
+            // before its first pass is not lost.
+            _stop.Reset();
+            _runJobs.Reset();
             if (Options.StartRunJobsInSameThread)
             {
                 // In this mode Start blocks until the jobs loop stops.
@@ -805,10 +810,6 @@ namespace ValviVan.Core.Synchronization
             // _stop must stay at index 0, because RunJobsLoop treats WaitAny returning 0 as the
             // stop request.
             var handles = new WaitHandle[] {_stop, _runJobs};
-            // These resets discard signals left over from an earlier run, which would otherwise
-            // end or shorten the first wait.
-            _stop.Reset();
-            _runJobs.Reset();
             while (true)
             {
                 try
@@ -819,6 +820,10 @@ namespace ValviVan.Core.Synchronization
                 catch (Exception ex)
                 {
                     Log(TraceLevel.Warning, "Error running jobs loop: " + ex, nameof(RunJobs));
+                    // The failed pass skipped the loop's wait, so it waits here for a stop or the
+                    // next pass.
+                    if (WaitHandle.WaitAny(handles, EventsGroupingTimeout) == 0)
+                        break;
                 }
             }
             // This releases a Stop call waiting on _stopped.
@@ -995,11 +1000,15 @@ namespace ValviVan.Core.Synchronization
                             if (ep.FileSystemSynchronizationEventsSink != null)
                             {
                                 // When OnSavingJob throws, SafeCall records the error in the
-                                // context and returns false, and the job itself is not saved.
+                                // context and returns false; the error is thrown again, so the
+                                // transaction rolls back and the changes stay new.
                                 if (!SafeCall(context,
                                     () => ep.FileSystemSynchronizationEventsSink.OnSavingJob(stateJob),
                                     nameof(BuildNewJobs)))
+                                {
+                                    context.Throw();
                                     return;
+                                }
                             }
                             StateProvider.SaveJob(stateJob);
                             saved = true;
@@ -1247,8 +1256,10 @@ namespace ValviVan.Core.Synchronization
             {
                 if (disposing)
                 {
-                    // Dispose of managed state (managed objects).
-                    Stop(CompletionOnDisposeWaitTimeout);
+                    // Dispose of managed state (managed objects). A read-only state cannot be
+                    // started, and Stop would throw SYN0030.
+                    if (!IsStateReadOnly)
+                        Stop(CompletionOnDisposeWaitTimeout);
                     ContentMover?.Dispose();
                     _stop?.Dispose();
                     _runJobs?.Dispose();
