@@ -2,7 +2,8 @@
 // (FileSystemEntry, FileSystemVolume, LocalFileSystemWatcher) calls: handles opened by path or by
 // file id, file information by handle (basic, standard, attribute tag, storage, id, directory
 // listing; set: basic, rename), final path, attributes, volumes, and directory change reads completed through
-// BindIoCompletionCallback. The work is done on the Linux file system: paths as the library passes
+// BindIoCompletionCallback (cancelled, and waited for by GetOverlappedResult). The work is done on the
+// Linux file system: paths as the library passes
 // them ("\\?\" prefix, backslashes) are turned into Linux paths here, a volume is a mounted device
 // (its GUID made from the device number, its serial number the device number), a file id is the
 // inode number with, as NTFS's sequence number, 16 bits of the file's birth time in its top bits (an
@@ -75,6 +76,7 @@ namespace StandIns
             public int BufferLength, Filter;
             public bool Subtree, Pending;
             public int Generation;           // changed by a cancel or a close: a completion queued before is not delivered
+            public int Error, Bytes;         // the last completed read's result, which GetOverlappedResult gives
             public Timer Timer;
         }
 
@@ -663,10 +665,35 @@ namespace StandIns
                 if (!watch.Pending || (overlapped != IntPtr.Zero && overlapped != watch.Overlapped))
                     return Fail(1168 /* ERROR_NOT_FOUND */, false);
                 watch.Pending = false;
+                watch.Error = ERROR_OPERATION_ABORTED;
+                watch.Bytes = 0;
+                Monitor.PulseAll(watch.Lock);
                 // delivered before CancelIoEx returns, while the caller's OVERLAPPED is still there
                 Caller.Call(Get(file).Completion, ERROR_OPERATION_ABORTED, 0, watch.Overlapped);
             }
             return true;
+        };
+
+        [UnmanagedFunctionPointer(CallingConvention.Winapi)]
+        private delegate bool GetOverlappedResultFn(IntPtr file, IntPtr overlapped, out int bytesTransferred, bool wait);
+        private static readonly GetOverlappedResultFn GetOverlappedResult = (IntPtr file, IntPtr overlapped, out int bytesTransferred, bool wait) =>
+        {
+            bytesTransferred = 0;
+            var watch = Get(file)?.Watch;
+            if (watch == null)
+                return Fail(ERROR_INVALID_HANDLE, false);
+            lock (watch.Lock)
+            {
+                // a read still pending ends when a change is seen or the read is cancelled
+                while (watch.Pending && watch.Overlapped == overlapped)
+                {
+                    if (!wait)
+                        return Fail(996 /* ERROR_IO_INCOMPLETE */, false);
+                    Monitor.Wait(watch.Lock);
+                }
+                bytesTransferred = watch.Bytes;
+                return watch.Error == 0 || Fail(watch.Error, false);
+            }
         };
 
         private static Dictionary<string, Node> Snapshot(string root, bool subtree)
@@ -718,6 +745,9 @@ namespace StandIns
                 {
                     bytes = Fill(watch);
                     watch.Pending = false;
+                    watch.Error = 0;
+                    watch.Bytes = bytes;
+                    Monitor.PulseAll(watch.Lock);
                     completion = handle.Completion;
                     overlapped = watch.Overlapped;
                     generation = watch.Generation;

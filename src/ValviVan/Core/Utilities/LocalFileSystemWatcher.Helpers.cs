@@ -50,6 +50,9 @@ namespace ValviVan.Core.Utilities
         [DllImport("kernel32", EntryPoint = "CancelIoEx")]
         private static extern bool CancelIoEx(IntPtr handle, IntPtr lpOverlapped);
 
+        [DllImport("kernel32", EntryPoint = "GetOverlappedResult")]
+        private static extern bool GetOverlappedResult(IntPtr handle, IntPtr lpOverlapped, out int lpNumberOfBytesTransferred, bool bWait);
+
         [DllImport("kernel32", EntryPoint = "CreateFile", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern IntPtr CreateFile(string lpFileName, int dwDesiredAccess,
            int dwShareMode, IntPtr lpSecurityAttributes, int dwCreationDisposition,

@@ -373,8 +373,11 @@ namespace ValviVan.Core.Utilities
             if (handle != IntPtr.Zero)
             {
                 // Cancelling before closing makes the pending read complete with
-                // ERROR_OPERATION_ABORTED, which CompletionRoutine ignores.
+                // ERROR_OPERATION_ABORTED, which CompletionRoutine ignores. The cancel completes
+                // later, so it is waited for before the buffer and OVERLAPPED are freed below.
                 CancelIoEx(handle, IntPtr.Zero);
+                if (_overlapped != IntPtr.Zero)
+                    GetOverlappedResult(handle, _overlapped, out _, true);
 
                 CloseHandle(handle);
             }
