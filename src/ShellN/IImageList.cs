@@ -28,11 +28,11 @@ namespace ShellN
         HRESULT AddMasked(IntPtr hbmImage, uint crMask, out int pi);
 
         /// <summary>
-        /// The parameter is declared as a ref int, not as a full draw-parameters structure, so the
-        /// native side only receives a pointer to a single int.
+        /// The parameter is a pointer to a whole IMAGELISTDRAWPARAMS structure that the caller
+        /// fills.
         /// </summary>
         [PreserveSig]
-        HRESULT Draw(ref int pimldp);
+        HRESULT Draw(IntPtr pimldp);
 
         [PreserveSig]
         HRESULT Remove(int i);
