@@ -37,6 +37,11 @@ namespace ValviVan.Core.Tests
             {
                 Assert.Equal("hello", reader.ReadToEnd());
             }
+            using (var writer = file.OpenWrite())
+            {
+                writer.WriteByte((byte)'j');
+            }
+            Assert.Equal("jello", File.ReadAllText(file.SIGDN_FILESYSPATH));
 
             Assert.Equal(file.SIGDN_FILESYSPATH, Item.FromIDList(file.IdList).SIGDN_FILESYSPATH);
             Assert.Equal(new[] { "a.txt" }, folder.EnumerateChildren(SHCONTF.SHCONTF_NONFOLDERS).Select(c => c.SIGDN_NORMALDISPLAY));

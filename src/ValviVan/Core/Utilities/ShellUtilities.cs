@@ -2061,7 +2061,9 @@ namespace ValviVan.Core.Utilities
             // STGM_DIRECT is zero, so the result starts empty and read access needs no bit.
             STGM result = STGM.STGM_DIRECT;
 
-            if (mode == FileMode.Create || mode == FileMode.CreateNew || mode == FileMode.OpenOrCreate)
+            // Only Create replaces an existing file. OpenOrCreate keeps its content, and CreateNew
+            // takes STGM_FAILIFTHERE, which is zero.
+            if (mode == FileMode.Create)
             {
                 result |= STGM.STGM_CREATE;
             }
