@@ -664,10 +664,7 @@ namespace StandIns
                 watch.Generation++;
                 if (!watch.Pending || (overlapped != IntPtr.Zero && overlapped != watch.Overlapped))
                     return Fail(1168 /* ERROR_NOT_FOUND */, false);
-                watch.Pending = false;
-                watch.Error = ERROR_OPERATION_ABORTED;
-                watch.Bytes = 0;
-                Monitor.PulseAll(watch.Lock);
+                Complete(watch, ERROR_OPERATION_ABORTED, 0);
                 // delivered before CancelIoEx returns, while the caller's OVERLAPPED is still there
                 Caller.Call(Get(file).Completion, ERROR_OPERATION_ABORTED, 0, watch.Overlapped);
             }
@@ -695,6 +692,15 @@ namespace StandIns
                 return watch.Error == 0 || Fail(watch.Error, false);
             }
         };
+
+        // ends the pending read with its result, under the watch's lock, and wakes GetOverlappedResult
+        private static void Complete(Watch watch, int error, int bytes)
+        {
+            watch.Pending = false;
+            watch.Error = error;
+            watch.Bytes = bytes;
+            Monitor.PulseAll(watch.Lock);
+        }
 
         private static Dictionary<string, Node> Snapshot(string root, bool subtree)
         {
@@ -744,10 +750,7 @@ namespace StandIns
                 if (watch.Pending && watch.Records.Count > 0)
                 {
                     bytes = Fill(watch);
-                    watch.Pending = false;
-                    watch.Error = 0;
-                    watch.Bytes = bytes;
-                    Monitor.PulseAll(watch.Lock);
+                    Complete(watch, 0, bytes);
                     completion = handle.Completion;
                     overlapped = watch.Overlapped;
                     generation = watch.Generation;
